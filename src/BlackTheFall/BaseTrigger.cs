@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace BlackTheFall
+{	
+	//simple base class
+	public class BaseTrigger : MonoBehaviour
+	{
+
+	}
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace BlackTheFall
+{
+	public class GotoTargetCollider : InteractionTrigger
+	{
+
+	}
+}

@@ -1,0 +1,124 @@
+using UnityEngine;
+
+namespace Utils
+{
+    /// <summary>
+    /// Pairs an Animator parameter name with its last value so unchanged values are not resent.
+    /// </summary>
+    public class AnimState<T>
+    {
+        private string _stateName;
+        private T _stateValue;
+        /// <summary>
+        /// Tri-state cache: -1 unchecked, 1 present on the Animator, 0 absent.
+        /// </summary>
+        private int _used = -1;
+
+        public AnimState(string _name, T _value)
+        {
+            _stateName = _name;
+            _stateValue = _value;
+            
+        }
+
+        /// <summary>
+        /// Checks the parameter list once; the result is then reused even if a different Animator
+        /// is passed later.
+        /// </summary>
+        public bool Used(Animator animator) {
+
+            if (_used == -1)
+            {
+                foreach (AnimatorControllerParameter animatorParam in animator.parameters)
+                {
+                    if (animatorParam.name == _stateName)
+                    {
+                        _used = 1;
+                        return true;
+                    }
+                }
+
+                _used = 0;
+                return false;
+            }
+            else
+            {
+                if (_used == 1)
+                    return true;
+                else
+                    return false;
+            }
+        }
+
+        public T value
+        {
+            get
+            {
+                return _stateValue;
+            }
+            set
+            {
+                _stateValue = value;
+            }
+        }
+
+        public string name
+        {
+            get
+            {
+                return _stateName;
+            }
+            set
+            {
+                _stateName = value;
+            }
+        }
+    }
+
+
+
+    public static class AnimStateManager
+    {
+        /// <summary>
+        /// Returns false when the parameter is absent or both the cached and Animator values
+        /// already equal the new one; otherwise writes both.
+        /// </summary>
+        public static bool ChangeState(Animator animator, ref AnimState<int> condition, int newValue)
+        {
+            if (!condition.Used(animator))
+                return false;
+            // Checking the Animator as well resends when the Animator was changed elsewhere.
+            if (condition.value == newValue && animator.GetInteger(condition.name) == newValue)
+                return false;
+
+            condition.value = newValue;
+            animator.SetInteger(condition.name, newValue);
+            return true;
+        }
+
+        public static bool ChangeState(Animator animator, ref AnimState<float> condition, float newValue)
+        {
+            if (!condition.Used(animator))
+                return false;
+            if (condition.value == newValue && animator.GetFloat(condition.name) == newValue)
+                return false;
+
+            condition.value = newValue;
+            animator.SetFloat(condition.name, newValue);
+            return true;
+        }
+
+        public static bool ChangeState(Animator animator, ref AnimState<bool> condition, bool newValue)
+        {
+            if (!condition.Used(animator))
+                return false;
+            if (condition.value == newValue && animator.GetBool(condition.name) == newValue)
+                return false;
+
+            condition.value = newValue;
+            animator.SetBool(condition.name, newValue);
+            return true;
+        }
+    }
+
+}
