@@ -309,7 +309,7 @@ namespace BlackTheFall
         /// A null sensor means an event marker: it is broadcast but not recorded in the marker
         /// table.
         /// </summary>
-        public bool AddMarker(AIMarker marker, AISensor sensor)
+        public bool AddMarker(AIMarker marker, AISensor sensor = null)
         {
             // debug check if controller is enabled
             if(controller != null && controller.gameObject.activeInHierarchy == false){

@@ -15,7 +15,7 @@ namespace BlackTheFall {
         
         public override bool OnAddMarker(AIMarker marker, AISensor sensor) {
             if (((sensor != null) 
-                        && ((sensor.type == SensorType.Visual) 
+                        && ((sensor.type == SENSOR_TYPES.VISUAL) 
                         && ((marker.owner != null) 
                         && (marker.owner.GetComponent<AIBrain>() != null))))) {
                 brain.SetMarker(marker, "Waypoint");

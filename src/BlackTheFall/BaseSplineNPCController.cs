@@ -88,7 +88,7 @@ namespace BlackTheFall
 			DesignatorTarget designTarget = selectVolume.GetComponent< DesignatorTarget > ();
 			if (designTarget) {
 				if (selected) {
-					designTarget.Select ();
+					designTarget.Select (true);
 				} else {
 					designTarget.Deselect ();
 				}

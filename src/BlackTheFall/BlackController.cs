@@ -345,7 +345,7 @@ namespace BlackTheFall
 			}
 
 			// Interaction is ignored while either event layer is at MAP or any later event value.
-			if( _event.value >= ANIM_EVENTS.MAP || _eventLowPrio.value >= ANIM_EVENTS.MAP ){
+			if( _event.value >= (int)ANIM_EVENTS.MAP || _eventLowPrio.value >= (int)ANIM_EVENTS.MAP ){
 				return;
 			}
 			
@@ -533,7 +533,7 @@ namespace BlackTheFall
 			if( stateInfo.shortNameHash == c_state_player_grabbed_id ) {
 				// State is cleared only if this grab set it, so an event that already replaced it
 				// is left alone.
-				if( _event.value == ANIM_EVENTS.PLAYER_GRABBED ) {
+				if( _event.value == (int)ANIM_EVENTS.PLAYER_GRABBED ) {
 					AnimStateManager.ChangeState( animator, ref _event, ANIM_EVENTS.NONE );
 					AnimStateManager.ChangeState( animator, ref _eventLowPrio, ANIM_EVENTS.NONE );
 					

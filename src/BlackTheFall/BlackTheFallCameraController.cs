@@ -20,6 +20,9 @@ namespace BlackTheFall
             /// </summary>
             FORWARD_DIRECTION = 0,
             BACKWARD_DIRECTION = 1,
+            // the camera controller's names for the two directions: 0 is right and 1 is left
+            RIGHT = FORWARD_DIRECTION,
+            LEFT = BACKWARD_DIRECTION,
 
             NO = 2
         }

@@ -229,7 +229,7 @@ public abstract partial class CommonCharController : MonoBehaviour
 	}
 
 
-	protected void _StartFall(uint id)
+	protected void _StartFall(uint id = (uint)FALL_REASON.LOST_GROUND)
 	{
 		_ResetFallingTrajectory();
 		AnimStateManager.ChangeState(animator, ref _startFall, true);
@@ -565,7 +565,7 @@ public abstract partial class CommonCharController : MonoBehaviour
 		}
 	}
 
-	protected void _TempDisableGrounderIK(bool disable)
+	protected void _TempDisableGrounderIK(bool disable = true)
 	{
 		_grounderIKTempDisabled = disable;
 		// This only writes enabled when it differs, so toggling it repeatedly has no effect.

@@ -41,7 +41,8 @@ namespace BlackTheFall {
 			MALFUNCTION,
 			REVOLUTIONARY,
 			RESERVED3,
-			NO
+			NO,
+			STARVING = RESERVED2, SWIM = SWIMMING, CARRYING_REVOLUTIONARY = REVOLUTIONARY, RESERVED4 = RESERVED3, NUM_STATES = NO
 		};
 
 		public enum GROUND_TOUCH_EVENT {
@@ -55,6 +56,7 @@ namespace BlackTheFall {
 			// Keep those events here. Otherwise animator exit event won't work!!
 			// #########
 			ALIVE=0,
+			NONE=ALIVE, None=ALIVE,
 			DEATH_SUICIDE=5,
 			DEATH_FALL=10,
 			DEATH_CRUSHED_ANIM,
@@ -87,7 +89,9 @@ namespace BlackTheFall {
 			IN_AIR_FALLING,
 			PREPARE_LAND,
 			FREE_FALLING,
-			ON_GROUND_AT_END
+			ON_GROUND_AT_END,
+			// Names of the same phases as the spline controller reads them; SLIDE_DOWN is set by no jump.
+			IDLE_START=ON_GROUND_AT_START, STATIC=IN_AIR_RISING, IDLE=IN_AIR_FALLING, STATIC_END=PREPARE_LAND, DYNAMIC_END=FREE_FALLING, BACKW_START=ON_GROUND_AT_END, SLIDE_DOWN
 			// #########
 		}
 
@@ -118,11 +122,13 @@ namespace BlackTheFall {
 			// Keep those events here. Otherwise animator exit event won't work!!
 			// #########
 			NO_EVENT=0,
+			NONE=NO_EVENT,
 			// Minimal Parameters for custom events				
 			START_ONE_TIME_EVENT=1,
 			START_LOOP_EVENT,
 			DURING_ONE_TIME_EVENT,
 			DURING_LOOPING_EVENT,
+			ONE_TIME_EVENT=START_ONE_TIME_EVENT, ONE_TIME_EVENT_LOOPED=START_LOOP_EVENT, SMALL_BOX=DURING_ONE_TIME_EVENT, CUSTOM_EVENT_END=DURING_LOOPING_EVENT,
 			/// <summary>
 			/// Each custom event reserves a block of 5 values, so the first custom event is 1 + 4 =
 			/// 5.
@@ -143,6 +149,7 @@ namespace BlackTheFall {
 			DURING_PLAYER_BUMP,
 			LOOK_BEHIND,			
 			DURING_LOOK_BEHIND,
+			X17_PLAYER_BUMP=PLAYER_BUMP, SIRENE_BEHAVIOUR=LOOK_BEHIND, SIRENE_BEHAVIOUR_SMALL_BOX=DURING_LOOK_BEHIND,
 			/// <summary>
 			/// Blocks are laid out by offset from the block start: LOOK_BEHIND is 7, so KNOCKDOWN
 			/// is 11.
@@ -161,6 +168,7 @@ namespace BlackTheFall {
 			DURING_SURPRISE_FROM_ABOVE,
 			SURPRISE_DESIGNATOR,	
 			DURING_SURPRISE_DESIGNATOR,
+			GENERIC_ARMS=KNOCKDOWN,
 			/// <summary>
 			/// Explicit offsets skip past the end of the previous block so animator values stay
 			/// fixed when entries are added inside a block.
@@ -169,6 +177,7 @@ namespace BlackTheFall {
 			DURING_PLAYER_GRABBED,
 			GRAB_PLAYER,			
 			DURING_GRAB_PLAYER,
+			GRAB_PLAYER_FAR=DURING_GRAB_PLAYER,
 			CROUCH_DOWN=PLAYER_GRABBED + 10,			
 			DURING_CROUCH_DOWN,
 			PRESSED_DOWN,			
@@ -177,6 +186,8 @@ namespace BlackTheFall {
 			DURING_NUDGE_FORWARD,
 			NUDGE_BACKWARD,			
 			DURING_NUDGE_BACKWARD,
+			PLAYER_CROUCH=CROUCH_DOWN, PLAYER_UNCROUCH=DURING_CROUCH_DOWN, X17_CROUCH_TO_PUSH=DURING_CROUCH_DOWN, PLAYER_PRESS=PRESSED_DOWN, PLAYER_UNPRESS=DURING_PRESSED_DOWN, X17_PUSH_TO_PULL_NOARMS=DURING_PRESSED_DOWN,
+			NUDGE_FORWARD_REVERSE=DURING_NUDGE_FORWARD, X17_NUDGED_FORWARD=DURING_NUDGE_FORWARD, LAND_FROM_NUDGE_FORWARD=DURING_NUDGE_FORWARD, NUDGE_BACKWARD_REVERSE=DURING_NUDGE_BACKWARD, X17_NUDGE_BACKWARD=DURING_NUDGE_BACKWARD, LAND_FROM_NUDGE_BACKWARD=DURING_NUDGE_BACKWARD,
 			BARK_SURPRISE=CROUCH_DOWN + 10,
 			DURING_BARK_SURPRISE,
 			PET_SPOTTED,			
@@ -186,13 +197,18 @@ namespace BlackTheFall {
 			WAIT_FOR_PET,			
 			PET_ARRIVED,			
 			DURING_PET_ARRIVED,	
+			BARK_PET_SPOTTED=PET_SPOTTED, BARK_WAIT_FOR_PET=SELECT_PET, WAIT_FOR_PET_RETRY=WAIT_FOR_PET, BARK_PET_ARRIVED=PET_ARRIVED,
 			LAND_WITH_TURN=BARK_SURPRISE+10,
 			DURING_LAND_WITH_TURN,
 			LAND_WITH_TURN_REVERSE,
 			DURING_LAND_WITH_TURN_REVERSE,
 
+			LAND_LEFT=LAND_WITH_TURN, LAND_LEFT_HERO=DURING_LAND_WITH_TURN, LAND_WITH_TURN_RUN=DURING_LAND_WITH_TURN, LAND_RIGHT_HERO=DURING_LAND_WITH_TURN_REVERSE, LAND_WITH_TURN_RUN_REVERSE=DURING_LAND_WITH_TURN_REVERSE,
 			PLAYER_SMALL_BOX_DENIED=LAND_WITH_TURN+10,
-			DURING_PLAYER_SMALL_BOX_DENIED
+			DURING_PLAYER_SMALL_BOX_DENIED,
+			PLAYER_SMALL_BOX_DENIED_REVERSE=DURING_PLAYER_SMALL_BOX_DENIED, X17_SMALL_BOX_DENIED=DURING_PLAYER_SMALL_BOX_DENIED,
+			TURN_IDLE_90L=PLAYER_SMALL_BOX_DENIED+10, TURN_IDLE_90R, TURN_IDLE_180L, TURN_IDLE_180R, TURN_ON_SPOT_180_TWIST_R, TURN_ON_SPOT_180_TWIST_L,
+			MAP=TURN_IDLE_90L+10	// this value and above block interaction (BlackController)
 			// #########
 		}
 
@@ -222,6 +238,7 @@ namespace BlackTheFall {
 			STOP_AT_EDGE = (int)ANIM_WALL.IDLE - 3,
 			WALK=(int)ANIM_WALL.IDLE + 1,
 			RUN,
+			STOP_WALK=WALK_STOP, STOP_RUN=RUN_STOP, STOP_EDGE=STOP_AT_EDGE, STOP_TOWARD=WALK_STOP, STOP_AWAY=RUN_STOP,
 			// #########
 		}
 
@@ -256,6 +273,8 @@ namespace BlackTheFall {
 			SHORT_WALL,
 			ABOVE_PET,
 			OPPOSITE,
+			FRONT_GRAB, RIGHT_SIDE_GRAB, LEFT_SIDE_GRAB, LARGE_PUSHABLE_UP, TRIMESH,
+			SMALL = (int)LEDGE_JUMPUP_HEIGHTS.JUMPUP_GRAB_MIDDLE, NORMAL = (int)LEDGE_JUMPUP_HEIGHTS.JUMPUP_GRAB_UP,	// ledgeJumpUpHeights indexes
 			UNKNOWN = 99
 		}
 
@@ -299,7 +318,8 @@ namespace BlackTheFall {
 			AT_START,
 			GOTO_INTERACT,
 			AT_INTERACT,
-			RETURN_TO_START
+			RETURN_TO_START,
+			NONE = AT_START
 		}
 
 		private struct StoredAnimatorParam {
@@ -335,24 +355,17 @@ namespace BlackTheFall {
 		}
 
 
-		public delegate void OnSelectionMasterChanging(CommonCharController master);
-		public delegate void OnSelectChild(CommonCharController child);
-		public delegate void OnDeselectChild(CommonCharController child);
 		public delegate void CharEventCallback(E_CHAR_EVENT_CALLBACK callback);
 		public delegate void ExitFromInteractEvent(CommonCharController controller);
 
 		public delegate void ArriveToInteractEvent(CommonCharController controller);
 
-		public delegate void GroundTouchEvent(GROUND_TOUCH_EVENT id, Collider col, Vector3 colPoint);
 		public delegate void OnEndTurn();
 
 		public delegate void OnExitOneTimeEvent();
 
-		public delegate void OnEndCustomEvent(ANIM_EVENTS e);
 
-		public delegate void OnStartLookAtTarget(GameObject target);
 
-		public delegate void OnEndLookAtTarget(GameObject target);
 
 		public delegate void ExternalAnimationEvent(string param);
 

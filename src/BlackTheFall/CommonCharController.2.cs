@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
-using EnergyBarToolkit;
 using Rewired;
-using Ultimate2DPlatformerKit.NPC.BT;
-using UnityStandardAssets.ImageEffects;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;

@@ -96,7 +96,7 @@ public abstract partial class CommonCharController : MonoBehaviour {
 	
 	protected virtual void _OnInterruptNormalAnims()
 	{
-		Utils.AnimStateManager.ChangeState(this.animator, ref _jump, false);
+		global::Utils.AnimStateManager.ChangeState(this.animator, ref _jump, false);
 		this._ResetLedgeBecauseOfFall();
 	}
 	// End - Events
@@ -1057,14 +1057,14 @@ public abstract partial class CommonCharController : MonoBehaviour {
 
 	private void _InitStateNames_Death()
 	{
-        this._death = new Utils.AnimState<int>("Death", (int)EDeathState.ALIVE);
-        this._deathAnim = new Utils.AnimState<float>("DeathAnim", (float)EDeathAnim.DEATH_NONE);
+        this._death = new global::Utils.AnimState<int>("Death", (int)EDeathState.ALIVE);
+        this._deathAnim = new global::Utils.AnimState<float>("DeathAnim", (float)EDeathAnim.DEATH_NONE);
 	}
 
 	private void _ResetCharState_Death(bool onlyAnimator)
 	{
-        Utils.AnimStateManager.ChangeState<int>(this.animator, ref this._death, (int)EDeathState.ALIVE);
-        Utils.AnimStateManager.ChangeState<float>(this.animator, ref this._deathAnim, (float)EDeathAnim.DEATH_NONE);
+        global::Utils.AnimStateManager.ChangeState<int>(this.animator, ref this._death, (int)EDeathState.ALIVE);
+        global::Utils.AnimStateManager.ChangeState<float>(this.animator, ref this._deathAnim, (float)EDeathAnim.DEATH_NONE);
 		// The ragdoll coroutine is only stopped on a full reset, not on an animator-only reset.
 		if(!onlyAnimator)
 		{
@@ -1095,7 +1095,7 @@ public abstract partial class CommonCharController : MonoBehaviour {
 
 	private void GenerateStatesHashCodes_Death()
 	{
-		this.c_state_death_crushed_id = Animator.StringToHash(CommonCharController.c_state_death_crushed);
+		c_state_death_crushed_id = Animator.StringToHash(CommonCharController.c_state_death_crushed);
 	}
 
 	protected virtual bool Update_Death()

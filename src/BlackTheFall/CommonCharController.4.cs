@@ -2,8 +2,6 @@ using UnityEngine;
 using System.Collections;
 using System;
 using RootMotion.FinalIK;
-using ScionEngine;
-using BlackTheFall.InventorySystem;
 
 namespace BlackTheFall
 {
@@ -19,7 +17,7 @@ namespace BlackTheFall
                 // You can request a character to exit out of an animation exactly when its idle
                 if ( !value || (!IsInInteract() && _event.value == 0 && _eventLowPrio.value == 0))
                 {
-                    Utils.AnimStateManager.ChangeState(animator, ref _denied, value);
+                    global::Utils.AnimStateManager.ChangeState(animator, ref _denied, value);
                 }
                 // OnDenied and the Denied callback still run when the request was refused by the
                 // idle check above.
@@ -65,11 +63,11 @@ namespace BlackTheFall
             {
                 if (_event.value == 1)
                 {
-                    Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.SMALL_BOX);
+                    global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.SMALL_BOX);
                 }
                 else
                 {
-                    Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.CUSTOM_EVENT_END);
+                    global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.CUSTOM_EVENT_END);
                 }
 
                 // A one-time event can start mid-fall or mid-landing, so those states are closed
@@ -87,7 +85,7 @@ namespace BlackTheFall
             {
                 // The request flag is cleared once the state is entered, so the transition fires
                 // only once per request.
-                Utils.AnimStateManager.ChangeState(animator, ref _zapped, false);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _zapped, false);
                 _ExitStopWall();
                 return true;
             }
@@ -95,7 +93,7 @@ namespace BlackTheFall
             else
             if (stateInfo.shortNameHash == c_state_denied_id)
             {
-                Utils.AnimStateManager.ChangeState(animator, ref _denied, false);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _denied, false);
                 _ExitStopWall();
 
                 return true;
@@ -110,7 +108,7 @@ namespace BlackTheFall
                     _eventNoninterruptable = true;
                 }
 
-                Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.X17_CROUCH_TO_PUSH);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.X17_CROUCH_TO_PUSH);
                 _ExitStopWall();
                 return true;
 
@@ -123,7 +121,7 @@ namespace BlackTheFall
                     _eventNoninterruptable = true;
                 }
 
-                Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.X17_PUSH_TO_PULL_NOARMS);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.X17_PUSH_TO_PULL_NOARMS);
                 return true;
 
             }
@@ -134,12 +132,12 @@ namespace BlackTheFall
                 _RestoreHeight();
                 if (stateInfo.shortNameHash == c_state_knockdown_id)
                 {
-                    Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.GENERIC_ARMS);
-                    Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.NONE);
+                    global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.GENERIC_ARMS);
+                    global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.NONE);
                 }
                 else
                 {
-                    Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.BUMPED);
+                    global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.BUMPED);
                 }
 
                 _ExitJumpState();
@@ -159,15 +157,15 @@ namespace BlackTheFall
             }
             else if (stateInfo.shortNameHash == c_state_grab_player_id)
             {
-                Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.GRAB_PLAYER);
-                Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.NONE);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.GRAB_PLAYER);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.NONE);
                 return true;
 
             }
             else if (stateInfo.shortNameHash == c_state_shmahut_id)
             {
-                Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.SHMAHUT);
-                Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.NONE);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.SHMAHUT);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.NONE);
                 return true;
 
             }
@@ -179,7 +177,7 @@ namespace BlackTheFall
                 {
                     Interact = false;
                 }
-                Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.SURPRISE_UPPER);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.SURPRISE_UPPER);
                 return true;
 
             }
@@ -189,7 +187,7 @@ namespace BlackTheFall
                 {
                     Interact = false;
                 }
-                Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.SURPRISE_FROM_ABOVE);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.SURPRISE_FROM_ABOVE);
                 return true;
 
             }
@@ -199,27 +197,27 @@ namespace BlackTheFall
                 {
                     Interact = false;
                 }
-                Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.DESIGNATOR);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.DESIGNATOR);
                 return true;
 
             }
             else if (stateInfo.shortNameHash == c_state_shrug_id)
             {
-                Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.SHRUG);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.SHRUG);
                 return true;
 
             }
             else if (stateInfo.shortNameHash == c_state_player_bump_id)
             {
                 _RestoreHeight();
-                Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.X17_PLAYER_BUMP);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.X17_PLAYER_BUMP);
                 return true;
 
             }
             else if (stateInfo.shortNameHash == c_state_look_behind_id)
             {
                 _RestoreHeight();
-                Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.LOOK_BEHIND);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.LOOK_BEHIND);
                 _ResetHorizontalMovementState();
                 
                 return true;
@@ -227,7 +225,7 @@ namespace BlackTheFall
             }
             else if (stateInfo.shortNameHash == c_state_nudge_forward_id)
             {
-                Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.X17_NUDGED_FORWARD);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.X17_NUDGED_FORWARD);
                 _ResetHorizontalMovementState();
                 
                 return true;
@@ -235,7 +233,7 @@ namespace BlackTheFall
             }
             else if (stateInfo.shortNameHash == c_state_nudge_backward_id)
             {
-                Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.X17_NUDGE_BACKWARD);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.X17_NUDGE_BACKWARD);
                 _ResetHorizontalMovementState();
                 
                 return true;
@@ -243,7 +241,7 @@ namespace BlackTheFall
             }
             else if (stateInfo.shortNameHash == c_state_small_box_denied_id)
             {
-                Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.X17_SMALL_BOX_DENIED);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.X17_SMALL_BOX_DENIED);
                 _ResetHorizontalMovementState();
                 
                 return true;
@@ -253,19 +251,19 @@ namespace BlackTheFall
                 // Falling and both landing flags are cleared before _OnLand so the landing states
                 // do not run again after this turn-landing.
                 _EndFalling();
-                Utils.AnimStateManager.ChangeState(animator, ref _startLand, false);
-                Utils.AnimStateManager.ChangeState(animator, ref _landing, false);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _startLand, false);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _landing, false);
                 _OnLand();
                 // The side is read back from the animator's "Event" parameter. Only LAND_LEFT maps
                 // to the left hero landing, and every other value falls through to the right one.
                 int xy = animator.GetInteger("Event");
                 if (xy == (int)ANIM_EVENTS.LAND_LEFT)
                 {
-                    Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.LAND_LEFT_HERO);
+                    global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.LAND_LEFT_HERO);
                 }
                 else
                 {
-                    Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.LAND_RIGHT_HERO);
+                    global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.LAND_RIGHT_HERO);
                 }
                 _ResetHorizontalMovementState();
                 
@@ -278,7 +276,7 @@ namespace BlackTheFall
                 {
                     Interact = false;
                 }
-                Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.BARK_SUPRISED);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.BARK_SUPRISED);
                 return true;
 
             }
@@ -288,7 +286,7 @@ namespace BlackTheFall
                 {
                     Interact = false;
                 }
-                Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.PET_SPOTTED);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.PET_SPOTTED);
                 return true;
 
             }
@@ -296,13 +294,13 @@ namespace BlackTheFall
             {
                 // Item layer use is blocked for the pet selection animation.
                 _itemLayerAllowedByAnim = false;
-                Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.SELECT_PET);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.SELECT_PET);
                 return true;
 
             }
             else if (stateInfo.shortNameHash == c_state_wait_for_pet_id)
             {
-                Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.WAIT_FOR_PET);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.WAIT_FOR_PET);
                 // Look-at is only set when a custom event actor exists. Otherwise the low-priority
                 // state changes without a target.
                 if (_customEventActor)
@@ -314,7 +312,7 @@ namespace BlackTheFall
             }
             else if (stateInfo.shortNameHash == c_state_pet_arrived_id)
             {
-                Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.PET_ARRIVED);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.PET_ARRIVED);
                 return true;
 
             }
@@ -348,7 +346,7 @@ namespace BlackTheFall
                 // happens on exit.
                 if (stateInfo.shortNameHash == c_state_death_crushed_id)
                 {
-                    Utils.AnimStateManager.ChangeState(animator, ref _death, (int)ANIM_DEATH.DEATH_CRUSHED_ANIM);
+                    global::Utils.AnimStateManager.ChangeState(animator, ref _death, (int)ANIM_DEATH.DEATH_CRUSHED_ANIM);
                 
                 return true;
                 }
@@ -365,7 +363,7 @@ namespace BlackTheFall
                 // set back to NONE first, then Die stores DEATH_CRUSHED_RAGDOLL.
                 if (_death.value == (int)ANIM_DEATH.DEATH_CRUSHED_ANIM || _death.value == (int)ANIM_DEATH.DEATH_CRUSHED_RAGDOLL)
                 {
-                    Utils.AnimStateManager.ChangeState(animator, ref _death, (int)ANIM_DEATH.NONE);
+                    global::Utils.AnimStateManager.ChangeState(animator, ref _death, (int)ANIM_DEATH.NONE);
                     Die(ANIM_DEATH.DEATH_CRUSHED_RAGDOLL);
                 }
                 return true;
@@ -497,7 +495,7 @@ namespace BlackTheFall
             }
 
             // The death id is stored before the effects run.
-            Utils.AnimStateManager.ChangeState(animator, ref _death, (int)id);
+            global::Utils.AnimStateManager.ChangeState(animator, ref _death, (int)id);
             bool deathOverride = false;
             // A death effect gets the specific id first. If it declines, it gets DEATH_ALL. The
             // built-in ragdoll is used only when both decline, or when there is no effect, and the
@@ -630,7 +628,7 @@ namespace BlackTheFall
             if (_currFallDistance >= deathFallDistance)
             {
                 Debug.Log("Death by falling the distance " + _currFallDistance);
-                _PlayLandingSound();
+                _PlayLandingSound(true, true);
                 Die(ANIM_DEATH.DEATH_FALL);
 
                 StopCoroutine("ResetDeathFallDistance");
@@ -789,22 +787,22 @@ namespace BlackTheFall
         private void _InitStateNames_Events()
         {
             // Event and EventLowPrio are driven through the animator parameters with those names.
-            _event = new Utils.AnimState<int>("Event", (int)ANIM_EVENTS.NONE);
-            _eventLowPrio = new Utils.AnimState<int>("EventLowPrio", (int)ANIM_EVENTS_LP.NONE);
-            _zapped = new Utils.AnimState<bool>(c_state_zapped, false);
-            _denied = new Utils.AnimState<bool>(c_state_denied, false);
+            _event = new global::Utils.AnimState<int>("Event", (int)ANIM_EVENTS.NONE);
+            _eventLowPrio = new global::Utils.AnimState<int>("EventLowPrio", (int)ANIM_EVENTS_LP.NONE);
+            _zapped = new global::Utils.AnimState<bool>(c_state_zapped, false);
+            _denied = new global::Utils.AnimState<bool>(c_state_denied, false);
 
             _InitStateNames_IdleEvents();
         }
 
         private void _ResetCharState_Events()
         {
-            Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.NONE);
-            Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.NONE);
+            global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.NONE);
+            global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.NONE);
             _inOneTimeEvent = false;
 
-            Utils.AnimStateManager.ChangeState(animator, ref _zapped, false);
-            Utils.AnimStateManager.ChangeState(animator, ref _denied, false);
+            global::Utils.AnimStateManager.ChangeState(animator, ref _zapped, false);
+            global::Utils.AnimStateManager.ChangeState(animator, ref _denied, false);
 
             _ResetCharState_IdleEvents();
 
@@ -819,7 +817,7 @@ namespace BlackTheFall
 
         private void _ResetSelectionEventsStates()
         {
-            Utils.AnimStateManager.ChangeState(animator, ref _zapped, false);
+            global::Utils.AnimStateManager.ChangeState(animator, ref _zapped, false);
         }
 
         //========= Events ==============
@@ -871,7 +869,7 @@ namespace BlackTheFall
             // low-priority event started meanwhile is left alone.
             if (newValToAssign == _eventLowPrio.value)
             {
-                Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.NONE);
+                global::Utils.AnimStateManager.ChangeState(animator, ref _eventLowPrio, (int)ANIM_EVENTS_LP.NONE);
             }
         }
         

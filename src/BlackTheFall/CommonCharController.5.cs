@@ -399,6 +399,13 @@ namespace BlackTheFall
 
 
 
+		// An event with no actor to look at.
+		public void CustomEvent(CommonCharController.ANIM_EVENTS eventId)
+		{
+			CustomEvent(eventId, null);
+		}
+
+
 		/// <summary>
 		/// Events listed here go to the high-priority _event; every other event id goes to
 		/// _eventLowPrio.
@@ -1228,6 +1235,11 @@ namespace BlackTheFall
 		/// is set, moves the character onto the hit height (optionally limited by _AdjustToFloor)
 		/// and updates grounder IK.
 		/// </summary>
+		protected bool _CheckGroundTouch(float checkDistance)
+		{
+			return _CheckGroundTouch(checkDistance, 1.0f, true);
+		}
+
 		protected virtual bool _CheckGroundTouch(float checkDistance, float aboveTolerance, bool stickToGround, bool gradualStickToGround = true)
 		{
 			if(!_CheckCapsuleGroundTouch(_charPos, out _lastGroundTouch, checkDistance, aboveTolerance))

@@ -131,7 +131,7 @@ namespace BlackTheFall
 				// and 2 drive the fall-from-jump parameter instead.
 				if (_priorToJumpMove == 0 || _priorToJumpMove == -1 || _priorToJumpMove == -2)
 				{
-					_StartFall(FALL_REASON.FALL_FROM_JUMP);
+					_StartFall((uint)FALL_REASON.FALL_FROM_JUMP);
 				}
 				else
 				{

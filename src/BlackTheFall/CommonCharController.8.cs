@@ -541,6 +541,18 @@ public abstract partial class CommonCharController : MonoBehaviour {
 		return _pendingLookAtTarget;
 	}
 	
+	// Drops (null) or takes a look-at target over every other request, keeping no fallback.
+	public bool SetLookAtTarget(GameObject targetObj) {
+		return SetLookAtTarget(targetObj, 5.0f, 180.0f, (uint)LOOKAT_PRIORITY.Highest, false, true, 0.0f, false, false);
+	}
+
+	// Short form: maxDistance is the IK weight speed, maxAngle the target change angular speed,
+	// slowRotation uses the look-at animations and raise shuffles if needed.
+	public bool SetLookAtTarget(GameObject targetObj, float maxDistance, float maxAngle = 180.0f, uint argHeadPriority = (uint)LOOKAT_PRIORITY.High,
+		bool slowRotation = false, bool raise = true) {
+		return SetLookAtTarget(targetObj, maxDistance, maxAngle, argHeadPriority, slowRotation, raise, 0.0f, true, false);
+	}
+
 	/// <summary>
 	/// Returns false when the request's priority is below the active one. Such a request may still
 	/// be stored as the fallback to restore later.

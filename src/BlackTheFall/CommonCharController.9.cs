@@ -315,7 +315,7 @@ namespace BlackTheFall
 			}
 		}
 		
-		protected virtual bool _UpdateHorizontalMovement(bool allowRun, bool allowBackwards)
+		protected virtual bool _UpdateHorizontalMovement(bool allowRun, bool allowBackwards = false)
 		{
 			// A stop at an edge keeps the character in place until OnBecomeInterruptable_StopEdge
 			// returns the state to idle.
@@ -529,7 +529,7 @@ namespace BlackTheFall
 			}
 			else
 			{
-				raydist = Utils.GetIntersectionPointRayColliders(ray, _colliders).distance;
+				raydist = Utils.GetIntersectionPointRayColliders(ray, _colliders, false).distance;
 			}
 					
 			float rayTol = 0.1f;

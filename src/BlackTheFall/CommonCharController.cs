@@ -5,12 +5,7 @@ using RootMotion;
 using RootMotion.FinalIK;
 using Rewired;
 using Utils;
-using SplineMesh;
-using SuperSplines;
-using Soundwave_SplineTools;
 using U = Utils;
-using Utils.UI;
-using Utils.Seasons;
 
 namespace BlackTheFall
 {
@@ -215,8 +210,8 @@ namespace BlackTheFall
         protected static int c_state_death_crushed_id;
 
         public DeathEffect deathEffect;
-        protected Utils.AnimState<int> _death;
-        Utils.AnimState<float> _deathAnim;
+        protected global::Utils.AnimState<int> _death;
+        global::Utils.AnimState<float> _deathAnim;
 
         /// <summary>
         /// This is public and on by default.
@@ -318,11 +313,11 @@ namespace BlackTheFall
         protected static int c_state_pet_arrived_id;
 #endregion
         
-        protected Utils.AnimState<int> _event;
-        protected Utils.AnimState<int> _eventLowPrio;
+        protected global::Utils.AnimState<int> _event;
+        protected global::Utils.AnimState<int> _eventLowPrio;
         protected bool _eventNoninterruptable;
-        protected Utils.AnimState<bool> _zapped;
-        protected Utils.AnimState<bool> _denied;
+        protected global::Utils.AnimState<bool> _zapped;
+        protected global::Utils.AnimState<bool> _denied;
 
         protected Transform _customEventActor;
         /// <summary>
@@ -339,7 +334,7 @@ namespace BlackTheFall
 #endregion
 
 #region idle state
-        Utils.AnimState<float> _applyIdleEvent, _currIdleEvent;
+        global::Utils.AnimState<float> _applyIdleEvent, _currIdleEvent;
         /// <summary>
         /// Idle-event weights below 0.001 count as the threshold value here rather than as an exact
         /// zero.
@@ -373,13 +368,13 @@ namespace BlackTheFall
         const string c_state_slide = "Slide";
         protected static int c_state_slide_id;
 
-        protected Utils.AnimState<bool> _startFall;
-        protected Utils.AnimState<bool> _falling;
-        protected Utils.AnimState<bool> _startLand;
-        protected Utils.AnimState<bool> _landing;
-        protected Utils.AnimState<bool> _hardFall;
-        protected Utils.AnimState<bool> _startSlide;
-        protected Utils.AnimState<bool> _sliding;
+        protected global::Utils.AnimState<bool> _startFall;
+        protected global::Utils.AnimState<bool> _falling;
+        protected global::Utils.AnimState<bool> _startLand;
+        protected global::Utils.AnimState<bool> _landing;
+        protected global::Utils.AnimState<bool> _hardFall;
+        protected global::Utils.AnimState<bool> _startSlide;
+        protected global::Utils.AnimState<bool> _sliding;
         protected float _currFallDistance, _lastFallDistance;
         /// <summary>
         /// The window is 0.12, which is a little over a tenth of a time unit after the ground is
@@ -450,12 +445,12 @@ namespace BlackTheFall
         protected InteractionTrigger _activeInteraction;
         protected Dictionary<string, int> _interactionDictionary;
 
-        protected Utils.AnimState<bool> _interact;
-        protected Utils.AnimState<bool> _gotoInteraction;
-        protected Utils.AnimState<bool> _interactStart;
-        protected Utils.AnimState<bool> _interactLoop;
-        protected Utils.AnimState<bool> _interactCancel;
-        protected Utils.AnimState<bool> _interactExitTurn;
+        protected global::Utils.AnimState<bool> _interact;
+        protected global::Utils.AnimState<bool> _gotoInteraction;
+        protected global::Utils.AnimState<bool> _interactStart;
+        protected global::Utils.AnimState<bool> _interactLoop;
+        protected global::Utils.AnimState<bool> _interactCancel;
+        protected global::Utils.AnimState<bool> _interactExitTurn;
 
         protected bool _interactMatchTargetDirty;
         protected INTERACT_STATUS _gotoInteractStatus;
@@ -498,10 +493,10 @@ namespace BlackTheFall
 #endregion
 
 #region jump
-        protected Utils.AnimState<bool> _jump;
-        protected Utils.AnimState<int> _jumpState;
+        protected global::Utils.AnimState<bool> _jump;
+        protected global::Utils.AnimState<int> _jumpState;
 
-        protected Utils.AnimState<float> _fallFromJump;
+        protected global::Utils.AnimState<float> _fallFromJump;
         protected int _priorToJumpMove;
         /// <summary>
         /// This is the speed constant for the jump-to-fall change.
@@ -552,11 +547,11 @@ namespace BlackTheFall
         const string c_state_ledge_grabfromfall = "Ledge_GrabFromFall";
         protected static int c_state_ledge_grabfromfall_id;
 
-        protected Utils.AnimState<int> _ledgeClimb;
-        protected Utils.AnimState<float> _ledgeGrabberType;
-        protected Utils.AnimState<float> _ledgeJumpDistance;
-        protected Utils.AnimState<float> _prepareLedgeGrab;
-        protected Utils.AnimState<float> _smallBoxClimb;
+        protected global::Utils.AnimState<int> _ledgeClimb;
+        protected global::Utils.AnimState<float> _ledgeGrabberType;
+        protected global::Utils.AnimState<float> _ledgeJumpDistance;
+        protected global::Utils.AnimState<float> _prepareLedgeGrab;
+        protected global::Utils.AnimState<float> _smallBoxClimb;
 
         /// <summary>
         /// A gap of at least 1.0 between the ledge and the hit point is taken to mean there is a
@@ -617,8 +612,8 @@ namespace BlackTheFall
         /// Being a float state is what allows blending between animations rather than switching at
         /// once.
         /// </summary>
-        protected Utils.AnimState<float> _useLookAtAnim;   // continuous floating point state update to interpolate between animations
-        protected Utils.AnimState<float> _lookAtAnim;   // continuous floating point state update to interpolate between animations
+        protected global::Utils.AnimState<float> _useLookAtAnim;   // continuous floating point state update to interpolate between animations
+        protected global::Utils.AnimState<float> _lookAtAnim;   // continuous floating point state update to interpolate between animations
         
         protected float _lookAtTargetDesiredAnim;
 
@@ -662,19 +657,19 @@ namespace BlackTheFall
 #endregion
 
 #region movement (horizontal, vertical, angular)
-        protected Utils.AnimState<int> _horizontalInputState;
-        protected Utils.AnimState<int> _signedHorizInputState;
-        protected Utils.AnimState<int> _verticalInputState;
-        protected Utils.AnimState<int> _movement;
-        protected Utils.AnimState<float> _forwardFoot;
-        protected Utils.AnimState<float> _stopFromWalk;
+        protected global::Utils.AnimState<int> _horizontalInputState;
+        protected global::Utils.AnimState<int> _signedHorizInputState;
+        protected global::Utils.AnimState<int> _verticalInputState;
+        protected global::Utils.AnimState<int> _movement;
+        protected global::Utils.AnimState<float> _forwardFoot;
+        protected global::Utils.AnimState<float> _stopFromWalk;
         protected float _currHorizontalSpeed;
-        protected Utils.AnimState<float> _movementSpeed;
-        protected Utils.AnimState<float> _absMovementSpeed;
-        protected Utils.AnimState<bool> _turn;
-        protected Utils.AnimState<bool> _crouch;
+        protected global::Utils.AnimState<float> _movementSpeed;
+        protected global::Utils.AnimState<float> _absMovementSpeed;
+        protected global::Utils.AnimState<bool> _turn;
+        protected global::Utils.AnimState<bool> _crouch;
         protected bool _prevCrouch;
-        protected Utils.AnimState<float> _animEventsBlend;
+        protected global::Utils.AnimState<float> _animEventsBlend;
 
         /// <summary>
         /// This is a compile-time constant. Run mode defaults to off unless _horizontalInputRunMode
@@ -730,9 +725,8 @@ namespace BlackTheFall
 #endregion
 
 #region animations
-        protected Transform _interestTarget;
-        protected Utils.AnimState<float> _shuffleSpeed;
-        protected Utils.AnimState<int> _stopWall;
+        protected global::Utils.AnimState<float> _shuffleSpeed;
+        protected global::Utils.AnimState<int> _stopWall;
         protected bool _stopWallNoninterruptable;
         Vector3 _stopWallMatchPos, _stopWallMatchColPoint;
         protected bool _wallCollided;

@@ -338,7 +338,7 @@ public class Designator : CharacterItem
 						variableName = "SelectColorPlayer";
 					var variable = Flux.GraphRuntimeManager.Instance.globalContainerComponent.varContainer.GetVariable(variableName) as Flux.ColorVariableData;
 					if (variable != null)
-						selectColor = variable.Value;
+						selectColor = (Color)variable.Value;
 				}
 			}
 		}

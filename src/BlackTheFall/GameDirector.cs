@@ -66,6 +66,7 @@ namespace BlackTheFall
                 DontDestroyOnLoad(this.gameObject);
 
                 _instance.gameObject.AddComponent<JoystickUtility>();
+                _instance.gameObject.AddComponent<AssetManager>();
             }
             else if (_instance != null)
             {

@@ -2,14 +2,6 @@ using UnityEngine;
 
 namespace BlackTheFall
 {
-	[System.Serializable]
-	public class SpawnInfoData
-	{
-		public Spline 		Spline										= null;
-		public float		Distance									= 0;
-		public float		Height										= 0;
-	}
-	
 	public class NPCSpawn : MonoBehaviour
 	{
 		public GameObject 	npcPrefab									= null;

@@ -1900,7 +1900,7 @@ namespace BlackTheFall
 
         protected override bool OnAnimatorMove_Death()
         {
-            if (_death.value != DEATH_STATUS.NONE)
+            if (_death.value != (int)ANIM_DEATH.ALIVE)
             {
                 // _prevPos is set before the move so the agent velocity reflects only this frame's
                 // death motion.

@@ -4,8 +4,6 @@ using UnityEngine.AI;
 using Rewired;
 using System;
 using Utils;
-using Interaction;
-using Cameras;
 
 namespace BlackTheFall
 {

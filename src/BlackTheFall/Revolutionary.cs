@@ -11,7 +11,8 @@ namespace BlackTheFall
             BACKGROUND = 1,
             OLDER = 2,
             WOUNDED = 3,
-            LOW_DETAIL = 4
+            LOW_DETAIL = 4,
+            STA = 5
         }
 
         public enum STATE

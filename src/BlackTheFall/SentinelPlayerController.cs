@@ -1,4 +1,3 @@
-using elvelio;
 using Rewired;
 using UnityEngine;
 

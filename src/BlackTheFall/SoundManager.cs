@@ -83,7 +83,7 @@ namespace BlackTheFall
 				sounds = new AudioClip[soundsNo];
 				// Copies only the shorter of the two lengths: 5 clips into 8 slots leaves 3 null,
 				// 10 into 8 drops the last 2.
-				uint j = (uint)(tempArray.Length<soundsNo?tempArray.Length:soundsNo);
+				uint j = (uint)(tempArray.Length<soundsNo?tempArray.Length:(int)soundsNo);
 				for(uint i=0; i<j; ++i)
 				{
 					sounds[i] = tempArray[i];

@@ -471,6 +471,12 @@ namespace BlackTheFall
             }
         }
 
+        // Turns at the character's default correction speed back to the spline.
+        public void SetFacingDirection(int newDir)
+        {
+            SetFacingDirection(newDir, c_defaultSplineRotCorrectionSpeed);
+        }
+
         public override Quaternion GetCharOrientation()
         {
             Quaternion res = CharOrientationOnSpline;

@@ -127,7 +127,8 @@ namespace BlackTheFall
 	public enum SceneLoadPriority
 	{
 		NORMAL,
-		CRITICAL
+		CRITICAL,
+		LOW = NORMAL	// a background load: jobs are not flushed at once
 	}
 
 	public enum SENSOR_TYPES
@@ -155,6 +156,7 @@ namespace BlackTheFall
 	{
 		TRIGGER_ENTER	= 0,
 		TRIGGER_EXIT	= 1,
-		TRIGGER_STAY	= 3
+		TRIGGER_STAY	= 3,
+		ENTER			= TRIGGER_ENTER
 	}
 }

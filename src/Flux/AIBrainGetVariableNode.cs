@@ -64,19 +64,19 @@ namespace Flux
 
 			// Types are tried in the order bool, int, float, GameObject, so a name is only ever
 			// written to one port.
-			if (brain.GetVariable<bool>(varName, out boolValue))
+			if (brain.GetVariable<bool>(varName, ref boolValue))
 			{
 				boolVar.Value = boolValue;
 			}
-			else if (brain.GetVariable<int>(varName, out intValue))
+			else if (brain.GetVariable<int>(varName, ref intValue))
 			{
 				intVar.Value = intValue;
 			}
-			else if (brain.GetVariable<float>(varName, out floatValue))
+			else if (brain.GetVariable<float>(varName, ref floatValue))
 			{
 				floatVar.Value = floatValue;
 			}
-			else if (brain.GetVariable<GameObject>(varName, out goValue))
+			else if (brain.GetVariable<GameObject>(varName, ref goValue))
 			{
 				// If no type matches, every output port keeps its previous value.
 				goVar.Value = goValue;

@@ -59,7 +59,7 @@ namespace Flux
 			bool boolValue = false;
 
 			// A variable that is missing or not a bool reads as off.
-			if (brain.GetVariable<bool>(varName, out boolValue))
+			if (brain.GetVariable<bool>(varName, ref boolValue))
 			{
 				if (boolValue)
 				{

@@ -53,7 +53,7 @@ namespace Flux
 				BlackController player = GameObject.FindObjectOfType<BlackController>();
 				if(player)
 				{
-					player.ResetInput();
+					player.ResetInput(true);
 				}
 			}
 

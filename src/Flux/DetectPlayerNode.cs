@@ -130,7 +130,7 @@ namespace Flux
 			// Ray length is twice the distance to the bone, so it always reaches past the target.
 			if(Physics.Raycast(source.transform.position, dir, out hit, 2.0f * dir.magnitude, layerMask))
 			{
-				CommonCharController controller = Utils.GetClosestParentWithComponent<CommonCharController>(hit.transform);
+				CommonCharController controller = BlackTheFall.Utils.GetClosestParentWithComponent<CommonCharController>(hit.transform);
 				if (controller && controller.gameObject.CompareTag("Player"))
 				{
 					hitCount++;
@@ -139,7 +139,7 @@ namespace Flux
 			dir = _playerChest.transform.position - source.transform.position;
 			if (Physics.Raycast(source.transform.position, dir, out hit, 2.0f * dir.magnitude, layerMask))
 			{
-				CommonCharController controller = Utils.GetClosestParentWithComponent<CommonCharController>(hit.transform);
+				CommonCharController controller = BlackTheFall.Utils.GetClosestParentWithComponent<CommonCharController>(hit.transform);
 				if (controller && controller.gameObject.CompareTag("Player"))
 				{
 					hitCount++;

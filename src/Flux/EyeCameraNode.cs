@@ -591,26 +591,26 @@ namespace Flux
 
             // Everything except these trigger, NPC, sensor and marker layers can stop the beam for
             // shaft placement.
-            _layerMask              =    ~(1 << Utils.c_layer_Triggers
-                                     |   1 << Utils.c_layer_ZoneTrigger
-                                     |   1 << Utils.c_layer_NPC
-                                     |   1 << Utils.c_layer_NPCSelect
-                                     |   1 << Utils.c_layer_Sensors
-                                     |   1 << Utils.c_layer_Markers
-                                     |   1 << Utils.c_layer_DesignatorArea);
+            _layerMask              =    ~(1 << BlackTheFall.Utils.c_layer_Triggers
+                                     |   1 << BlackTheFall.Utils.c_layer_ZoneTrigger
+                                     |   1 << BlackTheFall.Utils.c_layer_NPC
+                                     |   1 << BlackTheFall.Utils.c_layer_NPCSelect
+                                     |   1 << BlackTheFall.Utils.c_layer_Sensors
+                                     |   1 << BlackTheFall.Utils.c_layer_Markers
+                                     |   1 << BlackTheFall.Utils.c_layer_DesignatorArea);
 
-            _detectPlayerLayerMask  =    (1 << Utils.c_layer_Occluders
-                                     |   1 << Utils.c_layer_Player
-                                     |   1 << Utils.c_layer_Floor
-                                     |   1 << Utils.c_layer_CharPhysics
-                                     |   1 << Utils.c_layer_Props);
+            _detectPlayerLayerMask  =    (1 << BlackTheFall.Utils.c_layer_Occluders
+                                     |   1 << BlackTheFall.Utils.c_layer_Player
+                                     |   1 << BlackTheFall.Utils.c_layer_Floor
+                                     |   1 << BlackTheFall.Utils.c_layer_CharPhysics
+                                     |   1 << BlackTheFall.Utils.c_layer_Props);
 
             // Same blocking layers as the player mask, with NPC in place of Player.
-            _detectNPCLayerMask     =    (1 << Utils.c_layer_Occluders
-                                     |   1 << Utils.c_layer_NPC
-                                     |   1 << Utils.c_layer_Floor
-                                     |   1 << Utils.c_layer_CharPhysics
-                                     |   1 << Utils.c_layer_Props);
+            _detectNPCLayerMask     =    (1 << BlackTheFall.Utils.c_layer_Occluders
+                                     |   1 << BlackTheFall.Utils.c_layer_NPC
+                                     |   1 << BlackTheFall.Utils.c_layer_Floor
+                                     |   1 << BlackTheFall.Utils.c_layer_CharPhysics
+                                     |   1 << BlackTheFall.Utils.c_layer_Props);
         }
 
 		private System.Collections.IEnumerator _Activate( bool value )
@@ -768,7 +768,7 @@ namespace Flux
             // The mask includes blocking layers as well as the player, so an occluder in front
             // wins the raycast and fails the layer check. That keeps the player hidden behind
             // props and floors.
-            if (Physics.Raycast(_eyeTransform.position, dir, out hit, range, _detectPlayerLayerMask) && hit.collider.gameObject.layer == Utils.c_layer_Player)
+            if (Physics.Raycast(_eyeTransform.position, dir, out hit, range, _detectPlayerLayerMask) && hit.collider.gameObject.layer == BlackTheFall.Utils.c_layer_Player)
             {
                 lostTargetPosition = hit.point;
                 hitCount++;
@@ -776,7 +776,7 @@ namespace Flux
 
             // NOTE: then chest position
             dir = _playerChestTransform.position - _eyeTransform.position;
-            if (Physics.Raycast(_eyeTransform.position, dir, out hit, range, _detectPlayerLayerMask) && hit.collider.gameObject.layer == Utils.c_layer_Player)
+            if (Physics.Raycast(_eyeTransform.position, dir, out hit, range, _detectPlayerLayerMask) && hit.collider.gameObject.layer == BlackTheFall.Utils.c_layer_Player)
             {
                 lostTargetPosition = hit.point;
                 hitCount++;
@@ -808,7 +808,7 @@ namespace Flux
 
                     if (Physics.Raycast(_eyeTransform.position, dir, out raycastData, range, _detectNPCLayerMask))
                     {
-                        CommonCharController objCharCtr = Utils.GetClosestParentWithComponent<CommonCharController>(raycastData.transform);
+                        CommonCharController objCharCtr = BlackTheFall.Utils.GetClosestParentWithComponent<CommonCharController>(raycastData.transform);
 
                         if (objCharCtr != null && objCharCtr.gameObject.CompareTag("NPC"))
                         {

@@ -1,7 +1,7 @@
 using System;
 
 namespace Flux {
-[AttributeUsage (AttributeTargets.Method)]
+[AttributeUsage (AttributeTargets.Method | AttributeTargets.Field)]
 public class InputCommandPort : Attribute {
   public string Label {
     get;
@@ -18,7 +18,7 @@ public class InputCommandPort : Attribute {
   }
 }
 
-[AttributeUsage (AttributeTargets.Method)]
+[AttributeUsage (AttributeTargets.Method | AttributeTargets.Field)]
 public class OutputCommandPort : Attribute {
   public string Label {
     get;

@@ -3,7 +3,7 @@ using System;
 using UnityEngine;
 
 namespace Flux {
-[AttributeUsage (AttributeTargets.Method)]
+[AttributeUsage (AttributeTargets.Method | AttributeTargets.Field)]
 public class InputDataPort : Attribute {
   public string Label {
     get;
@@ -18,11 +18,17 @@ public class InputDataPort : Attribute {
     Label = label;
     Activator = activator;
   }
+  public InputDataPort (string label) : this(label, string.Empty)
+  {
+  }
 }
 
-[AttributeUsage (AttributeTargets.Method)]
+[AttributeUsage (AttributeTargets.Method | AttributeTargets.Field)]
 public class OutputDataPort : InputDataPort {
   public OutputDataPort (string label, string activator) : base(label, activator)
+  {
+  }
+  public OutputDataPort (string label) : base(label)
   {
   }
 }

@@ -41,7 +41,7 @@ namespace Flux
 				BlackController player = GameObject.FindObjectOfType<BlackController>();
 				if(player)
 				{
-					player.ResetInput();
+					player.ResetInput(true);
 				}
 				// Started by name so the coroutine can be found by its string name.
 				StartCoroutine("ResetFocusCamera");

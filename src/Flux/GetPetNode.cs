@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections;
 using Flux;
 using BlackTheFall;
-using BlackTheFall.Config;
 
 namespace Flux
 {

@@ -25,7 +25,7 @@ namespace Flux
 		public void OnQuery()
 		{
 			// NONE only logs an error, and neither Unlocked nor Locked fires.
-			if(achievement == ConsoleEvents.Achievement.NONE)
+			if(achievement == ConsoleEvents.Achievement.None)
 			{
 				Debug.LogError("Is Achievement Unlocked Node : Achievement is set to NONE!");
 				return;

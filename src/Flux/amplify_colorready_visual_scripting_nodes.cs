@@ -3,18 +3,14 @@ using UnityEngine;
 
 namespace Flux
 {
-	public enum PORT_DIRECTION
-	{
-		INPUT,
-		OUTPUT
-	}
-
 	/// <summary>
 	/// PREPARE is 0, so it is the default of an unset field.
 	/// </summary>
 	public enum RESET_STAGE
 	{
 		PREPARE,
+		// the first stage, where graph variables go back to their start values
+		INIT = PREPARE,
 		RUN
 	}
 }

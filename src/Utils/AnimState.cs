@@ -119,6 +119,32 @@ namespace Utils
             animator.SetBool(condition.name, newValue);
             return true;
         }
+
+        // Enum ids and unsigned values of an integer parameter.
+        public static bool ChangeState(Animator animator, ref AnimState<int> condition, uint newValue)
+        {
+            return ChangeState(animator, ref condition, (int)newValue);
+        }
+
+        public static bool ChangeState(Animator animator, ref AnimState<int> condition, System.Enum newValue)
+        {
+            return ChangeState(animator, ref condition, System.Convert.ToInt32(newValue));
+        }
+
+        /// <summary>
+        /// Explicitly typed form: dispatches to the overload of the parameter's type.
+        /// </summary>
+        public static bool ChangeState<T>(Animator animator, ref AnimState<T> condition, T newValue)
+        {
+            object state = condition, value = newValue;
+            if (state is AnimState<int> i)
+                return ChangeState(animator, ref i, (int)value);
+            if (state is AnimState<float> f)
+                return ChangeState(animator, ref f, (float)value);
+            if (state is AnimState<bool> b)
+                return ChangeState(animator, ref b, (bool)value);
+            return false;    // an Animator has no parameter of another type
+        }
     }
 
 }

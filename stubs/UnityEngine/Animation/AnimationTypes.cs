@@ -1,0 +1,168 @@
+// Stand-in for the engine's animation assets and value types: clips, controllers (with their
+// override), state machine behaviours, state info, parameters and match-target masks.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum AvatarTarget
+    {
+        Root, Body, LeftFoot, RightFoot, LeftHand, RightHand
+    }
+
+    public enum AnimatorControllerParameterType
+    {
+        Float = 1, Int = 3, Bool = 4, Trigger = 9
+    }
+
+    public class AnimationClip : Object
+    {
+        float m_Length = 1f;
+
+        public AnimationClip()
+        {
+        }
+
+        // what the host gives a clip: its name and length in seconds
+        public AnimationClip(string name, float length)
+        {
+            this.name = name;
+            m_Length = length;
+        }
+
+        public float length { get { return m_Length; } }
+    }
+
+    public class RuntimeAnimatorController : Object
+    {
+        internal AnimationClip[] m_Clips = new AnimationClip[0];
+        internal Type[] m_Behaviours = new Type[0];
+
+        public RuntimeAnimatorController()
+        {
+        }
+
+        // what the host gives a controller: its clips (a state plays the clip of its name) and the
+        // StateMachineBehaviour types its states carry
+        public RuntimeAnimatorController(string name, AnimationClip[] clips, params Type[] behaviours)
+        {
+            this.name = name;
+            m_Clips = clips ?? new AnimationClip[0];
+            m_Behaviours = behaviours ?? new Type[0];
+        }
+
+        internal virtual AnimationClip[] Clips { get { return m_Clips; } }
+
+        // the controller that owns the states and behaviours (an override's base)
+        internal virtual RuntimeAnimatorController Root { get { return this; } }
+
+        internal AnimationClip FindClip(string stateName, int hash)
+        {
+            foreach (AnimationClip c in Clips)
+                if (c != null && (c.name == stateName || Animator.StringToHash(c.name) == hash))
+                    return c;
+            return null;
+        }
+    }
+
+    public class AnimatorOverrideController : RuntimeAnimatorController
+    {
+        RuntimeAnimatorController m_Controller;
+        readonly Dictionary<string, AnimationClip> m_Overrides = new Dictionary<string, AnimationClip>();
+
+        public AnimatorOverrideController()
+        {
+        }
+
+        public RuntimeAnimatorController runtimeAnimatorController
+        {
+            get { return m_Controller; }
+            set { m_Controller = value; }
+        }
+
+        // the clip put in place of the base controller's clip of that name (null: the original)
+        public AnimationClip this[string name]
+        {
+            get
+            {
+                AnimationClip c;
+                return m_Overrides.TryGetValue(name, out c) ? c : null;
+            }
+            set { m_Overrides[name] = value; }
+        }
+
+        internal override AnimationClip[] Clips
+        {
+            get
+            {
+                var list = new List<AnimationClip>();
+                if (m_Controller != null)
+                    foreach (AnimationClip c in m_Controller.Clips)
+                    {
+                        AnimationClip o = c != null ? this[c.name] : null;
+                        list.Add(o != null ? o : c);
+                    }
+                return list.ToArray();
+            }
+        }
+
+        internal override RuntimeAnimatorController Root { get { return m_Controller != null ? m_Controller.Root : this; } }
+    }
+
+    public abstract class StateMachineBehaviour : ScriptableObject
+    {
+        public virtual void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
+        {
+        }
+
+        public virtual void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
+        {
+        }
+
+        public virtual void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
+        {
+        }
+    }
+
+    public struct AnimatorStateInfo
+    {
+        internal string m_Name;
+        internal int m_FullPath;
+        internal int m_Name_Hash;
+        internal float m_NormalizedTime;
+        internal float m_Length;
+
+        public int fullPathHash { get { return m_FullPath; } }
+        public int shortNameHash { get { return m_Name_Hash; } }
+        public int nameHash { get { return m_FullPath; } }
+        public float normalizedTime { get { return m_NormalizedTime; } }
+        public float length { get { return m_Length; } }
+
+        public bool IsName(string name)
+        {
+            int h = Animator.StringToHash(name);
+            return name == m_Name || h == m_Name_Hash || h == m_FullPath;
+        }
+    }
+
+    public class AnimatorControllerParameter
+    {
+        public string name;
+        public AnimatorControllerParameterType type;
+        internal int m_Hash;
+
+        public int nameHash { get { return m_Hash; } }
+    }
+
+    public struct MatchTargetWeightMask
+    {
+        public MatchTargetWeightMask(Vector3 positionXYZWeight, float rotationWeight)
+        {
+            this.positionXYZWeight = positionXYZWeight;
+            this.rotationWeight = rotationWeight;
+        }
+
+        public Vector3 positionXYZWeight { get; set; }
+        public float rotationWeight { get; set; }
+    }
+}

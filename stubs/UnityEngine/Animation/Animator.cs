@@ -1,0 +1,399 @@
+// Stand-in for the engine's Animator: keeps parameters, layers and weights and the state that Play and
+// CrossFade set; state time advances once a frame at its speed; its StateMachineBehaviours hear state
+// changes; MatchTarget moves the root through deltaPosition/deltaRotation; OnAnimatorMove is sent.
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace UnityEngine
+{
+    public class Animator : Behaviour
+    {
+        [Serializable]
+        internal class Param
+        {
+            public string name;
+            public int hash;
+            public AnimatorControllerParameterType type;
+            public float value;
+        }
+
+        [Serializable]
+        internal class State
+        {
+            public string name;
+            public int hash;
+            public int fullHash;
+            public float time;
+            public float length = 1f;
+        }
+
+        [Serializable]
+        internal class Layer
+        {
+            public string name;
+            public float weight;
+            public State current;
+            public State next;
+            public float fade;
+            public float faded;
+        }
+
+        class Change
+        {
+            public bool enter;
+            public AnimatorStateInfo info;
+            public int layer;
+        }
+
+        static readonly Action s_tick = Tick;
+        static uint[] s_crc;
+
+        public float speed = 1f;
+        RuntimeAnimatorController m_Controller;
+        List<Param> m_Params = new List<Param>();
+        List<Layer> m_Layers = new List<Layer> { new Layer { name = "Base Layer", weight = 1f } };
+        List<Change> m_Changes = new List<Change>();
+        List<StateMachineBehaviour> m_Behaviours;
+        int m_BehavioursFor;
+        RuntimeAnimatorController m_BehavioursRoot;
+        Vector3 m_DeltaPosition;
+        Quaternion m_DeltaRotation = Quaternion.identity;
+        bool m_Matching;
+        int m_MatchState;
+        Vector3 m_MatchPosition;
+        Quaternion m_MatchRotation;
+        MatchTargetWeightMask m_MatchMask;
+        float m_MatchStart;
+        float m_MatchEnd;
+
+        public Animator()
+        {
+            if (!Runtime.frameHooks.Contains(s_tick))
+                Runtime.frameHooks.Add(s_tick);
+        }
+
+        // the engine's name hash: CRC-32 of the UTF-8 name
+        public static int StringToHash(string name)
+        {
+            if (s_crc == null)
+            {
+                uint[] t = new uint[256];
+                for (uint i = 0; i < 256; i++)
+                {
+                    uint c = i;
+                    for (int k = 0; k < 8; k++)
+                        c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
+                    t[i] = c;
+                }
+                s_crc = t;
+            }
+            uint crc = 0xFFFFFFFFu;
+            foreach (byte b in Encoding.UTF8.GetBytes(name ?? ""))
+                crc = s_crc[(crc ^ b) & 0xFF] ^ (crc >> 8);
+            return (int)~crc;
+        }
+
+        public RuntimeAnimatorController runtimeAnimatorController
+        {
+            get { return m_Controller; }
+            set { m_Controller = value; }
+        }
+
+        // parameters
+        Param Find(int hash)
+        {
+            foreach (Param p in m_Params)
+                if (p.hash == hash)
+                    return p;
+            return null;
+        }
+
+        void Set(int hash, string name, AnimatorControllerParameterType type, float value)
+        {
+            Param p = Find(hash);
+            if (p == null)
+                m_Params.Add(p = new Param { hash = hash, name = name, type = type });
+            if (p.name == null)
+                p.name = name;
+            p.value = value;
+        }
+
+        float Get(int hash)
+        {
+            Param p = Find(hash);
+            return p != null ? p.value : 0f;
+        }
+
+        public void SetFloat(string name, float value) { Set(StringToHash(name), name, AnimatorControllerParameterType.Float, value); }
+        public void SetFloat(int id, float value) { Set(id, null, AnimatorControllerParameterType.Float, value); }
+        public void SetFloat(string name, float value, float dampTime, float deltaTime) { SetFloat(StringToHash(name), value, dampTime, deltaTime); }
+
+        // damped: moves towards the value by the share of dampTime that deltaTime covers
+        public void SetFloat(int id, float value, float dampTime, float deltaTime)
+        {
+            float cur = Get(id);
+            SetFloat(id, dampTime > 0f ? cur + (value - cur) * Mathf.Clamp01(deltaTime / dampTime) : value);
+        }
+
+        public float GetFloat(string name) { return Get(StringToHash(name)); }
+        public float GetFloat(int id) { return Get(id); }
+        public void SetInteger(string name, int value) { Set(StringToHash(name), name, AnimatorControllerParameterType.Int, value); }
+        public void SetInteger(int id, int value) { Set(id, null, AnimatorControllerParameterType.Int, value); }
+        public int GetInteger(string name) { return (int)Get(StringToHash(name)); }
+        public int GetInteger(int id) { return (int)Get(id); }
+        public void SetBool(string name, bool value) { Set(StringToHash(name), name, AnimatorControllerParameterType.Bool, value ? 1f : 0f); }
+        public void SetBool(int id, bool value) { Set(id, null, AnimatorControllerParameterType.Bool, value ? 1f : 0f); }
+        public bool GetBool(string name) { return Get(StringToHash(name)) != 0f; }
+        public bool GetBool(int id) { return Get(id) != 0f; }
+        public void SetTrigger(string name) { Set(StringToHash(name), name, AnimatorControllerParameterType.Trigger, 1f); }
+        public void SetTrigger(int id) { Set(id, null, AnimatorControllerParameterType.Trigger, 1f); }
+        public void ResetTrigger(string name) { Set(StringToHash(name), name, AnimatorControllerParameterType.Trigger, 0f); }
+        public void ResetTrigger(int id) { Set(id, null, AnimatorControllerParameterType.Trigger, 0f); }
+
+        public AnimatorControllerParameter[] parameters
+        {
+            get
+            {
+                return m_Params.ConvertAll(p => new AnimatorControllerParameter
+                {
+                    name = p.name ?? "", m_Hash = p.hash, type = p.type
+                }).ToArray();
+            }
+        }
+
+        // layers: a name the code asks for is a layer of the controller
+        Layer L(int index)
+        {
+            if (index < 0)
+                index = 0;
+            while (m_Layers.Count <= index)
+                m_Layers.Add(new Layer { name = "Layer " + m_Layers.Count });
+            return m_Layers[index];
+        }
+
+        public int layerCount { get { return m_Layers.Count; } }
+
+        public int GetLayerIndex(string layerName)
+        {
+            int i = m_Layers.FindIndex(l => l.name == layerName);
+            if (i >= 0)
+                return i;
+            m_Layers.Add(new Layer { name = layerName });
+            return m_Layers.Count - 1;
+        }
+
+        public float GetLayerWeight(int layerIndex) { return L(layerIndex).weight; }
+        public void SetLayerWeight(int layerIndex, float weight) { L(layerIndex).weight = weight; }
+
+        // states
+        static AnimatorStateInfo Info(State s)
+        {
+            if (s == null)
+                return new AnimatorStateInfo { m_Length = 1f };
+            return new AnimatorStateInfo { m_Name = s.name, m_FullPath = s.fullHash, m_Name_Hash = s.hash, m_NormalizedTime = s.time, m_Length = s.length };
+        }
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return Info(L(layerIndex).current); }
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { return Info(L(layerIndex).next); }
+        public bool IsInTransition(int layerIndex) { return L(layerIndex).next != null; }
+
+        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) { Go(layer, stateName, StringToHash(stateName), normalizedTime, 0f); }
+        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) { Go(layer, null, stateNameHash, normalizedTime, 0f); }
+        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) { Go(layer, stateName, StringToHash(stateName), normalizedTimeOffset, normalizedTransitionDuration); }
+        public void CrossFade(int stateNameHash, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) { Go(layer, null, stateNameHash, normalizedTimeOffset, normalizedTransitionDuration); }
+
+        void Go(int layerIndex, string name, int hash, float time, float duration)
+        {
+            Layer l = L(layerIndex);
+            int li = m_Layers.IndexOf(l);
+            State cur = l.current;
+            bool same = cur != null && (cur.hash == hash || cur.fullHash == hash);
+            if (same && (duration > 0f || float.IsNegativeInfinity(time)))
+                return;
+            if (same)
+            {
+                cur.time = time;
+                l.next = null;
+                return;
+            }
+            AnimationClip clip = m_Controller != null ? m_Controller.FindClip(name, hash) : null;
+            State s = new State
+            {
+                name = name ?? (clip != null ? clip.name : null), hash = hash,
+                fullHash = name != null ? StringToHash(l.name + "." + name) : hash,
+                length = clip != null && clip.length > 0f ? clip.length : 1f
+            };
+            s.time = float.IsNegativeInfinity(time) ? 0f : time;
+            if (duration > 0f && cur != null)
+            {
+                l.next = s;
+                l.fade = duration * cur.length;
+                l.faded = 0f;
+            }
+            else
+            {
+                if (cur != null)
+                    m_Changes.Add(new Change { enter = false, info = Info(cur), layer = li });
+                l.current = s;
+                l.next = null;
+            }
+            m_Changes.Add(new Change { enter = true, info = Info(s), layer = li });
+        }
+
+        public void StopPlayback()
+        {
+        }
+
+        // behaviours: instances made from the controller's types, kept while its base controller stays
+        internal List<StateMachineBehaviour> Behaviours
+        {
+            get
+            {
+                RuntimeAnimatorController root = ReferenceEquals(m_Controller, null) ? null : m_Controller.Root;
+                if (m_Behaviours == null || m_BehavioursFor != GetInstanceID() || !ReferenceEquals(root, m_BehavioursRoot))
+                {
+                    m_Behaviours = new List<StateMachineBehaviour>();
+                    m_BehavioursFor = GetInstanceID();
+                    m_BehavioursRoot = root;
+                    if (root != null)
+                        foreach (Type t in root.m_Behaviours)
+                            m_Behaviours.Add((StateMachineBehaviour)ScriptableObject.CreateInstance(t));
+                }
+                return m_Behaviours;
+            }
+        }
+
+        public T GetBehaviour<T>() where T : StateMachineBehaviour
+        {
+            foreach (StateMachineBehaviour b in Behaviours)
+                if (b is T)
+                    return (T)b;
+            return null;
+        }
+
+        // root motion
+        public Vector3 deltaPosition { get { return m_DeltaPosition; } }
+        public Quaternion deltaRotation { get { return m_DeltaRotation; } }
+        public Quaternion rootRotation { get { return transform.rotation * m_DeltaRotation; } }
+        public bool isMatchingTarget { get { return m_Matching; } }
+
+        public void MatchTarget(Vector3 matchPosition, Quaternion matchRotation, AvatarTarget targetBodyPart, MatchTargetWeightMask weightMask, float startNormalizedTime, float targetNormalizedTime = 1f)
+        {
+            Layer l = L(0);
+            if (l.next != null || l.current == null)
+                return;
+            m_Matching = true;
+            m_MatchState = l.current.hash;
+            m_MatchPosition = matchPosition;
+            m_MatchRotation = matchRotation;
+            m_MatchMask = weightMask;
+            m_MatchStart = startNormalizedTime;
+            m_MatchEnd = targetNormalizedTime;
+        }
+
+        public void InterruptMatchTarget(bool completeMatch = true)
+        {
+            if (m_Matching && completeMatch)
+            {
+                transform.position += Vector3.Scale(m_MatchPosition - transform.position, m_MatchMask.positionXYZWeight);
+                transform.rotation = Quaternion.Slerp(transform.rotation, m_MatchRotation, m_MatchMask.rotationWeight);
+            }
+            m_Matching = false;
+        }
+
+        // Advances the states by deltaTime (at speed), ends finished cross-fades, tells the behaviours.
+        public void Update(float deltaTime)
+        {
+            m_DeltaPosition = Vector3.zero;
+            m_DeltaRotation = Quaternion.identity;
+            float step = deltaTime * speed;
+            float before = m_Layers[0].current != null ? m_Layers[0].current.time : 0f;
+            for (int i = 0; i < m_Layers.Count; i++)
+            {
+                Layer l = m_Layers[i];
+                if (l.current != null)
+                    l.current.time += step / l.current.length;
+                if (l.next == null)
+                    continue;
+                l.next.time += step / l.next.length;
+                l.faded += step;
+                if (l.faded >= l.fade)
+                {
+                    m_Changes.Add(new Change { enter = false, info = Info(l.current), layer = i });
+                    l.current = l.next;
+                    l.next = null;
+                }
+            }
+            Match(before);
+            Change[] changes = m_Changes.ToArray();
+            m_Changes.Clear();
+            foreach (Change c in changes)
+                foreach (StateMachineBehaviour b in Behaviours.ToArray())
+                    Call(() =>
+                    {
+                        if (c.enter)
+                            b.OnStateEnter(this, c.info, c.layer);
+                        else
+                            b.OnStateExit(this, c.info, c.layer);
+                    });
+            for (int i = 0; i < m_Layers.Count; i++)
+                if (m_Layers[i].current != null)
+                    foreach (StateMachineBehaviour b in Behaviours.ToArray())
+                        Call(() => b.OnStateUpdate(this, Info(m_Layers[i].current), i));
+        }
+
+        static void Call(Action a)
+        {
+            try
+            {
+                a();
+            }
+            catch (Exception ex)
+            {
+                Runtime.ReportException(ex);
+            }
+        }
+
+        // the share of the way to the match target that this step of the state's time covers
+        void Match(float before)
+        {
+            State s = m_Layers[0].current;
+            if (!m_Matching)
+                return;
+            if (s == null || s.hash != m_MatchState)
+            {
+                m_Matching = false;
+                return;
+            }
+            if (s.time < m_MatchStart)
+                return;
+            float from = Math.Max(before, m_MatchStart);
+            float share = m_MatchEnd > from ? Mathf.Clamp01((s.time - from) / (m_MatchEnd - from)) : 1f;
+            Vector3 p = transform.position;
+            Quaternion r = transform.rotation;
+            m_DeltaPosition = Vector3.Scale((m_MatchPosition - p) * share, m_MatchMask.positionXYZWeight);
+            m_DeltaRotation = Quaternion.Inverse(r) * Quaternion.Slerp(r, m_MatchRotation, share * m_MatchMask.rotationWeight);
+            if (s.time >= m_MatchEnd)
+                m_Matching = false;
+        }
+
+        // once a frame: every active animator advances, then its object's scripts get OnAnimatorMove
+        static void Tick()
+        {
+            foreach (Object o in Runtime.FindObjects(typeof(Animator), false))
+            {
+                Animator a = (Animator)o;
+                if (!a.isActiveAndEnabled)
+                    continue;
+                a.Update(Time.deltaTime);
+                foreach (Component c in a.gameObject.GetComponentsRaw().ToArray())
+                {
+                    MonoBehaviour mb = c as MonoBehaviour;
+                    if (mb != null && mb.isActiveAndEnabled && Messages.Has(mb, "OnAnimatorMove"))
+                        Messages.Send(mb, "OnAnimatorMove");
+                }
+            }
+        }
+    }
+}

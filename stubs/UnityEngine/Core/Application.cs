@@ -1,0 +1,88 @@
+// Stand-in for the engine's Application: data folders set by the host, Quit, platform and language.
+using System;
+using System.IO;
+
+namespace UnityEngine
+{
+    public enum RuntimePlatform
+    {
+        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16
+    }
+
+    public enum SystemLanguage
+    {
+        Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English,
+        Estonian, Faroese, Finnish, French, German, Greek, Hebrew, Hugarian, Icelandic, Indonesian, Italian,
+        Japanese, Korean, Latvian, Lithuanian, Norwegian, Polish, Portuguese, Romanian, Russian,
+        SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese,
+        ChineseSimplified, ChineseTraditional, Unknown, Hungarian = 18
+    }
+
+    public enum ThreadPriority
+    {
+        Low = 0, BelowNormal = 1, Normal = 2, High = 4
+    }
+
+    public static class Application
+    {
+        public static void CaptureScreenshot(string filename, int superSize = 0) { ScreenShots.Write(filename, superSize); }
+
+        static string s_persistentDataPath;
+        static string s_dataPath;
+
+        internal static bool quitRequested;
+        internal static SystemLanguage language = SystemLanguage.English;
+
+        public static string persistentDataPath
+        {
+            get
+            {
+                if (s_persistentDataPath == null)
+                    s_persistentDataPath = Path.Combine(AppContext.BaseDirectory, "PersistentData");
+                Directory.CreateDirectory(s_persistentDataPath);
+                return s_persistentDataPath;
+            }
+            internal set { s_persistentDataPath = value; }
+        }
+
+        public static string dataPath
+        {
+            get
+            {
+                if (s_dataPath == null)
+                    s_dataPath = Path.Combine(AppContext.BaseDirectory, "Data");
+                Directory.CreateDirectory(s_dataPath);
+                return s_dataPath;
+            }
+            internal set { s_dataPath = value; }
+        }
+
+        public static bool isPlaying { get { return true; } }
+        public static bool isEditor { get { return false; } }
+        public static SystemLanguage systemLanguage { get { return language; } }
+        public static ThreadPriority backgroundLoadingPriority { get; set; }
+        public static int targetFrameRate { get; set; }
+        public static bool runInBackground { get; set; }
+
+        public static RuntimePlatform platform
+        {
+            get
+            {
+                if (OperatingSystem.IsWindows())
+                    return RuntimePlatform.WindowsPlayer;
+                if (OperatingSystem.IsMacOS())
+                    return RuntimePlatform.OSXPlayer;
+                return RuntimePlatform.LinuxPlayer;
+            }
+        }
+
+        public static void Quit()
+        {
+            if (quitRequested)
+                return;
+            Runtime.BroadcastAll("OnApplicationQuit", null);
+            PlayerPrefs.Save();
+            quitRequested = true;
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using System.IO;
+using BlackTheFall;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    [Collection("World")]
+    public class BootTests
+    {
+        [Fact]
+        public void BootLoadsTheMainMenu()
+        {
+            Host.Reset();
+            Host.PersistentDataPath = Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName());
+            Host.RegisterScene("mainmenu", () => new GameObject("MenuRoot"));
+
+            new GameObject("GameDirector").AddComponent<GameDirector>();
+            Host.Step(10);
+
+            Assert.Equal("mainmenu", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            Assert.Equal(GAME_STATES.MENU, GameDirector.State);
+            Assert.Empty(Host.Exceptions);
+        }
+    }
+}
