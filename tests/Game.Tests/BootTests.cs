@@ -1,4 +1,3 @@
-using System.IO;
 using BlackTheFall;
 using StandIn;
 using UnityEngine;
@@ -6,14 +5,12 @@ using Xunit;
 
 namespace Game.Tests
 {
-    [Collection("World")]
     public class BootTests
     {
         [Fact]
         public void BootLoadsTheMainMenu()
         {
-            Host.Reset();
-            Host.PersistentDataPath = Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName());
+            TestWorld.Reset();
             Host.RegisterScene("mainmenu", () => new GameObject("MenuRoot"));
 
             new GameObject("GameDirector").AddComponent<GameDirector>();

@@ -6,10 +6,6 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit, Forward, DeferredLighting, DeferredShading }
-    [System.Flags]
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum OpaqueSortMode { Default, FrontToBack, NoDistanceSort }
 
     public sealed class Camera : Behaviour
     {
@@ -19,7 +15,7 @@ namespace UnityEngine
         Matrix4x4? _projection;
         Matrix4x4? _worldToCamera;
         Rect _rect = new Rect(0f, 0f, 1f, 1f);
-        internal readonly Dictionary<CameraEvent, List<CommandBuffer>> commandBuffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
+        List<KeyValuePair<CameraEvent, CommandBuffer>> _buffers = new List<KeyValuePair<CameraEvent, CommandBuffer>>();
 
         public float fieldOfView { get { return _fieldOfView; } set { _fieldOfView = value; } }
         public float nearClipPlane { get { return _near; } set { _near = value; } }
@@ -28,22 +24,13 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
-        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
-        public RenderingPath actualRenderingPath { get { return renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath; } }
-        public DepthTextureMode depthTextureMode { get; set; }
         public bool hdr { get; set; }
-        public bool allowHDR { get { return hdr; } set { hdr = value; } }
-        public bool allowMSAA { get; set; } = true;
         public bool useOcclusionCulling { get; set; } = true;
         public bool layerCullSpherical { get; set; }
         public float[] layerCullDistances { get; set; } = new float[32];
-        public OpaqueSortMode opaqueSortMode { get; set; }
-        public int targetDisplay { get; set; }
-        public bool stereoEnabled { get { return false; } }
 
         public Rect rect { get { return _rect; } set { _rect = value; } }
 
@@ -77,8 +64,6 @@ namespace UnityEngine
             }
             set { _aspect = value; }
         }
-
-        public void ResetAspect() { _aspect = -1f; }
 
         public Matrix4x4 projectionMatrix
         {
@@ -117,8 +102,6 @@ namespace UnityEngine
             }
             set { _worldToCamera = value; }
         }
-
-        public void ResetWorldToCameraMatrix() { _worldToCamera = null; }
 
         public Matrix4x4 cameraToWorldMatrix { get { return worldToCameraMatrix.inverse; } }
 
@@ -186,36 +169,17 @@ namespace UnityEngine
 
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer)
         {
-            List<CommandBuffer> list;
-            if (!commandBuffers.TryGetValue(evt, out list))
-                commandBuffers[evt] = list = new List<CommandBuffer>();
-            list.Add(buffer);
+            _buffers.Add(new KeyValuePair<CameraEvent, CommandBuffer>(evt, buffer));
         }
 
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer)
         {
-            List<CommandBuffer> list;
-            if (commandBuffers.TryGetValue(evt, out list))
-                list.Remove(buffer);
+            _buffers.Remove(new KeyValuePair<CameraEvent, CommandBuffer>(evt, buffer));
         }
 
-        public void RemoveCommandBuffers(CameraEvent evt) { commandBuffers.Remove(evt); }
-        public void RemoveAllCommandBuffers() { commandBuffers.Clear(); }
         public CommandBuffer[] GetCommandBuffers(CameraEvent evt)
         {
-            List<CommandBuffer> list;
-            return commandBuffers.TryGetValue(evt, out list) ? list.ToArray() : new CommandBuffer[0];
-        }
-
-        public void Render() { }
-        public void CopyFrom(Camera other)
-        {
-            _fieldOfView = other._fieldOfView; _near = other._near; _far = other._far; _aspect = other._aspect;
-            _projection = other._projection; _rect = other._rect; orthographic = other.orthographic;
-            orthographicSize = other.orthographicSize; depth = other.depth; cullingMask = other.cullingMask;
-            clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; targetTexture = other.targetTexture;
-            renderingPath = other.renderingPath; hdr = other.hdr;
-            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
+            return _buffers.FindAll(p => p.Key == evt).ConvertAll(p => p.Value).ToArray();
         }
 
         // the enabled cameras of active objects, by depth
@@ -231,8 +195,6 @@ namespace UnityEngine
                 return list.ToArray();
             }
         }
-
-        public static int allCamerasCount { get { return allCameras.Length; } }
 
         public static Camera main
         {

@@ -18,9 +18,8 @@ namespace UnityEngine
                 RenderTexture.active = null;
                 Cursor.visible = true;
                 Cursor.lockState = CursorLockMode.None;
-                GUI.color = GUI.backgroundColor = GUI.contentColor = Color.white;
+                GUI.color = GUI.backgroundColor = Color.white;
                 GUI.matrix = Gizmos.matrix = Matrix4x4.identity;
-                GUI.focusedControl = "";
                 EventSystems.EventSystem.Reset();
                 UI.Selectable.Reset();
             });

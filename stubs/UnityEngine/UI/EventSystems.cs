@@ -9,24 +9,17 @@ namespace UnityEngine.EventSystems
     public abstract class UIBehaviour : MonoBehaviour
     {
         public virtual bool IsActive() { return isActiveAndEnabled; }
-        public bool IsDestroyed() { return this == null; }
     }
 
     public enum MoveDirection { Left, Up, Right, Down, None }
 
-    public abstract class AbstractEventData
+    public class BaseEventData
     {
-        protected bool m_Used;
-        public virtual bool used { get { return m_Used; } }
-        public virtual void Use() { m_Used = true; }
-        public virtual void Reset() { m_Used = false; }
-    }
+        public bool used { get; private set; }
+        public void Use() { used = true; }
 
-    public class BaseEventData : AbstractEventData
-    {
         readonly EventSystem _eventSystem;
         public BaseEventData(EventSystem eventSystem) { _eventSystem = eventSystem; }
-        public BaseInputModule currentInputModule { get { return _eventSystem != null ? _eventSystem.GetComponent<BaseInputModule>() : null; } }
         public GameObject selectedObject
         {
             get { return _eventSystem != null ? _eventSystem.currentSelectedGameObject : null; }
@@ -49,18 +42,9 @@ namespace UnityEngine.EventSystems
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public int clickCount { get; set; } = 1;
-        public float clickTime { get; set; }
-        public int pointerId { get; set; }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
     }
 
     public interface IEventSystemHandler { }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
@@ -72,10 +56,6 @@ namespace UnityEngine.EventSystems
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
 
-        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get { return (h, d) => h.OnPointerEnter((PointerEventData)d); } }
-        public static EventFunction<IPointerExitHandler> pointerExitHandler { get { return (h, d) => h.OnPointerExit((PointerEventData)d); } }
-        public static EventFunction<IPointerDownHandler> pointerDownHandler { get { return (h, d) => h.OnPointerDown((PointerEventData)d); } }
-        public static EventFunction<IPointerUpHandler> pointerUpHandler { get { return (h, d) => h.OnPointerUp((PointerEventData)d); } }
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get { return (h, d) => h.OnPointerClick((PointerEventData)d); } }
         public static EventFunction<ISelectHandler> selectHandler { get { return (h, d) => h.OnSelect(d); } }
         public static EventFunction<IDeselectHandler> deselectHandler { get { return (h, d) => h.OnDeselect(d); } }
@@ -139,7 +119,6 @@ namespace UnityEngine.EventSystems
 
         public GameObject m_FirstSelected;
         public bool m_sendNavigationEvents = true;
-        public int m_DragThreshold = 5;
 
         public static EventSystem current
         {
@@ -154,11 +133,9 @@ namespace UnityEngine.EventSystems
 
         public GameObject firstSelectedGameObject { get { return m_FirstSelected; } set { m_FirstSelected = value; } }
         public bool sendNavigationEvents { get { return m_sendNavigationEvents; } set { m_sendNavigationEvents = value; } }
-        public int pixelDragThreshold { get { return m_DragThreshold; } set { m_DragThreshold = value; } }
         public GameObject currentSelectedGameObject { get { return _selected; } }
         public BaseInputModule currentInputModule { get { return GetComponent<BaseInputModule>(); } }
         public bool alreadySelecting { get { return _selecting; } }
-        public bool isFocused { get { return true; } }
 
         public void SetSelectedGameObject(GameObject selected)
         {
@@ -182,9 +159,6 @@ namespace UnityEngine.EventSystems
             ExecuteEvents.Execute(_selected, data, ExecuteEvents.selectHandler);
             _selecting = false;
         }
-
-        public bool IsPointerOverGameObject() { return false; }
-        public bool IsPointerOverGameObject(int pointerId) { return false; }
 
         protected virtual void OnEnable()
         {
@@ -223,9 +197,6 @@ namespace UnityEngine.EventSystems
         public abstract void Process();
         public virtual void UpdateModule() { }
         public virtual void ActivateModule() { }
-        public virtual void DeactivateModule() { }
-        public virtual bool IsModuleSupported() { return true; }
-        public virtual bool ShouldActivateModule() { return isActiveAndEnabled; }
         protected BaseEventData GetBaseEventData() { return new BaseEventData(eventSystem); }
 
         protected AxisEventData GetAxisEventData(float x, float y, float moveDeadZone)
@@ -253,13 +224,6 @@ namespace UnityEngine.EventSystems
         Vector2 _lastMove;
         float _nextMove;
         int _consecutiveMoves;
-
-        public string horizontalAxis { get { return m_HorizontalAxis; } set { m_HorizontalAxis = value; } }
-        public string verticalAxis { get { return m_VerticalAxis; } set { m_VerticalAxis = value; } }
-        public string submitButton { get { return m_SubmitButton; } set { m_SubmitButton = value; } }
-        public string cancelButton { get { return m_CancelButton; } set { m_CancelButton = value; } }
-        public float inputActionsPerSecond { get { return m_InputActionsPerSecond; } set { m_InputActionsPerSecond = value; } }
-        public float repeatDelay { get { return m_RepeatDelay; } set { m_RepeatDelay = value; } }
 
         public override void ActivateModule()
         {

@@ -1,4 +1,4 @@
-// Stand-in for the engine's UI controls (UnityEngine.UI Selectable, Navigation, ColorBlock, Button, Slider):
+// Stand-in for the engine's UI controls (UnityEngine.UI Selectable, Navigation, Button, Slider):
 // selection through the EventSystem, navigation between selectables by direction, Button.onClick on click or
 // submit, Slider value clamped to its range (whole numbers if asked) with onValueChanged on each change.
 using System;
@@ -20,46 +20,14 @@ namespace UnityEngine.UI
         public static Navigation defaultNavigation { get { return new Navigation { mode = Mode.Automatic }; } }
     }
 
-    [Serializable]
-    public struct ColorBlock
+    public class Selectable : UIBehaviour, IMoveHandler, ISelectHandler, IDeselectHandler
     {
-        public Color normalColor, highlightedColor, pressedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
-
-        public static ColorBlock defaultColorBlock
-        {
-            get
-            {
-                return new ColorBlock
-                {
-                    normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
-                    pressedColor = new Color(0.78f, 0.78f, 0.78f, 1f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
-                    colorMultiplier = 1f, fadeDuration = 0.1f
-                };
-            }
-        }
-    }
-
-    public class Selectable : UIBehaviour, IMoveHandler, ISelectHandler, IDeselectHandler, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler
-    {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
-
         static readonly List<Selectable> s_List = new List<Selectable>();
 
         [SerializeField] Navigation m_Navigation = Navigation.defaultNavigation;
-        [SerializeField] Transition m_Transition = Transition.ColorTint;
-        [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
-        [SerializeField] Graphic m_TargetGraphic;
         [SerializeField] bool m_Interactable = true;
-        bool _selected, _pointerInside, _pointerDown;
-
-        public static List<Selectable> allSelectables { get { return s_List; } }
 
         public Navigation navigation { get { return m_Navigation; } set { m_Navigation = value; } }
-        public Transition transition { get { return m_Transition; } set { m_Transition = value; } }
-        public ColorBlock colors { get { return m_Colors; } set { m_Colors = value; } }
-        public Graphic targetGraphic { get { return m_TargetGraphic; } set { m_TargetGraphic = value; } }
-        public Image image { get { return m_TargetGraphic as Image; } set { m_TargetGraphic = value; } }
 
         public bool interactable
         {
@@ -74,8 +42,6 @@ namespace UnityEngine.UI
                     es.SetSelectedGameObject(null);
             }
         }
-
-        internal bool hasSelection { get { return _selected; } }
 
         // interactable, and no CanvasGroup above says otherwise
         public virtual bool IsInteractable()
@@ -106,7 +72,6 @@ namespace UnityEngine.UI
         protected virtual void OnDisable()
         {
             s_List.Remove(this);
-            _pointerInside = _pointerDown = false;
         }
 
         public virtual void Select()
@@ -117,25 +82,8 @@ namespace UnityEngine.UI
             es.SetSelectedGameObject(gameObject);
         }
 
-        public virtual void OnSelect(BaseEventData eventData) { _selected = true; }
-        public virtual void OnDeselect(BaseEventData eventData) { _selected = false; }
-        public virtual void OnPointerEnter(PointerEventData eventData) { _pointerInside = true; }
-        public virtual void OnPointerExit(PointerEventData eventData) { _pointerInside = false; }
-
-        public virtual void OnPointerDown(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left)
-                return;
-            if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
-                EventSystem.current.SetSelectedGameObject(gameObject, eventData);
-            _pointerDown = true;
-        }
-
-        public virtual void OnPointerUp(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Left)
-                _pointerDown = false;
-        }
+        public virtual void OnSelect(BaseEventData eventData) { }
+        public virtual void OnDeselect(BaseEventData eventData) { }
 
         public virtual void OnMove(AxisEventData eventData)
         {
