@@ -124,7 +124,7 @@ namespace BlackTheFall
 	        }
 	
             // check if scene load override has a spawn id set
-            if (SceneLoadOverride.Instance != null && SceneLoadOverride.Instance.ZoneID != 0)
+            if (SceneLoadOverride.Instance != null && SceneLoadOverride.Instance.ZoneID != 0 && SceneLoadOverride.Instance.SceneID != 0)
 	        {
 	            loadDefaultData = true;
 	        }
