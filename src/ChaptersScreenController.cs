@@ -155,7 +155,9 @@ public class ChaptersScreenController : MonoBehaviour
                     yield return null;
                 }
 
-                sprites.Add(resource.asset as Sprite);
+                if (i == sprites.Count)
+                    sprites.Add(null);
+                sprites[i] = resource.asset as Sprite;
             }
 
             if (sprites[i] != null)

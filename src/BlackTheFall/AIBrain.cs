@@ -367,6 +367,11 @@ namespace BlackTheFall
             for(int i = 0, count = _unassignSlots.Count; i < count; ++i)
                 _assignedMarkers.Remove(_unassignSlots[i]);
 
+            // Each slot released drops one assignment, so the entry can be removed once no sensor sees it.
+            MarkerEntry marker_entry;
+            if(_markers.TryGetValue(marker, out marker_entry))
+                marker_entry.assigned -= _unassignSlots.Count;
+
             marker.Untouch();
         }
 

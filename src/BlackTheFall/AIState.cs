@@ -76,6 +76,12 @@ public class AIState : MonoBehaviour
             _EnterState();
             return;
         }
+        // A coroutine that never waits finishes inside StartCoroutine, before the handle is stored,
+        // so only a busy animation goes through it: _waitForEvents then means still waiting.
+        if (!brain.controller.IsAnimBusy()) {
+            _EnterState();
+            return;
+        }
 
         _waitForEvents = StartCoroutine (_WaitToEnterState());
     }

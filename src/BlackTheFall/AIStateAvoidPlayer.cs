@@ -69,9 +69,14 @@ public class AIStateAvoidPlayer : AIState
 			}
 			else if(_distanceAdjusted)
 			{
-				brain.SetVariable("Distance", 0);
+				brain.SetVariable("Distance", 0f);
 				_distanceAdjusted = false;
 			}
+		}
+		else if((brain.controller.transform.position - GameManager.Instance.PlayerController.GetCharPos()).magnitude < closeProximityDist)
+		{
+			// Standing idle too close to the player: step aside.
+			_ActivateAvoidance();
 		}
 	}
 
@@ -171,7 +176,7 @@ public class AIStateAvoidPlayer : AIState
 				if(moveAction.ValidateWaypoint(waypoint))
 				{
 					brain.SetMarker(waypoint, "Waypoint");
-					brain.SetVariable("Distance", 0);
+					brain.SetVariable("Distance", 0f);
 					if(moveAction.IsRunning)
 					{
 						brain.EndAction(moveAction);

@@ -22,7 +22,7 @@ public class AIStateBetrayPlayer : AIState
 		   name == "Blocked" ||
 		   name == "Abort")
 		{
-			brain.SetVariable("Distance", 0);
+			brain.SetVariable("Distance", 0f);
 			exit = true;
 
 			//Test visibility

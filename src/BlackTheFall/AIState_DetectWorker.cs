@@ -54,7 +54,20 @@ namespace BlackTheFall {
             PickWaypoint();
         }
         
+        /// <summary>
+        /// Wanders: walks to a point on the nav mesh up to 10 units from the agent. The waypoint is
+        /// timed, so it dies when the slot lets it go.
+        /// </summary>
         private void PickWaypoint() {
+            Vector2 offset = Random.insideUnitCircle * 10f;
+            NavMeshHit hit;
+            if (!NavMesh.SamplePosition(agent.transform.position + new Vector3(offset.x, 0f, offset.y), out hit, 2f, NavMesh.AllAreas)) {
+                StartCoroutine(PickNextWaypoint());
+                return;
+            }
+            brain.SetMarker(AIMarker.CreateWaypoint(hit.position, 1f), "Waypoint");
+            brain.SetVariable<float>("Distance", 0f);
+            brain.StartAction(moveAction);
         }
     }
 }

@@ -32,7 +32,7 @@ namespace BlackTheFall
 			AnimationClip newClip = clipList[_index];
 			
 			if (shuffle)
-				newClip = clips[Random.Range (0, clipList.Count)];
+				newClip = clipList[Random.Range (0, clipList.Count)];
 			else
 				_index = (_index + 1) % clipList.Count;
 			

@@ -78,8 +78,10 @@ namespace BlackTheFall
 
 		public void SetSelectable (bool value)
 		{
-
-
+			// A selectable NPC's volume sits on the designator targets layer, otherwise on the ignored one.
+			if (selectVolume) {
+				selectVolume.layer = LayerMask.NameToLayer (value ? "DesignatorTargets" : "DesignatorIgnore");
+			}
 		}
 
 		protected override void OnSelected (bool selected)

@@ -37,7 +37,7 @@ namespace BlackTheFall {
             // The stored preference replaces the default brightness only when the game data holds
             // a gamma value.
             if (GameDataManager.GetGameDataValue("GammaValue", ref gammaValue)) {
-                SetBrightness(PlayerPrefs.GetFloat("GammaValue"));
+                SetBrightness(gammaValue);
             }
         }
         

@@ -564,9 +564,9 @@ namespace BlackTheFall {
 				//Display drawings
 				foreach(Int2 stroke in _strokes)
 				{
-					// This draws the segments from x up to y-1, joining each point to the next; a
-					// stroke with one point draws nothing.
-					for(int i = stroke.x, s = stroke.y - 1; i < s; i++)
+					// Joins each point of the stroke (x..y) to the next; a stroke with one point
+					// draws nothing.
+					for(int i = stroke.x, s = stroke.y; i < s; i++)
 					{
 						GUIUtils.DrawLine(_points[i], _points[i + 1], Color.red, 4.0f);
 					}
@@ -581,7 +581,7 @@ namespace BlackTheFall {
 		private void CreateIssue(bool bug = true)
 		{
 			Jira jira = new Jira();
-			jira.Url = "https://bugtracker.example/";
+			jira.Url = PlayerPrefs.GetString("BlackTheFall.BugReport.Tracker", "https://bugtracker.example/");
 			jira.UserName = "<JIRA_USER>";
 			jira.Password = "<JIRA_PASSWORD>";
 			jira.ProjectKey = "BTFDEV";
@@ -649,7 +649,7 @@ namespace BlackTheFall {
 					"\nGraphics Device Version: " + SystemInfo.graphicsDeviceVersion +
 					"\nGraphics Memory Size: " + MBtoGB(SystemInfo.graphicsMemorySize) + 
 					"\nGraphics Shader Level: " + ShaderLevel(SystemInfo.graphicsShaderLevel) + 
-					"\nMaximum Texture Size: " + MBtoGB(SystemInfo.maxTextureSize) + 
+					"\nMaximum Texture Size: " + SystemInfo.maxTextureSize.ToString() + 
 					"\nOperating System: " + SystemInfo.operatingSystem +
 					"\nProcessor Type: " + SystemInfo.processorType + 
 					"\nProcessor Count: " + SystemInfo.processorCount.ToString() +
@@ -693,7 +693,7 @@ namespace BlackTheFall {
 			// Waiting for the end of the frame lets the capture include this frame's GUI.
 			yield return new WaitForEndOfFrame(); 
 			filepath = Application.dataPath+"/debugscreenshot.png"; 
-			Application.CaptureScreenshot("debugscreenshot.png"); 
+			Application.CaptureScreenshot(filepath); 
 			SetEmailing( true );
 			
 			//Compose adnotations

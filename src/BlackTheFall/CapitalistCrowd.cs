@@ -152,11 +152,122 @@ namespace BlackTheFall
 
 		void Update()
 		{
+			if (_stage == CAPITALISM_STAGE.IDLE)
+				return;
+
+			// Runners roll for a fall once every probToFallCheckDelta seconds; at most one falls
+			// per roll.
+			bool checkFall = false;
+			if (Time.time - lastFallProbCheck > probToFallCheckDelta)
+			{
+				lastFallProbCheck = Time.time;
+				checkFall = true;
+			}
+
+			// MaxValue marks the player plane as stale, so it is rebuilt once this frame on first use.
+			_playerPlane.distance = float.MaxValue;
+
+			foreach (Capitalist cap in _capitalists)
+				_ProcessCapitalist(cap, ref checkFall);
 		}
 
         void _ProcessCapitalist(Capitalist cap, ref bool checkFall)
         {
+			Transform tm = cap.transform;
+			Transform player = followPlayerTriggerNear.transform;
+
+			// In the rush every figure not yet at the fast food (the last states) starts running,
+			// later the farther it stands from where the rush began.
+			if (_stage == CAPITALISM_STAGE.RUSH && cap.state < Capitalist.STATE.RUSH_TO_FAST_FOOD
+				&& Time.time - rushReferenceTime >= (tm.position - rushReferencePos).magnitude * rushDistToTimeRatio)
+			{
+				cap.PlayState(Capitalist.STATE.RUSH_TO_FAST_FOOD, Capitalist.runAnimIdx);
+			}
+
+			switch (cap.state)
+			{
+				case Capitalist.STATE.FOLLOW_BLACK:
+				case Capitalist.STATE.FOLLOW_BLACK_NEAR:
+					// Walks startWalkThreshold seconds after its last event: toward the player, or
+					// along the obstacle it touches.
+					if (Time.time - cap.lastEventTime >= startWalkThreshold)
+						_Walk(tm, cap.followOrientation ? cap.followOrientation.forward : player.position - tm.position, turnToFollowSpeed, walkSpeed);
+					break;
+				case Capitalist.STATE.WAIT_FOR_BLACK:
+				case Capitalist.STATE.WAIT_FOR_BLACK_FAR:
+					// Once nothing holds it, it follows again after its delay (lastEventTime is
+					// back-dated by a random part of followPlayerDelay).
+					if (!cap.pusher && Time.time - cap.lastEventTime > followPlayerDelay.y)
+						cap.PlayState(Capitalist.STATE.FOLLOW_BLACK, Capitalist.walkingAnimIdx);
+					break;
+				case Capitalist.STATE.TURN_TO_BLACK:
+					// Turns to the pusher until within outOfWayMoveBackRot, then backs out of the way.
+					if (cap.pusher)
+					{
+						Vector3 dir = cap.pusher.position - tm.position;
+						dir.y = 0;
+						if (Vector3.Angle(dir, tm.forward) > outOfWayMoveBackRot)
+							tm.rotation = Quaternion.RotateTowards(tm.rotation, Quaternion.LookRotation(dir), outOfWayRotSpeed * Time.deltaTime);
+						else
+							cap.PlayState(Capitalist.STATE.OUT_OF_BLACK_WAY, Capitalist.walkingBackAnimIdx);
+					}
+					break;
+				case Capitalist.STATE.OUT_OF_BLACK_WAY:
+				case Capitalist.STATE.OUT_OF_BLACK_WAY_INERTIA:
+					{
+						// Faces the player's path and walks backwards, away from it on its own side.
+						if (_playerPlane.distance == float.MaxValue)
+							_playerPlane.SetNormalAndPosition(player.right, player.position);
+						Vector3 dir = _playerPlane.GetDistanceToPoint(tm.position) < 0 ? player.right : -player.right;
+						tm.rotation = Quaternion.RotateTowards(tm.rotation, Quaternion.LookRotation(dir), outOfWayRotSpeed * Time.deltaTime);
+						tm.position -= tm.forward * walkBackSpeed * Time.deltaTime;
+
+						if (cap.state == Capitalist.STATE.OUT_OF_BLACK_WAY_INERTIA && Time.time - cap.lastEventTime > playerPusherInertiaDuration)
+							cap.ResumeAfterBeingPushed();
+					}
+					break;
+				case Capitalist.STATE.GO_TO_FOOD:
+					if (cap.targetFood)
+						_Walk(tm, cap.targetFood.position - tm.position, turnToFoodSpeed, walkSpeed);
+					break;
+				case Capitalist.STATE.MOVE_AROUND_FOOD:
+					{
+						// targetVec is the way left to the new spot by the food, relative to the figure.
+						Vector3 way = new Vector3(cap.targetVec.x, 0, cap.targetVec.y);
+						Vector3 move = Vector3.ClampMagnitude(way, walkSpeed * Time.deltaTime);
+						if (way.sqrMagnitude > 0)
+							tm.rotation = Quaternion.RotateTowards(tm.rotation, Quaternion.LookRotation(way), turnToFoodSpeed * Time.deltaTime);
+						tm.position += move;
+						cap.targetVec -= new Vector2(move.x, move.z);
+						if (cap.targetVec.sqrMagnitude < 0.0001f)
+							cap.PlayState(Capitalist.STATE.AT_FOOD, Capitalist.catchFoodAnimIdx);
+					}
+					break;
+				case Capitalist.STATE.RUSH_TO_FAST_FOOD:
+					// A fallen runner lies until its animation ends (OnAfterFallFromRun).
+					if (cap.meshAnimator && cap.meshAnimator.currentAnimation == cap.meshAnimator.animations[Capitalist.fallDuringRunAnimIdx])
+						break;
+					if (checkFall && Random.value < probToFallDuringRun)
+					{
+						checkFall = false;
+						cap.PlayState(Capitalist.STATE.RUSH_TO_FAST_FOOD, Capitalist.fallDuringRunAnimIdx);
+						break;
+					}
+					_Walk(tm, rushReferenceRot * Vector3.forward, turnToFoodSpeed, runSpeed);
+					break;
+			}
         }
+
+		/// <summary>
+		/// Turns toward dir on the ground at turnSpeed degrees a second and moves forward at speed.
+		/// </summary>
+		void _Walk(Transform tm, Vector3 dir, float turnSpeed, float speed)
+		{
+			dir.y = 0;
+			if (dir.sqrMagnitude > 0)
+				tm.rotation = Quaternion.RotateTowards(tm.rotation, Quaternion.LookRotation(dir), turnSpeed * Time.deltaTime);
+			tm.position += tm.forward * speed * Time.deltaTime;
+		}
 
 		#endregion
 	}

@@ -835,7 +835,6 @@ namespace BlackTheFall {
 		public void PlayCharSound (AudioClip[] sounds, float volume, AudioSource source = null) {
 			if (source == null) {
 				source = charAudioSource;
-				return;
 			}
 			float currTime = Time.time;
 			float timeElapsed = currTime - _prevCharSoundTime;
@@ -855,7 +854,6 @@ namespace BlackTheFall {
 		public void PlayCharSound (AudioClip sound, float volume, AudioSource source = null) {
 			if (source == null) {
 				source = charAudioSource;
-				return;
 			}
 			_ChooseCharSound();
 			if (source.isPlaying) {
@@ -1084,7 +1082,7 @@ namespace BlackTheFall {
 				// Apply sound curve correction if exists
 				float prevVolumeFactor = _charController.TiredStateFactor;
 				if (normalFastCurve != null) {
-					_ApplyCurvedVolume(normalFastCurve, prevVolumeFactor);
+					prevVolumeFactor = _ApplyCurvedVolume(normalFastCurve, prevVolumeFactor);
 				} else {
 					_currBreathingSource.volume = prevVolumeFactor;
 					if (_prevBreathingSource) {

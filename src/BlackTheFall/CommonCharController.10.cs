@@ -481,8 +481,7 @@ public abstract partial class CommonCharController : MonoBehaviour {
 				Vector3 bias = hitPointRayWall.point - _stopWallMatchColPoint;
 				if (bias.x != 0 || bias.y != 0 || bias.z != 0) {
 					_stopWallMatchColPoint = hitPointRayWall.point;
-					_stopWallMatchPos -= bias;
-					_BiasWallMatchTarget(-bias);
+					_BiasWallMatchTarget(bias);
 				}
 			} else {
 				_InterruptMatchTarget(false);

@@ -263,6 +263,12 @@ public abstract partial class CommonCharController : MonoBehaviour {
 	
 	public void EnableRagdoll(bool enable)
 	{
+		// The bones' rigidbodies take the body over from the animator, and give it back; asking for the
+		// state the body is already in does nothing (a new character counts as ragdoll until reset).
+		if(_isRagdoll == enable) return;
+		_isRagdoll = enable;
+		if(this.bip01) this._EnableBoneRigidbody(this.bip01, enable);
+		if(this.animator) this.animator.enabled = !enable;
 	}
 	
 	public void ApplyRagdollForce(Transform bone, Vector3 force, float decreaseRate)

@@ -267,7 +267,7 @@ namespace BlackTheFall
 		}
 
 		/// <summary>
-		/// Values 1 and 2 set by the enter handler match no case, so no sound plays for them.
+		/// The enter handler sets 0 (idle), 1 (dynamic) or 2 (run) jumps.
 		/// </summary>
 		protected virtual void OnJumpSound()
 		{
@@ -279,10 +279,10 @@ namespace BlackTheFall
 					case 0:
 						_charSounds.PlayCharSound(_charSounds.charIdleJumpSounds, _charSounds.charIdleJumpVolume);
 						break;
-					case -1:
+					case 1:
 						_charSounds.PlayCharSound(_charSounds.charDynamicJumpSounds, _charSounds.charDynamicJumpVolume);
 						break;
-					case -2:
+					case 2:
 						_charSounds.PlayCharSound(_charSounds.charRunJumpSounds, _charSounds.charRunJumpVolume);
 						break;
 				}

@@ -79,8 +79,6 @@ public abstract partial class CommonCharController : MonoBehaviour {
 						_ledgesNoninterruptable = false;
 					}
 				
-					_targetLedgeGrabber = null;
-					
 					if (_ledgeClimb.value != (int)LedgeState.Inactive)
 					{
 						AnimStateManager.ChangeState(animator, ref _ledgeClimb, (int)LedgeState.Inactive);
@@ -92,6 +90,8 @@ public abstract partial class CommonCharController : MonoBehaviour {
 					{
 						LedgeGrabEventHandler(LEDGE_EVENT.EXIT_DOWN, _targetLedgeGrabber);
 					}
+					
+					_targetLedgeGrabber = null;
 				}
 				
 				ret = true;
@@ -100,7 +100,7 @@ public abstract partial class CommonCharController : MonoBehaviour {
 			{
 				AnimStateManager.ChangeState(animator, ref _ledgeClimb, (int)LedgeState.Hanging);
 			
-				if (_ledgesNoninterruptable && _ledgesNoninterruptable)  
+				if (_ledgesNoninterruptable)  
 				{ 
 					SetStateAsNoninterruptable(false, "AnimExitEventHandler_Ledges c_state_ledge_hangingtrygoup_id");
 					_ledgesNoninterruptable = false;

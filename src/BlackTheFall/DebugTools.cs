@@ -106,8 +106,8 @@ namespace BlackTheFall
 
 		public void EnterCheckpoint(PlayerCheckpoint checkpoint)
 		{
-			// A non-main checkpoint opens a new room. A main checkpoint is logged as an event in
-			// the latest room.
+			// A main checkpoint (one with no mainCheckpoint of its own) opens a new room. A secondary
+			// checkpoint is logged as an event in the latest room.
 			if(!checkpoint.mainCheckpoint)
 			{
 				GameSessionRoom currentRoom = new GameSessionRoom();

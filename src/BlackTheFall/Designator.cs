@@ -233,8 +233,8 @@ public class Designator : CharacterItem
 		{
 			if (_bounceHighlights != null && _bounceHighlights[i] != null)
 				Destroy(_bounceHighlights[i].gameObject);
-			if (i != 0 && _beams != null && _beams[i] != null)
-				Destroy(_beams[i].gameObject);
+			if (_beams != null && _beams[i + 1] != null)
+				Destroy(_beams[i + 1].gameObject);
 		}
 
 		if (_marker != null)

@@ -94,7 +94,7 @@ namespace BlackTheFall
         }
 
         // Use this for initialization
-        private void Awake()
+        protected virtual void Awake()
         {
             _focused = false;
             _selected = false;

@@ -10,8 +10,9 @@ namespace BlackTheFall
         public bool ignoredByDevices = false;
         public CommonCharController ignoredByCharacter = null;
 
-        private void Awake()
+        protected override void Awake()
         {
+            base.Awake();
         }
 
         public override void Focus(Designator designator, bool validFocus)

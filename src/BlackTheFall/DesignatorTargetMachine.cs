@@ -11,8 +11,9 @@ namespace BlackTheFall
         uint refCount = 0;
 
         // Initialize
-        void Awake()
+        protected override void Awake()
         {
+            base.Awake();
             refCount = 0;
         }
 

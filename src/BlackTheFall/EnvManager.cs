@@ -265,7 +265,7 @@ namespace BlackTheFall
             {
                 if (_envChangeTimes[i] != float.MinValue && _envChangeTimes[i] != float.MaxValue)
                 {
-                    _envChangeTimes[i] = Time.time - _envTransitionTimes[i]; 
+                    _envChangeTimes[i] = Time.time - System.Math.Abs(_envTransitionTimes[i]);
                 }
             }
         }

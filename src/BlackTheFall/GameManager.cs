@@ -520,23 +520,23 @@ namespace BlackTheFall
             bool gameTextNeedsUpdate = false;
 
             // The first Return, Space, joystick move or submit picks the hint mode; after that it
-            // follows the player controller's input type.
+            // follows the player controller's input type, once a player exists.
             if (_inputMode == INPUT_TYPE.NONE)
             {
-                if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.Space) || PlayerController.InputType == INPUT_TYPE.KEYBOARD)
+                if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.Space) || (PlayerController && PlayerController.InputType == INPUT_TYPE.KEYBOARD))
                 {
                     _inputMode = INPUT_TYPE.KEYBOARD;
 
                     gameTextNeedsUpdate = true;
                 }
-                else if (Input.GetAxis("HorizontalJoystick") != 0 || Input.GetButtonDown("JoystickSubmit") || PlayerController.InputType == INPUT_TYPE.CONTROLLER)
+                else if (Input.GetAxis("HorizontalJoystick") != 0 || Input.GetButtonDown("JoystickSubmit") || (PlayerController && PlayerController.InputType == INPUT_TYPE.CONTROLLER))
                 {
                     _inputMode = INPUT_TYPE.CONTROLLER;
 
                     gameTextNeedsUpdate = true;
                 }
             }
-            else if (PlayerController.InputType != _inputMode && PlayerController.InputType != INPUT_TYPE.NONE)
+            else if (PlayerController && PlayerController.InputType != _inputMode && PlayerController.InputType != INPUT_TYPE.NONE)
             {
                 _inputMode = PlayerController.InputType;
 

@@ -51,7 +51,7 @@ namespace BlackTheFall {
                     // Random.Range with int bounds excludes the max, so this picks ids 1 to
                     // maxAnimId-1; with the default of 4 that is 1, 2 or 3.
                     _currAnim = Random.Range(1, maxAnimId);
-                } while (_currAnim == _prevAnim);
+                } while (_currAnim == _prevAnim && maxAnimId > 2);
 
                 animator.SetInteger("Anim",_currAnim); 
             }

@@ -90,6 +90,9 @@ namespace BlackTheFall
 		{
 			_instance = this;
 
+			// Until a launch unregisters it, a change in the save data toggles the resume buttons.
+			GameDataManager.RegisterDataCallback(GameDataStatusCallback);
+
 			// Time.timeScale is global and survives scene loads, so the menu resets it to normal
 			// speed whatever value was left set before.
 			Time.timeScale = 1f;

@@ -287,12 +287,51 @@ namespace BlackTheFall
 
         protected override void _FixedUpdate_Death()
         {
-
+            // The pet drowns once the water over it is drownWaterDepth deep. Unlike the player it
+            // does not ask the trigger's killPlayer: pets die in any death trigger.
+            if (_currDeathTriggerType == PlayerDeathTrigger.DEATH_TRIGGER_TYPE.Drowned && _currDeathTrigger)
+            {
+                if (_currDeathTrigger.bounds.max.y - _charPos.y >= drownWaterDepth)
+                {
+                    Die(ANIM_DEATH.DEATH_DROWNED);
+                }
+            }
         }
 
         public override void Die(ANIM_DEATH id)
         {
+            if (IsDead())
+            {
+                return;
+            }
 
+            // A dead pet leaves its master, stops barking and facing, drops a fold, jump or
+            // waypoint pose, and can no longer be folded until it spawns again.
+            if (SelectionMaster)
+            {
+                SelectionMaster = null;
+            }
+            SetEnemy(null);
+            Bark(false);
+            FacingTarget = null;
+            _duringJump = false;
+            _moveInsteadOfJump = false;
+            _jumpAnchor = null;
+            _exitLedgeAnchor = null;
+            AnimStateManager.ChangeState(animator, ref _folded, 0);
+            AnimStateManager.ChangeState(animator, ref _waypoint, 0);
+            _foldMatchTarget = false;
+            _waypointMatchTarget = false;
+            foldingTrigger.activeInteraction = false;
+
+            base.Die(id);
+
+            _EnablePetCollision(false);
+            // Drowning ends the water state, so the check above does not run again.
+            if (_currDeathTriggerType == PlayerDeathTrigger.DEATH_TRIGGER_TYPE.Drowned)
+            {
+                _OnExitWaterSurface();
+            }
         }
 
         protected override void Update()
@@ -694,7 +733,7 @@ namespace BlackTheFall
             return false;
         }
 
-        protected virtual bool Update_NonInterruptable_Jump()
+        protected override bool Update_NonInterruptable_Jump()
         {
             if (_jumpNoninterruptable)
             {
@@ -1338,7 +1377,7 @@ namespace BlackTheFall
             return true;
         }
 
-        protected virtual bool AnimEnterEventHandler_Interact(AnimatorStateInfo stateInfo)
+        protected override bool AnimEnterEventHandler_Interact(AnimatorStateInfo stateInfo)
         {
             if (stateInfo.shortNameHash == c_state_interact_start_id)
             {
@@ -1521,7 +1560,7 @@ namespace BlackTheFall
 
         protected override void OnLedgeClimbDownSound()
         {
-            base.OnLedgeClimbUpSound();
+            base.OnLedgeClimbDownSound();
 
             _charSounds.PlaySurfaceFX("Dust JumpStart");    // ANIM_SOUND.JUMP_START
         }

@@ -97,9 +97,9 @@ namespace BlackTheFall {
 			}
 
 			CheckpointResetContext context = (ResetContext as CheckpointResetContext);
-			// Graph scripts reset only when the Scripts flag is set.
-			context.skipGraphReset = (flags & ResetFlags.Scripts) == 0;
 			if(context != null) {
+				// Graph scripts reset only when the Scripts flag is set.
+				context.skipGraphReset = (flags & ResetFlags.Scripts) == 0;
 				context.Run(this);
 			}
 

@@ -56,7 +56,7 @@ namespace BlackTheFall
                                   new GameZone("Dark", 8, 16),
                                   new GameZone("Mire", 17, 25),
                                   new GameZone("City", 26, 31),
-                                  new GameZone("Revolution", 32, 34)
+                                  new GameZone("Revolution", 32, 35)
                                };
         GameZone _currentGameZone = null;
 

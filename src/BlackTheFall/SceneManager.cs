@@ -174,6 +174,9 @@ namespace BlackTheFall
 			if(spawnData.ZoneID == zoneID && spawnData.SceneID == sceneID)
 			{
 				GameManager.Instance.CurrentCheckpoint = _checkpoints[0];
+				// The session log's first room is the one the player starts in.
+				if(GameManager.Instance.sessionLog != null)
+					GameManager.Instance.sessionLog.EnterCheckpoint(_checkpoints[0]);
 			}
 
 			if(StartEventHandler != null)
@@ -307,7 +310,7 @@ namespace BlackTheFall
 					new SceneLoader.OnSceneLoaded(OnLoadNextScene);
 			}
 			
-			return null;
+			return _nextSceneLoader;
 		}
 
 		private void OnDestroy()

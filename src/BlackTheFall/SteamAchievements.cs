@@ -108,8 +108,20 @@ namespace BlackTheFall
 			m_bStatsValid = false;
 		}
 
+		/// <summary>
+		/// Locks every achievement again; with Steam, on the user's account too (stored on the next Update).
+		/// </summary>
 		public void ResetAchievements()
 		{
+			for (int i = 1; i < m_Achievements.Length; ++i)
+			{
+				m_Achievements[i].m_bAchieved = false;
+				if (SteamManager.Initialized)
+					SteamUserStats.ClearAchievement(m_Achievements[i].m_eAchievementID.ToString());
+			}
+
+			if (SteamManager.Initialized)
+				m_bStoreStats = true;
 		}
 
 

@@ -21,6 +21,15 @@ namespace BlackTheFall
 			_instance = this;
 		}
 
+		/// <summary>
+		/// The panel the scene sets as current opens with the scene.
+		/// </summary>
+		void Start()
+		{
+			if (currentPanel != null && !currentPanel.IsOpen)
+				_Open(currentPanel);
+		}
+
 		void OnDestroy()
 		{
 			if (_instance == this)

@@ -102,7 +102,7 @@ namespace BlackTheFall {
 			
 			_hitInfo.distance = -1;
 			if(drawRay)
-				Debug.DrawRay(_ray.origin, _ray.direction*100, new Color(color&0xFF0000, color&0xFF00, color&0xFF), 1);
+				Debug.DrawRay(_ray.origin, _ray.direction*100, new Color(((color>>16)&0xFF)/255f, ((color>>8)&0xFF)/255f, (color&0xFF)/255f), 1);
 			
 			float totalDist = 0;
 			while(Physics.Raycast(_ray.origin, _ray.direction, out _hitInfo, maxDist, layerMask)) {
@@ -123,7 +123,7 @@ namespace BlackTheFall {
 		
 		public static RaycastHit GetIntersectionPointRayWithLayer(Ray _ray, int layer, bool drawRay = false, int color = 0xFF0000) {
 			if(drawRay) {
-				Debug.DrawRay(_ray.origin, _ray.direction * 10, new Color(color&0xFF0000, color&0xFF00, color&0xFF), .5f);
+				Debug.DrawRay(_ray.origin, _ray.direction * 10, new Color(((color>>16)&0xFF)/255f, ((color>>8)&0xFF)/255f, (color&0xFF)/255f), .5f);
 			}
 	
 			// The mask already holds just this layer, so the layer comparison below only repeats
@@ -140,7 +140,7 @@ namespace BlackTheFall {
 		
 		public static RaycastHit GetIntersectionPointRay(Ray _ray, int layersMask = Physics.DefaultRaycastLayers, bool ignoreTriggers = false, float maxDist = (float)Mathf.Infinity, bool drawRay = false, int color = 0xFF0000) {
 			if(drawRay) {
-				Debug.DrawRay(_ray.origin, _ray.direction * 10, new Color(color&0xFF0000, color&0xFF00, color&0xFF), .5f);
+				Debug.DrawRay(_ray.origin, _ray.direction * 10, new Color(((color>>16)&0xFF)/255f, ((color>>8)&0xFF)/255f, (color&0xFF)/255f), .5f);
 			}
 			
 			QueryTriggerInteraction triggerInteraction = ignoreTriggers ? QueryTriggerInteraction.Ignore : QueryTriggerInteraction.Collide;
@@ -168,7 +168,7 @@ namespace BlackTheFall {
 		public static RaycastHit GetIntersectionPointRayColliders(Ray _ray, List<MovingCollider> colliders, bool onlyMoving,
 				float maxDist = (float)Mathf.Infinity, bool drawRay = false, int color = 0xFF0000) {
 			if(drawRay) {
-				Debug.DrawRay(_ray.origin, _ray.direction * 10, new Color(color&0xFF0000, color&0xFF00, color&0xFF), .5f);
+				Debug.DrawRay(_ray.origin, _ray.direction * 10, new Color(((color>>16)&0xFF)/255f, ((color>>8)&0xFF)/255f, (color&0xFF)/255f), .5f);
 			}
 			_hitInfo.distance = -1;
 			float minDist = float.MaxValue;
@@ -224,7 +224,7 @@ namespace BlackTheFall {
 			
 			_hitInfo.distance = -1;
 			if(drawRay)
-				Debug.DrawRay(_ray.origin, _ray.direction * 10, new Color(color&0xFF0000, color&0xFF00, color&0xFF), .5f);
+				Debug.DrawRay(_ray.origin, _ray.direction * 10, new Color(((color>>16)&0xFF)/255f, ((color>>8)&0xFF)/255f, (color&0xFF)/255f), .5f);
 			
 			float totalDist = 0;
 			while(Physics.Raycast(_ray, out _hitInfo, maxDist, layersMask)) {

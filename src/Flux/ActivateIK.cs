@@ -15,9 +15,9 @@ namespace Flux
 		GameObjectPort character;
 		[InputDataPort("Target", "")]
 		GameObjectPort targetObject;
-		[InputCommandPort("Enable", "OnEnable")]
+		[InputCommandPort("Enable", "OnEnableIK")]
 		CommandPort enable;
-		[InputCommandPort("Disable", "OnDisable")]
+		[InputCommandPort("Disable", "OnDisableIK")]
 		CommandPort disable;
 		public CommonCharController.ANIM_IK_TARGET m_IK;
 		public float weight = 1.0f;
@@ -44,7 +44,7 @@ namespace Flux
 		/// Needs both a character already received on the Character port and a target; otherwise
 		/// nothing happens.
 		/// </summary>
-		private void OnEnable()
+		private void OnEnableIK()
 		{
 			if(_controller && targetObject.Value)
 			{
@@ -56,7 +56,7 @@ namespace Flux
 		/// <summary>
 		/// Clears the target and drops the weight to 0 for this IK slot only.
 		/// </summary>
-		private void OnDisable()
+		private void OnDisableIK()
 		{
 			if(_controller)
 			{

@@ -46,6 +46,8 @@ namespace Flux
 			// The head and chest bones are found by fixed hierarchy paths, so renaming the rig
 			// breaks detection.
 			_player = GameObject.FindWithTag("Player");
+			if(_player == null)
+				throw new Exception("TheEye control node could not find the player or the player head configured!");
 			_playerHead = _player.transform.Find("black_Bip01/black_Bip01 Pelvis/black_Bip01 Spine/black_Bip01 Spine1/black_Bip01 Neck/black_Bip01 Head").gameObject;
 			_playerChest = _player.transform.Find("black_Bip01/black_Bip01 Pelvis/black_Bip01 Spine/black_Bip01 Spine1").gameObject;
 			if(_player == null || _playerHead == null)

@@ -348,6 +348,9 @@ public class GraphRuntimeManager : MonoBehaviour {
         yield return null;
     }
 
+    // Every queued sender and receiver has registered: receivers join their senders' reset context.
+    _AssignResetContext ();
+
     // Flushing applies to one run only.
     _flushAsyncInit = false;
   }

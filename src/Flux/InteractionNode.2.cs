@@ -8,7 +8,7 @@ namespace Flux
 		/// <summary>
 		/// Entering the start state fires Begin and starts the target; entering the last counted loop
 		/// lets the character leave the loop (a hold-key interaction loops until the key is released);
-		/// entering an exit state ends the interaction and fires Reset unless noReset keeps the count.
+		/// entering an exit state fires Reset unless noReset keeps the count.
 		/// </summary>
 		void ManipulateStateStart(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
 		{
@@ -35,11 +35,10 @@ namespace Flux
 			}
 			if(stateInfo.shortNameHash == _interactExitID || stateInfo.shortNameHash == _interactExitWithTurnID)
 			{
+				// The interaction itself ends where it always does (the counted loop, the stop, the
+				// released key or the trigger's end): a transition enters this state before the last
+				// loop's exit is counted.
 				_playerController.GotoInteraction = false;
-				if(_enabled)
-				{
-					EndInteraction();
-				}
 				if(!noReset)
 				{
 					character.Value = _playerController.gameObject;

@@ -17,7 +17,7 @@ namespace Flux {
 			_brain = null;
 		}
 		
-		protected virtual void _Init() {
+		protected override void _Init() {
 			// An empty state is flagged at init, but OnSetState would still apply it.
 			if(state == string.Empty) {
 				NodeError("Set brain state has a null state configured!");

@@ -106,7 +106,7 @@ namespace Utils
 			}
 			else if(disc == 0)
 			{
-				return 0;
+				return -b/(2*a);
 			}
 			else
 			{

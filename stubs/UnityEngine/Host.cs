@@ -22,6 +22,7 @@ namespace StandIn
             PlayerPrefs.Forget();
             Application.quitRequested = false;
             SteamRunning = false;
+            Debug.debugBuild = true;
             foreach (Action a in resetHooks)
                 a();
         }
@@ -49,6 +50,12 @@ namespace StandIn
         public static void SetAxis(string name, float value) { Input.SetAxis(name, value); }
         public static void SetMouse(Vector3 position) { Input.mousePosition = position; }
         public static void SetMouseButton(int button, bool pressed) { SetKey(KeyCode.Mouse0 + button, pressed); }
+
+        // OnGUI controls: a click on the next control drawn with this text, text typed into the next text
+        // control drawn after this label (or control name), and the texts this frame's GUI pass drew.
+        public static void ClickGUI(string text) { GUIInput.clicks.Add(text); }
+        public static void TypeGUI(string label, string text) { GUIInput.typed[label] = text; }
+        public static IReadOnlyList<string> GUIText { get { return GUIInput.Drawn; } }
 
         public static string PersistentDataPath
         {

@@ -12,6 +12,8 @@ namespace Game.Tests
         public static string Reset()
         {
             Host.Reset();
+            // the game scans its node types once per process (GameDirector.Start)
+            Flux.Node.portMap.Clear();
             string dir = Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName());
             Host.PersistentDataPath = dir;
             Host.DataPath = Path.Combine(dir, "Data");

@@ -31,6 +31,20 @@ namespace UnityEngine
         }
 
         public float length { get { return m_Length; } }
+
+        // the clip's events: the Animator sends each one's message to its object's scripts as the state passes its time
+        internal readonly List<AnimationEvent> m_Events = new List<AnimationEvent>();
+
+        public void AddEvent(AnimationEvent evt) { m_Events.Add(evt); }
+    }
+
+    public class AnimationEvent
+    {
+        public string functionName;
+        public float time;
+        public string stringParameter;
+        public float floatParameter;
+        public int intParameter;
     }
 
     public class RuntimeAnimatorController : Object
@@ -52,6 +66,39 @@ namespace UnityEngine
         }
 
         internal virtual AnimationClip[] Clips { get { return m_Clips; } }
+
+        // what the host gives a controller besides: the parameters it declares, the transitions between its
+        // states (from null: any state; when null: at the end of the state) and the root motion of states
+        // (a velocity in the object's space)
+        internal readonly List<AnimatorControllerParameter> m_Parameters = new List<AnimatorControllerParameter>();
+        internal readonly List<Link> m_Transitions = new List<Link>();
+        internal readonly Dictionary<int, Func<Animator, Vector3>> m_RootMotion = new Dictionary<int, Func<Animator, Vector3>>();
+
+        internal class Link
+        {
+            public int layer;
+            public string from, to;
+            public Func<Animator, bool> when;
+            public float duration;
+        }
+
+        public RuntimeAnimatorController Parameter(string name, AnimatorControllerParameterType type, float value = 0f)
+        {
+            m_Parameters.Add(new AnimatorControllerParameter { name = name, type = type, m_Hash = Animator.StringToHash(name), m_Default = value });
+            return this;
+        }
+
+        public RuntimeAnimatorController Transition(string from, string to, Func<Animator, bool> when, float duration = 0f, int layer = 0)
+        {
+            m_Transitions.Add(new Link { layer = layer, from = from, to = to, when = when, duration = duration });
+            return this;
+        }
+
+        public RuntimeAnimatorController RootMotion(string state, Func<Animator, Vector3> velocity)
+        {
+            m_RootMotion[Animator.StringToHash(state)] = velocity;
+            return this;
+        }
 
         // the controller that owns the states and behaviours (an override's base)
         internal virtual RuntimeAnimatorController Root { get { return this; } }
@@ -150,6 +197,7 @@ namespace UnityEngine
         public string name;
         public AnimatorControllerParameterType type;
         internal int m_Hash;
+        internal float m_Default;
 
         public int nameHash { get { return m_Hash; } }
     }

@@ -25,6 +25,7 @@ namespace UnityEngine
             public int hash;
             public int fullHash;
             public float time;
+            public float was;
             public float length = 1f;
         }
 
@@ -97,7 +98,14 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController
         {
             get { return m_Controller; }
-            set { m_Controller = value; }
+            set
+            {
+                m_Controller = value;
+                if (!ReferenceEquals(value, null) && value.Root != null)
+                    foreach (AnimatorControllerParameter d in value.Root.m_Parameters)
+                        if (Find(d.m_Hash) == null)
+                            m_Params.Add(new Param { name = d.name, hash = d.m_Hash, type = d.type, value = d.m_Default });
+            }
         }
 
         // parameters
@@ -309,6 +317,10 @@ namespace UnityEngine
             m_DeltaRotation = Quaternion.identity;
             float step = deltaTime * speed;
             float before = m_Layers[0].current != null ? m_Layers[0].current.time : 0f;
+            foreach (Layer l in m_Layers)
+                foreach (State st in new[] { l.current, l.next })
+                    if (st != null)
+                        st.was = st.time;
             for (int i = 0; i < m_Layers.Count; i++)
             {
                 Layer l = m_Layers[i];
@@ -325,6 +337,11 @@ namespace UnityEngine
                     l.next = null;
                 }
             }
+            foreach (Layer l in m_Layers.ToArray())
+                foreach (State st in new[] { l.current, l.next })
+                    Events(l, st);
+            Transitions();
+            Motion(step);
             Match(before);
             Change[] changes = m_Changes.ToArray();
             m_Changes.Clear();
@@ -341,6 +358,70 @@ namespace UnityEngine
                 if (m_Layers[i].current != null)
                     foreach (StateMachineBehaviour b in Behaviours.ToArray())
                         Call(() => b.OnStateUpdate(this, Info(m_Layers[i].current), i));
+        }
+
+        // the controller's transitions: a layer that is not fading takes the first one whose state and
+        // condition hold, one a step
+        void Transitions()
+        {
+            RuntimeAnimatorController root = ReferenceEquals(m_Controller, null) ? null : m_Controller.Root;
+            if (root == null)
+                return;
+            uint done = 0;
+            foreach (RuntimeAnimatorController.Link t in root.m_Transitions.ToArray())
+            {
+                Layer l = L(t.layer);
+                State cur = l.current;
+                int to = StringToHash(t.to);
+                if ((done & (1u << t.layer)) != 0 || l.next != null || (cur == null && t.from != null))
+                    continue;
+                bool from = t.from == null ? cur == null || (cur.hash != to && cur.fullHash != to) : cur.hash == StringToHash(t.from) || cur.fullHash == StringToHash(l.name + "." + t.from);
+                if (!from || (t.when != null ? !t.when(this) : cur == null || cur.time < 1f))
+                    continue;
+                Go(t.layer, t.to, to, float.NegativeInfinity, t.duration);
+                done |= 1u << t.layer;
+            }
+        }
+
+        // the events of the clip a layer's state plays whose time the state passed in this step (each loop again)
+        void Events(Layer l, State s)
+        {
+            AnimationClip clip = s != null && l.weight > 0f && m_Controller != null ? m_Controller.FindClip(s.name, s.hash) : null;
+            if (clip == null)
+                return;
+            foreach (AnimationEvent e in clip.m_Events.ToArray())
+            {
+                float at = e.time / s.length;
+                if (Math.Floor(s.was - at) >= Math.Floor(s.time - at))
+                    continue;
+                foreach (Component c in gameObject.GetComponentsRaw().ToArray())
+                {
+                    System.Reflection.MethodInfo m = c is MonoBehaviour ? Messages.Find(c.GetType(), e.functionName) : null;
+                    if (m == null)
+                        continue;
+                    Type p = m.GetParameters().Length > 0 ? m.GetParameters()[0].ParameterType : null;
+                    Messages.SendWithArg(c, e.functionName, p == typeof(string) ? e.stringParameter : p == typeof(float) ? e.floatParameter : p == typeof(int) ? e.intParameter : p == typeof(AnimationEvent) ? (object)e : null);
+                }
+            }
+        }
+
+        // root motion of the base layer's states, blended through a cross-fade
+        void Motion(float step)
+        {
+            RuntimeAnimatorController root = ReferenceEquals(m_Controller, null) ? null : m_Controller.Root;
+            Layer l = m_Layers[0];
+            if (root == null || l.current == null)
+                return;
+            Vector3 v = Velocity(root, l.current);
+            if (l.next != null)
+                v = Vector3.Lerp(v, Velocity(root, l.next), l.fade > 0f ? l.faded / l.fade : 1f);
+            m_DeltaPosition = transform.rotation * (v * step);
+        }
+
+        Vector3 Velocity(RuntimeAnimatorController root, State s)
+        {
+            Func<Animator, Vector3> f;
+            return root.m_RootMotion.TryGetValue(s.hash, out f) ? f(this) : Vector3.zero;
         }
 
         static void Call(Action a)

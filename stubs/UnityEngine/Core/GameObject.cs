@@ -124,7 +124,7 @@ namespace UnityEngine
                         c.OnBecameActive();
         }
 
-        static void CollectActive(GameObject go, List<GameObject> into)
+        internal static void CollectActive(GameObject go, List<GameObject> into)
         {
             if (!go._activeSelf)
                 return;

@@ -299,7 +299,8 @@ namespace UnityEngine
             if (s_fields.TryGetValue(type, out list))
                 return list;
             list = new List<FieldInfo>();
-            for (Type t = type; t != null && t != typeof(Object) && t != typeof(object); t = t.BaseType)
+            // Component's own fields (its object, whether it woke and started) belong to the copy, not the original.
+            for (Type t = type; t != null && t != typeof(Component) && t != typeof(Object) && t != typeof(object); t = t.BaseType)
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {

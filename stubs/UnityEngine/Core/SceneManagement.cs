@@ -237,8 +237,7 @@ namespace UnityEngine.SceneManagement
                 {
                     s_building = outer;
                 }
-                foreach (GameObject go in new Scene(scene).GetRootGameObjects())
-                    go.ActivateHierarchy();
+                ScriptOrder.Wake(new Scene(scene).GetRootGameObjects());
             }
             Time.LevelLoaded();
             return new Scene(scene);

@@ -1,6 +1,7 @@
 // Stand-in for the engine's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin, GUIUtility, Event):
-// OnGUI draws nothing and records nothing; controls hand back the values given to them (buttons are never
-// pressed), styles keep what is set and measure text plainly, and Event.current reports this frame's input.
+// OnGUI draws nothing; labels and buttons record their text (GUIInput), controls hand back the values given to
+// them unless the host clicked or typed into them, styles keep what is set and measure text plainly, and
+// Event.current reports this frame's input.
 using System;
 
 namespace UnityEngine
@@ -159,14 +160,14 @@ namespace UnityEngine
             set { s_skin = value; }
         }
 
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
+        public static void Label(Rect position, string text) { GUIInput.Draw(text); }
+        public static void Label(Rect position, string text, GUIStyle style) { GUIInput.Draw(text); }
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static bool Button(Rect position, string text) { return false; }
-        public static string TextArea(Rect position, string text, GUIStyle style) { return text; }
-        public static void SetNextControlName(string name) { }
+        public static bool Button(Rect position, string text) { return GUIInput.Click(text); }
+        public static string TextArea(Rect position, string text, GUIStyle style) { return GUIInput.Type(text); }
+        public static void SetNextControlName(string name) { GUIInput.label = name; }
         public static void FocusControl(string name) { }
     }
 
@@ -186,13 +187,13 @@ namespace UnityEngine
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
         public static void Space(float pixels) { }
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static bool Button(string text, params GUILayoutOption[] options) { return false; }
-        public static string TextField(string text, params GUILayoutOption[] options) { return text; }
-        public static string TextArea(string text, params GUILayoutOption[] options) { return text; }
-        public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) { return selected; }
-        public static int SelectionGrid(int selected, string[] texts, int xCount, GUIStyle style, params GUILayoutOption[] options) { return selected; }
-        public static int Toolbar(int selected, string[] texts, GUIStyle style, params GUILayoutOption[] options) { return selected; }
+        public static void Label(string text, params GUILayoutOption[] options) { GUIInput.Draw(text); }
+        public static bool Button(string text, params GUILayoutOption[] options) { return GUIInput.Click(text); }
+        public static string TextField(string text, params GUILayoutOption[] options) { return GUIInput.Type(text); }
+        public static string TextArea(string text, params GUILayoutOption[] options) { return GUIInput.Type(text); }
+        public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) { return GUIInput.Pick(selected, texts); }
+        public static int SelectionGrid(int selected, string[] texts, int xCount, GUIStyle style, params GUILayoutOption[] options) { return GUIInput.Pick(selected, texts); }
+        public static int Toolbar(int selected, string[] texts, GUIStyle style, params GUILayoutOption[] options) { return GUIInput.Pick(selected, texts); }
     }
 
     public class GUIUtility

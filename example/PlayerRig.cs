@@ -1,0 +1,179 @@
+// The player character as a scene holds it: a root object with the controller's object below it (the
+// controller destroys its parent when a player already exists), the parts BlackController's code looks up,
+// and the trigger that checkpoints and death triggers test for the "PlayerTrigger" tag. It wakes once built.
+using System.Reflection;
+using BlackTheFall;
+using UnityEngine;
+
+public static class PlayerRig
+{
+	public static GameObject Build(Vector3 position, Transform parent = null)
+	{
+		GameObject root = new GameObject("Player");
+		root.SetActive(false);
+		root.transform.SetParent(parent, false);
+		root.transform.position = position;
+
+		GameObject black = new GameObject("Black");
+		black.transform.SetParent(root.transform, false);
+		black.layer = LayerMask.NameToLayer("Player");
+		Animator animator = black.AddComponent<Animator>();
+		CapsuleCollider capsule = black.AddComponent<CapsuleCollider>();
+		capsule.height = 1.8f;
+		capsule.radius = 0.3f;
+		capsule.center = new Vector3(0f, 0.9f, 0f);
+		Rigidbody body = black.AddComponent<Rigidbody>();
+		body.isKinematic = true;
+
+		GameObject trigger = new GameObject("PlayerTrigger");
+		trigger.transform.SetParent(black.transform, false);
+		trigger.tag = GameManager.c_player_trigger_tag;
+		trigger.layer = LayerMask.NameToLayer("CharColTrigger");
+		BoxCollider box = trigger.AddComponent<BoxCollider>();
+		box.isTrigger = true;
+		box.center = new Vector3(0f, 0.9f, 0f);
+		box.size = new Vector3(0.6f, 1.8f, 0.6f);
+		PlayerTrigger playerTrigger = trigger.AddComponent<PlayerTrigger>();
+
+		BlackController controller = black.AddComponent<BlackController>();
+		controller.animator = animator;
+		controller.charCapsule = capsule;
+		controller.rigidBody = body;
+		controller.playerTrigger = playerTrigger;
+		playerTrigger.controller = controller;
+		black.AddComponent<ItemInventory>().controller = controller;
+		GameObject sounds = new GameObject("Sounds");
+		sounds.transform.SetParent(black.transform, false);
+		CharacterSounds charSounds = sounds.AddComponent<CharacterSounds>();
+		foreach (FieldInfo f in typeof(CharacterSounds).GetFields())
+			if (f.FieldType == typeof(AudioSource))
+				f.SetValue(charSounds, sounds.AddComponent<AudioSource>());
+		Body(black, controller);
+		Scenes.Deserialized(root);
+		root.SetActive(true);
+		return root;
+	}
+
+	// The body: the tag the camera cubes look for, the bones (bip01 holds the ragdoll's parts), the proximity
+	// trigger ledges are reported to, the animator controller, and the death effect (ragdoll for every death;
+	// back to alive on a spawn). A dead player's body stays for the camera to follow.
+	static void Body(GameObject black, BlackController c)
+	{
+		black.tag = "Player";
+		c.disableOnDeath = false;
+		Transform t = black.transform;
+		c.bip01 = Bone("bip01", t, new Vector3(0f, 1f, 0f));
+		c.spine = Bone("spine", c.bip01, new Vector3(0f, 0.3f, 0f));
+		c.spine.gameObject.AddComponent<Rigidbody>().isKinematic = true;
+		c.spine.gameObject.AddComponent<RagdollSounds>();
+		c.headNub = Bone("headNub", c.spine, new Vector3(0f, 0.5f, 0f));
+		c.headTarget = Bone("headTarget", t, new Vector3(0f, 1.8f, 0f));
+		c.leftToe = Bone("leftToe", t, new Vector3(-0.1f, 0f, 0.1f));
+		c.rightToe = Bone("rightToe", t, new Vector3(0.1f, 0f, 0.1f));
+		c.leftHand = Bone("leftHand", c.spine, new Vector3(-0.3f, 0.2f, 0f));
+		c.rightHand = Bone("rightHand", c.spine, new Vector3(0.3f, 0.2f, 0f));
+		GameObject near = Bone("Proximity", t, Vector3.zero).gameObject;
+		near.layer = LayerMask.NameToLayer("CharColTrigger");
+		BoxCollider nearBox = near.AddComponent<BoxCollider>();
+		nearBox.isTrigger = true;
+		nearBox.size = new Vector3(3f, 4f, 3f);
+		c.proximityTrigger = near.AddComponent<PlayerProximityTrigger>();
+		c.animator.runtimeAnimatorController = AnimatorController();
+		c.deathEffect = black.AddComponent<DeathEffect>();
+		c.deathEffect.character = c;
+		c.deathEffect.charMeshes = new System.Collections.Generic.List<Transform> { Bone("mesh", t, Vector3.zero) };
+		c.deathEffect.deaths = new[]
+		{
+			new DeathTypeEffect { type = CommonCharController.ANIM_DEATH.ALIVE },
+			new DeathTypeEffect { type = CommonCharController.ANIM_DEATH.DEATH_ALL, activateRagdoll = true, hideCharDelay = 100f },
+		};
+	}
+
+	// a jump's rise and fall: up until 0.45 of the clip, down until 0.9
+	static Vector3 Leap(Animator m)
+	{
+		float t = m.GetCurrentAnimatorStateInfo(0).normalizedTime % 1f;
+		return Vector3.up * (t < 0.45f ? 3f : t < 0.9f ? -3f : 0f);
+	}
+
+	static bool End(Animator m)
+	{
+		return m.GetCurrentAnimatorStateInfo(0).normalizedTime >= 1f;
+	}
+
+	static Transform Bone(string name, Transform parent, Vector3 local)
+	{
+		Transform b = new GameObject(name).transform;
+		b.SetParent(parent, false);
+		b.localPosition = local;
+		return b;
+	}
+
+	// The player's animator controller: the parameters its code drives, the transitions between the states
+	// it waits for, their root motion, and the jump clips' sound event.
+	public static RuntimeAnimatorController AnimatorController()
+	{
+		AnimationClip jumpStart = new AnimationClip("JumpIdleStart", 0.2f), jump = new AnimationClip("JumpIdle", 1f);
+		AnimationClip runStart = new AnimationClip("JumpRunStart", 0.2f), run = new AnimationClip("JumpRun", 1f);
+		AnimationClip soft = new AnimationClip("SoftLand", 0.3f), hard = new AnimationClip("HardLand", 0.6f), interact = new AnimationClip("InteractStart", 1f);
+		AnimationClip grab = new AnimationClip("Ledge_JumpToGrab", 1f), goUp = new AnimationClip("Ledge_HangingGoUp", 1f);
+		foreach (var e in new[] { ("OnLedgeJumpSound", 0.05f, 0f), ("OnLedgeMatchTarget", 0.15f, 0.7f), ("OnLedgeGrab", 0.75f, 0f), ("OnBecomeInterruptable_LedgesHanging", 0.9f, 0f) })
+			grab.AddEvent(new AnimationEvent { functionName = e.Item1, time = e.Item2, floatParameter = e.Item3 });
+		goUp.AddEvent(new AnimationEvent { functionName = "OnLedgeClimbUpSound", time = 0.1f });
+		goUp.AddEvent(new AnimationEvent { functionName = "OnBecomeInterruptable_LedgesGoUp", time = 0.95f });
+		interact.AddEvent(new AnimationEvent { functionName = "OnInteractMatchTarget", time = 0.15f, floatParameter = 0.9f });
+		foreach (AnimationClip c in new[] { jumpStart, runStart })
+			c.AddEvent(new AnimationEvent { functionName = "OnJumpSound", time = 0.05f });
+		foreach (var e in new[] { ("OnJumpLeaveGround", 0.1f), ("OnJumpMiddle", 0.45f), ("OnJumpPrepareLand", 0.95f), ("OnBecomeInterruptable_Jump", 0.97f) })
+			foreach (AnimationClip c in new[] { jump, run })
+				c.AddEvent(new AnimationEvent { functionName = e.Item1, time = e.Item2 });
+		RuntimeAnimatorController a = new RuntimeAnimatorController("Black", new[] { jumpStart, jump, runStart, run, soft, hard, interact, grab, goUp }, typeof(CharAnimBehaviour));
+		foreach (string p in new[] { "Crouch", "Falling", "GotoInteraction", "HardFall", "Interact", "InteractCancel", "InteractTurnExit", "Jump",
+			"Landing", "Sliding", "StartFall", "StartLand", "StartSlide", "Turn", "Denied", "InteractLoop", "InteractStart", "Zapped" })
+			a.Parameter(p, AnimatorControllerParameterType.Bool);
+		foreach (string p in new[] { "AbsMovementSpeed", "AnimEventsBlend", "ApplyIdleEvent", "CurrIdleEvent", "DeathAnim", "FallFromJump", "ForwardFoot",
+			"LedgeGrabberType", "LedgeJumpDistance", "LookAtAnim", "MovementSpeed", "PrepareLedgeGrab", "ShuffleSpeed", "SmallBoxHeight", "TurnAnim",
+			"TurnDirection", "TurnReverseAnim", "LookAt", "StopFromWalk" })
+			a.Parameter(p, AnimatorControllerParameterType.Float);
+		foreach (string p in new[] { "Death", "Event", "EventLowPrio", "HorizontalInput", "JumpState", "LedgeClimb", "Movement", "SignedHorizInput",
+			"VerticalInput", "StopWall" })
+			a.Parameter(p, AnimatorControllerParameterType.Int);
+		a.Transition(null, "FallLoop", m => m.GetBool("StartFall"), 0.1f);
+		a.Transition(null, "HardLand", m => m.GetBool("StartLand") && m.GetBool("HardFall"));
+		a.Transition(null, "SoftLand", m => m.GetBool("StartLand") && !m.GetBool("HardFall"));
+		a.Transition("SoftLand", "Idle", null, 0.1f);
+		a.Transition("HardLand", "Idle", null, 0.1f);
+		a.Transition("Reset", "Idle", m => true);
+		a.Transition("Idle", "Walk", m => m.GetInteger("Movement") > 0, 0.1f);
+		a.Transition("Walk", "Idle", m => m.GetInteger("Movement") == 0, 0.1f);
+		a.Transition("Walk", "StopFromWalk", m => m.GetInteger("Movement") < 0, 0.1f);
+		a.Transition("StopFromWalk", "Idle", null, 0.1f);
+		a.Transition("Idle", "CrouchIdle", m => m.GetBool("Crouch"), 0.1f);
+		a.Transition("Walk", "CrouchWalk", m => m.GetBool("Crouch"), 0.1f);
+		a.Transition("CrouchIdle", "Idle", m => !m.GetBool("Crouch"), 0.1f);
+		a.Transition("CrouchWalk", "Walk", m => !m.GetBool("Crouch"), 0.1f);
+		a.Transition("CrouchIdle", "CrouchWalk", m => m.GetInteger("Movement") > 0, 0.1f);
+		a.Transition("CrouchWalk", "CrouchIdle", m => m.GetInteger("Movement") <= 0, 0.1f);
+		a.Transition("Idle", "JumpIdleStart", m => m.GetBool("Jump"));
+		a.Transition("JumpIdleStart", "JumpIdle", null);
+		a.Transition("JumpIdle", "Idle", m => m.GetInteger("JumpState") == 0, 0.1f);
+		a.Transition("Walk", "JumpRunStart", m => m.GetBool("Jump") && m.GetInteger("Movement") == 2);
+		a.Transition("JumpRunStart", "JumpRun", null);
+		a.Transition("JumpRun", "Walk", m => m.GetInteger("JumpState") == 0, 0.1f);
+		a.Transition("Idle", "InteractStart", m => m.GetBool("InteractStart"), 0.1f);
+		a.Transition("InteractStart", "InteractLoop", m => m.GetBool("Interact") && End(m));
+		a.Transition("InteractStart", "Idle", m => !m.GetBool("Interact") && End(m), 0.1f);
+		a.Transition("InteractLoop", "InteractExit", m => !m.GetBool("Interact"));
+		a.Transition("InteractExit", "Idle", null, 0.1f);
+		a.Transition(null, "Ledge_JumpToGrab", m => m.GetInteger("LedgeClimb") == 1, 0.1f);
+		a.Transition("Ledge_JumpToGrab", "Ledge_Hanging", null, 0.1f);
+		a.Transition("Ledge_Hanging", "Ledge_HangingGoUp", m => m.GetInteger("LedgeClimb") == 7, 0.1f);
+		a.Transition("Ledge_HangingGoUp", "Idle", null, 0.1f);
+		a.RootMotion("Ledge_HangingGoUp", m => Vector3.forward * 0.6f);
+		a.RootMotion("Walk", m => Vector3.forward * (1.5f * m.GetFloat("AbsMovementSpeed")));
+		a.RootMotion("CrouchWalk", m => Vector3.forward * (0.8f * m.GetFloat("AbsMovementSpeed")));
+		a.RootMotion("JumpIdle", Leap);
+		a.RootMotion("JumpRun", m => Leap(m) + Vector3.forward * 3f);
+		return a;
+	}
+}

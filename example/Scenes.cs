@@ -1,0 +1,310 @@
+// What the game's scenes hold, registered with the engine stand-in as the host's part: only the objects
+// and inspector values the game's scripts look up. Everything else (managers, loaders, panel switching,
+// save files) is the game's own code at work.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using BlackTheFall;
+using StandIn;
+using UnityEngine;
+using UnityEngine.Audio;
+using UnityEngine.EventSystems;
+using UnityEngine.Events;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+using ZoneManager = BlackTheFall.SceneManager;
+
+public static class Scenes
+{
+	// Registers the scenes and loads the boot scene, as the engine does at start.
+	public static void Start()
+	{
+		Register();
+		Host.LoadScene("boot");
+	}
+
+	public static void Register()
+	{
+		Host.RegisterScene("boot", () => Loaded(Boot));
+		Host.RegisterScene("mainmenu", () => Loaded(MainMenu));
+		Host.RegisterScene("loader", () => Loaded(Loader));
+		Host.RegisterScene("z1s1", () => Loaded(() => Zone(1, 1)));
+	}
+
+	// The boot scene: the director (its own code adds the joystick, Steam and asset managers) and the
+	// boot loading screen it waits for in a release build.
+	public static void Boot()
+	{
+		GameDirector director = new GameObject("GameDirector").AddComponent<GameDirector>();
+		director.loadingScreen = new GameObject("LoadingScreen").AddComponent<LoadingScreen>();
+	}
+
+	public static void MainMenu()
+	{
+		UIInputModule input;
+		UIManager ui = UIScaffold(out input);
+		// the camera applies the saved screen resolution as it wakes
+		GameObject cam = Obj("Main Camera", null);
+		cam.tag = "MainCamera";
+		cam.AddComponent<Camera>();
+		cam.AddComponent<BTFCamera>();
+		GameObject root = Obj("MainMenu", null);
+		MainMenuController menu = root.AddComponent<MainMenuController>();
+		menu.inputModule = input;
+		menu.targetScreen = Obj("TargetScreen", root.transform).AddComponent<RawImage>();
+		root.AddComponent<SceneBundleUnloader>().bundleName = "mainmenu";
+
+		menu.menuPanel = Panel("Menu", root.transform);
+		menu.menuPanel.isDefaultScreen = true;
+		Transform m = menu.menuPanel.transform;
+		menu.resumeButtonController = MenuButton("Resume", m, menu.Resume);
+		menu.chaptersButtonController = MenuButton("Chapters", m, menu.OnChaptersSelected);
+		menu.newGameButtonController = MenuButton("NewGame", m, menu.NewGame);
+		menu.quitButtonController = MenuButton("Quit", m, menu.QuitGame);
+		menu.loadingPanel = Panel("Loading", root.transform);
+		menu.waitPanel = Panel("Wait", root.transform);
+
+		UIPanel settings = Panel("Settings", root.transform);
+		MenuButton("Settings", m, () => UIManager.Instance.ShowPanel(settings));
+		menu.gammaValueSlider = SettingSlider("Gamma", settings.transform, UISlider.Keys.Gamma, 0f, 1f, menu.ChangeGamma);
+		menu.soundVolumeSlider = SettingSlider("Sound", settings.transform, UISlider.Keys.Sound, 0f, 1f, menu.ChangeSound);
+		menu.vibrationValueSlider = SettingSlider("Vibration", settings.transform, UISlider.Keys.Vibration, 0f, 10f, menu.ChangeVibration);
+		menu.resolutionSlider = ResolutionSlider(settings.transform);
+		ButtonObj("Back", settings.transform, menu.SaveSettings, menu.ShowMainMenu);
+
+		menu.chaptersPanel = Panel("ChaptersPanel", root.transform);
+		ChaptersScreenController chapters = menu.chaptersPanel.gameObject.AddComponent<ChaptersScreenController>();
+		menu.chaptersPanelController = chapters;
+		chapters.mainMenu = menu;
+		chapters.loadingScreen = menu.loadingPanel;
+		chapters.validMaps = new List<Vector2>(SceneLoadOverride.mapIds);
+		chapters.waitIcon = Obj("WaitIcon", chapters.transform);
+		chapters.imagesParent = Obj("Images", chapters.transform);
+		chapters.content = Obj("Content", chapters.imagesParent.transform).AddComponent<RectTransform>();
+		// the first thumbnail is the template the others are copied from
+		Button first = ButtonObj("chapter", chapters.content, chapters.OnChapterSelected);
+		first.gameObject.AddComponent<Image>();
+		chapters.contentImg = first.GetComponent<RectTransform>();
+
+		ui.currentPanel = menu.menuPanel;
+	}
+
+	// The loader: the game manager (with the environment, sound and global graph variables), the input
+	// controller, the player camera, the player (here, not in a zone section: sections are loaded and dropped
+	// around it, and the in-game menu hooks its death as it starts), and the in-game menu.
+	public static void Loader()
+	{
+		GameObject gm = Obj("GameManager", null);
+		gm.AddComponent<GameManager>().streaming = true;
+		gm.AddComponent<EnvManager>();
+		gm.AddComponent<Flux.VariableContainerComponent>();
+		gm.AddComponent<SoundManager>().audioMixer = new AudioMixer();
+		Obj("InputController", null).AddComponent<InputController>();
+		GameObject cam = Obj("Main Camera", null);
+		cam.tag = "MainCamera";
+		cam.AddComponent<Camera>();
+		cam.AddComponent<BTFCamera>();
+		cam.AddComponent<PlayerCameraController>().cullDistances = new float[32];
+		cam.AddComponent<CameraLight>().light = Obj("CameraLight", cam.transform).AddComponent<Light>();
+		PlayerRig.Build(Vector3.zero);
+
+		UIInputModule input;
+		UIManager ui = UIScaffold(out input);
+		GameObject root = Obj("SceneMenu", null);
+		SceneMenuController menu = root.AddComponent<SceneMenuController>();
+		root.AddComponent<SceneBundleUnloader>().bundleName = "loader";
+		menu.targetScreen = Obj("TargetScreen", root.transform).AddComponent<RawImage>();
+		Transform r = root.transform;
+		menu.bootPanel = Panel("Boot", r);
+		menu.defaultMenu = Panel("Default", r);
+		menu.bootPanel.nextPanel = menu.defaultMenu;
+		menu.defaultMenu.commands.Add(new PanelKeyCommand { buttonName = "Cancel", messageObject = root, messageName = "PauseMenu" });
+		menu.startMenu = Panel("Start", r);
+		menu.startMenu.nextPanel = menu.defaultMenu;
+		ButtonObj("Play", menu.startMenu.transform, () => UIManager.Instance.HideCurrentPanel(true));
+		menu.pauseMenu = Panel("Pause", r);
+		menu.pauseMenu.pauseGame = true;
+		ButtonObj("Resume", menu.pauseMenu.transform, menu.ResumeGame);
+		ButtonObj("Quit", menu.pauseMenu.transform, menu.QuitMenu);
+		menu.respawnMenu = Panel("Respawn", r);
+		ButtonObj("Respawn", menu.respawnMenu.transform, menu.RespawnPlayer, () => UIManager.Instance.HideCurrentPanel(true));
+		menu.settingsMenu = Panel("Settings", r);
+		ButtonObj("Settings", menu.pauseMenu.transform, () => UIManager.Instance.ShowPanel(menu.settingsMenu));
+		SettingSlider("Gamma", menu.settingsMenu.transform, UISlider.Keys.Gamma, 0f, 1f, menu.ChangeGamma);
+		SettingSlider("Sound", menu.settingsMenu.transform, UISlider.Keys.Sound, 0f, 1f, menu.ChangeSound);
+		SettingSlider("Vibration", menu.settingsMenu.transform, UISlider.Keys.Vibration, 0f, 10f, menu.ChangeVibration);
+		ButtonObj("Back", menu.settingsMenu.transform, menu.SaveSettings, () => UIManager.Instance.HideCurrentPanel(true));
+		menu.fadeToMainMenu = Panel("FadeToMainMenu", r);
+		menu.autoSaveIcon = Obj("AutoSaveIcon", r);
+		menu.autoSaveIcon.SetActive(false);
+
+		ui.currentPanel = menu.bootPanel;
+	}
+
+	// A zone section "z{zone}s{scene}": its scene manager (first, so the section's members find it), the
+	// player's spline along x with a floor, two checkpoints (the first with the player spawn), and a death
+	// trigger further on.
+	public static ZoneManager Zone(int zone, int scene)
+	{
+		ZoneManager manager = Obj("SceneManager", null).AddComponent<ZoneManager>();
+		manager.zoneID = zone;
+		manager.sceneID = scene;
+		manager.nextZoneID = -1;
+
+		Spline spline = Obj("PlayerSpline", null).AddComponent<Spline>();
+		for (int i = 0; i < 2; i++)
+			Obj("Node" + i, spline.transform).AddComponent<SplineNode>().transform.position = new Vector3(i * 20f, 0f, 0f);
+		spline.gameObject.AddComponent<PreprocessSpline>().sceneManager = manager;
+
+		GameObject floor = Obj("Floor", null);
+		floor.layer = LayerMask.NameToLayer("Floor");
+		floor.transform.position = new Vector3(10f, -0.5f, 0f);
+		floor.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 4f);
+
+		Checkpoint(manager, spline, "Checkpoint", 0, new Vector3(2f, 0f, 0f));
+		Checkpoint(manager, spline, "Checkpoint2", 1, new Vector3(8f, 0f, 0f));
+		GameObject hazard = Obj("DeathTrigger", null);
+		hazard.transform.position = new Vector3(14f, 0f, 0f);
+		BoxCollider kill = hazard.AddComponent<BoxCollider>();
+		kill.isTrigger = true;
+		kill.size = new Vector3(1f, 4f, 4f);
+		hazard.AddComponent<PlayerDeathTrigger>();
+		PlayerSpawn spawn = Obj("PlayerSpawn", null).AddComponent<PlayerSpawn>();
+		spawn.transform.position = new Vector3(2f, 0f, 0f);
+		spawn.spline = spline;
+		spawn.gameObject.AddComponent<MeshRenderer>();
+		return manager;
+	}
+
+	public static PlayerCheckpoint Checkpoint(ZoneManager manager, Spline spline, string name, int sequence, Vector3 position)
+	{
+		GameObject go = Obj(name, null);
+		go.transform.position = position;
+		BoxCollider box = go.AddComponent<BoxCollider>();
+		box.isTrigger = true;
+		box.size = new Vector3(1f, 4f, 4f);
+		PlayerCheckpoint checkpoint = go.AddComponent<PlayerCheckpoint>();
+		checkpoint.sceneManager = manager;
+		checkpoint.spline = spline;
+		checkpoint.checkpointSequence = sequence;
+		checkpoint.checkpointName = name;
+		return checkpoint;
+	}
+
+	// The event system with the game's menu input module, and the scene's UI manager.
+	static UIManager UIScaffold(out UIInputModule input)
+	{
+		GameObject events = Obj("EventSystem", null);
+		events.AddComponent<EventSystem>();
+		input = events.AddComponent<UIInputModule>();
+		return Obj("UIManager", null).AddComponent<UIManager>();
+	}
+
+	static readonly List<GameObject> s_built = new List<GameObject>();
+
+	static GameObject Obj(string name, Transform parent)
+	{
+		GameObject go = new GameObject(name);
+		if (parent != null)
+			go.transform.SetParent(parent, false);
+		s_built.Add(go);
+		return go;
+	}
+
+	// Builds a scene's content, then fills what the engine's loading of it would.
+	public static void Loaded(Action build)
+	{
+		s_built.Clear();
+		build();
+		foreach (GameObject go in s_built.ToArray())
+			if (go != null)
+				Deserialized(go);
+		s_built.Clear();
+	}
+
+	// As the engine's loading does: serialized arrays, lists, strings and plain serializable classes
+	// that the scene leaves unset are empty rather than null.
+	public static void Deserialized(GameObject root)
+	{
+		foreach (Component c in root.GetComponentsInChildren<Component>(true))
+			Fill(c);
+	}
+
+	static object Fill(object o)
+	{
+		for (Type t = o.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(object); t = t.BaseType)
+			foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+			{
+				Type ft = f.FieldType;
+				if (f.GetValue(o) != null || f.IsInitOnly || (f.Attributes & FieldAttributes.NotSerialized) != 0 || (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null))
+					continue;
+				if (ft.IsArray)
+					f.SetValue(o, Array.CreateInstance(ft.GetElementType(), 0));
+				else if (ft == typeof(string))
+					f.SetValue(o, "");
+				else if (typeof(IList).IsAssignableFrom(ft) && !ft.IsAbstract && !ft.IsInterface)
+					f.SetValue(o, Activator.CreateInstance(ft));
+				else if (ft.IsClass && !typeof(Object).IsAssignableFrom(ft) && !typeof(Delegate).IsAssignableFrom(ft) && (ft.Attributes & TypeAttributes.Serializable) != 0 && ft.GetConstructor(Type.EmptyTypes) != null)
+					f.SetValue(o, Fill(Activator.CreateInstance(ft)));
+			}
+		return o;
+	}
+
+	// A menu panel: its animator and canvas group drive it, as UIPanel expects.
+	static UIPanel Panel(string name, Transform parent)
+	{
+		GameObject go = Obj(name, parent);
+		go.AddComponent<RectTransform>();
+		go.AddComponent<Animator>();
+		go.AddComponent<CanvasGroup>();
+		UIPanel panel = go.AddComponent<UIPanel>();
+		panel.commands = new List<PanelKeyCommand>();
+		return panel;
+	}
+
+	static Button ButtonObj(string name, Transform parent, params UnityAction[] onClick)
+	{
+		GameObject go = Obj(name, parent);
+		go.AddComponent<RectTransform>();
+		Button button = go.AddComponent<Button>();
+		foreach (UnityAction a in onClick)
+			button.onClick.AddListener(a);
+		return button;
+	}
+
+	static MainMenuButtonController MenuButton(string name, Transform parent, UnityAction onClick)
+	{
+		Button button = ButtonObj(name, parent, onClick);
+		button.gameObject.AddComponent<HorizontalLayoutGroup>();
+		Obj("Label", button.transform).AddComponent<Text>().text = name;
+		return button.gameObject.AddComponent<MainMenuButtonController>();
+	}
+
+	static UISlider SettingSlider(string name, Transform parent, UISlider.Keys key, float min, float max, UnityAction<Slider> onChanged)
+	{
+		GameObject go = Obj(name, parent);
+		go.AddComponent<RectTransform>();
+		Slider slider = go.AddComponent<Slider>();
+		slider.minValue = min;
+		slider.maxValue = max;
+		slider.wholeNumbers = max > 1f;
+		slider.onValueChanged.AddListener(v => onChanged(slider));
+		UISlider setting = go.AddComponent<UISlider>();
+		setting.key = key;
+		return setting;
+	}
+
+	static UISlider ResolutionSlider(Transform parent)
+	{
+		UIResolutionSetting resolution = Obj("ResolutionSetting", parent).AddComponent<UIResolutionSetting>();
+		UISlider setting = SettingSlider("Resolution", resolution.transform, UISlider.Keys.Resolution, 0f, 0f, resolution.OnValueChanged);
+		resolution.slider = setting.GetComponent<Slider>();
+		resolution.slider.wholeNumbers = true;
+		resolution.leftArrow = Obj("Left", resolution.transform).AddComponent<Image>();
+		resolution.rightArrow = Obj("Right", resolution.transform).AddComponent<Image>();
+		resolution.widthText = Obj("Width", resolution.transform).AddComponent<Text>();
+		resolution.heightText = Obj("Height", resolution.transform).AddComponent<Text>();
+		return setting;
+	}
+}

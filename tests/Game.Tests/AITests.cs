@@ -1,0 +1,388 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BlackTheFall;
+using StandIn;
+using UnityEngine;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Game.Tests
+{
+    public class AITests
+    {
+        readonly ITestOutputHelper _out;
+        public AITests(ITestOutputHelper o) { _out = o; }
+
+        void Dump() { foreach (Exception e in Host.Exceptions) _out.WriteLine(e.ToString()); }
+
+        static void World()
+        {
+            TestWorld.Reset();
+            NpcRig.Manager();
+            NpcRig.Floor();
+        }
+
+        static AIBrain Worker(Vector3 pos, Action<AIBrain> setup = null, RuntimeAnimatorController graph = null)
+        {
+            return NpcRig.Worker(pos, setup, graph);
+        }
+
+        static T Get<T>(AIBrain brain) where T : Component { return brain.GetComponent<T>(); }
+
+        [Fact]
+        public void BrainWalksTheNpcToAWaypointThenFallsBackToItsBaseState()
+        {
+            World();
+            AIBrain brain = Worker(Vector3.zero);
+            AIMarker wp = NpcRig.Marker("Waypoint", new Vector3(5, 0, 0));
+            var reached = new List<AIBrain>();
+            wp.OnMarkerReached += b => reached.Add(b);
+
+            Assert.True(brain.AddMarker(wp));
+            Assert.Same(Get<AIStateMove>(brain), brain.State);
+            Host.Step(120);
+
+            Assert.Equal(new[] { brain }, reached);
+            Assert.InRange(brain.controller.transform.position.x, 4.7f, 5.01f);
+            Assert.Same(brain.baseState, brain.State);
+            Assert.Null(brain.GetMarker("Waypoint"));
+            Assert.False(Get<AIActionMove>(brain).IsRunning);
+            Assert.Empty(Host.Exceptions);
+        }
+
+        [Fact]
+        public void PatrolWalksItsWaypointsRoundInALoop()
+        {
+            World();
+            AIMarker a = NpcRig.Marker("A", new Vector3(3, 0, 0)), b = NpcRig.Marker("B", new Vector3(3, 0, 3));
+            var order = new List<string>();
+            a.OnMarkerReached += x => order.Add("A");
+            b.OnMarkerReached += x => order.Add("B");
+            AIBrain brain = Worker(Vector3.zero, br =>
+            {
+                AIStatePatrol patrol = NpcRig.Add<AIStatePatrol>(br);
+                patrol.moveAction = Get<AIActionMove>(br);
+                patrol.waypoints = new List<AIMarker> { a, b };
+                patrol.loop = true;
+                br.defaultState = br.baseState = patrol;
+            });
+            Host.Step(220);
+
+            Dump();
+            Assert.Equal(new[] { "A", "B", "A" }, order.Take(3));
+            Assert.Empty(Host.Exceptions);
+        }
+
+        [Fact]
+        public void SignalsArriveAFrameLateCurrentStateFirstAndAStateChangeLocksTheBrain()
+        {
+            World();
+            AIState background = null, other = null;
+            AIBrain brain = Worker(Vector3.zero, br =>
+            {
+                background = NpcRig.Add<AIState>(br);
+                background.background = true;
+                other = NpcRig.Add<AIState>(br);
+            });
+            AIStateMove move = Get<AIStateMove>(brain);
+            brain.AddMarker(NpcRig.Marker("Far", new Vector3(15, 0, 0)));
+            var log = new List<string>();
+            move.OnSignalEvent += s => { log.Add("move " + s); brain.State = other; };
+            background.OnSignalEvent += s => log.Add("background " + s);
+
+            brain.Signal("Stop");
+            Assert.Empty(log);
+            Host.Step(1);
+
+            // The subscriber's change holds: the move state's own "Stop" handling (back to the
+            // base state) is locked out, and the lock is released afterwards.
+            Assert.Equal(new[] { "move Stop", "background Stop" }, log);
+            Assert.Same(other, brain.State);
+            Assert.False(brain.StateLock);
+            Assert.False(Get<AIActionMove>(brain).IsRunning);
+        }
+
+        [Fact]
+        public void AMarkerDroppedWithoutASensorLeavesEverySlotAndTheTable()
+        {
+            World();
+            AIBrain brain = Worker(Vector3.zero);
+            AIMarker m = NpcRig.Marker("Target", new Vector3(2, 0, 0));
+            brain.SetMarker(m, "Target");
+            brain.SetMarker(m, "Watch");
+            Assert.Equal(new[] { m }, brain.GetMarkers(null));
+
+            brain.RemoveMarker(m, null);
+
+            Assert.Null(brain.GetMarker("Target"));
+            Assert.Null(brain.GetMarker("Watch"));
+            Assert.Empty(brain.GetMarkers(null));
+        }
+
+        [Fact]
+        public void ATimedMarkerDiesAfterItsDurationUnlessASlotHoldsItAndARepeatingOneComesBack()
+        {
+            World();
+            AIBrain brain = Worker(Vector3.zero);
+            AIMarker loose = NpcRig.Marker("Loose", Vector3.one, false), held = NpcRig.Marker("Held", Vector3.one, false), beacon = NpcRig.Marker("Beacon", Vector3.one, false);
+            beacon.deactivate = beacon.repeat = true;
+            foreach (AIMarker m in new[] { loose, held, beacon })
+            {
+                m.duration = 0.5f;
+                m.gameObject.SetActive(true);
+            }
+            int beaconGone = 0;
+            beacon.OnMarkerDestroyed += x => beaconGone++;
+            brain.SetMarker(held, "Keep");
+            Host.Step(100);
+
+            Assert.True(loose == null);
+            Assert.True(held != null);
+            Assert.InRange(beaconGone, 2, 4);
+            Assert.True(beacon != null && beacon.gameObject.activeSelf);
+
+            brain.SetMarker(null, "Keep");
+            Host.Step(1);
+            Assert.True(held == null);
+        }
+
+        [Fact]
+        public void ADistanceVariableStopsTheWalkShortOnlyWhenItIsAFloat()
+        {
+            World();
+            AIBrain brain = Worker(Vector3.zero);
+            brain.SetVariable("Distance", 3);
+            brain.AddMarker(NpcRig.Marker("Int", new Vector3(6, 0, 0)));
+            Host.Step(150);
+            Assert.InRange(brain.controller.transform.position.x, 5.7f, 6.01f);
+
+            brain.SetVariable("Distance", 3f);
+            brain.AddMarker(NpcRig.Marker("Float", new Vector3(12, 0, 0)));
+            Host.Step(150);
+            Assert.InRange(brain.controller.transform.position.x, 8.9f, 9.1f);
+        }
+
+        // A sensor at head height looking down +z, 90 degrees wide, that checks the line of sight.
+        static AISensor Eyes(AIBrain brain)
+        {
+            GameObject go = NpcRig.Child(brain.controller.gameObject, "Eyes");
+            go.transform.localPosition = new Vector3(0, 1.5f, 0);
+            AISensor sensor = go.AddComponent<AISensor>();
+            sensor.brain = brain;
+            sensor.type = SENSOR_TYPES.VISUAL;
+            sensor.horizontalSpread = 90;
+            sensor.range = 10;
+            sensor.los = true;
+            return sensor;
+        }
+
+        static AIMarker Seen(AISensor sensor, string name, float degrees, float distance)
+        {
+            AIMarker m = NpcRig.Marker(name, sensor.transform.position + Quaternion.AngleAxis(degrees, Vector3.up) * Vector3.forward * distance);
+            Host.Send(sensor.gameObject, "OnTriggerEnter", m.SphereCollider);
+            return m;
+        }
+
+        [Fact]
+        public void ASensorReportsMarkersInsideItsConeAndInSightOnly()
+        {
+            World();
+            AISensor sensor = null;
+            AIBrain brain = Worker(Vector3.zero, br => sensor = Eyes(br));
+            GameObject wall = new GameObject("Wall");
+            wall.layer = LayerMask.NameToLayer("Occluders");
+            wall.transform.position = new Vector3(-3, 1.5f, 3);
+            wall.AddComponent<BoxCollider>();
+
+            AIMarker inside = Seen(sensor, "Inside", 44, 5), outside = Seen(sensor, "Outside", 46, 5), hidden = Seen(sensor, "Hidden", -45 + 1, 6);
+            Host.Step(2);
+            Assert.Equal(new[] { inside }, brain.GetMarkers(sensor));
+
+            // Sight is checked again only when the bearing moves: the wall's going alone changes nothing.
+            outside.transform.position = sensor.transform.position + Quaternion.AngleAxis(40, Vector3.up) * Vector3.forward * 5;
+            wall.SetActive(false);
+            Host.Step(2);
+            Assert.Equal(new[] { inside, outside }, brain.GetMarkers(sensor).OrderBy(x => x.name));
+            hidden.transform.position += Vector3.right * 0.5f;
+            Host.Step(2);
+            Assert.Contains(hidden, brain.GetMarkers(sensor));
+            Assert.Empty(Host.Exceptions);
+        }
+    
+        [Fact]
+        public void AReactionStateIsSurprisedByASeenMarkerLooksAtItThenShrugsAndReturns()
+        {
+            World();
+            AISensor sensor = null;
+            AIStateMarkerReaction react = null;
+            var graph = NpcRig.Graph("Reacting", (int)CommonCharController.ANIM_EVENTS.SURPRISE, (int)CommonCharController.ANIM_EVENTS.SHRUG);
+            AIBrain brain = Worker(Vector3.zero, br =>
+            {
+                sensor = Eyes(br);
+                react = NpcRig.Add<AIStateMarkerReaction>(br);
+                react.sensor = sensor;
+                react.shrug = true;
+                react.lookTime = 0.5f;
+                react.priority = STATE_PRIORITY.HIGH;
+            }, graph);
+            var log = new List<string>();
+            react.OnSignalEvent += s => log.Add(s);
+
+            Seen(sensor, "Noise", 10, 4);
+            Host.Step(3);
+            Assert.Same(react, brain.State);
+            Host.Step(200);
+
+            Dump();
+            Assert.Equal(new[] { "Surprised", "Look", "Shrug" }, log);
+            Assert.Same(brain.baseState, brain.State);
+            Assert.Empty(Host.Exceptions);
+        }
+    
+        // A site NPCs use: an interaction trigger and the marker that leads to it.
+        static AIMarker Site(string name, Vector3 pos)
+        {
+            GameObject site = new GameObject(name);
+            site.transform.position = pos;
+            NpcRig.Serialized(site.AddComponent<InteractionTrigger>());
+            AIMarker m = NpcRig.Marker(name + "Marker", pos);
+            m.owner = site;
+            return m;
+        }
+
+        [Fact]
+        public void ArrivingAtAnInteractionSiteHandsItsMarkerToTheInteractState()
+        {
+            World();
+            AIStateInteract interact = null;
+            AIAction use = null;
+            AIBrain brain = Worker(Vector3.zero, br =>
+            {
+                use = NpcRig.Add<AIAction>(br);
+                interact = NpcRig.Add<AIStateInteract>(br);
+                interact.interactAction = use;
+                Get<AIStateMove>(br).interactState = interact;
+            });
+            AIMarker site = Site("Lever", new Vector3(4, 0, 0));
+
+            brain.AddMarker(site);
+            Host.Step(100);
+            Assert.Same(interact, brain.State);
+            Assert.Same(site, brain.GetMarker("Interaction"));
+            Assert.Null(brain.GetMarker("Waypoint"));
+            Assert.True(use.IsRunning);
+
+            // The action's graph reports the end of its work.
+            use.EndSignal("Done");
+            Host.Step(2);
+            Assert.Same(brain.baseState, brain.State);
+            Assert.Null(brain.GetMarker("Interaction"));
+            Assert.Empty(Host.Exceptions);
+        }
+
+        [Fact]
+        public void TheDispatcherSendsEachWorkerToTheNearestFreeWorkstation()
+        {
+            World();
+            AIBrain a = Worker(Vector3.zero), b = Worker(new Vector3(10, 0, 0));
+            AIMarker near = Site("Near", new Vector3(2, 0, 0)), far = Site("Far", new Vector3(8, 0, 0));
+            WorkstationDispatcher hub = new GameObject("Hub").AddComponent<WorkstationDispatcher>();
+            hub.workstationMarkers = new[] { near, far };
+            Host.Step(1);
+
+            hub.RegisterBrain(a);
+            hub.RegisterBrain(b);
+            Host.Step(1);
+            Assert.Same(near, a.GetMarker("Waypoint"));
+            Assert.Same(far, b.GetMarker("Waypoint"));
+
+            // A station switched off sends its worker on to the next free one.
+            near.owner.GetComponent<InteractionTrigger>().activeInteraction = false;
+            Host.Step(1);
+            Assert.Same(far, a.GetMarker("Waypoint"));
+            Assert.Empty(Host.Exceptions);
+        }
+
+        [Fact]
+        public void AWorkerSpotterWandersUntilItSeesAWorkerThenClosesInOnIt()
+        {
+            World();
+            AISensor sensor = null;
+            AIState_DetectWorker detect = null;
+            AIBrain guard = Worker(Vector3.zero, br =>
+            {
+                sensor = Eyes(br);
+                sensor.horizontalSpread = 360;
+                detect = NpcRig.Add<AIState_DetectWorker>(br);
+                detect.moveAction = Get<AIActionMove>(br);
+                detect.agent = ((NavCharController)br.controller).navigationAgent;
+                br.defaultState = detect;
+            });
+            AIMarker wander = guard.GetMarker("Waypoint");
+            Assert.NotNull(wander);
+            Assert.True(detect.moveAction.IsRunning);
+            Assert.InRange(Vector3.Distance(wander.transform.position, Vector3.zero), 0f, 10.01f);
+
+            AIBrain worker = Worker(guard.controller.transform.position + new Vector3(0, 0, 9));
+            var reached = new List<AIBrain>();
+            worker.controller.marker.OnMarkerReached += r => reached.Add(r);
+            Host.Send(sensor.gameObject, "OnTriggerEnter", worker.controller.marker.SphereCollider);
+            Host.Step(5);
+
+            Assert.Equal(new[] { guard }, reached);
+            Assert.True(wander == null);
+            Assert.Empty(Host.Exceptions);
+        }
+    
+        // The spline NPC a scene's spawners instantiate; its per-type setup is the worker's.
+        class SplineNpc : BaseSplineNPCController
+        {
+            protected override void SetupPerCharTypeConsts()
+            {
+                _nonSyncedLayers = new int[] { 0 };
+                c_runAnimatorSpeedIncrease = 0;
+                c_horizSpeedSmoothBasedOnAnimatorSpeed = 25;
+            }
+
+            public override void Spawn()
+            {
+            }
+        }
+
+        [Fact]
+        public void ASpawnerPlacesItsNpcOnTheSplineAndTheManagerRegistersIt()
+        {
+            World();
+            new GameObject("NPCManager").AddComponent<NPCManager>();
+            Spline spline = new GameObject("Path").AddComponent<Spline>();
+            NpcRig.Child(spline.gameObject, "Start").AddComponent<SplineNode>();
+            NpcRig.Child(spline.gameObject, "End").AddComponent<SplineNode>().transform.position = new Vector3(20, 0, 0);
+            spline.UpdateSpline();
+            SplineNpc template = NpcRig.Character<SplineNpc>("Guard", new Vector3(0, 0, -30));
+            template.gameObject.AddComponent<NPCBrain>();
+            template.gameObject.SetActive(true);
+            NPCSpawn spawner = new GameObject("Gate").AddComponent<NPCSpawn>();
+            spawner.gameObject.AddComponent<MeshRenderer>();
+            spawner.transform.position = new Vector3(5, 0, 1);
+            spawner.spline = spline;
+            spawner.npcPrefab = template.transform.parent.gameObject;
+            spawner.selectID = 3;
+            Host.Step(2);
+
+            Dump();
+            GameObject npcObj = spawner.Spawn("Patrol");
+            Host.Step(2);
+
+            Dump();
+            SplineNpc npc = npcObj.transform.Find("NPC").GetComponent<SplineNpc>();
+            Assert.Equal("GuardRoot(Clone)Gate", npcObj.name);
+            Assert.Equal(new CommonCharController[] { npc }, NPCManager.Instance.NPCList);
+            Assert.Equal(3, npc.SelectID);
+            Assert.Equal(5f, npc.GetCharPos().x, 2);
+            Assert.Equal(0f, npc.GetCharPos().z, 2);
+            Assert.Equal("Patrol", npc.GetComponent<NPCBrain>().State);
+            Assert.Empty(Host.Exceptions);
+        }
+    }
+}

@@ -1,0 +1,114 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using BlackTheFall;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    // The bug reporter (F7) filing its report through Jira to the tracker stand-in on 127.0.0.1.
+    public class BugReporterTests
+    {
+        static void Press(KeyCode key)
+        {
+            Host.SetKey(key, true);
+            Host.Step();
+            Host.SetKey(key, false);
+            Host.Step();
+        }
+
+        static void Mouse(float x, float y, bool down)
+        {
+            Host.SetMouse(new Vector3(x, y, 0f));
+            Host.SetMouseButton(0, down);
+            Host.Step();
+        }
+
+        static int Count(BugReporter r, string field)
+        {
+            return ((ICollection)typeof(BugReporter).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(r)).Count;
+        }
+
+        [Fact]
+        public void F7PausesKeepsTheStrokesAndFilesTheReportWithItsScreenshot()
+        {
+            TestWorld.Reset();
+            using (JiraServer tracker = new JiraServer())
+            {
+                PlayerPrefs.SetString("BlackTheFall.BugReport.Tracker", tracker.Url);
+                GameManager gm = new GameObject("GameManager").AddComponent<GameManager>();
+                gm.enabled = false;
+                var roomObject = new GameObject("z2s3");
+                roomObject.SetActive(false); // the room only names itself here
+                var room = roomObject.AddComponent<BlackTheFall.SceneManager>();
+                room.RoomName = "z2s3";
+                var checkpoint = new GameObject("Checkpoint").AddComponent<PlayerCheckpoint>();
+                checkpoint.sceneManager = room;
+                gm.CurrentCheckpoint = checkpoint;
+                BugReporter reporter = new GameObject("BugReporter").AddComponent<BugReporter>();
+                reporter.categories = new[] { "Art", "Code" };
+                Host.Step();
+
+                Press(KeyCode.F7);
+                Assert.Equal(0f, Time.timeScale);
+
+                Host.ClickGUI("Draw");
+                Mouse(100, 100, true);
+                Mouse(120, 100, true);
+                Mouse(121, 100, true); // under 3 px: not kept
+                Mouse(140, 110, true);
+                Mouse(140, 110, false);
+                Assert.Equal((1, 3), (Count(reporter, "_strokes"), Count(reporter, "_points")));
+
+                Host.ClickGUI("Finished");
+                Host.Step(2);
+                Host.TypeGUI("Your email: ", "tester@example.org");
+                Host.TypeGUI("Summary: ", "Falls through the floor");
+                Host.TypeGUI("Description: ", "Walk left.");
+                Host.ClickGUI("Code");
+                Host.ClickGUI("HIGH");
+                Host.ClickGUI("BUG Report");
+                Host.Step();
+
+                JiraServer.Issue issue = Assert.Single(tracker.Issues);
+                JsonObject f = issue.Fields;
+                Assert.Equal("BTFDEV-1", issue.Key);
+                Assert.Equal("[z2s3] Falls through the floor", (string)f["summary"]);
+                Assert.Equal(("Bug", "High", "Code"), ((string)f["issuetype"]["name"], (string)f["priority"]["name"], (string)f["components"][0]["name"]));
+                Assert.Contains("tester@example.org", (string)f["description"]);
+                Assert.Contains("Maximum Texture Size: 16384\n", (string)f["description"]);
+                byte[] png = issue.Attachments["debugscreenshot.png"];
+                Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png[..4]);
+                Assert.Equal(1f, Time.timeScale);
+                Assert.Empty(Host.Exceptions);
+            }
+        }
+
+        [Fact]
+        public void ARefusedIssueIsLoggedAndNothingIsFiled()
+        {
+            TestWorld.Reset();
+            var errors = new List<string>();
+            Action<string, LogType> log = (m, t) => { if (t == LogType.Error) errors.Add(m); };
+            Host.Log += log;
+            try
+            {
+                using (JiraServer tracker = new JiraServer())
+                {
+                    Jira jira = new Jira { Url = tracker.Url, UserName = "u", Password = "p", ProjectKey = "BTFDEV", Summary = "", IssueType = "Bug" };
+                    Assert.Null(jira.AddJiraIssue());
+                    Assert.Empty(tracker.Issues);
+                    Assert.Contains(errors, e => e.Contains("answered 400") && e.Contains("summary"));
+                }
+            }
+            finally
+            {
+                Host.Log -= log;
+            }
+        }
+    }
+}

@@ -1,0 +1,188 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+using BlackTheFall;
+using JaltaVan.Shared;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    // The developer tools: level select, free camera, session log, loading profiler, feature toggles,
+    // particle toggle, render count and the file opener.
+    public class DebugToolsTests
+    {
+        // Holds the keys, then lets go of the last one first (modifiers stay held on its release).
+        static void Press(params KeyCode[] keys)
+        {
+            foreach (KeyCode k in keys)
+                Host.SetKey(k, true);
+            Host.Step();
+            Host.SetKey(keys[keys.Length - 1], false);
+            Host.Step();
+            foreach (KeyCode k in keys)
+                Host.SetKey(k, false);
+        }
+
+        // The example's scenes: boot to the main menu.
+        static void Boot()
+        {
+            TestWorld.Reset();
+            Scenes.Start();
+            Host.Step(10);
+        }
+
+        static void WaitForRunning()
+        {
+            for (int i = 0; i < 600 && (GameManager.Instance == null || GameManager.Instance.GameStage != GameManager.GAME_STAGE.RUNNING); i++)
+                Host.Step();
+            Assert.Equal(GameManager.GAME_STAGE.RUNNING, GameManager.Instance.GameStage);
+        }
+
+        [Fact]
+        public void LevelSelectStartsTheChosenRoom()
+        {
+            Boot();
+            Host.RegisterScene("z5s4", () => Scenes.Loaded(() => Scenes.Zone(5, 4)));
+            SceneLoadOverride select = new GameObject("SceneLoadOverride").AddComponent<SceneLoadOverride>();
+            select.validMaps = SceneLoadOverride.mapIds.ToList();
+            Host.Step();
+
+            Press(KeyCode.LeftAlt, KeyCode.LeftControl, KeyCode.F10);
+            for (int i = 0; i < 4; i++)
+                Press(KeyCode.DownArrow);
+            Press(KeyCode.Return);
+            for (int i = 0; i < 3; i++)
+                Press(KeyCode.DownArrow);
+            Assert.Contains("> Revolution Room 3", Host.GUIText);
+            Press(KeyCode.Return);
+
+            WaitForRunning();
+            Assert.Equal((5, 4), (GameManager.Instance.CurrentCheckpoint.sceneManager.zoneID, GameManager.Instance.CurrentCheckpoint.sceneManager.sceneID));
+            Assert.Empty(Host.Exceptions);
+        }
+
+        [Fact]
+        public void FreeCameraFliesWhileThePlayerIsParked()
+        {
+            Boot();
+            MainMenuController.Instance.NewGame();
+            WaitForRunning();
+            PlayerCameraController follow = GameManager.Instance.PlayerCamera;
+            FreeCameraController free = follow.gameObject.AddComponent<FreeCameraController>();
+            Host.Step();
+
+            Press(KeyCode.F7);
+            Assert.False(follow.enabled);
+            Assert.Equal(0, GameManager.Instance.PlayerController.InputFlags);
+            Vector3 start = free.transform.position;
+            Host.SetKey(KeyCode.W, true);
+            Host.Step(60);
+            Host.SetKey(KeyCode.W, false);
+            Assert.InRange(Vector3.Distance(start, free.transform.position), 4.5f, 5.5f); // velocity 5 a second
+
+            Press(KeyCode.F7);
+            Assert.True(follow.enabled);
+            Assert.NotEqual(0, GameManager.Instance.PlayerController.InputFlags);
+            Assert.Empty(Host.Exceptions);
+        }
+
+        [Fact]
+        public void SessionLogIsWrittenWhenThePlayerQuits()
+        {
+            Boot();
+            MainMenuController.Instance.NewGame();
+            WaitForRunning();
+            GameObject trigger = GameManager.Instance.PlayerController.playerTrigger.gameObject;
+            PlayerCheckpoint second = Scenes.Checkpoint(GameManager.Instance.CurrentCheckpoint.sceneManager, GameManager.Instance.CurrentCheckpoint.spline, "Second", 1, new Vector3(8f, 0f, 0f));
+            Host.Step();
+            Host.Send(second.gameObject, "OnTriggerEnter", trigger.GetComponent<Collider>());
+            SceneMenuController.Instance.QuitMenu();
+            Host.Step(5);
+
+            string log = Assert.Single(Directory.GetFiles(Application.dataPath, "GameSession-*.xml"));
+            XElement session = XElement.Load(log);
+            Assert.Equal(new[] { "Start", "End" }, session.Element("Events").Elements("Event").Select(e => (string)e.Attribute("name")));
+            XElement room = session.Element("Rooms").Elements("Room").Last();
+            Assert.Equal("Second", (string)room.Attribute("name"));
+            Assert.Equal("Start", (string)room.Element("Events").Element("Event").Attribute("name"));
+            Assert.Empty(Host.Exceptions);
+        }
+
+        [Fact]
+        public void LoadingProfilerShowsTheLoadEvents()
+        {
+            Boot();
+            MainMenuController.Instance.NewGame();
+            Host.Step(20);
+            Assert.DoesNotContain("Load loader", Host.GUIText);
+            Press(KeyCode.LeftControl, KeyCode.LeftAlt, KeyCode.F6);
+            Assert.Contains("Load loader", Host.GUIText);
+            Assert.Empty(Host.Exceptions);
+        }
+
+        [Fact]
+        public void FeatureToggleMenuSwitchesAnEffect()
+        {
+            TestWorld.Reset();
+            GameObject cam = new GameObject("Camera");
+            SSAOPro ssao = cam.AddComponent<SSAOPro>();
+            cam.AddComponent<PlayerCameraDebug>();
+            Host.Step();
+            Assert.Contains("F4 for Feature Toggle", Host.GUIText);
+
+            Press(KeyCode.F4);
+            Press(KeyCode.DownArrow);
+            Press(KeyCode.DownArrow);
+            Assert.Contains("> SSAO", Host.GUIText);
+            Press(KeyCode.Return);
+            Assert.False(ssao.enabled);
+            Assert.Empty(Host.Exceptions);
+        }
+
+        [Fact]
+        public void ComponentToggleShowsThenHidesTheParticles()
+        {
+            TestWorld.Reset();
+            ParticleSystem shown = new GameObject("Shown").AddComponent<ParticleSystem>();
+            ParticleSystem hidden = new GameObject("Hidden").AddComponent<ParticleSystem>();
+            hidden.gameObject.SetActive(false);
+            new GameObject("Toggle").AddComponent<ComponentToggle>();
+            shown.Play();
+
+            Press(KeyCode.F7);
+            Assert.True(hidden.gameObject.activeSelf);
+            Press(KeyCode.F7);
+            Assert.False(shown.gameObject.activeSelf || hidden.gameObject.activeSelf);
+            Assert.False(shown.isPlaying);
+        }
+
+        [Fact]
+        public void ScreenLogShowsTheRenderedCount()
+        {
+            TestWorld.Reset();
+            new GameObject("Log").AddComponent<TestScreenLog>();
+            TestRenderObject.renderedObjects = 3;
+            Host.Step();
+            Assert.Contains("Renderd Objects: 3", Host.GUIText);
+        }
+
+        [Fact]
+        public void TheOpenerFitsThePlatformAndRunsItsProgram()
+        {
+            TestWorld.Reset();
+            Type expected = OperatingSystem.IsWindows() ? typeof(WinOpen) : OperatingSystem.IsMacOS() ? typeof(OSXOpen) : typeof(LinuxOpen);
+            Assert.IsType(expected, OpenFactory.CreateOpen());
+
+            string file = Path.Combine(Application.persistentDataPath, "opened file");
+            Assert.True(new RuntimeProcessRunner("touch", "\"" + file + "\"").Execute());
+            for (int i = 0; i < 100 && !File.Exists(file); i++)
+                Thread.Sleep(20);
+            Assert.True(File.Exists(file));
+            Assert.False(new RuntimeProcessRunner("no-such-program", "").Execute());
+        }
+    }
+}

@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using StandIn;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class LocalizationTests
+    {
+        // The manager's language and strings are static and outlive Host.Reset: forget them, as a new run would.
+        static void Forget()
+        {
+            const BindingFlags flags = BindingFlags.Static | BindingFlags.NonPublic;
+            typeof(LocalizationManager).GetField("_gameLanguageSet", flags).SetValue(null, false);
+            typeof(LocalizationManager).GetField("_localizedStrings", flags).SetValue(null, null);
+        }
+
+        [Fact]
+        public void LabelShowsItsWordInTheSystemLanguageAndEveryLanguageHasEveryWord()
+        {
+            TestWorld.Reset();
+            Forget();
+            Host.SystemLanguage = SystemLanguage.German;
+            var label = new GameObject("NewGameLabel");
+            label.SetActive(false);
+            var text = label.AddComponent<Text>();
+            label.AddComponent<LocalizedText>().localizedStringID = 1;
+            label.SetActive(true);
+
+            Assert.Equal("|  N  e  u  e  s   S  p  i  e  l", text.text);
+            Assert.Empty(Host.Exceptions);
+            int words = Regex.Matches(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "LocalizedStrings.xml")), "<word ").Count;
+            foreach (LocalizationManager.Language language in Enum.GetValues(typeof(LocalizationManager.Language)))
+            {
+                LocalizationManager.OverrideSystemLanguage(language);
+                Assert.Equal(words, LocalizationManager.LocalizedStrings.Count);
+            }
+            Forget();
+        }
+
+        [Theory]
+        [InlineData(SystemLanguage.French, false, LocalizationManager.Language.french)]
+        [InlineData(SystemLanguage.ChineseSimplified, false, LocalizationManager.Language.chinese)]
+        [InlineData(SystemLanguage.Spanish, false, LocalizationManager.Language.spanish)]
+        [InlineData(SystemLanguage.Dutch, false, LocalizationManager.Language.english)]
+        [InlineData(SystemLanguage.Korean, true, LocalizationManager.Language.korean)]
+        [InlineData(SystemLanguage.ChineseTraditional, true, LocalizationManager.Language.chinese)]
+        public void LanguageComesFromTheSteamClientOrTheSystem(SystemLanguage system, bool steam, LocalizationManager.Language expected)
+        {
+            TestWorld.Reset();
+            Forget();
+            Host.SystemLanguage = system;
+            Host.SteamRunning = steam;
+            new GameObject("Steam").AddComponent<SteamManager>();
+
+            Assert.Equal(steam, SteamManager.Initialized);
+            Assert.Equal(expected, LocalizationManager.SystemLanguage);
+        }
+
+        [Theory]
+        [InlineData("<word id=\"2\"><german></german></word>")]
+        [InlineData("<word id=\"2\"><english>Two</english></word>")]
+        [InlineData("<word><german>Zwei</german></word>")]
+        [InlineData("<word id=\"two\"><german>Zwei</german></word>")]
+        public void AWordWithoutAValueOrANumericIdStopsTheLoad(string badWord)
+        {
+            TestWorld.Reset();
+            string file = Path.Combine(AppContext.BaseDirectory, "Resources", "LocalizedStrings.xml");
+            string shipped = File.ReadAllText(file);
+            try
+            {
+                File.WriteAllText(file, "<words><word id=\"1\"><german>Eins</german></word>" + badWord
+                    + "<word id=\"3\"><german>Drei</german></word></words>");
+                LocalizationManager.OverrideSystemLanguage(LocalizationManager.Language.german);
+
+                Assert.Single(LocalizationManager.LocalizedStrings);
+                Assert.Equal("Eins", LocalizationManager.LocalizedStrings[1]);
+            }
+            finally
+            {
+                File.WriteAllText(file, shipped);
+                Forget();
+            }
+        }
+    }
+}

@@ -1,0 +1,245 @@
+using System;
+using System.Collections;
+using System.Reflection;
+using BlackTheFall;
+using UnityEngine;
+using UnityEngine.AI;
+
+namespace Game.Tests
+{
+    // Builds the few objects the AI, pet and designator tests need, as the scenes and prefabs would:
+    // characters carry what their controllers look up (animator with its controller graph, agent,
+    // body, bones, sounds, marker), brains carry their states and actions.
+    public static class NpcRig
+    {
+        // The game manager the characters register with; its own update needs a player, so it rests.
+        public static GameManager Manager()
+        {
+            GameManager gm = new GameObject("GameManager").AddComponent<GameManager>();
+            gm.enabled = false;
+            return gm;
+        }
+
+        // A flat floor 40 wide around the origin, its top at y = 0.
+        public static BoxCollider Floor()
+        {
+            GameObject go = new GameObject("Floor");
+            go.layer = LayerMask.NameToLayer("Floor");
+            go.transform.position = new Vector3(0, -0.5f, 0);
+            BoxCollider box = go.AddComponent<BoxCollider>();
+            box.size = new Vector3(40, 1, 40);
+            return box;
+        }
+
+        // What a character's animator graph declares and does on its own: the parameters its code
+        // drives, Reset leading to Idle, walking (a footstep each half second), and a custom event's state played while the Event parameters
+        // ask for it, its clip reporting the end as the game's clips do.
+        public static RuntimeAnimatorController Graph(string name, params int[] events)
+        {
+            return Graph(name, new AnimationClip[0], events);
+        }
+
+        public static RuntimeAnimatorController Graph(string name, AnimationClip[] extra, params int[] events)
+        {
+            var clips = new AnimationClip[events.Length + 2 + extra.Length];
+            clips[events.Length] = new AnimationClip("Reset", 0.1f);
+            clips[events.Length + 1] = new AnimationClip("Walk", 0.5f);
+            clips[events.Length + 1].AddEvent(new AnimationEvent { functionName = "OnFoot1Audio", time = 0.25f });
+            extra.CopyTo(clips, events.Length + 2);
+            var c = new RuntimeAnimatorController(name, clips, typeof(CharAnimBehaviour)).Transition("Reset", "Idle", null)
+                .Transition("Idle", "Walk", a => a.GetInteger("Movement") > 0).Transition("Walk", "Idle", a => a.GetInteger("Movement") <= 0);
+            foreach (string p in "Crouch Falling GotoInteraction HardFall Interact InteractCancel InteractTurnExit Jump Landing Sliding StartFall StartLand StartSlide Turn AvoidJump Bark Denied InteractLoop InteractStart Zapped".Split(' '))
+                c.Parameter(p, AnimatorControllerParameterType.Bool);
+            foreach (string p in "AbsMovementSpeed AnimEventsBlend ApplyIdleEvent CurrIdleEvent DeathAnim FallFromJump ForwardFoot LedgeGrabberType LedgeJumpDistance LookAtAnim Master MovementSpeed PrepareLedgeGrab ShuffleSpeed SmallBoxHeight StrafeOrientation TargetFacing TurnAnim TurnDirection TurnReverseAnim Waypoint Folded LookAt Reselect StopFromWalk".Split(' '))
+                c.Parameter(p, AnimatorControllerParameterType.Float);
+            foreach (string p in "JumpState Death Event EventLowPrio HorizontalInput LedgeClimb Movement SignedHorizInput VerticalInput StopWall".Split(' '))
+                c.Parameter(p, AnimatorControllerParameterType.Int);
+            for (int i = 0; i < events.Length; i++)
+            {
+                int e = events[i];
+                clips[i] = new AnimationClip("Event" + e, 1f);
+                clips[i].AddEvent(new AnimationEvent { functionName = "OnEndCustomEventAnim", time = 0.9f, intParameter = e });
+                c.Transition("Idle", "Event" + e, a => a.GetInteger("Event") == e || a.GetInteger("EventLowPrio") == e).Transition("Event" + e, "Idle", null);
+            }
+            return c;
+        }
+
+        // The pet's graph besides: jumps (take-off and landing events, landing once the arc is
+        // done), ledges (grab event, hang, climb up or drop), the fold states and barking.
+        public static RuntimeAnimatorController PetGraph()
+        {
+            AnimationClip takeOff = new AnimationClip("JumpStart", 0.2f), land = new AnimationClip("JumpEnd", 0.2f);
+            AnimationClip grab = new AnimationClip("Ledge_GoDownToGrab", 0.3f), climb = new AnimationClip("Ledge_JumpToGrab", 0.3f);
+            takeOff.AddEvent(new AnimationEvent { functionName = "OnJumpLeaveGround", time = 0.1f });
+            land.AddEvent(new AnimationEvent { functionName = "OnJumpTouchGround", time = 0.05f });
+            grab.AddEvent(new AnimationEvent { functionName = "OnLedgeGrab", time = 0.2f });
+            climb.AddEvent(new AnimationEvent { functionName = "OnLedgeGrab", time = 0.2f });
+            RuntimeAnimatorController c = Graph("PetGraph", new[] { takeOff, land, grab, climb, new AnimationClip("Ledge_HangingGoUp", 0.3f),
+                new AnimationClip("Ledge_HangingGoDown", 0.3f), new AnimationClip("Fold", 0.3f), new AnimationClip("Unfold", 0.3f) });
+            foreach (string from in new[] { "Idle", "Walk" })
+                c.Transition(from, "JumpStart", a => a.GetBool("Jump")).Transition(from, "Ledge_GoDownToGrab", a => a.GetInteger("LedgeClimb") == 5)
+                    .Transition(from, "Ledge_JumpToGrab", a => a.GetInteger("LedgeClimb") == 1);
+            return c.Transition("JumpStart", "JumpLoop", null)
+                .Transition("JumpLoop", "JumpEnd", a => a.GetInteger("JumpState") == 5).Transition("JumpEnd", "Idle", null)
+                .Transition("Ledge_GoDownToGrab", "Ledge_Hanging", a => a.GetInteger("LedgeClimb") == 6).Transition("Ledge_JumpToGrab", "Ledge_Hanging", a => a.GetInteger("LedgeClimb") == 6)
+                .Transition("Ledge_Hanging", "Ledge_HangingGoUp", a => a.GetInteger("LedgeClimb") == 7).Transition("Ledge_HangingGoUp", "Idle", null)
+                .Transition("Ledge_Hanging", "Ledge_HangingGoDown", a => a.GetInteger("LedgeClimb") == 8).Transition("Ledge_HangingGoDown", "Idle", null)
+                .Transition("Fold", "Folded", null).Transition("Unfold", "Idle", null)
+                .Transition("Idle", "Bark", a => a.GetBool("Bark")).Transition("Bark", "Idle", a => !a.GetBool("Bark"));
+        }
+
+        // The pet: its fold site, colliders and designator target, and the trigger death triggers
+        // know it by; its brain follows the master and walks (or jumps) to the waypoints it is given.
+        public static PetController Pet(Vector3 pos, Action<AIBrain> setup = null)
+        {
+            PetController pet = Character<PetController>("Pet", pos, "Pet", PetGraph());
+            pet.foldingTrigger = Child(pet.gameObject, "FoldSite").AddComponent<InteractionTrigger>();
+            pet.colliderUnfolded = Child(pet.gameObject, "Unfolded").AddComponent<BoxCollider>();
+            pet.colliderFolded = Child(pet.gameObject, "Folded").AddComponent<BoxCollider>();
+            pet.designatorTarget = Child(pet.gameObject, "Select").AddComponent<DesignatorTarget>();
+            pet.designatorTarget.character = pet;
+            pet.selectVolume = pet.designatorTarget.gameObject;
+            GameObject trigger = Child(pet.gameObject, "PetTrigger");
+            trigger.tag = GameManager.c_pet_trigger_tag;
+            trigger.AddComponent<BoxCollider>().isTrigger = true;
+            trigger.AddComponent<PlayerTrigger>().controller = pet;
+            AIBrain brain = Brain(pet);
+            AIState idle = Add<AIState>(brain);
+            AIActionMovePet walk = Add<AIActionMovePet>(brain);
+            AIStateFollowMaster follow = Add<AIStateFollowMaster>(brain);
+            follow.moveAction = walk;
+            follow.priority = STATE_PRIORITY.LOW;
+            AIStateMovePet move = Add<AIStateMovePet>(brain);
+            move.moveAction = walk;
+            move.priority = STATE_PRIORITY.NORMAL;
+            brain.baseState = idle;
+            brain.defaultState = follow;
+            if (setup != null)
+                setup(brain);
+            foreach (Component k in pet.GetComponentsInChildren<Component>(true))
+                Serialized(k);
+            pet.gameObject.SetActive(true);
+            return pet;
+        }
+
+        // An inactive character: the caller adds what its test needs, then activates it.
+        public static T Character<T>(string name, Vector3 pos, string tag = "NPC", RuntimeAnimatorController graph = null) where T : CommonCharController
+        {
+            GameObject root = new GameObject(name + "Root");
+            GameObject go = new GameObject(tag == "NPC" ? "NPC" : name);
+            go.SetActive(false);
+            go.tag = tag;
+            go.layer = LayerMask.NameToLayer(tag == "Pet" ? "Pet" : "NPC");
+            go.transform.SetParent(root.transform);
+            go.transform.position = pos;
+            T c = go.AddComponent<T>();
+            c.animator = go.AddComponent<Animator>();
+            c.animator.runtimeAnimatorController = graph ?? Graph(name + "Graph");
+            c.rigidBody = go.AddComponent<Rigidbody>();
+            GameObject body = Child(go, "Body");
+            body.layer = LayerMask.NameToLayer("CharNoCol");
+            c.charCapsule = body.AddComponent<CapsuleCollider>();
+            NavCharController nav = c as NavCharController;
+            if (nav != null)
+            {
+                nav.navigationAgent = go.AddComponent<NavMeshAgent>();
+                nav.navigationAgent.stoppingDistance = 0.2f;
+            }
+            foreach (FieldInfo f in typeof(CommonCharController).GetFields())
+                if (f.FieldType == typeof(Transform) && f.GetValue(c) == null)
+                    f.SetValue(c, Child(go, f.Name).transform);
+            c.headTarget.localPosition = new Vector3(0, 1.6f, 0);
+            CharacterSounds sounds = Child(go, "Sounds").AddComponent<CharacterSounds>();
+            foreach (FieldInfo f in typeof(CharacterSounds).GetFields())
+                if (f.FieldType == typeof(AudioSource))
+                    f.SetValue(sounds, sounds.gameObject.AddComponent<AudioSource>());
+            sounds.fxRoot = Child(sounds.gameObject, "FX").transform;
+            c.marker = Child(go, "Marker").AddComponent<AIMarker>();
+            c.marker.owner = go;
+            c.marker.transform.localPosition = new Vector3(0, 1, 0);
+            foreach (Component k in go.GetComponentsInChildren<Component>(true))
+                Serialized(k);
+            return c;
+        }
+
+        // A worker whose brain idles in a plain base state and walks to the waypoints it is given;
+        // more states and actions go in through setup before it wakes.
+        public static AIBrain Worker(Vector3 pos, Action<AIBrain> setup = null, RuntimeAnimatorController graph = null)
+        {
+            WorkerController npc = Character<WorkerController>("Worker", pos, "NPC", graph);
+            AIBrain brain = Brain(npc);
+            AIState idle = Add<AIState>(brain);
+            AIActionMove walk = Add<AIActionMove>(brain);
+            AIStateMove move = Add<AIStateMove>(brain);
+            move.moveAction = walk;
+            move.priority = STATE_PRIORITY.NORMAL;
+            brain.defaultState = brain.baseState = idle;
+            if (setup != null)
+                setup(brain);
+            npc.gameObject.SetActive(true);
+            StandIn.Host.Step(10);
+            return brain;
+        }
+
+        // A brain on the (still inactive) character; its states and actions are added with Add.
+        public static AIBrain Brain(CommonCharController c)
+        {
+            AIBrain brain = c.gameObject.AddComponent<AIBrain>();
+            brain.controller = c;
+            return brain;
+        }
+
+        public static T Add<T>(AIBrain brain) where T : Component
+        {
+            T t = brain.gameObject.AddComponent<T>();
+            FieldInfo f = typeof(T).GetField("brain");
+            if (f != null)
+                f.SetValue(t, brain);
+            Serialized(t);
+            return t;
+        }
+
+        // A marker standing at pos; inactive when its timing must be set before it wakes.
+        public static AIMarker Marker(string name, Vector3 pos, bool active = true)
+        {
+            GameObject go = new GameObject(name);
+            go.SetActive(active);
+            go.transform.position = pos;
+            AIMarker m = go.AddComponent<AIMarker>();
+            Serialized(m);
+            return m;
+        }
+
+        public static GameObject Child(GameObject parent, string name)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            return go;
+        }
+
+        // As the engine's loading does: serialized arrays, lists, strings and plain serializable
+        // classes that the scene leaves unset are empty rather than null.
+        public static void Serialized(object o)
+        {
+            for (Type t = o.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.GetValue(o) != null || (f.Attributes & FieldAttributes.NotSerialized) != 0 || (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null))
+                        continue;
+                    Type ft = f.FieldType;
+                    if (ft.IsArray)
+                        f.SetValue(o, Array.CreateInstance(ft.GetElementType(), 0));
+                    else if (ft == typeof(string))
+                        f.SetValue(o, "");
+                    else if (typeof(IList).IsAssignableFrom(ft) && !ft.IsAbstract && !ft.IsInterface)
+                        f.SetValue(o, Activator.CreateInstance(ft));
+                    else if (ft.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(ft) && (ft.Attributes & TypeAttributes.Serializable) != 0 && ft.GetConstructor(Type.EmptyTypes) != null && !typeof(Delegate).IsAssignableFrom(ft))
+                    {
+                        object v = Activator.CreateInstance(ft);
+                        Serialized(v);
+                        f.SetValue(o, v);
+                    }
+                }
+        }
+    }
+}
