@@ -109,8 +109,8 @@ public static class PlayerRig
 		return b;
 	}
 
-	// The player's animator controller: the parameters its code drives, the transitions between the states
-	// it waits for, their root motion, and the jump clips' sound event.
+	// The player's animator controller: the parameters its code drives, the transitions between the states it
+	// waits for, their root motion, and the clip events it listens for (sounds, jump phases, grabs, match targets).
 	public static RuntimeAnimatorController AnimatorController()
 	{
 		AnimationClip jumpStart = new AnimationClip("JumpIdleStart", 0.2f), jump = new AnimationClip("JumpIdle", 1f);

@@ -163,19 +163,7 @@ namespace Game.Tests
             Assert.InRange(brain.controller.transform.position.x, 8.9f, 9.1f);
         }
 
-        // A sensor at head height looking down +z, 90 degrees wide, that checks the line of sight.
-        static AISensor Eyes(AIBrain brain)
-        {
-            GameObject go = NpcRig.Child(brain.controller.gameObject, "Eyes");
-            go.transform.localPosition = new Vector3(0, 1.5f, 0);
-            AISensor sensor = go.AddComponent<AISensor>();
-            sensor.brain = brain;
-            sensor.type = SENSOR_TYPES.VISUAL;
-            sensor.horizontalSpread = 90;
-            sensor.range = 10;
-            sensor.los = true;
-            return sensor;
-        }
+        static AISensor Eyes(AIBrain brain) { return NpcRig.Eyes(brain, 90); }
 
         static AIMarker Seen(AISensor sensor, string name, float degrees, float distance)
         {

@@ -181,6 +181,20 @@ namespace Game.Tests
             return brain;
         }
 
+        // A sensor at head height looking down +z that checks the line of sight to 10 units.
+        public static AISensor Eyes(AIBrain brain, float spread)
+        {
+            GameObject go = Child(brain.controller.gameObject, "Eyes");
+            go.transform.localPosition = new Vector3(0, 1.5f, 0);
+            AISensor sensor = go.AddComponent<AISensor>();
+            sensor.brain = brain;
+            sensor.type = SENSOR_TYPES.VISUAL;
+            sensor.horizontalSpread = spread;
+            sensor.range = 10;
+            sensor.los = true;
+            return sensor;
+        }
+
         // A brain on the (still inactive) character; its states and actions are added with Add.
         public static AIBrain Brain(CommonCharController c)
         {

@@ -1,5 +1,6 @@
-// Stand-in for the engine's animation assets and value types: clips, controllers (with their
-// override), state machine behaviours, state info, parameters and match-target masks.
+// Stand-in for the engine's animation assets and value types: clips (with their events), controllers
+// (with their override; the host gives them parameters, transitions and root motion), state machine
+// behaviours, state info, parameters and match-target masks.
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,8 @@
-// Stand-in for the engine's Animator: keeps parameters, layers and weights and the state that Play and
-// CrossFade set; state time advances once a frame at its speed; its StateMachineBehaviours hear state
-// changes; MatchTarget moves the root through deltaPosition/deltaRotation; OnAnimatorMove is sent.
+// Stand-in for the engine's Animator: keeps parameters (its controller's declared ones first), layers and
+// weights and the state that Play, CrossFade and the controller's transitions set; state time advances once
+// a frame at its speed; clip events are sent as their time passes; its StateMachineBehaviours hear state
+// changes; the states' root motion and MatchTarget move the root through deltaPosition/deltaRotation;
+// OnAnimatorMove is sent.
 using System;
 using System.Collections.Generic;
 using System.Text;
