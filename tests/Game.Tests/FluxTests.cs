@@ -8,13 +8,8 @@ using static Game.Tests.FluxGraphBuilder;
 
 namespace Game.Tests
 {
-    public class FluxTests : IDisposable
+    public class FluxTests
     {
-        // The port map is a process-wide game static: GameDirector fills it once at boot, and a type
-        // already in it makes that throw.
-        public FluxTests() { Node.portMap.Clear(); }
-        public void Dispose() { Node.portMap.Clear(); }
-
         [Fact]
         public void GraphStartFiresOnFirstFrame()
         {

@@ -157,8 +157,7 @@ namespace Game.Tests
             Assert.Equal((chosen.width, chosen.height), (settings.ResolutionValue.width, settings.ResolutionValue.height));
             Assert.True(MainMenuController.Instance.menuPanel.IsOpen);
 
-            Host.Reset();
-            Host.PersistentDataPath = dir;
+            TestWorld.Reset(dir);
             Play.ToMenu();
             settings = GameDataManager.Instance.PlayerSettings;
             Assert.Equal((0.25f, 0.75f, 0.4f), (settings.GammaValue, settings.SoundVolume, settings.VibrationValue));

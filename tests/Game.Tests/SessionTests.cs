@@ -38,11 +38,9 @@ namespace Game.Tests
         public static string Active { get { return EngineScenes.GetActiveScene().name; } }
         public static BlackController Player { get { return GameManager.Instance.PlayerController; } }
 
-        // Boots (release build) until the main menu shows; the director's scan of the graph node types runs
-        // once a process, so the table it fills starts empty as in a fresh one.
+        // Boots (release build) until the main menu shows.
         public static void ToMenu()
         {
-            Node.portMap.Clear();
             Program.Boot();
             Until(() => MainMenuController.Instance && MainMenuController.Instance.menuPanel.IsOpen);
         }

@@ -29,9 +29,11 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            foreach (GameObject go in s_objects.ToArray())
-                if (!go.destroyed && go.transform.parent == null)
-                    go.DestroyNow();
+            // objects that OnDestroy handlers create while the world empties go too
+            for (int pass = 0; pass < 10 && s_objects.Exists(go => !go.destroyed); pass++)
+                foreach (GameObject go in s_objects.ToArray())
+                    if (!go.destroyed && go.transform.parent == null)
+                        go.DestroyNow();
             s_objects.Clear();
             s_components.Clear();
             s_assets.Clear();
