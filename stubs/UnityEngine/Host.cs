@@ -22,6 +22,7 @@ namespace StandIn
             PlayerPrefs.Forget();
             Application.quitRequested = false;
             SteamRunning = false;
+            SteamLanguage = null;
             Debug.debugBuild = true;
             foreach (Action a in resetHooks)
                 a();
@@ -83,6 +84,10 @@ namespace StandIn
 
         // Whether a Steam client runs beside the game (read by the Steamworks stand-in); not by default.
         public static bool SteamRunning { get; set; }
+
+        // The game language chosen in the Steam client, in Steam's names ("english", "koreana"...); null: the
+        // system language.
+        public static string SteamLanguage { get; set; }
 
         public static bool QuitRequested { get { return Application.quitRequested; } }
 

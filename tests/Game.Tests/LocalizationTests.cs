@@ -43,21 +43,22 @@ namespace Game.Tests
         }
 
         [Theory]
-        [InlineData(SystemLanguage.French, false, LocalizationManager.Language.french)]
-        [InlineData(SystemLanguage.ChineseSimplified, false, LocalizationManager.Language.chinese)]
-        [InlineData(SystemLanguage.Spanish, false, LocalizationManager.Language.spanish)]
-        [InlineData(SystemLanguage.Dutch, false, LocalizationManager.Language.english)]
-        [InlineData(SystemLanguage.Korean, true, LocalizationManager.Language.korean)]
-        [InlineData(SystemLanguage.ChineseTraditional, true, LocalizationManager.Language.chinese)]
-        public void LanguageComesFromTheSteamClientOrTheSystem(SystemLanguage system, bool steam, LocalizationManager.Language expected)
+        [InlineData(SystemLanguage.French, null, LocalizationManager.Language.french)]
+        [InlineData(SystemLanguage.ChineseSimplified, null, LocalizationManager.Language.chinese)]
+        [InlineData(SystemLanguage.Dutch, null, LocalizationManager.Language.english)]
+        [InlineData(SystemLanguage.English, "koreana", LocalizationManager.Language.korean)]
+        [InlineData(SystemLanguage.English, "brazilian", LocalizationManager.Language.portuguese)]
+        [InlineData(SystemLanguage.German, "tchinese", LocalizationManager.Language.chinese)]
+        public void LanguageComesFromTheSteamClientOrTheSystem(SystemLanguage system, string steamLanguage, LocalizationManager.Language expected)
         {
             TestWorld.Reset();
             Forget();
             Host.SystemLanguage = system;
-            Host.SteamRunning = steam;
+            Host.SteamRunning = steamLanguage != null;
+            Host.SteamLanguage = steamLanguage;
             new GameObject("Steam").AddComponent<SteamManager>();
 
-            Assert.Equal(steam, SteamManager.Initialized);
+            Assert.Equal(steamLanguage != null, SteamManager.Initialized);
             Assert.Equal(expected, LocalizationManager.SystemLanguage);
         }
 

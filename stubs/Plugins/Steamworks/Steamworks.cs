@@ -131,6 +131,8 @@ namespace Steamworks
         {
             if (!SteamAPI.Running)
                 return string.Empty;
+            if (StandIn.Host.SteamLanguage != null)
+                return StandIn.Host.SteamLanguage;
             switch (Application.systemLanguage)
             {
                 case SystemLanguage.Chinese:
