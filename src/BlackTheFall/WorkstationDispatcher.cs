@@ -44,7 +44,9 @@ namespace BlackTheFall {
         private AIMarker _DispatchToWorkstation(AIBrain brain) {
             AIMarker marker = this._GetClosestMarker(brain);
             // The marker may be null when no station is free; it is stored and retried next frame.
-            brain.AddMarker(marker, null);
+            if (marker != null) {
+                brain.AddMarker(marker, null);
+            }
             return marker;
         }
         

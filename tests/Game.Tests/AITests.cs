@@ -9,6 +9,8 @@ using Xunit.Abstractions;
 
 namespace Game.Tests
 {
+    // NPC brains (example: NpcRig): states and actions, signals, markers, variables and sensors, the
+    // states the scenes use, spawners and the workstation dispatcher.
     public class AITests
     {
         readonly ITestOutputHelper _out;
@@ -23,18 +25,13 @@ namespace Game.Tests
             NpcRig.Floor();
         }
 
-        static AIBrain Worker(Vector3 pos, Action<AIBrain> setup = null, RuntimeAnimatorController graph = null)
-        {
-            return NpcRig.Worker(pos, setup, graph);
-        }
-
         static T Get<T>(AIBrain brain) where T : Component { return brain.GetComponent<T>(); }
 
         [Fact]
         public void BrainWalksTheNpcToAWaypointThenFallsBackToItsBaseState()
         {
             World();
-            AIBrain brain = Worker(Vector3.zero);
+            AIBrain brain = NpcRig.Worker(Vector3.zero);
             AIMarker wp = NpcRig.Marker("Waypoint", new Vector3(5, 0, 0));
             var reached = new List<AIBrain>();
             wp.OnMarkerReached += b => reached.Add(b);
@@ -59,7 +56,7 @@ namespace Game.Tests
             var order = new List<string>();
             a.OnMarkerReached += x => order.Add("A");
             b.OnMarkerReached += x => order.Add("B");
-            AIBrain brain = Worker(Vector3.zero, br =>
+            AIBrain brain = NpcRig.Worker(Vector3.zero, br =>
             {
                 AIStatePatrol patrol = NpcRig.Add<AIStatePatrol>(br);
                 patrol.moveAction = Get<AIActionMove>(br);
@@ -79,7 +76,7 @@ namespace Game.Tests
         {
             World();
             AIState background = null, other = null;
-            AIBrain brain = Worker(Vector3.zero, br =>
+            AIBrain brain = NpcRig.Worker(Vector3.zero, br =>
             {
                 background = NpcRig.Add<AIState>(br);
                 background.background = true;
@@ -107,7 +104,7 @@ namespace Game.Tests
         public void AMarkerDroppedWithoutASensorLeavesEverySlotAndTheTable()
         {
             World();
-            AIBrain brain = Worker(Vector3.zero);
+            AIBrain brain = NpcRig.Worker(Vector3.zero);
             AIMarker m = NpcRig.Marker("Target", new Vector3(2, 0, 0));
             brain.SetMarker(m, "Target");
             brain.SetMarker(m, "Watch");
@@ -124,7 +121,7 @@ namespace Game.Tests
         public void ATimedMarkerDiesAfterItsDurationUnlessASlotHoldsItAndARepeatingOneComesBack()
         {
             World();
-            AIBrain brain = Worker(Vector3.zero);
+            AIBrain brain = NpcRig.Worker(Vector3.zero);
             AIMarker loose = NpcRig.Marker("Loose", Vector3.one, false), held = NpcRig.Marker("Held", Vector3.one, false), beacon = NpcRig.Marker("Beacon", Vector3.one, false);
             beacon.deactivate = beacon.repeat = true;
             foreach (AIMarker m in new[] { loose, held, beacon })
@@ -151,7 +148,7 @@ namespace Game.Tests
         public void ADistanceVariableStopsTheWalkShortOnlyWhenItIsAFloat()
         {
             World();
-            AIBrain brain = Worker(Vector3.zero);
+            AIBrain brain = NpcRig.Worker(Vector3.zero);
             brain.SetVariable("Distance", 3);
             brain.AddMarker(NpcRig.Marker("Int", new Vector3(6, 0, 0)));
             Host.Step(150);
@@ -177,7 +174,7 @@ namespace Game.Tests
         {
             World();
             AISensor sensor = null;
-            AIBrain brain = Worker(Vector3.zero, br => sensor = Eyes(br));
+            AIBrain brain = NpcRig.Worker(Vector3.zero, br => sensor = Eyes(br));
             GameObject wall = new GameObject("Wall");
             wall.layer = LayerMask.NameToLayer("Occluders");
             wall.transform.position = new Vector3(-3, 1.5f, 3);
@@ -197,7 +194,7 @@ namespace Game.Tests
             Assert.Contains(hidden, brain.GetMarkers(sensor));
             Assert.Empty(Host.Exceptions);
         }
-    
+
         [Fact]
         public void AReactionStateIsSurprisedByASeenMarkerLooksAtItThenShrugsAndReturns()
         {
@@ -205,7 +202,7 @@ namespace Game.Tests
             AISensor sensor = null;
             AIStateMarkerReaction react = null;
             var graph = NpcRig.Graph("Reacting", (int)CommonCharController.ANIM_EVENTS.SURPRISE, (int)CommonCharController.ANIM_EVENTS.SHRUG);
-            AIBrain brain = Worker(Vector3.zero, br =>
+            AIBrain brain = NpcRig.Worker(Vector3.zero, br =>
             {
                 sensor = Eyes(br);
                 react = NpcRig.Add<AIStateMarkerReaction>(br);
@@ -227,13 +224,14 @@ namespace Game.Tests
             Assert.Same(brain.baseState, brain.State);
             Assert.Empty(Host.Exceptions);
         }
-    
+
         // A site NPCs use: an interaction trigger and the marker that leads to it.
         static AIMarker Site(string name, Vector3 pos)
         {
             GameObject site = new GameObject(name);
             site.transform.position = pos;
-            NpcRig.Serialized(site.AddComponent<InteractionTrigger>());
+            site.AddComponent<InteractionTrigger>();
+            Scenes.Deserialized(site);
             AIMarker m = NpcRig.Marker(name + "Marker", pos);
             m.owner = site;
             return m;
@@ -245,7 +243,7 @@ namespace Game.Tests
             World();
             AIStateInteract interact = null;
             AIAction use = null;
-            AIBrain brain = Worker(Vector3.zero, br =>
+            AIBrain brain = NpcRig.Worker(Vector3.zero, br =>
             {
                 use = NpcRig.Add<AIAction>(br);
                 interact = NpcRig.Add<AIStateInteract>(br);
@@ -273,7 +271,7 @@ namespace Game.Tests
         public void TheDispatcherSendsEachWorkerToTheNearestFreeWorkstation()
         {
             World();
-            AIBrain a = Worker(Vector3.zero), b = Worker(new Vector3(10, 0, 0));
+            AIBrain a = NpcRig.Worker(Vector3.zero), b = NpcRig.Worker(new Vector3(10, 0, 0));
             AIMarker near = Site("Near", new Vector3(2, 0, 0)), far = Site("Far", new Vector3(8, 0, 0));
             WorkstationDispatcher hub = new GameObject("Hub").AddComponent<WorkstationDispatcher>();
             hub.workstationMarkers = new[] { near, far };
@@ -285,10 +283,17 @@ namespace Game.Tests
             Assert.Same(near, a.GetMarker("Waypoint"));
             Assert.Same(far, b.GetMarker("Waypoint"));
 
-            // A station switched off sends its worker on to the next free one.
+            // A station switched off sends its worker on to the next free one; with none free the
+            // worker waits for one.
             near.owner.GetComponent<InteractionTrigger>().activeInteraction = false;
             Host.Step(1);
             Assert.Same(far, a.GetMarker("Waypoint"));
+            far.owner.GetComponent<InteractionTrigger>().activeInteraction = false;
+            Host.Step(3);
+            near.owner.GetComponent<InteractionTrigger>().activeInteraction = true;
+            Host.Step(1);
+            Assert.Same(near, a.GetMarker("Waypoint"));
+            Assert.Same(near, b.GetMarker("Waypoint"));
             Assert.Empty(Host.Exceptions);
         }
 
@@ -296,9 +301,11 @@ namespace Game.Tests
         public void AWorkerSpotterWandersUntilItSeesAWorkerThenClosesInOnIt()
         {
             World();
+            // A fixed draw, whose wander point is far enough for the guard to be walking when the worker shows.
+            UnityEngine.Random.InitState(1);
             AISensor sensor = null;
             AIState_DetectWorker detect = null;
-            AIBrain guard = Worker(Vector3.zero, br =>
+            AIBrain guard = NpcRig.Worker(Vector3.zero, br =>
             {
                 sensor = Eyes(br);
                 sensor.horizontalSpread = 360;
@@ -312,7 +319,7 @@ namespace Game.Tests
             Assert.True(detect.moveAction.IsRunning);
             Assert.InRange(Vector3.Distance(wander.transform.position, Vector3.zero), 0f, 10.01f);
 
-            AIBrain worker = Worker(guard.controller.transform.position + new Vector3(0, 0, 9));
+            AIBrain worker = NpcRig.Worker(guard.controller.transform.position + new Vector3(0, 0, 9));
             var reached = new List<AIBrain>();
             worker.controller.marker.OnMarkerReached += r => reached.Add(r);
             Host.Send(sensor.gameObject, "OnTriggerEnter", worker.controller.marker.SphereCollider);
@@ -321,21 +328,6 @@ namespace Game.Tests
             Assert.Equal(new[] { guard }, reached);
             Assert.True(wander == null);
             Assert.Empty(Host.Exceptions);
-        }
-    
-        // The spline NPC a scene's spawners instantiate; its per-type setup is the worker's.
-        class SplineNpc : BaseSplineNPCController
-        {
-            protected override void SetupPerCharTypeConsts()
-            {
-                _nonSyncedLayers = new int[] { 0 };
-                c_runAnimatorSpeedIncrease = 0;
-                c_horizSpeedSmoothBasedOnAnimatorSpeed = 25;
-            }
-
-            public override void Spawn()
-            {
-            }
         }
 
         [Fact]
@@ -347,8 +339,9 @@ namespace Game.Tests
             NpcRig.Child(spline.gameObject, "Start").AddComponent<SplineNode>();
             NpcRig.Child(spline.gameObject, "End").AddComponent<SplineNode>().transform.position = new Vector3(20, 0, 0);
             spline.UpdateSpline();
-            SplineNpc template = NpcRig.Character<SplineNpc>("Guard", new Vector3(0, 0, -30));
+            NpcRig.SplineNpc template = NpcRig.Character<NpcRig.SplineNpc>("Guard", new Vector3(0, 0, -30));
             template.gameObject.AddComponent<NPCBrain>();
+            Scenes.Deserialized(template.gameObject);
             template.gameObject.SetActive(true);
             NPCSpawn spawner = new GameObject("Gate").AddComponent<NPCSpawn>();
             spawner.gameObject.AddComponent<MeshRenderer>();
@@ -358,18 +351,55 @@ namespace Game.Tests
             spawner.selectID = 3;
             Host.Step(2);
 
-            Dump();
             GameObject npcObj = spawner.Spawn("Patrol");
             Host.Step(2);
 
             Dump();
-            SplineNpc npc = npcObj.transform.Find("NPC").GetComponent<SplineNpc>();
+            NpcRig.SplineNpc npc = npcObj.transform.Find("NPC").GetComponent<NpcRig.SplineNpc>();
             Assert.Equal("GuardRoot(Clone)Gate", npcObj.name);
             Assert.Equal(new CommonCharController[] { npc }, NPCManager.Instance.NPCList);
             Assert.Equal(3, npc.SelectID);
             Assert.Equal(5f, npc.GetCharPos().x, 2);
             Assert.Equal(0f, npc.GetCharPos().z, 2);
             Assert.Equal("Patrol", npc.GetComponent<NPCBrain>().State);
+            Assert.Empty(Host.Exceptions);
+        }
+
+        [Fact]
+        public void ABetrayingNpcWalksUpToThePlayerAndReportsWhetherItSeesHim()
+        {
+            BlackController player = PlayerTests.Stage();
+            // The marker the player's prefab carries.
+            player.marker = NpcRig.Child(player.gameObject, "Marker").AddComponent<AIMarker>();
+            player.marker.transform.localPosition = Vector3.up;
+            AIStateBetrayPlayer betray = null;
+            AIBrain npc = NpcRig.Worker(new Vector3(9, 0, 0), br =>
+            {
+                betray = NpcRig.Add<AIStateBetrayPlayer>(br);
+                betray.moveAction = Get<AIActionMove>(br);
+                betray.stopDistance = 1.5f;
+            });
+            var log = new List<string>();
+            betray.OnSignalEvent += x => log.Add(x);
+
+            // The scene's graph turns the NPC against the player.
+            npc.State = betray;
+            Host.Step(200);
+
+            Dump();
+            Assert.Equal(new[] { "Arrived", "PlayerVisible" }, log);
+            Assert.InRange(npc.controller.transform.position.x - player.transform.position.x, 1.2f, 1.6f);
+            Assert.Same(npc.baseState, npc.State);
+            float distance = -1;
+            Assert.True(npc.GetVariable("Distance", ref distance));
+            Assert.Equal(0f, distance);
+
+            // Behind a wall the same walk ends unseen.
+            PlayerTests.Box("Wall", npc.controller.transform.position + new Vector3(-0.5f, 1, 0), new Vector3(0.1f, 3, 3)).layer = LayerMask.NameToLayer("Occluders");
+            log.Clear();
+            npc.State = betray;
+            Host.Step(30);
+            Assert.Equal(new[] { "Arrived", "PlayerNotVisible" }, log);
             Assert.Empty(Host.Exceptions);
         }
     }

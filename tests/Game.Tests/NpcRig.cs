@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Reflection;
 using BlackTheFall;
 using UnityEngine;
@@ -9,7 +8,8 @@ namespace Game.Tests
 {
     // Builds the few objects the AI, pet and designator tests need, as the scenes and prefabs would:
     // characters carry what their controllers look up (animator with its controller graph, agent,
-    // body, bones, sounds, marker), brains carry their states and actions.
+    // body, bones, sounds, marker), brains carry their states and actions; fields the scene leaves
+    // unset read as the engine's loading leaves them (Scenes.Deserialized).
     public static class NpcRig
     {
         // The game manager the characters register with; its own update needs a player, so it rests.
@@ -32,8 +32,9 @@ namespace Game.Tests
         }
 
         // What a character's animator graph declares and does on its own: the parameters its code
-        // drives, Reset leading to Idle, walking (a footstep each half second), and a custom event's state played while the Event parameters
-        // ask for it, its clip reporting the end as the game's clips do.
+        // drives, Reset leading to Idle, walking (a footstep each half second), and a custom event's
+        // state played while the Event parameters ask for it, its clip reporting the end as the
+        // game's clips do.
         public static RuntimeAnimatorController Graph(string name, params int[] events)
         {
             return Graph(name, new AnimationClip[0], events);
@@ -65,7 +66,7 @@ namespace Game.Tests
         }
 
         // The pet's graph besides: jumps (take-off and landing events, landing once the arc is
-        // done), ledges (grab event, hang, climb up or drop), the fold states and barking.
+        // done), ledges (grab event, hang, climb up or drop with its sound), the fold states and barking.
         public static RuntimeAnimatorController PetGraph()
         {
             AnimationClip takeOff = new AnimationClip("JumpStart", 0.2f), land = new AnimationClip("JumpEnd", 0.2f);
@@ -74,8 +75,10 @@ namespace Game.Tests
             land.AddEvent(new AnimationEvent { functionName = "OnJumpTouchGround", time = 0.05f });
             grab.AddEvent(new AnimationEvent { functionName = "OnLedgeGrab", time = 0.2f });
             climb.AddEvent(new AnimationEvent { functionName = "OnLedgeGrab", time = 0.2f });
-            RuntimeAnimatorController c = Graph("PetGraph", new[] { takeOff, land, grab, climb, new AnimationClip("Ledge_HangingGoUp", 0.3f),
-                new AnimationClip("Ledge_HangingGoDown", 0.3f), new AnimationClip("Fold", 0.3f), new AnimationClip("Unfold", 0.3f) });
+            AnimationClip drop = new AnimationClip("Ledge_HangingGoDown", 0.3f);
+            drop.AddEvent(new AnimationEvent { functionName = "OnLedgeClimbDownSound", time = 0.1f });
+            RuntimeAnimatorController c = Graph("PetGraph", new[] { takeOff, land, grab, climb, drop, new AnimationClip("Ledge_HangingGoUp", 0.3f),
+                new AnimationClip("Fold", 0.3f), new AnimationClip("Unfold", 0.3f) });
             foreach (string from in new[] { "Idle", "Walk" })
                 c.Transition(from, "JumpStart", a => a.GetBool("Jump")).Transition(from, "Ledge_GoDownToGrab", a => a.GetInteger("LedgeClimb") == 5)
                     .Transition(from, "Ledge_JumpToGrab", a => a.GetInteger("LedgeClimb") == 1);
@@ -96,8 +99,7 @@ namespace Game.Tests
             pet.foldingTrigger = Child(pet.gameObject, "FoldSite").AddComponent<InteractionTrigger>();
             pet.colliderUnfolded = Child(pet.gameObject, "Unfolded").AddComponent<BoxCollider>();
             pet.colliderFolded = Child(pet.gameObject, "Folded").AddComponent<BoxCollider>();
-            pet.designatorTarget = Child(pet.gameObject, "Select").AddComponent<DesignatorTarget>();
-            pet.designatorTarget.character = pet;
+            pet.designatorTarget = SelectVolume(pet);
             pet.selectVolume = pet.designatorTarget.gameObject;
             GameObject trigger = Child(pet.gameObject, "PetTrigger");
             trigger.tag = GameManager.c_pet_trigger_tag;
@@ -116,8 +118,7 @@ namespace Game.Tests
             brain.defaultState = follow;
             if (setup != null)
                 setup(brain);
-            foreach (Component k in pet.GetComponentsInChildren<Component>(true))
-                Serialized(k);
+            Scenes.Deserialized(pet.gameObject);
             pet.gameObject.SetActive(true);
             return pet;
         }
@@ -157,8 +158,6 @@ namespace Game.Tests
             c.marker = Child(go, "Marker").AddComponent<AIMarker>();
             c.marker.owner = go;
             c.marker.transform.localPosition = new Vector3(0, 1, 0);
-            foreach (Component k in go.GetComponentsInChildren<Component>(true))
-                Serialized(k);
             return c;
         }
 
@@ -176,6 +175,7 @@ namespace Game.Tests
             brain.defaultState = brain.baseState = idle;
             if (setup != null)
                 setup(brain);
+            Scenes.Deserialized(npc.gameObject);
             npc.gameObject.SetActive(true);
             StandIn.Host.Step(10);
             return brain;
@@ -209,7 +209,6 @@ namespace Game.Tests
             FieldInfo f = typeof(T).GetField("brain");
             if (f != null)
                 f.SetValue(t, brain);
-            Serialized(t);
             return t;
         }
 
@@ -220,8 +219,36 @@ namespace Game.Tests
             go.SetActive(active);
             go.transform.position = pos;
             AIMarker m = go.AddComponent<AIMarker>();
-            Serialized(m);
+            Scenes.Deserialized(go);
             return m;
+        }
+
+        // The spline NPC a scene's spawners instantiate; its per-type setup is the worker's.
+        public class SplineNpc : BaseSplineNPCController
+        {
+            protected override void SetupPerCharTypeConsts()
+            {
+                _nonSyncedLayers = new int[] { 0 };
+                c_runAnimatorSpeedIncrease = 0;
+                c_horizSpeedSmoothBasedOnAnimatorSpeed = 25;
+            }
+
+            public override void Spawn()
+            {
+            }
+        }
+
+        // A character's select volume: the designator target the beams find it by.
+        public static DesignatorTarget SelectVolume(CommonCharController c)
+        {
+            GameObject go = Child(c.gameObject, "Select");
+            go.tag = "DesignatorTarget";
+            go.transform.localPosition = new Vector3(0, 1, 0);
+            go.AddComponent<BoxCollider>();
+            DesignatorTarget target = go.AddComponent<DesignatorTarget>();
+            target.character = c;
+            Scenes.Deserialized(go);
+            return target;
         }
 
         public static GameObject Child(GameObject parent, string name)
@@ -229,31 +256,6 @@ namespace Game.Tests
             GameObject go = new GameObject(name);
             go.transform.SetParent(parent.transform, false);
             return go;
-        }
-
-        // As the engine's loading does: serialized arrays, lists, strings and plain serializable
-        // classes that the scene leaves unset are empty rather than null.
-        public static void Serialized(object o)
-        {
-            for (Type t = o.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (f.GetValue(o) != null || (f.Attributes & FieldAttributes.NotSerialized) != 0 || (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null))
-                        continue;
-                    Type ft = f.FieldType;
-                    if (ft.IsArray)
-                        f.SetValue(o, Array.CreateInstance(ft.GetElementType(), 0));
-                    else if (ft == typeof(string))
-                        f.SetValue(o, "");
-                    else if (typeof(IList).IsAssignableFrom(ft) && !ft.IsAbstract && !ft.IsInterface)
-                        f.SetValue(o, Activator.CreateInstance(ft));
-                    else if (ft.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(ft) && (ft.Attributes & TypeAttributes.Serializable) != 0 && ft.GetConstructor(Type.EmptyTypes) != null && !typeof(Delegate).IsAssignableFrom(ft))
-                    {
-                        object v = Activator.CreateInstance(ft);
-                        Serialized(v);
-                        f.SetValue(o, v);
-                    }
-                }
         }
     }
 }
