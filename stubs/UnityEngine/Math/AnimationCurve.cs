@@ -1,3 +1,4 @@
+// Stand-in for the engine's AnimationCurve, Keyframe and WrapMode (UnityEngine): real curve evaluation.
 using System;
 using System.Collections.Generic;
 

@@ -1,3 +1,4 @@
+// Stand-in for the engine's Bounds math type (UnityEngine.Bounds): real math.
 using System;
 using System.Globalization;
 

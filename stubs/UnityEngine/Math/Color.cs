@@ -1,3 +1,4 @@
+// Stand-in for the engine's Color math type (UnityEngine.Color): real math.
 using System;
 using System.Globalization;
 

@@ -1,3 +1,4 @@
+// Stand-in for the engine's Color32 math type (UnityEngine.Color32): real math.
 using System;
 using System.Globalization;
 

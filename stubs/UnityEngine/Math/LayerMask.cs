@@ -1,3 +1,4 @@
+// Stand-in for the engine's LayerMask (UnityEngine.LayerMask) and its table of layer names.
 using System;
 
 namespace UnityEngine

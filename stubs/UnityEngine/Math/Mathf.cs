@@ -1,3 +1,4 @@
+// Stand-in for the engine's Mathf (UnityEngine.Mathf): real math helpers.
 using System;
 
 namespace UnityEngine

@@ -1,3 +1,4 @@
+// Stand-in for the engine's Matrix4x4 math type (UnityEngine.Matrix4x4): real math.
 using System;
 using System.Globalization;
 

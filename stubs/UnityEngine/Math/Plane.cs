@@ -1,3 +1,4 @@
+// Stand-in for the engine's Plane math type (UnityEngine.Plane): real math.
 using System;
 using System.Globalization;
 

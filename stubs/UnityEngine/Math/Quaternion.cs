@@ -1,3 +1,4 @@
+// Stand-in for the engine's Quaternion math type (UnityEngine.Quaternion): real math.
 using System;
 using System.Globalization;
 

@@ -1,3 +1,4 @@
+// Stand-in for the engine's Random (UnityEngine.Random): its own seeded generator.
 using System;
 
 namespace UnityEngine

@@ -1,3 +1,4 @@
+// Stand-in for the engine's Ray math type (UnityEngine.Ray): real math.
 using System;
 using System.Globalization;
 

@@ -1,3 +1,4 @@
+// Stand-in for the engine's Rect math type (UnityEngine.Rect): real math.
 using System;
 using System.Globalization;
 

@@ -1,3 +1,4 @@
+// Stand-in for the engine's Vector2 math type (UnityEngine.Vector2): real math.
 using System;
 using System.Globalization;
 

@@ -1,3 +1,4 @@
+// Stand-in for the engine's Vector3 math type (UnityEngine.Vector3): real math.
 using System;
 using System.Globalization;
 

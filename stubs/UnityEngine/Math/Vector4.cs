@@ -1,3 +1,4 @@
+// Stand-in for the engine's Vector4 math type (UnityEngine.Vector4): real math.
 using System;
 using System.Globalization;
 
