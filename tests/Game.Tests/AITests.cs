@@ -5,7 +5,6 @@ using BlackTheFall;
 using StandIn;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Game.Tests
 {
@@ -13,24 +12,12 @@ namespace Game.Tests
     // states the scenes use, spawners and the workstation dispatcher.
     public class AITests
     {
-        readonly ITestOutputHelper _out;
-        public AITests(ITestOutputHelper o) { _out = o; }
-
-        void Dump() { foreach (Exception e in Host.Exceptions) _out.WriteLine(e.ToString()); }
-
-        static void World()
-        {
-            TestWorld.Reset();
-            NpcRig.Manager();
-            NpcRig.Floor();
-        }
-
         static T Get<T>(AIBrain brain) where T : Component { return brain.GetComponent<T>(); }
 
         [Fact]
         public void BrainWalksTheNpcToAWaypointThenFallsBackToItsBaseState()
         {
-            World();
+            NpcRig.World();
             AIBrain brain = NpcRig.Worker(Vector3.zero);
             AIMarker wp = NpcRig.Marker("Waypoint", new Vector3(5, 0, 0));
             var reached = new List<AIBrain>();
@@ -51,7 +38,7 @@ namespace Game.Tests
         [Fact]
         public void PatrolWalksItsWaypointsRoundInALoop()
         {
-            World();
+            NpcRig.World();
             AIMarker a = NpcRig.Marker("A", new Vector3(3, 0, 0)), b = NpcRig.Marker("B", new Vector3(3, 0, 3));
             var order = new List<string>();
             a.OnMarkerReached += x => order.Add("A");
@@ -65,8 +52,6 @@ namespace Game.Tests
                 br.defaultState = br.baseState = patrol;
             });
             Host.Step(220);
-
-            Dump();
             Assert.Equal(new[] { "A", "B", "A" }, order.Take(3));
             Assert.Empty(Host.Exceptions);
         }
@@ -74,7 +59,7 @@ namespace Game.Tests
         [Fact]
         public void SignalsArriveAFrameLateCurrentStateFirstAndAStateChangeLocksTheBrain()
         {
-            World();
+            NpcRig.World();
             AIState background = null, other = null;
             AIBrain brain = NpcRig.Worker(Vector3.zero, br =>
             {
@@ -103,7 +88,7 @@ namespace Game.Tests
         [Fact]
         public void AMarkerDroppedWithoutASensorLeavesEverySlotAndTheTable()
         {
-            World();
+            NpcRig.World();
             AIBrain brain = NpcRig.Worker(Vector3.zero);
             AIMarker m = NpcRig.Marker("Target", new Vector3(2, 0, 0));
             brain.SetMarker(m, "Target");
@@ -120,7 +105,7 @@ namespace Game.Tests
         [Fact]
         public void ATimedMarkerDiesAfterItsDurationUnlessASlotHoldsItAndARepeatingOneComesBack()
         {
-            World();
+            NpcRig.World();
             AIBrain brain = NpcRig.Worker(Vector3.zero);
             AIMarker loose = NpcRig.Marker("Loose", Vector3.one, false), held = NpcRig.Marker("Held", Vector3.one, false), beacon = NpcRig.Marker("Beacon", Vector3.one, false);
             beacon.deactivate = beacon.repeat = true;
@@ -147,7 +132,7 @@ namespace Game.Tests
         [Fact]
         public void ADistanceVariableStopsTheWalkShortOnlyWhenItIsAFloat()
         {
-            World();
+            NpcRig.World();
             AIBrain brain = NpcRig.Worker(Vector3.zero);
             brain.SetVariable("Distance", 3);
             brain.AddMarker(NpcRig.Marker("Int", new Vector3(6, 0, 0)));
@@ -172,7 +157,7 @@ namespace Game.Tests
         [Fact]
         public void ASensorReportsMarkersInsideItsConeAndInSightOnly()
         {
-            World();
+            NpcRig.World();
             AISensor sensor = null;
             AIBrain brain = NpcRig.Worker(Vector3.zero, br => sensor = Eyes(br));
             GameObject wall = new GameObject("Wall");
@@ -198,7 +183,7 @@ namespace Game.Tests
         [Fact]
         public void AReactionStateIsSurprisedByASeenMarkerLooksAtItThenShrugsAndReturns()
         {
-            World();
+            NpcRig.World();
             AISensor sensor = null;
             AIStateMarkerReaction react = null;
             var graph = NpcRig.Graph("Reacting", (int)CommonCharController.ANIM_EVENTS.SURPRISE, (int)CommonCharController.ANIM_EVENTS.SHRUG);
@@ -218,8 +203,6 @@ namespace Game.Tests
             Host.Step(3);
             Assert.Same(react, brain.State);
             Host.Step(200);
-
-            Dump();
             Assert.Equal(new[] { "Surprised", "Look", "Shrug" }, log);
             Assert.Same(brain.baseState, brain.State);
             Assert.Empty(Host.Exceptions);
@@ -240,7 +223,7 @@ namespace Game.Tests
         [Fact]
         public void ArrivingAtAnInteractionSiteHandsItsMarkerToTheInteractState()
         {
-            World();
+            NpcRig.World();
             AIStateInteract interact = null;
             AIAction use = null;
             AIBrain brain = NpcRig.Worker(Vector3.zero, br =>
@@ -270,7 +253,7 @@ namespace Game.Tests
         [Fact]
         public void TheDispatcherSendsEachWorkerToTheNearestFreeWorkstation()
         {
-            World();
+            NpcRig.World();
             AIBrain a = NpcRig.Worker(Vector3.zero), b = NpcRig.Worker(new Vector3(10, 0, 0));
             AIMarker near = Site("Near", new Vector3(2, 0, 0)), far = Site("Far", new Vector3(8, 0, 0));
             WorkstationDispatcher hub = new GameObject("Hub").AddComponent<WorkstationDispatcher>();
@@ -300,7 +283,7 @@ namespace Game.Tests
         [Fact]
         public void AWorkerSpotterWandersUntilItSeesAWorkerThenClosesInOnIt()
         {
-            World();
+            NpcRig.World();
             // A fixed draw, whose wander point is far enough for the guard to be walking when the worker shows.
             UnityEngine.Random.InitState(1);
             AISensor sensor = null;
@@ -333,7 +316,7 @@ namespace Game.Tests
         [Fact]
         public void ASpawnerPlacesItsNpcOnTheSplineAndTheManagerRegistersIt()
         {
-            World();
+            NpcRig.World();
             new GameObject("NPCManager").AddComponent<NPCManager>();
             Spline spline = new GameObject("Path").AddComponent<Spline>();
             NpcRig.Child(spline.gameObject, "Start").AddComponent<SplineNode>();
@@ -353,8 +336,6 @@ namespace Game.Tests
 
             GameObject npcObj = spawner.Spawn("Patrol");
             Host.Step(2);
-
-            Dump();
             NpcRig.SplineNpc npc = npcObj.transform.Find("NPC").GetComponent<NpcRig.SplineNpc>();
             Assert.Equal("GuardRoot(Clone)Gate", npcObj.name);
             Assert.Equal(new CommonCharController[] { npc }, NPCManager.Instance.NPCList);
@@ -385,8 +366,6 @@ namespace Game.Tests
             // The scene's graph turns the NPC against the player.
             npc.State = betray;
             Host.Step(200);
-
-            Dump();
             Assert.Equal(new[] { "Arrived", "PlayerVisible" }, log);
             Assert.InRange(npc.controller.transform.position.x - player.transform.position.x, 1.2f, 1.6f);
             Assert.Same(npc.baseState, npc.State);

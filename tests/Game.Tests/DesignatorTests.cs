@@ -5,7 +5,6 @@ using RootMotion.FinalIK;
 using StandIn;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Game.Tests
 {
@@ -13,16 +12,9 @@ namespace Game.Tests
     // aim slots (a guard's hand, an angular slot, the player's cursor).
     public class DesignatorTests
     {
-        readonly ITestOutputHelper _out;
-        public DesignatorTests(ITestOutputHelper o) { _out = o; }
-
-        void Dump() { foreach (Exception e in Host.Exceptions) _out.WriteLine(e.ToString()); }
-
         static void World()
         {
-            TestWorld.Reset();
-            NpcRig.Manager();
-            NpcRig.Floor();
+            NpcRig.World();
             GameObject cam = new GameObject("Camera");
             cam.tag = "MainCamera";
             cam.AddComponent<Camera>();
@@ -141,8 +133,6 @@ namespace Game.Tests
             Host.Step(2);
             slot.Use(true);
             Host.Step(200);
-
-            Dump();
             Assert.InRange(Vector3.Distance(pet.transform.position, new Vector3(3, 0, 2)), 0f, 0.4f);
             Assert.Same(guard.controller, pet.SelectionMaster);
             Assert.Empty(Host.Exceptions);
@@ -364,7 +354,6 @@ namespace Game.Tests
             Assert.True(designator.GetHitTarget(out hit));
             Click();
             Host.Step(200);
-            Dump();
             Assert.InRange(Vector3.Distance(pet.transform.position, new Vector3(4, 0, 0)), 0f, 0.4f);
             Assert.Empty(Host.Exceptions);
         }

@@ -21,6 +21,14 @@ namespace Game.Tests
         }
 
         // A flat floor 40 wide around the origin, its top at y = 0.
+        // An empty world with the game manager and a floor.
+        public static BoxCollider World()
+        {
+            TestWorld.Reset();
+            Manager();
+            return Floor();
+        }
+
         public static BoxCollider Floor()
         {
             GameObject go = new GameObject("Floor");

@@ -4,7 +4,6 @@ using BlackTheFall;
 using StandIn;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Game.Tests
 {
@@ -12,22 +11,10 @@ namespace Game.Tests
     // the NPC that handles it, avoiding the player, and death.
     public class PetTests
     {
-        readonly ITestOutputHelper _out;
-        public PetTests(ITestOutputHelper o) { _out = o; }
-
-        void Dump() { foreach (Exception e in Host.Exceptions) _out.WriteLine(e.ToString()); }
-
-        static BoxCollider World()
-        {
-            TestWorld.Reset();
-            NpcRig.Manager();
-            return NpcRig.Floor();
-        }
-
         [Fact]
         public void APetDiesInADeathTriggerAndLeavesItsMaster()
         {
-            World();
+            NpcRig.World();
             PetController pet = NpcRig.Pet(Vector3.zero);
             WorkerController master = NpcRig.Character<WorkerController>("Master", new Vector3(2, 0, 0));
             Scenes.Deserialized(master.gameObject);
@@ -41,8 +28,6 @@ namespace Game.Tests
             steam.killPlayer = false;
             Host.Send(steam.gameObject, "OnTriggerEnter", pet.transform.Find("PetTrigger").GetComponent<Collider>());
             Host.Step(2);
-
-            Dump();
             Assert.True(pet.IsDead());
             Assert.Null(pet.SelectionMaster);
             Assert.Null(master.SelectionChild);
@@ -61,7 +46,7 @@ namespace Game.Tests
         [Fact]
         public void APetDrownsOnlyInWaterDeeperThanItsDrownDepth()
         {
-            World();
+            NpcRig.World();
             PetController pet = NpcRig.Pet(Vector3.zero);
             Host.Step(10);
             PlayerDeathTrigger water = new GameObject("Water").AddComponent<PlayerDeathTrigger>();
@@ -95,7 +80,7 @@ namespace Game.Tests
         [Fact]
         public void APetFollowsItsMasterAsTheMasterWalksAway()
         {
-            World();
+            NpcRig.World();
             PetController pet = NpcRig.Pet(Vector3.zero);
             AIBrain master = NpcRig.Worker(new Vector3(2, 0, 0));
             pet.SelectionMaster = master.controller;
@@ -103,8 +88,6 @@ namespace Game.Tests
 
             master.AddMarker(NpcRig.Marker("Away", new Vector3(14, 0, 0)));
             Host.Step(400);
-
-            Dump();
             Assert.InRange(master.controller.transform.position.x, 13.5f, 14.1f);
             Assert.InRange(Vector3.Distance(pet.transform.position, master.controller.transform.position), 0f, 4f);
             Assert.Same(master.controller.transform, pet.FacingTarget);
@@ -114,7 +97,7 @@ namespace Game.Tests
         [Fact]
         public void APetToldToJumpLeapsOntoItsWaypointAndLands()
         {
-            World();
+            NpcRig.World();
             GameObject box = new GameObject("FloorBox");
             box.layer = LayerMask.NameToLayer("Floor");
             box.transform.position = new Vector3(4, 0.5f, 0);
@@ -128,8 +111,6 @@ namespace Game.Tests
             brain.SetVariable("Jump", true);
             Assert.True(brain.AddMarker(NpcRig.Marker("Top", new Vector3(4, 1, 0))));
             Host.Step(120);
-
-            Dump();
             Assert.Equal(new[] { PetController.JUMP_EVENT.BEGIN_JUMP, PetController.JUMP_EVENT.END_JUMP }, jumps);
             Assert.InRange(Vector3.Distance(pet.transform.position, new Vector3(4, 1, 0)), 0f, 0.3f);
             bool jump = true;
@@ -143,7 +124,7 @@ namespace Game.Tests
         [Fact]
         public void APetSentToALedgeWalksToItsAnchorGrabsItHangsAndDropsOff()
         {
-            World();
+            NpcRig.World();
             PetController pet = NpcRig.Pet(Vector3.zero);
             Host.Step(10);
             GameObject edge = new GameObject("Edge");
@@ -161,8 +142,6 @@ namespace Game.Tests
 
             Assert.True(BrainOf(pet).AddMarker(target));
             Host.Step(150);
-
-            Dump();
             Assert.Equal(new[] { CommonCharController.LEDGE_EVENT.BEGIN_HANGING }, events);
             Assert.True(pet.IsInLedgeGrab());
             Assert.InRange(pet.transform.position.x, 3.7f, 4.3f);
@@ -187,7 +166,7 @@ namespace Game.Tests
         [Fact]
         public void APetGetsAnnoyedAtAnEnemyItKeepsSeeingAndCalmsDownWhenItDies()
         {
-            World();
+            NpcRig.World();
             AISensor eyes = null;
             AIState annoyed = null;
             AIStateDetectEnemy detect = null;
@@ -220,8 +199,6 @@ namespace Game.Tests
 
             enemy.controller.Die(CommonCharController.ANIM_DEATH.DEATH_SHOT);
             Host.Step(5);
-
-            Dump();
             Assert.Equal(new[] { "EnemySet", "EnemyLost" }, signals);
             Assert.Null(pet.enemy);
             Assert.Null(brain.GetMarker("Enemy"));
@@ -242,7 +219,7 @@ namespace Game.Tests
         [Fact]
         public void AnNpcTakesThePetWaitsForItAndSendsItToATarget()
         {
-            World();
+            NpcRig.World();
             PetController pet = NpcRig.Pet(new Vector3(2, 0, 0));
             AIStateManipulatePet manipulate = null;
             AIAction designate = null;
@@ -266,8 +243,6 @@ namespace Game.Tests
             Assert.Same(npc.controller, pet.SelectionMaster);
             Finish(designate, "Done");
             Host.Step(200);
-
-            Dump();
             Assert.InRange(Vector3.Distance(pet.transform.position, target.transform.position), 0f, 1f);
             Assert.Contains("TargetSet", signals);
             Assert.Same(npc.baseState, npc.State);
@@ -292,8 +267,6 @@ namespace Game.Tests
             int avoided = 0;
             avoid.OnEnterStateEvent += () => avoided++;
             Host.Step(120);
-
-            Dump();
             AIBrain brain = BrainOf(pet);
             Assert.Equal(1, avoided);
             Assert.InRange(pet.transform.position.z, 1.25f, 1.55f);
