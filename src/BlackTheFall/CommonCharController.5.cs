@@ -1230,16 +1230,16 @@ namespace BlackTheFall
 		}
 
 
-		/// <summary>
-		/// Returns false and hides the gizmo when no ground is found. Otherwise, when stickToGround
-		/// is set, moves the character onto the hit height (optionally limited by _AdjustToFloor)
-		/// and updates grounder IK.
-		/// </summary>
 		protected bool _CheckGroundTouch(float checkDistance)
 		{
 			return _CheckGroundTouch(checkDistance, 1.0f, true);
 		}
 
+		/// <summary>
+		/// Returns false and hides the gizmo when no ground is found. Otherwise, when stickToGround
+		/// is set, moves the character onto the hit height (optionally limited by _AdjustToFloor)
+		/// and updates grounder IK.
+		/// </summary>
 		protected virtual bool _CheckGroundTouch(float checkDistance, float aboveTolerance, bool stickToGround, bool gradualStickToGround = true)
 		{
 			if(!_CheckCapsuleGroundTouch(_charPos, out _lastGroundTouch, checkDistance, aboveTolerance))

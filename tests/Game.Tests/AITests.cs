@@ -324,8 +324,7 @@ namespace Game.Tests
             spline.UpdateSpline();
             NpcRig.SplineNpc template = NpcRig.Character<NpcRig.SplineNpc>("Guard", new Vector3(0, 0, -30));
             template.gameObject.AddComponent<NPCBrain>();
-            Scenes.Deserialized(template.gameObject);
-            template.gameObject.SetActive(true);
+            NpcRig.Wake(template);
             NPCSpawn spawner = new GameObject("Gate").AddComponent<NPCSpawn>();
             spawner.gameObject.AddComponent<MeshRenderer>();
             spawner.transform.position = new Vector3(5, 0, 1);
@@ -374,7 +373,7 @@ namespace Game.Tests
             Assert.Equal(0f, distance);
 
             // Behind a wall the same walk ends unseen.
-            PlayerTests.Box("Wall", npc.controller.transform.position + new Vector3(-0.5f, 1, 0), new Vector3(0.1f, 3, 3)).layer = LayerMask.NameToLayer("Occluders");
+            NpcRig.Box("Wall", npc.controller.transform.position + new Vector3(-0.5f, 1, 0), new Vector3(0.1f, 3, 3)).layer = LayerMask.NameToLayer("Occluders");
             log.Clear();
             npc.State = betray;
             Host.Step(30);

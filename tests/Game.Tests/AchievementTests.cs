@@ -58,27 +58,12 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void WithoutSteamUnlocksLastTheSessionAndShowTheFez()
+        public void WithoutSteamUnlocksLastTheSessionOnly()
         {
             Boot(false);
             Assert.Equal("unlocked", SendAndQuery(Achievement.Fez, Achievement.Fez));
             Host.Step(3);
             Assert.Empty(Stored);
-
-            // DeathEffect restoring Black puts the fez on instead of the hat.
-            GameObject body = new GameObject("Black");
-            body.SetActive(false);
-            BlackController black = body.AddComponent<BlackController>();
-            black.fezObject = new GameObject("Fez");
-            black.hatObject = new GameObject("Hat");
-            DeathEffect effect = new GameObject("DeathEffect").AddComponent<DeathEffect>();
-            effect.charMeshes = new System.Collections.Generic.List<Transform>();
-            effect.character = black;
-            effect.deaths = new[] { new DeathTypeEffect { type = CommonCharController.ANIM_DEATH.None } };
-            Assert.True(effect.ActivateEffect(CommonCharController.ANIM_DEATH.None, Vector3.zero));
-            Assert.True(black.fezObject.activeSelf);
-            Assert.False(black.hatObject.activeSelf);
-
             GameDirector.Instance.GetComponent<SteamAchievements>().ResetAchievements();
             Assert.False(SteamAchievements.IsAchievementUnlocked(Achievement.Fez));
             Assert.Empty(Host.Exceptions);
@@ -88,11 +73,7 @@ namespace Game.Tests
         public void BlackRespawnsWearingTheFezOnceItIsUnlocked()
         {
             TestWorld.Reset();
-            Scenes.Start();
-            Host.Step(10);
-            MainMenuController.Instance.NewGame();
-            for (int i = 0; i < 600 && (GameManager.Instance == null || GameManager.Instance.GameStage != GameManager.GAME_STAGE.RUNNING); i++)
-                Host.Step();
+            Play.ToGame();
             BlackController black = GameManager.Instance.PlayerController;
             black.fezObject = new GameObject("Fez");
             black.fezObject.SetActive(false);

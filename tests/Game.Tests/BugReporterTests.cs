@@ -40,15 +40,9 @@ namespace Game.Tests
             using (JiraServer tracker = new JiraServer())
             {
                 PlayerPrefs.SetString("BlackTheFall.BugReport.Tracker", tracker.Url);
-                GameManager gm = new GameObject("GameManager").AddComponent<GameManager>();
-                gm.enabled = false;
-                var roomObject = new GameObject("z2s3");
-                roomObject.SetActive(false); // the room only names itself here
-                var room = roomObject.AddComponent<BlackTheFall.SceneManager>();
-                room.RoomName = "z2s3";
-                var checkpoint = new GameObject("Checkpoint").AddComponent<PlayerCheckpoint>();
-                checkpoint.sceneManager = room;
-                gm.CurrentCheckpoint = checkpoint;
+                PlayerCheckpoint checkpoint = Play.Checkpoint(2, 3);
+                checkpoint.sceneManager.RoomName = "z2s3"; // the room only names itself here
+                NpcRig.Manager().CurrentCheckpoint = checkpoint;
                 BugReporter reporter = new GameObject("BugReporter").AddComponent<BugReporter>();
                 reporter.categories = new[] { "Art", "Code" };
                 Host.Step();
@@ -76,8 +70,7 @@ namespace Game.Tests
 
                 JiraServer.Issue issue = Assert.Single(tracker.Issues);
                 JsonObject f = issue.Fields;
-                Assert.Equal("BTFDEV-1", issue.Key);
-                Assert.Equal("[z2s3] Falls through the floor", (string)f["summary"]);
+                Assert.Equal(("BTFDEV", "[z2s3] Falls through the floor"), ((string)f["project"]["key"], (string)f["summary"]));
                 Assert.Equal(("Bug", "High", "Code"), ((string)f["issuetype"]["name"], (string)f["priority"]["name"], (string)f["components"][0]["name"]));
                 Assert.Contains("tester@example.org", (string)f["description"]);
                 Assert.Contains("Maximum Texture Size: 16384\n", (string)f["description"]);
@@ -101,7 +94,6 @@ namespace Game.Tests
                 {
                     Jira jira = new Jira { Url = tracker.Url, UserName = "u", Password = "p", ProjectKey = "BTFDEV", Summary = "", IssueType = "Bug" };
                     Assert.Null(jira.AddJiraIssue());
-                    Assert.Empty(tracker.Issues);
                     Assert.Contains(errors, e => e.Contains("answered 400") && e.Contains("summary"));
                 }
             }

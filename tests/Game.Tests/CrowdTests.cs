@@ -42,6 +42,7 @@ namespace Game.Tests
         // As the scene holds it: woken once its figures are in place.
         static RevolutionCrowd Revolution()
         {
+            TestWorld.Reset();
             GameObject go = new GameObject("Revolution");
             go.SetActive(false);
             RevolutionCrowd crowd = go.AddComponent<RevolutionCrowd>();
@@ -52,7 +53,6 @@ namespace Game.Tests
         [Fact]
         public void FactoryWorkersCheerWhenTheWallFalls()
         {
-            TestWorld.Reset();
             RevolutionCrowd crowd = Revolution();
             crowd.sentinel = new GameObject("Sentinel").transform;
             crowd.sentinel.position = new Vector3(0f, 0f, -5f);
@@ -88,7 +88,6 @@ namespace Game.Tests
         [Fact]
         public void WorkersBackOutOfTheSentinelsWay()
         {
-            TestWorld.Reset();
             RevolutionCrowd crowd = Revolution();
             MeshAnimator body = Body("Worker", new Vector3(1f, 0f, 0f), crowd.transform, 11);
             Revolutionary worker = body.gameObject.AddComponent<Revolutionary>();
@@ -112,6 +111,7 @@ namespace Game.Tests
 
         static CapitalistCrowd Crowd(out Collider player)
         {
+            TestWorld.Reset();
             CapitalistCrowd crowd = new GameObject("Capitalists").AddComponent<CapitalistCrowd>();
             crowd.crowd = crowd.transform;
             player = Trigger("Player", "PlayerTrigger", Vector3.zero);
@@ -132,9 +132,7 @@ namespace Game.Tests
         [Fact]
         public void CapitalistsWakeStepAsideAndFollowThePlayer()
         {
-            TestWorld.Reset();
-            Collider player;
-            CapitalistCrowd crowd = Crowd(out player);
+            CapitalistCrowd crowd = Crowd(out Collider player);
             Capitalist cap = Capitalist("Cap", new Vector3(1f, 0f, 0.5f), crowd.transform);
             Host.Step(5);
             Assert.Equal(BlackTheFall.Capitalist.STATE.WAIT_FOR_BLACK_WAKEUP, cap.state);
@@ -166,9 +164,7 @@ namespace Game.Tests
         [Fact]
         public void FactoryFiguresGoToTheFoodUntilItIsFull()
         {
-            TestWorld.Reset();
-            Collider player;
-            CapitalistCrowd crowd = Crowd(out player);
+            CapitalistCrowd crowd = Crowd(out Collider player);
             Capitalist template = Capitalist("Cap", new Vector3(50f, 0f, 0f), null);
             CapitalistFactory factory = new GameObject("Factory").AddComponent<CapitalistFactory>();
             factory.transform.SetParent(crowd.transform);
@@ -211,9 +207,7 @@ namespace Game.Tests
         [Fact]
         public void AtTheWallTheCrowdRushesNearestFirstAndOneFallsPerRoll()
         {
-            TestWorld.Reset();
-            Collider player;
-            CapitalistCrowd crowd = Crowd(out player);
+            CapitalistCrowd crowd = Crowd(out Collider player);
             crowd.probToFallDuringRun = 0f;
             Capitalist first = Capitalist("First", new Vector3(0f, 0f, 0f), crowd.transform);
             Capitalist near = Capitalist("Near", new Vector3(2f, 0f, 0f), crowd.transform);

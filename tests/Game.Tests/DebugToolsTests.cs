@@ -35,11 +35,12 @@ namespace Game.Tests
             Host.Step(10);
         }
 
-        static void WaitForRunning()
+        // Then the menu's New Game, until the player runs.
+        static void NewGame()
         {
-            for (int i = 0; i < 600 && (GameManager.Instance == null || GameManager.Instance.GameStage != GameManager.GAME_STAGE.RUNNING); i++)
-                Host.Step();
-            Assert.Equal(GameManager.GAME_STAGE.RUNNING, GameManager.Instance.GameStage);
+            Boot();
+            MainMenuController.Instance.NewGame();
+            Play.Until(() => Play.Running);
         }
 
         [Fact]
@@ -60,7 +61,7 @@ namespace Game.Tests
             Assert.Contains("> Revolution Room 3", Host.GUIText);
             Press(KeyCode.Return);
 
-            WaitForRunning();
+            Play.Until(() => Play.Running);
             Assert.Equal((5, 4), (GameManager.Instance.CurrentCheckpoint.sceneManager.zoneID, GameManager.Instance.CurrentCheckpoint.sceneManager.sceneID));
             Assert.Empty(Host.Exceptions);
         }
@@ -68,9 +69,7 @@ namespace Game.Tests
         [Fact]
         public void FreeCameraFliesWhileThePlayerIsParked()
         {
-            Boot();
-            MainMenuController.Instance.NewGame();
-            WaitForRunning();
+            NewGame();
             PlayerCameraController follow = GameManager.Instance.PlayerCamera;
             FreeCameraController free = follow.gameObject.AddComponent<FreeCameraController>();
             Host.Step();
@@ -93,9 +92,7 @@ namespace Game.Tests
         [Fact]
         public void SessionLogIsWrittenWhenThePlayerQuits()
         {
-            Boot();
-            MainMenuController.Instance.NewGame();
-            WaitForRunning();
+            NewGame();
             GameObject trigger = GameManager.Instance.PlayerController.playerTrigger.gameObject;
             PlayerCheckpoint second = Scenes.Checkpoint(GameManager.Instance.CurrentCheckpoint.sceneManager, GameManager.Instance.CurrentCheckpoint.spline, "Second", 1, new Vector3(8f, 0f, 0f));
             Host.Step();

@@ -56,8 +56,7 @@ namespace Game.Tests
             d.beamObject = Inactive("BounceBeam");
             Beam(d.beamObject);
             d.beamObject.SetActive(true);
-            Scenes.Deserialized(go);
-            go.SetActive(true);
+            NpcRig.Wake(d);
             return go;
         }
 
@@ -229,8 +228,7 @@ namespace Game.Tests
             GameObject enemyGo = Inactive("Enemy");
             DesignatorTargetEnemy enemy = enemyGo.AddComponent<DesignatorTargetEnemy>();
             enemy.marker = enemyMarker;
-            Scenes.Deserialized(enemyGo);
-            enemyGo.SetActive(true);
+            NpcRig.Wake(enemy);
             var selected = new List<Color>();
             enemy.OnSelectTargetHandler += (valid, color) => selected.Add(color);
 
@@ -261,8 +259,7 @@ namespace Game.Tests
             AIBrain guard = Guard(Vector3.zero);
             NpcRig.SplineNpc npc = NpcRig.Character<NpcRig.SplineNpc>("Soldier", new Vector3(0, 0, 4));
             npc.selectVolume = NpcRig.SelectVolume(npc).gameObject;
-            Scenes.Deserialized(npc.gameObject);
-            npc.gameObject.SetActive(true);
+            NpcRig.Wake(npc);
             Host.Step(2);
             var targets = LayerMask.NameToLayer("DesignatorTargets");
             Assert.Equal(targets, npc.selectVolume.layer);

@@ -62,18 +62,11 @@ namespace Game.Tests
             return trigger;
         }
 
-        static Collider Agent()
-        {
-            var agent = new GameObject("PlayerTrigger");
-            agent.tag = "PlayerTrigger";
-            return agent.AddComponent<SphereCollider>();
-        }
-
         [Fact]
         public void ZonesBlendOnTheStackAsTheyAreEnteredAndLeft()
         {
             World();
-            Collider agent = Agent();
+            Collider agent = TestWorld.PlayerTrigger();
             EnvZoneTrigger room = Zone(0.2f, 40f, 1f), alcove = Zone(0.6f, 60f, 1f);
 
             Host.Send(room.gameObject, "OnTriggerEnter", agent);
@@ -101,7 +94,7 @@ namespace Game.Tests
         public void RespawnFinishesAZoneThatWasLeaving()
         {
             EnvManager env = World();
-            Collider agent = Agent();
+            Collider agent = TestWorld.PlayerTrigger();
             EnvZoneTrigger room = Zone(0.2f, 40f, 1f), alcove = Zone(0.6f, 60f, 0.05f);
             Host.Send(room.gameObject, "OnTriggerEnter", agent);
             Host.Send(alcove.gameObject, "OnTriggerEnter", agent);
@@ -159,7 +152,7 @@ namespace Game.Tests
         public void VegetationSwaysWithTheZoneWind()
         {
             EnvManager env = World();
-            Collider agent = Agent();
+            Collider agent = TestWorld.PlayerTrigger();
             EnvZoneTrigger room = Zone(0.2f, 40f, 1f);
             room.settings.weatherSettings.windStrengthMin = room.settings.weatherSettings.windStrengthMax = 0.5f;
             WeatherSettings.windStrength = 0f;

@@ -414,7 +414,7 @@ namespace Game.Tests
         public void InteractionNodeFollowsTheCharactersInteractStates()
         {
             TestWorld.Reset();
-            new GameObject("GameManager").AddComponent<GameManager>().enabled = false;
+            NpcRig.Manager();
             var body = new GameObject("Black");
             body.SetActive(false);
             var anim = body.AddComponent<Animator>();

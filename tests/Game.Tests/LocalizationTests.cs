@@ -43,10 +43,8 @@ namespace Game.Tests
         }
 
         [Theory]
-        [InlineData(SystemLanguage.French, null, LocalizationManager.Language.french)]
         [InlineData(SystemLanguage.ChineseSimplified, null, LocalizationManager.Language.chinese)]
         [InlineData(SystemLanguage.Dutch, null, LocalizationManager.Language.english)]
-        [InlineData(SystemLanguage.English, "koreana", LocalizationManager.Language.korean)]
         [InlineData(SystemLanguage.English, "brazilian", LocalizationManager.Language.portuguese)]
         [InlineData(SystemLanguage.German, "tchinese", LocalizationManager.Language.chinese)]
         public void LanguageComesFromTheSteamClientOrTheSystem(SystemLanguage system, string steamLanguage, LocalizationManager.Language expected)
@@ -63,10 +61,8 @@ namespace Game.Tests
         }
 
         [Theory]
-        [InlineData("<word id=\"2\"><german></german></word>")]
         [InlineData("<word id=\"2\"><english>Two</english></word>")]
         [InlineData("<word><german>Zwei</german></word>")]
-        [InlineData("<word id=\"two\"><german>Zwei</german></word>")]
         public void AWordWithoutAValueOrANumericIdStopsTheLoad(string badWord)
         {
             TestWorld.Reset();

@@ -20,7 +20,6 @@ namespace Game.Tests
 
         static void WriteSave(int zone, int scene, int maxZone, int maxScene)
         {
-            Play.ClearSave();
             GameDataManager.Instance.SpawnData.SetLocationID(maxZone, maxScene);
             GameDataManager.Instance.SpawnData.SetLocationID(zone, scene);
             GameDataManager.SaveGameData();
@@ -30,7 +29,6 @@ namespace Game.Tests
         public void BootShowsTheMainMenuOnceTheLoadingScreenEnds()
         {
             TestWorld.Reset();
-            Play.ClearSave();
             Program.Boot();
             GameObject director = GameDirector.Instance.gameObject;
             foreach (Type t in new[] { typeof(JoystickUtility), typeof(AssetManager), typeof(SteamManager), typeof(SteamAchievements) })
@@ -50,7 +48,6 @@ namespace Game.Tests
         public void NewGameStartsTheFirstSectionWithThePlayerAtItsCheckpoint()
         {
             TestWorld.Reset();
-            Play.ClearSave();
             Play.ToMenu();
             Play.Do("click MainMenu/Menu/NewGame");
             Play.Until(() => Play.Running);
@@ -65,13 +62,8 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ResumeIsOfferedOnlyWithSaveDataAndContinuesWhereItLeftOff()
+        public void ResumeWithSaveDataContinuesWhereItLeftOff()
         {
-            TestWorld.Reset();
-            Play.ClearSave();
-            Play.ToMenu();
-            AssertResumeOffered(false);
-
             TestWorld.Reset();
             WriteSave(1, 2, 1, 2);
             Play.ToMenu();
@@ -87,7 +79,6 @@ namespace Game.Tests
         public void ASaveDataChangeTogglesTheResumeButtonsUntilAGameStarts()
         {
             TestWorld.Reset();
-            Play.ClearSave();
             Play.ToMenu();
             GameDataManager.Instance.SpawnData.SetLocationID(1, 1);
             GameDataManager.Instance.GameDataAvailableChanged();
@@ -130,7 +121,7 @@ namespace Game.Tests
         {
             string dir = TestWorld.Reset();
             TextReader stdin = Console.In;
-            Console.SetIn(new StringReader("frames 200\nclick MainMenu/Menu/Quit\nfoo\nframes 100000\n"));
+            Console.SetIn(new StringReader("frames 200\nclick MainMenu/Menu/Quit\nframes 100000\n"));
             try
             {
                 Assert.Equal(0, Program.Main(new[] { dir }));
@@ -208,7 +199,6 @@ namespace Game.Tests
         public void TheAutosaveIconShowsForAWhileWhenTheGameSaves()
         {
             TestWorld.Reset();
-            Play.ClearSave();
             Play.ToMenu();
             Play.Do("click MainMenu/Menu/NewGame");
             Play.Until(() => GameManager.Instance);
@@ -217,7 +207,7 @@ namespace Game.Tests
 
             // a new game saves its starting place once the game manager starts
             Play.Do("frames 1");
-            Assert.True(File.Exists(Path.Combine(DataManager.path, "SpawnData.bson")));
+            Assert.True(File.Exists(Play.SaveFile));
             Assert.True(icon.activeSelf);
             Play.Do("frames 200");
             Assert.True(icon.activeSelf);

@@ -20,23 +20,22 @@ namespace Game.Tests
             return gm;
         }
 
-        // A flat floor 40 wide around the origin, its top at y = 0.
-        // An empty world with the game manager and a floor.
-        public static BoxCollider World()
+        // An empty world with the game manager and a flat floor 40 wide around the origin, its top at y = 0.
+        public static GameObject World()
         {
             TestWorld.Reset();
             Manager();
-            return Floor();
+            return Box("Floor", new Vector3(0, -0.5f, 0), new Vector3(40, 1, 40));
         }
 
-        public static BoxCollider Floor()
+        // A box the characters stand on.
+        public static GameObject Box(string name, Vector3 center, Vector3 size)
         {
-            GameObject go = new GameObject("Floor");
+            GameObject go = new GameObject(name);
             go.layer = LayerMask.NameToLayer("Floor");
-            go.transform.position = new Vector3(0, -0.5f, 0);
-            BoxCollider box = go.AddComponent<BoxCollider>();
-            box.size = new Vector3(40, 1, 40);
-            return box;
+            go.transform.position = center;
+            go.AddComponent<BoxCollider>().size = size;
+            return go;
         }
 
         // What a character's animator graph declares and does on its own: the parameters its code
@@ -124,10 +123,7 @@ namespace Game.Tests
             move.priority = STATE_PRIORITY.NORMAL;
             brain.baseState = idle;
             brain.defaultState = follow;
-            if (setup != null)
-                setup(brain);
-            Scenes.Deserialized(pet.gameObject);
-            pet.gameObject.SetActive(true);
+            Wake(brain, setup);
             return pet;
         }
 
@@ -181,12 +177,23 @@ namespace Game.Tests
             move.moveAction = walk;
             move.priority = STATE_PRIORITY.NORMAL;
             brain.defaultState = brain.baseState = idle;
-            if (setup != null)
-                setup(brain);
-            Scenes.Deserialized(npc.gameObject);
-            npc.gameObject.SetActive(true);
+            Wake(brain, setup);
             StandIn.Host.Step(10);
             return brain;
+        }
+
+        // The test's own states and actions go in, then the character wakes as its loaded scene does.
+        static void Wake(AIBrain brain, Action<AIBrain> setup)
+        {
+            setup?.Invoke(brain);
+            Wake(brain);
+        }
+
+        // An inactive object wakes as its loaded scene does.
+        public static void Wake(Component c)
+        {
+            Scenes.Deserialized(c.gameObject);
+            c.gameObject.SetActive(true);
         }
 
         // A sensor at head height looking down +z that checks the line of sight to 10 units.

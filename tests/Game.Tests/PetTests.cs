@@ -17,8 +17,7 @@ namespace Game.Tests
             NpcRig.World();
             PetController pet = NpcRig.Pet(Vector3.zero);
             WorkerController master = NpcRig.Character<WorkerController>("Master", new Vector3(2, 0, 0));
-            Scenes.Deserialized(master.gameObject);
-            master.gameObject.SetActive(true);
+            NpcRig.Wake(master);
             Host.Step(10);
             pet.SelectionMaster = master;
             Assert.Same(pet, master.SelectionChild);
@@ -98,10 +97,7 @@ namespace Game.Tests
         public void APetToldToJumpLeapsOntoItsWaypointAndLands()
         {
             NpcRig.World();
-            GameObject box = new GameObject("FloorBox");
-            box.layer = LayerMask.NameToLayer("Floor");
-            box.transform.position = new Vector3(4, 0.5f, 0);
-            box.AddComponent<BoxCollider>();
+            NpcRig.Box("FloorBox", new Vector3(4, 0.5f, 0), Vector3.one);
             PetController pet = NpcRig.Pet(Vector3.zero);
             Host.Step(10);
             AIBrain brain = BrainOf(pet);

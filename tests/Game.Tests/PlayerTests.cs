@@ -26,7 +26,7 @@ namespace Game.Tests
             Spline spline = new GameObject("PlayerSpline").AddComponent<Spline>();
             for (int i = 0; i < 2; i++)
                 NpcRig.Child(spline.gameObject, "Node" + i).AddComponent<SplineNode>().transform.position = new Vector3(i * 20f, 0f, 0f);
-            Box("Floor", new Vector3(10f, -0.5f, 0f), new Vector3(40f, 1f, 4f));
+            NpcRig.Box("Floor", new Vector3(10f, -0.5f, 0f), new Vector3(40f, 1f, 4f));
             GameDataManager.Instance.SpawnData.Spline = spline;
             GameDataManager.Instance.SpawnData.Distance = distance;
             GameDataManager.Instance.PlayerSettings.VibrationValue = 1f;
@@ -34,15 +34,6 @@ namespace Game.Tests
             black.Spawn();
             Host.Step(2);
             return black;
-        }
-
-        public static GameObject Box(string name, Vector3 center, Vector3 size)
-        {
-            GameObject go = new GameObject(name);
-            go.layer = LayerMask.NameToLayer("Floor");
-            go.transform.position = center;
-            go.AddComponent<BoxCollider>().size = size;
-            return go;
         }
 
         static bool In(BlackController b, string state)
@@ -96,7 +87,7 @@ namespace Game.Tests
             Host.Step(30);
             Assert.True(In(b, "CrouchIdle"));
             Assert.Equal(b.crouchColliderHeight, capsule.height);
-            GameObject ceiling = Box("Ceiling", new Vector3(2f, 1.6f, 0f), new Vector3(2f, 0.2f, 4f));
+            GameObject ceiling = NpcRig.Box("Ceiling", new Vector3(2f, 1.6f, 0f), new Vector3(2f, 0.2f, 4f));
             Host.SetButton("Crouch", false);
             Host.Step(30);
             Assert.True(b.animator.GetBool("Crouch"));
@@ -142,7 +133,7 @@ namespace Game.Tests
         public void GrabsALedgeAndClimbsOnIt()
         {
             BlackController b = Stage(4.3f);
-            GameObject block = Box("Block", new Vector3(7f, 1f, 0f), new Vector3(4f, 2f, 4f));
+            GameObject block = NpcRig.Box("Block", new Vector3(7f, 1f, 0f), new Vector3(4f, 2f, 4f));
             GameObject ledge = NpcRig.Child(block, "Ledge");
             ledge.tag = "LedgeGrab";
             ledge.transform.position = new Vector3(5f, 2f, 0f);
@@ -200,7 +191,7 @@ namespace Game.Tests
         {
             BlackController b = Stage();
             GameObject.Find("Floor").transform.position = new Vector3(-15f, -0.5f, 0f);
-            Box("Low", new Vector3(20f, -drop - 0.5f, 0f), new Vector3(30f, 1f, 4f));
+            NpcRig.Box("Low", new Vector3(20f, -drop - 0.5f, 0f), new Vector3(30f, 1f, 4f));
             JoystickUtility.Instance.TimedVibration(1f, 10f);
             Host.SetAxis("Horizontal", 1f);
             Host.SetButton("Run", true);
@@ -250,10 +241,10 @@ namespace Game.Tests
         public void CrusherKillsAPinnedPlayer()
         {
             BlackController b = Stage(3.2f);
-            GameObject crusher = Box("Crusher", new Vector3(5f, 1.5f, 0f), new Vector3(1f, 3f, 4f));
+            GameObject crusher = NpcRig.Box("Crusher", new Vector3(5f, 1.5f, 0f), new Vector3(1f, 3f, 4f));
             crusher.layer = 0;
             crusher.AddComponent<SurfaceProperties>().crusher = true;
-            Box("Back", new Vector3(2f, 1.5f, 0f), new Vector3(1f, 3f, 4f)).layer = 0;
+            NpcRig.Box("Back", new Vector3(2f, 1.5f, 0f), new Vector3(1f, 3f, 4f)).layer = 0;
             Host.SetAxis("Horizontal", 1f);
             Host.Step(60);
             Assert.Equal(1, b.animator.GetInteger("StopWall"));

@@ -13,29 +13,10 @@ namespace Game.Tests
     // Progress (SpawnInfoData) and settings (PlayerSettings) saved and loaded through GameDataManager/DataManager.
     public class SaveDataTests
     {
-        // DataManager.path is fixed when the class is first used (persistentDataPath never changes in a run).
-        static string SaveFile { get { return Path.Combine(DataManager.path, "SpawnData.bson"); } }
-
-        static void ClearSave()
-        {
-            if (Directory.Exists(DataManager.path))
-                Directory.Delete(DataManager.path, true);
-        }
-
         static void WriteSave(BSONObject doc)
         {
             Directory.CreateDirectory(DataManager.path);
-            File.WriteAllBytes(SaveFile, SimpleBSON.Dump(doc));
-        }
-
-        static PlayerCheckpoint Checkpoint(int zone, int scene)
-        {
-            var sm = new GameObject("z" + zone + "s" + scene).AddComponent<BlackTheFall.SceneManager>();
-            sm.zoneID = zone;
-            sm.sceneID = scene;
-            var cp = new GameObject("checkpoint").AddComponent<PlayerCheckpoint>();
-            cp.sceneManager = sm;
-            return cp;
+            File.WriteAllBytes(Play.SaveFile, SimpleBSON.Dump(doc));
         }
 
         static void AssertSpawn(int zone, int scene, int maxZone, int maxScene)
@@ -48,12 +29,11 @@ namespace Game.Tests
         public void CheckpointSaveIsLoadedByTheNextStart()
         {
             TestWorld.Reset();
-            ClearSave();
             new GameObject("GameManager").AddComponent<GameManager>();
-            GameManager.Instance.CurrentCheckpoint = Checkpoint(1, 1);
-            GameManager.Instance.CurrentCheckpoint = Checkpoint(2, 3);
+            GameManager.Instance.CurrentCheckpoint = Play.Checkpoint(1, 1);
+            GameManager.Instance.CurrentCheckpoint = Play.Checkpoint(2, 3);
 
-            using (var r = new BsonDataReader(File.OpenRead(SaveFile)))
+            using (var r = new BsonDataReader(File.OpenRead(Play.SaveFile)))
             {
                 JObject doc = JObject.Load(r);
                 Assert.Equal("2.0", (string)doc["version"]);
@@ -71,7 +51,6 @@ namespace Game.Tests
         public void ResumeKeepsTheSaveAndNewGameRestartsKeepingTheFurthest()
         {
             TestWorld.Reset();
-            ClearSave();
             GameDataManager.Instance.SpawnData.SetLocationID(3, 2);
             GameDataManager.SaveGameData();
 
@@ -94,7 +73,6 @@ namespace Game.Tests
         public void AFileOfAnotherVersionIsRefused()
         {
             TestWorld.Reset();
-            ClearSave();
             GameDataManager.Instance.SpawnData.SetLocationID(1, 4);
             WriteSave(new BSONObject { { "version", "1.0" }, { "zoneID", 2 }, { "sceneID", 5 } });
 
@@ -112,13 +90,12 @@ namespace Game.Tests
         public void WithSteamRunningTheSaveGoesToTheCloud()
         {
             string dir = TestWorld.Reset();
-            ClearSave();
             Host.SteamRunning = true;
             new GameObject("GameDirector").AddComponent<SteamManager>();
             GameDataManager.Instance.SpawnData.SetLocationID(2, 1);
             GameDataManager.SaveGameData();
             Assert.True(File.Exists(Path.Combine(dir, "SteamCloud", "SpawnData.bson")));
-            Assert.False(File.Exists(SaveFile));
+            Assert.False(File.Exists(Play.SaveFile));
 
             Host.Reset();
             Host.SteamRunning = true;
@@ -141,7 +118,6 @@ namespace Game.Tests
         public void SettingsRoundTripThroughPlayerPrefsAndBson()
         {
             TestWorld.Reset();
-            ClearSave();
             PlayerSettings s = GameDataManager.Instance.PlayerSettings;
             s.SoundVolume = 0.25f;
             s.GammaValue = 0.7f;
@@ -161,7 +137,6 @@ namespace Game.Tests
         public void NothingSavedGivesTheDefaults()
         {
             TestWorld.Reset();
-            ClearSave();
             AssertSettings(GameDataManager.Instance.PlayerSettings, 0.5f, 0f, 1f, 0, 0, 0);
             AssertSpawn(0, 0, 1, 1);
             Assert.False(GameDataManager.GameDataExists());

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using BlackTheFall;
@@ -11,66 +10,6 @@ using ZoneManager = BlackTheFall.SceneManager;
 
 namespace Game.Tests
 {
-    // Drives the game as the start (example/) does: its scenes, its typed commands, its trigger messages.
-    public static class Play
-    {
-        public static void Until(Func<bool> done, int frames = 900)
-        {
-            for (int i = 0; i < frames && !done(); i++)
-                Contacts.Step();
-            Assert.True(done());
-        }
-
-        public static void Do(params string[] commands)
-        {
-            foreach (string c in commands)
-                Program.Run(c);
-        }
-
-        // The save file's folder is fixed for the whole run (DataManager.path): no save unless a test writes one.
-        public static void ClearSave()
-        {
-            if (Directory.Exists(DataManager.path))
-                Directory.Delete(DataManager.path, true);
-        }
-
-        public static bool Running { get { return GameManager.Instance && GameManager.Instance.GameStage == GameManager.GAME_STAGE.RUNNING; } }
-        public static string Active { get { return EngineScenes.GetActiveScene().name; } }
-        public static BlackController Player { get { return GameManager.Instance.PlayerController; } }
-
-        // Boots (release build) until the main menu shows.
-        public static void ToMenu()
-        {
-            Program.Boot();
-            Until(() => MainMenuController.Instance && MainMenuController.Instance.menuPanel.IsOpen);
-        }
-
-        // From the menu's New Game until the player is spawned, then past the start panel; scenes (re)registered
-        // by the setup replace the start's.
-        public static void ToGame(Action setup = null)
-        {
-            ClearSave();
-            ToMenu();
-            setup?.Invoke();
-            Do("click MainMenu/Menu/NewGame");
-            Until(() => Running);
-            Do("click SceneMenu/Start/Play");
-        }
-
-        // A zone section as the start's "z1s1" is, with more the test adds.
-        public static void Zone(int zone, int scene, Action<ZoneManager> more)
-        {
-            Host.RegisterScene("z" + zone + "s" + scene, () => Scenes.Loaded(() => more(Scenes.Zone(zone, scene))));
-        }
-
-        public static void Enter(Component trigger, Collider other)
-        {
-            Host.Send(trigger.gameObject, "OnTriggerEnter", other);
-        }
-
-        public static Collider PlayerTrigger { get { return Player.playerTrigger.GetComponent<Collider>(); } }
-    }
-
     // Game session: zone sections loaded and streamed, checkpoints, death and respawn.
     public class SessionTests
     {
@@ -78,7 +17,6 @@ namespace Game.Tests
         public void NewGameRunsTheStagesThroughTheStaticAndZoneScenes()
         {
             TestWorld.Reset();
-            Play.ClearSave();
             Play.ToMenu();
             var stages = new List<GameManager.GAME_STAGE>();
             var scenes = new List<string>();
@@ -106,7 +44,6 @@ namespace Game.Tests
         public void WithoutStaticScenesOnlyTheZoneSceneLoads()
         {
             TestWorld.Reset();
-            Play.ClearSave();
             Play.ToMenu();
             AssetManager.Instance.useStaticScenes = false;
             Play.Do("click MainMenu/Menu/NewGame");
@@ -200,7 +137,6 @@ namespace Game.Tests
             Directory.CreateDirectory(bundles);
             File.WriteAllText(Path.Combine(bundles, "mainmenu"), "");
             string error;
-            Play.ClearSave();
             Play.ToMenu();
             Assert.NotNull(AssetManager.GetLoadedAssetBundle("mainmenu", out error));
 
@@ -226,20 +162,6 @@ namespace Game.Tests
             Assert.Empty(Host.Exceptions);
         }
 
-        // A section's checkpoint as a loaded section holds it (not woken: only its place in the game is read).
-        static PlayerCheckpoint Checkpoint(int zone, int scene, int sequence)
-        {
-            var go = new GameObject("z" + zone + "s" + scene + "c" + sequence);
-            go.SetActive(false);
-            var manager = go.AddComponent<ZoneManager>();
-            manager.zoneID = zone;
-            manager.sceneID = scene;
-            var checkpoint = go.AddComponent<PlayerCheckpoint>();
-            checkpoint.sceneManager = manager;
-            checkpoint.checkpointSequence = sequence;
-            return checkpoint;
-        }
-
         [Fact]
         public void AnEarlierCheckpointDoesNotReplaceALaterOne()
         {
@@ -249,8 +171,8 @@ namespace Game.Tests
             // each checkpoint entered in turn, and whether it lies further on than the current one
             var cases = new (PlayerCheckpoint, bool)[]
             {
-                (Checkpoint(1, 1, 0), false), (Checkpoint(1, 1, 1), true), (start, false), (Checkpoint(1, 2, 0), true),
-                (Checkpoint(1, 1, 5), false), (Checkpoint(2, 1, 0), true), (Checkpoint(1, 3, 9), false),
+                (Play.Checkpoint(1, 1, 0), false), (Play.Checkpoint(1, 1, 1), true), (start, false), (Play.Checkpoint(1, 2, 0), true),
+                (Play.Checkpoint(1, 1, 5), false), (Play.Checkpoint(2, 1, 0), true), (Play.Checkpoint(1, 3, 9), false),
             };
             foreach (var (checkpoint, further) in cases)
             {
@@ -265,10 +187,9 @@ namespace Game.Tests
         public void TheGameSavesAtASequenceZeroCheckpointAfterAnEarlierOneButNotAtTheFirst()
         {
             TestWorld.Reset();
-            Play.ClearSave();
             GameDataManager.Instance.SpawnData.SetLocationID(1, 1);
             GameDataManager.SaveGameData();
-            string save = Path.Combine(DataManager.path, "SpawnData.bson");
+            string save = Play.SaveFile;
             Play.ToMenu();
             Play.Do("click MainMenu/Menu/Resume");
             File.Delete(save);
@@ -276,9 +197,9 @@ namespace Game.Tests
             Assert.NotNull(GameManager.Instance.CurrentCheckpoint);
             Assert.False(File.Exists(save));
 
-            Play.Enter(Checkpoint(1, 1, 1), Play.PlayerTrigger);
+            Play.Enter(Play.Checkpoint(1, 1, 1), Play.PlayerTrigger);
             Assert.False(File.Exists(save));
-            Play.Enter(Checkpoint(1, 2, 0), Play.PlayerTrigger);
+            Play.Enter(Play.Checkpoint(1, 2, 0), Play.PlayerTrigger);
             Assert.True(File.Exists(save));
             Assert.True(SceneMenuController.Instance.autoSaveIcon.activeSelf);
             Assert.Empty(Host.Exceptions);

@@ -34,13 +34,6 @@ namespace Game.Tests
             return AudioClip.Create(name, (int)(44100 * seconds), 1, 44100, false);
         }
 
-        static Collider Agent()
-        {
-            var agent = new GameObject("PlayerTrigger");
-            agent.tag = "PlayerTrigger";
-            return agent.AddComponent<SphereCollider>();
-        }
-
         static GameObject SoundZone(string snapshot, AudioClip clip)
         {
             var zone = new GameObject(snapshot);
@@ -55,7 +48,7 @@ namespace Game.Tests
         public void SoundZonesSwitchSnapshotsAndCrossFadeTheirAmbience()
         {
             SoundManager sound = World();
-            Collider agent = Agent();
+            Collider agent = TestWorld.PlayerTrigger();
             AudioClip wind = Clip("wind"), drip = Clip("drip");
             GameObject cave = SoundZone("Cave", wind), well = SoundZone("Well", drip);
 

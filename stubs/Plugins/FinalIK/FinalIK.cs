@@ -22,7 +22,6 @@ namespace RootMotion.FinalIK
         public class Bone
         {
             public Transform transform;
-            public float weight = 1f;
         }
 
         public float IKPositionWeight = 1f;

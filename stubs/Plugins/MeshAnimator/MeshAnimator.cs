@@ -11,7 +11,6 @@ public class MeshAnimator : MonoBehaviour
     public MeshAnimation[] animations = new MeshAnimation[0];
     public MeshAnimation defaultAnimation;
     public MeshAnimation currentAnimation;
-    public float speed = 1f;
     public GameObject eventReciever;
 
     public bool Initialized { get; private set; }

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Rewired
 {
-    public enum ControllerType { Keyboard = 0, Mouse = 1, Joystick = 2, Custom = 20 }
+    public enum ControllerType { Keyboard = 0, Joystick = 2 }
 
     public class Player
     {
@@ -15,7 +15,6 @@ namespace Rewired
 
         public bool GetButton(string actionName) { return Input.GetButton(actionName); }
         public bool GetButtonDown(string actionName) { return Input.GetButtonDown(actionName); }
-        public bool GetButtonUp(string actionName) { return Input.GetButtonUp(actionName); }
         public float GetAxis(string actionName) { return Input.GetAxis(actionName); }
 
         public bool IsCurrentInputSource(string actionName, ControllerType controllerType)

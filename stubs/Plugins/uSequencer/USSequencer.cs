@@ -15,19 +15,12 @@ public class USSequencer : MonoBehaviour
     [SerializeField] float runningTime;
     bool playing;
 
-    public float Duration { get { return duration; } set { duration = Mathf.Max(0f, value); } }
     public float PlaybackRate { get { return playbackRate; } set { playbackRate = value; } }
     public float RunningTime { get { return runningTime; } set { runningTime = Mathf.Clamp(value, 0f, duration); } }
-    public bool IsPlaying { get { return playing; } }
 
     public void Play()
     {
         playing = true;
-    }
-
-    public void Pause()
-    {
-        playing = false;
     }
 
     public void Stop()

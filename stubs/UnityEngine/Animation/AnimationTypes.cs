@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     public enum AvatarTarget
     {
-        Root, Body, LeftFoot, RightFoot, LeftHand, RightHand
+        Root, LeftFoot, LeftHand, RightHand
     }
 
     public enum AnimatorControllerParameterType
@@ -182,7 +182,6 @@ namespace UnityEngine
 
         public int fullPathHash { get { return m_FullPath; } }
         public int shortNameHash { get { return m_Name_Hash; } }
-        public int nameHash { get { return m_FullPath; } }
         public float normalizedTime { get { return m_NormalizedTime; } }
         public float length { get { return m_Length; } }
 

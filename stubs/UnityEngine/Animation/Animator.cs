@@ -137,15 +137,6 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) { Set(StringToHash(name), name, AnimatorControllerParameterType.Float, value); }
         public void SetFloat(int id, float value) { Set(id, null, AnimatorControllerParameterType.Float, value); }
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) { SetFloat(StringToHash(name), value, dampTime, deltaTime); }
-
-        // damped: moves towards the value by the share of dampTime that deltaTime covers
-        public void SetFloat(int id, float value, float dampTime, float deltaTime)
-        {
-            float cur = Get(id);
-            SetFloat(id, dampTime > 0f ? cur + (value - cur) * Mathf.Clamp01(deltaTime / dampTime) : value);
-        }
-
         public float GetFloat(string name) { return Get(StringToHash(name)); }
         public float GetFloat(int id) { return Get(id); }
         public void SetInteger(string name, int value) { Set(StringToHash(name), name, AnimatorControllerParameterType.Int, value); }
@@ -157,9 +148,6 @@ namespace UnityEngine
         public bool GetBool(string name) { return Get(StringToHash(name)) != 0f; }
         public bool GetBool(int id) { return Get(id) != 0f; }
         public void SetTrigger(string name) { Set(StringToHash(name), name, AnimatorControllerParameterType.Trigger, 1f); }
-        public void SetTrigger(int id) { Set(id, null, AnimatorControllerParameterType.Trigger, 1f); }
-        public void ResetTrigger(string name) { Set(StringToHash(name), name, AnimatorControllerParameterType.Trigger, 0f); }
-        public void ResetTrigger(int id) { Set(id, null, AnimatorControllerParameterType.Trigger, 0f); }
 
         public AnimatorControllerParameter[] parameters
         {
@@ -211,7 +199,6 @@ namespace UnityEngine
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) { Go(layer, stateName, StringToHash(stateName), normalizedTime, 0f); }
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) { Go(layer, null, stateNameHash, normalizedTime, 0f); }
         public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) { Go(layer, stateName, StringToHash(stateName), normalizedTimeOffset, normalizedTransitionDuration); }
-        public void CrossFade(int stateNameHash, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) { Go(layer, null, stateNameHash, normalizedTimeOffset, normalizedTransitionDuration); }
 
         void Go(int layerIndex, string name, int hash, float time, float duration)
         {

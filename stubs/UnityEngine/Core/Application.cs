@@ -6,21 +6,18 @@ namespace UnityEngine
 {
     public enum RuntimePlatform
     {
-        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16
+        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13, LinuxEditor = 16
     }
 
     public enum SystemLanguage
     {
-        Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English,
-        Estonian, Faroese, Finnish, French, German, Greek, Hebrew, Hugarian, Icelandic, Indonesian, Italian,
-        Japanese, Korean, Latvian, Lithuanian, Norwegian, Polish, Portuguese, Romanian, Russian,
-        SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese,
-        ChineseSimplified, ChineseTraditional, Unknown, Hungarian = 18
+        Chinese, Dutch, English, French, German, Italian, Japanese, Korean, Portuguese, Romanian, Russian, Spanish,
+        ChineseSimplified, ChineseTraditional, Unknown
     }
 
     public enum ThreadPriority
     {
-        Low = 0, BelowNormal = 1, Normal = 2, High = 4
+        Low = 0, High = 4
     }
 
     public static class Application
@@ -58,11 +55,8 @@ namespace UnityEngine
         }
 
         public static bool isPlaying { get { return true; } }
-        public static bool isEditor { get { return false; } }
         public static SystemLanguage systemLanguage { get { return language; } }
         public static ThreadPriority backgroundLoadingPriority { get; set; }
-        public static int targetFrameRate { get; set; }
-        public static bool runInBackground { get; set; }
 
         public static RuntimePlatform platform
         {

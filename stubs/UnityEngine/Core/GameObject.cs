@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     public enum PrimitiveType
     {
-        Sphere, Capsule, Cylinder, Cube, Plane, Quad
+        Sphere, Capsule
     }
 
     public enum SendMessageOptions
@@ -63,7 +63,6 @@ namespace UnityEngine
         }
 
         public int layer { get; set; }
-        public bool isStatic { get; set; }
 
         public Scene scene { get { return _transform.root.gameObject.sceneRef; } }
 
@@ -176,7 +175,7 @@ namespace UnityEngine
             foreach (object a in type.GetCustomAttributes(typeof(RequireComponent), true))
             {
                 RequireComponent rc = (RequireComponent)a;
-                foreach (Type rt in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
+                foreach (Type rt in new[] { rc.m_Type0, rc.m_Type1 })
                     if (rt != null && GetComponent(rt) == null && !rt.IsAbstract)
                         AddComponentRaw(rt);
             }
@@ -231,17 +230,6 @@ namespace UnityEngine
             return Array.ConvertAll(GetComponents(typeof(T)), c => (T)(object)c);
         }
 
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
-
-        public Component GetComponentInChildren(Type type)
-        {
-            return GetComponentInChildren(type, false);
-        }
-
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
             Component[] all = GetComponentsInChildren(type, includeInactive);
@@ -251,11 +239,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>()
         {
             return (T)(object)GetComponentInChildren(typeof(T), false);
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            return (T)(object)GetComponentInChildren(typeof(T), includeInactive);
         }
 
         public Component[] GetComponentsInChildren(Type type, bool includeInactive)
@@ -306,20 +289,6 @@ namespace UnityEngine
             return (T)(object)GetComponentInParent(typeof(T));
         }
 
-        public T[] GetComponentsInParent<T>()
-        {
-            return GetComponentsInParent<T>(false);
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var list = new List<T>();
-            for (Transform t = _transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                    list.AddRange(t.gameObject.GetComponents<T>());
-            return list.ToArray();
-        }
-
         internal void RemoveComponent(Component c)
         {
             _components.Remove(c);
@@ -329,11 +298,6 @@ namespace UnityEngine
         public void SendMessage(string methodName)
         {
             SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        }
-
-        public void SendMessage(string methodName, object value)
-        {
-            SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
         }
 
         public void SendMessage(string methodName, SendMessageOptions options)
@@ -349,36 +313,6 @@ namespace UnityEngine
                     received |= Messages.SendWithArg(c, methodName, value);
             if (!received && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            for (Transform t = _transform; t != null; t = t.parent)
-                t.gameObject.SendMessage(methodName, value, SendMessageOptions.DontRequireReceiver);
-        }
-
-        public void BroadcastMessage(string methodName)
-        {
-            BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        }
-
-        public void BroadcastMessage(string methodName, object parameter)
-        {
-            BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver);
-        }
-
-        public void BroadcastMessage(string methodName, SendMessageOptions options)
-        {
-            BroadcastMessage(methodName, null, options);
-        }
-
-        public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-        {
-            if (!activeInHierarchy)
-                return;
-            SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
-            foreach (Transform child in _transform.ChildList.ToArray())
-                child.gameObject.BroadcastMessage(methodName, parameter, options);
         }
 
         // destruction

@@ -6,15 +6,10 @@ namespace UnityEngine
 {
     public enum KeyCode
     {
-        None = 0,
-        Backspace = 8, Tab = 9, Return = 13, Pause = 19, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
-        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
+        None = 0, Backspace = 8, Return = 13, Escape = 27, Space = 32, A = 97, D = 100, S = 115, W = 119, X = 120,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, F2 = 283, F3, F4, F5, F6, F7, F10 = 291,
+        RightShift = 303, LeftShift, LeftControl = 306, LeftAlt = 308,
+        Mouse0 = 323, Mouse1, Mouse2,
         JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4,
         JoystickButton5, JoystickButton6, JoystickButton7, JoystickButton8, JoystickButton9
     }
@@ -106,7 +101,6 @@ namespace UnityEngine
 
         public static bool GetButton(string buttonName) { return Held(ButtonId(buttonName)); }
         public static bool GetButtonDown(string buttonName) { return Down(ButtonId(buttonName)); }
-        public static bool GetButtonUp(string buttonName) { return Up(ButtonId(buttonName)); }
 
         public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
         public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
@@ -122,17 +116,6 @@ namespace UnityEngine
         {
             float v = GetAxis(axisName);
             return v > 0f ? 1f : v < 0f ? -1f : 0f;
-        }
-
-        public static bool anyKey
-        {
-            get
-            {
-                foreach (State s in s_states.Values)
-                    if (s.held)
-                        return true;
-                return false;
-            }
         }
 
         public static bool anyKeyDown

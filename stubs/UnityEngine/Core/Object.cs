@@ -12,12 +12,6 @@ namespace UnityEngine
     {
         None = 0,
         HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
@@ -148,11 +142,6 @@ namespace UnityEngine
             return ObjectCopier.Copy(original, parent, false, null, null);
         }
 
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-        {
-            return ObjectCopier.Copy(original, parent, instantiateInWorldSpace, null, null);
-        }
-
         public static T Instantiate<T>(T original) where T : Object
         {
             return (T)Instantiate((Object)original);
@@ -173,11 +162,6 @@ namespace UnityEngine
             return (T)Instantiate((Object)original, parent);
         }
 
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            return (T)Instantiate((Object)original, parent, worldPositionStays);
-        }
-
         // lookups
         public static Object FindObjectOfType(Type type)
         {
@@ -189,11 +173,6 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object
         {
             return (T)FindObjectOfType(typeof(T));
-        }
-
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            return Runtime.FindObjects(type, false).ToArray();
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object
@@ -235,7 +214,16 @@ namespace UnityEngine
             copy.name = srcGo.name + "(Clone)";
 
             foreach (var p in pairs)
+            {
+                // scripts and serializable classes that keep state outside their serialized fields
+                // rebuild it from the serialized copy, as the engine's serializer lets them
+                if (p.Key is ISerializationCallbackReceiver)
+                    ((ISerializationCallbackReceiver)p.Key).OnBeforeSerialize();
                 CopyFields(p.Key, p.Value, remap, IsEngineType(p.Key.GetType()));
+            }
+            foreach (var p in pairs)
+                if (p.Value is ISerializationCallbackReceiver)
+                    ((ISerializationCallbackReceiver)p.Value).OnAfterDeserialize();
 
             Transform t = copy.transform;
             if (parent != null)
@@ -356,8 +344,12 @@ namespace UnityEngine
             {
                 object n = Activator.CreateInstance(t, true);
                 remap[v] = n;
+                if (v is ISerializationCallbackReceiver)
+                    ((ISerializationCallbackReceiver)v).OnBeforeSerialize();
                 foreach (FieldInfo f in Fields(t, false))
                     f.SetValue(n, CopyValue(f.GetValue(v), remap, depth + 1));
+                if (n is ISerializationCallbackReceiver)
+                    ((ISerializationCallbackReceiver)n).OnAfterDeserialize();
                 return n;
             }
             return v;

@@ -26,7 +26,6 @@ namespace UnityEngine
         }
 
         public string text { get { return Encoding.UTF8.GetString(_bytes); } }
-        public byte[] bytes { get { return _bytes; } }
     }
 
     public class ResourceRequest : AsyncOperation
@@ -41,11 +40,6 @@ namespace UnityEngine
         static readonly string[] s_textExtensions = { ".xml", ".txt", ".bytes", ".json", ".csv" };
 
         internal static string Root { get { return Path.Combine(AppContext.BaseDirectory, "Resources"); } }
-
-        public static Object Load(string path)
-        {
-            return Load(path, typeof(Object));
-        }
 
         public static T Load<T>(string path) where T : Object
         {
@@ -84,11 +78,6 @@ namespace UnityEngine
         public static ResourceRequest LoadAsync<T>(string path) where T : Object
         {
             return LoadAsync(path, typeof(T));
-        }
-
-        public static ResourceRequest LoadAsync(string path)
-        {
-            return LoadAsync(path, typeof(Object));
         }
 
         public static ResourceRequest LoadAsync(string path, Type type)

@@ -139,11 +139,6 @@ namespace UnityEngine
             s_invokes.RemoveAll(e => e.target == target && (method == null || e.method == method));
         }
 
-        internal static bool IsInvoking(MonoBehaviour target, string method)
-        {
-            return s_invokes.Exists(e => e.target == target && (method == null || e.method == method));
-        }
-
         static void ProcessInvokes()
         {
             foreach (InvokeEntry e in s_invokes.ToArray())

@@ -13,7 +13,6 @@ namespace UnityEngine
         public bool isDone { get { return done; } }
         public float progress { get { return done ? 1f : progressValue; } }
         public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
 
         internal void Complete()
         {
@@ -35,7 +34,6 @@ namespace UnityEngine.SceneManagement
         public string name;
         public int handle;
         public bool loaded;
-        public int buildIndex = -1;
     }
 
     public struct Scene
@@ -48,11 +46,8 @@ namespace UnityEngine.SceneManagement
         }
 
         public string name { get { return data != null ? data.name : null; } }
-        public string path { get { return data != null ? "Assets/Scenes/" + data.name + ".unity" : ""; } }
-        public int buildIndex { get { return data != null ? data.buildIndex : -1; } }
         public bool isLoaded { get { return data != null && data.loaded; } }
         public int handle { get { return data != null ? data.handle : 0; } }
-        public int rootCount { get { return GetRootGameObjects().Length; } }
 
         public bool IsValid()
         {
@@ -108,7 +103,7 @@ namespace UnityEngine.SceneManagement
             s_loaded.Clear();
             s_pending.Clear();
             s_dontDestroy = new SceneData { name = "DontDestroyOnLoad", handle = s_nextHandle++, loaded = true };
-            s_active = new SceneData { name = "boot", handle = s_nextHandle++, loaded = true, buildIndex = 0 };
+            s_active = new SceneData { name = "boot", handle = s_nextHandle++, loaded = true };
             s_loaded.Add(s_active);
             s_building = null;
         }
@@ -148,22 +143,6 @@ namespace UnityEngine.SceneManagement
             return new Scene();
         }
 
-        public static void LoadScene(string sceneName)
-        {
-            LoadScene(sceneName, LoadSceneMode.Single);
-        }
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            Load l = Enqueue(sceneName, mode);
-            l.frames = 1;
-        }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName)
-        {
-            return LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        }
-
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
             return Enqueue(sceneName, mode).op;
@@ -195,15 +174,6 @@ namespace UnityEngine.SceneManagement
             return l.op;
         }
 
-        public static bool UnloadScene(string sceneName)
-        {
-            Scene s = GetSceneByName(sceneName);
-            if (!s.IsValid())
-                return false;
-            Unload(s.data);
-            return true;
-        }
-
         static void Unload(SceneData d)
         {
             foreach (GameObject go in new Scene(d).GetRootGameObjects())
@@ -220,7 +190,7 @@ namespace UnityEngine.SceneManagement
             if (mode == LoadSceneMode.Single)
                 foreach (SceneData d in s_loaded.ToArray())
                     Unload(d);
-            SceneData scene = new SceneData { name = name, handle = s_nextHandle++, loaded = true, buildIndex = s_buildOrder.IndexOf(name) };
+            SceneData scene = new SceneData { name = name, handle = s_nextHandle++, loaded = true };
             s_loaded.Add(scene);
             if (mode == LoadSceneMode.Single || s_active == null)
                 s_active = scene;

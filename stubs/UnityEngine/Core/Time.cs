@@ -11,8 +11,6 @@ namespace UnityEngine
 
         public static float timeScale = 1f;
         public static float fixedDeltaTime = 0.02f;
-        public static float maximumDeltaTime = 0.3333333f;
-        public static int captureFramerate;
 
         public static float time { get; private set; }
         public static float fixedTime { get; private set; }
@@ -20,12 +18,10 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get; private set; }
         public static int frameCount { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float fixedUnscaledDeltaTime { get { return fixedDeltaTime; } }
 
         public static float deltaTime { get { return s_inFixed ? fixedDeltaTime : s_deltaTime; } }
         public static float smoothDeltaTime { get { return s_deltaTime; } }
         public static float timeSinceLevelLoad { get { return time - s_levelLoadTime; } }
-        public static bool inFixedTimeStep { get { return s_inFixed; } }
 
         internal static void Reset()
         {

@@ -6,8 +6,8 @@ using System;
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal }
+    public enum TextAnchor { UpperLeft, MiddleCenter }
 
     public class GUIContent
     {
@@ -77,7 +77,7 @@ namespace UnityEngine
         public GUIStyle button = new GUIStyle { alignment = TextAnchor.MiddleCenter };
     }
 
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, Repaint = 7, Used = 12 }
 
     public sealed class Event
     {
@@ -122,7 +122,7 @@ namespace UnityEngine
             }
             foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
             {
-                if (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6)
+                if (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse2)
                     continue;
                 if (Input.GetKeyDown(k) || Input.GetKeyUp(k))
                 {

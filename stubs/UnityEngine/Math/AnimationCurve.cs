@@ -7,9 +7,6 @@ namespace UnityEngine
     // How a curve or animation behaves outside its key range.
     public enum WrapMode
     {
-        Default = 0,
-        Once = 1,
-        Clamp = 1,
         Loop = 2,
         PingPong = 4,
         ClampForever = 8,

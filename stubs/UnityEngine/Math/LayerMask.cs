@@ -69,34 +69,5 @@ namespace UnityEngine
             }
             return -1;
         }
-
-        // Name of a layer, or an empty string for unnamed or out-of-range layers.
-        public static string LayerToName(int layer)
-        {
-            if (layer < 0 || layer >= s_LayerNames.Length)
-            {
-                return "";
-            }
-            return s_LayerNames[layer] ?? "";
-        }
-
-        // Mask with the bits of all named layers set; unknown names are ignored.
-        public static int GetMask(params string[] layerNames)
-        {
-            if (layerNames == null)
-            {
-                throw new ArgumentNullException("layerNames");
-            }
-            int mask = 0;
-            foreach (string name in layerNames)
-            {
-                int layer = NameToLayer(name);
-                if (layer != -1)
-                {
-                    mask |= 1 << layer;
-                }
-            }
-            return mask;
-        }
     }
 }

@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
         public static readonly float Epsilon = float.Epsilon;
@@ -58,11 +57,6 @@ namespace UnityEngine
             return Math.Abs(f);
         }
 
-        public static int Abs(int value)
-        {
-            return Math.Abs(value);
-        }
-
         public static float Min(float a, float b)
         {
             return a < b ? a : b;
@@ -83,24 +77,6 @@ namespace UnityEngine
             return a > b ? a : b;
         }
 
-        // Largest of the values (0 when none are given).
-        public static float Max(params float[] values)
-        {
-            if (values.Length == 0)
-            {
-                return 0f;
-            }
-            float m = values[0];
-            for (int i = 1; i < values.Length; i++)
-            {
-                if (values[i] > m)
-                {
-                    m = values[i];
-                }
-            }
-            return m;
-        }
-
         public static int Max(params int[] values)
         {
             if (values.Length == 0)
@@ -111,41 +87,6 @@ namespace UnityEngine
             for (int i = 1; i < values.Length; i++)
             {
                 if (values[i] > m)
-                {
-                    m = values[i];
-                }
-            }
-            return m;
-        }
-
-        // Smallest of the values (0 when none are given).
-        public static float Min(params float[] values)
-        {
-            if (values.Length == 0)
-            {
-                return 0f;
-            }
-            float m = values[0];
-            for (int i = 1; i < values.Length; i++)
-            {
-                if (values[i] < m)
-                {
-                    m = values[i];
-                }
-            }
-            return m;
-        }
-
-        public static int Min(params int[] values)
-        {
-            if (values.Length == 0)
-            {
-                return 0;
-            }
-            int m = values[0];
-            for (int i = 1; i < values.Length; i++)
-            {
-                if (values[i] < m)
                 {
                     m = values[i];
                 }
@@ -174,19 +115,9 @@ namespace UnityEngine
             return (float)Math.Round(f);
         }
 
-        public static int FloorToInt(float f)
-        {
-            return (int)Math.Floor(f);
-        }
-
         public static int CeilToInt(float f)
         {
             return (int)Math.Ceiling(f);
-        }
-
-        public static int RoundToInt(float f)
-        {
-            return (int)Math.Round(f);
         }
 
         // Returns 1 for zero and positive values, -1 otherwise.
@@ -244,25 +175,6 @@ namespace UnityEngine
             return a + (b - a) * t;
         }
 
-        public static float LerpAngle(float a, float b, float t)
-        {
-            float delta = Repeat(b - a, 360f);
-            if (delta > 180f)
-            {
-                delta -= 360f;
-            }
-            return a + delta * Clamp01(t);
-        }
-
-        public static float InverseLerp(float a, float b, float value)
-        {
-            if (a != b)
-            {
-                return Clamp01((value - a) / (b - a));
-            }
-            return 0f;
-        }
-
         public static float MoveTowards(float current, float target, float maxDelta)
         {
             if (Abs(target - current) <= maxDelta)
@@ -270,16 +182,6 @@ namespace UnityEngine
                 return target;
             }
             return current + Sign(target - current) * maxDelta;
-        }
-
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-        {
-            float delta = DeltaAngle(current, target);
-            if (-maxDelta < delta && delta < maxDelta)
-            {
-                return target;
-            }
-            return MoveTowards(current, current + delta, maxDelta);
         }
 
         public static bool Approximately(float a, float b)
@@ -297,38 +199,6 @@ namespace UnityEngine
         {
             t = Repeat(t, length * 2f);
             return length - Abs(t - length);
-        }
-
-        // Shortest signed difference between two angles in degrees, in (-180, 180].
-        public static float DeltaAngle(float current, float target)
-        {
-            float delta = Repeat(target - current, 360f);
-            if (delta > 180f)
-            {
-                delta -= 360f;
-            }
-            return delta;
-        }
-
-        public static int NextPowerOfTwo(int value)
-        {
-            value -= 1;
-            value |= value >> 16;
-            value |= value >> 8;
-            value |= value >> 4;
-            value |= value >> 2;
-            value |= value >> 1;
-            return value + 1;
-        }
-
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime)
-        {
-            return SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
-        }
-
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed)
-        {
-            return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
         }
 
         // Critically damped spring (Game Programming Gems 4, 1.10), as documented for the engine.
@@ -355,98 +225,6 @@ namespace UnityEngine
                 currentVelocity = deltaTime > 0f ? (output - originalTarget) / deltaTime : 0f;
             }
             return output;
-        }
-
-        public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime)
-        {
-            return SmoothDampAngle(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
-        }
-
-        public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed)
-        {
-            return SmoothDampAngle(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
-        }
-
-        public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-        {
-            target = current + DeltaAngle(current, target);
-            return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, deltaTime);
-        }
-
-        // 2D gradient noise, roughly in 0..1 (clamped). Integer lattice points give 0.5.
-        public static float PerlinNoise(float x, float y)
-        {
-            int xi = (int)Math.Floor(x);
-            int yi = (int)Math.Floor(y);
-            float xf = x - xi;
-            float yf = y - yi;
-            int x0 = xi & 255;
-            int y0 = yi & 255;
-            int x1 = (x0 + 1) & 255;
-            int y1 = (y0 + 1) & 255;
-
-            float n00 = Gradient(Perm[Perm[x0] + y0], xf, yf);
-            float n10 = Gradient(Perm[Perm[x1] + y0], xf - 1f, yf);
-            float n01 = Gradient(Perm[Perm[x0] + y1], xf, yf - 1f);
-            float n11 = Gradient(Perm[Perm[x1] + y1], xf - 1f, yf - 1f);
-
-            float u = Fade(xf);
-            float v = Fade(yf);
-            float nx0 = n00 + (n10 - n00) * u;
-            float nx1 = n01 + (n11 - n01) * u;
-            float n = nx0 + (nx1 - nx0) * v;
-
-            // With unit gradients the 2D range is about +-sqrt(0.5).
-            return Clamp01(0.5f + n * 0.70710678f);
-        }
-
-        private static readonly int[] Perm = BuildPermutation();
-
-        private static int[] BuildPermutation()
-        {
-            int[] p = new int[512];
-            for (int i = 0; i < 256; i++)
-            {
-                p[i] = i;
-            }
-            // Fixed-seed shuffle so the noise is the same on every run.
-            uint state = 0x9E3779B9u;
-            for (int i = 255; i > 0; i--)
-            {
-                state ^= state << 13;
-                state ^= state >> 17;
-                state ^= state << 5;
-                int j = (int)(state % (uint)(i + 1));
-                int tmp = p[i];
-                p[i] = p[j];
-                p[j] = tmp;
-            }
-            for (int i = 0; i < 256; i++)
-            {
-                p[256 + i] = p[i];
-            }
-            return p;
-        }
-
-        private static float Fade(float t)
-        {
-            return t * t * t * (t * (t * 6f - 15f) + 10f);
-        }
-
-        private static float Gradient(int hash, float x, float y)
-        {
-            const float d = 0.70710678f;
-            switch (hash & 7)
-            {
-                case 0: return x;
-                case 1: return -x;
-                case 2: return y;
-                case 3: return -y;
-                case 4: return (x + y) * d;
-                case 5: return (x - y) * d;
-                case 6: return (-x + y) * d;
-                default: return (-x - y) * d;
-            }
         }
     }
 }

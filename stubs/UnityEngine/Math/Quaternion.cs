@@ -25,13 +25,6 @@ namespace UnityEngine
 
         public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
 
-        public Quaternion normalized { get { return Normalize(this); } }
-
-        public void Normalize()
-        {
-            this = Normalize(this);
-        }
-
         public static Quaternion Normalize(Quaternion q)
         {
             float mag = (float)Math.Sqrt(Dot(q, q));
@@ -334,17 +327,6 @@ namespace UnityEngine
                 point.x + rotation.w * tx + (rotation.y * tz - rotation.z * ty),
                 point.y + rotation.w * ty + (rotation.z * tx - rotation.x * tz),
                 point.z + rotation.w * tz + (rotation.x * ty - rotation.y * tx));
-        }
-
-        // True when both represent (nearly) the same rotation.
-        public static bool operator ==(Quaternion lhs, Quaternion rhs)
-        {
-            return Dot(lhs, rhs) > 1f - kEpsilon;
-        }
-
-        public static bool operator !=(Quaternion lhs, Quaternion rhs)
-        {
-            return !(lhs == rhs);
         }
 
         public override bool Equals(object other)

@@ -10,7 +10,6 @@ namespace UnityEngine
         private static uint s1;
         private static uint s2;
         private static uint s3;
-        private static int s_Seed;
 
         static Random()
         {
@@ -19,7 +18,6 @@ namespace UnityEngine
 
         public static void InitState(int seed)
         {
-            s_Seed = seed;
             s0 = (uint)seed;
             s1 = s0 * 1812433253u + 1u;
             s2 = s1 * 1812433253u + 1u;
@@ -28,13 +26,6 @@ namespace UnityEngine
             {
                 s3 = 1u;
             }
-        }
-
-        // Last seed passed to InitState (setting it re-seeds).
-        public static int seed
-        {
-            get { return s_Seed; }
-            set { InitState(value); }
         }
 
         private static uint NextUInt()
@@ -122,24 +113,6 @@ namespace UnityEngine
                         return p;
                     }
                 }
-            }
-        }
-
-        // Uniformly distributed random rotation.
-        public static Quaternion rotation
-        {
-            get
-            {
-                double u1 = value;
-                double u2 = value * 2.0 * Math.PI;
-                double u3 = value * 2.0 * Math.PI;
-                double a = Math.Sqrt(1.0 - u1);
-                double b = Math.Sqrt(u1);
-                return new Quaternion(
-                    (float)(a * Math.Sin(u2)),
-                    (float)(a * Math.Cos(u2)),
-                    (float)(b * Math.Sin(u3)),
-                    (float)(b * Math.Cos(u3)));
             }
         }
     }

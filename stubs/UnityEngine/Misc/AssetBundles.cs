@@ -1,7 +1,6 @@
 // Stand-in for the engine's asset bundles and WWW. A bundle file here is plain text: each line
 // "<bundle>: <dependency> <dependency>..." is read as the manifest's dependency list; loading another
-// asset from a bundle finds it under Resources. WWW reads file:// urls from disk at once; nothing
-// is downloaded, so the bundle cache stays empty.
+// asset from a bundle finds it under Resources. Nothing is downloaded, so the bundle cache stays empty.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -99,24 +98,8 @@ namespace UnityEngine
         }
     }
 
-    public class WWW : IDisposable
+    // only held in a field by the scene loader; nothing is downloaded
+    public class WWW
     {
-        public WWW(string url)
-        {
-            string path = url.StartsWith("file://") ? new Uri(url).LocalPath : null;
-            if (path != null && File.Exists(path))
-                bytes = File.ReadAllBytes(path);
-            else
-                error = "Cannot connect to destination host";
-        }
-
-        public bool isDone { get { return true; } }
-        public byte[] bytes { get; }
-        public string error { get; }
-        public string text { get { return bytes != null ? System.Text.Encoding.UTF8.GetString(bytes) : ""; } }
-
-        public void Dispose()
-        {
-        }
     }
 }

@@ -27,10 +27,8 @@ namespace UnityEngine
     public struct CullingGroupEvent
     {
         internal bool m_Visible;
-        internal int m_Distance;
 
         public bool isVisible { get { return m_Visible; } }
-        public int currentDistance { get { return m_Distance; } }
     }
 
     public class CullingGroup : IDisposable
@@ -105,7 +103,7 @@ namespace UnityEngine
                 }
                 if (visible == m_Visible[i] && band == m_Band[i])
                     continue;
-                CullingGroupEvent e = new CullingGroupEvent { m_Visible = visible, m_Distance = band };
+                CullingGroupEvent e = new CullingGroupEvent { m_Visible = visible };
                 m_Visible[i] = visible;
                 m_Band[i] = band;
                 if (onStateChanged != null)
@@ -152,12 +150,8 @@ namespace UnityEngine
 
 namespace UnityEngine.Assertions
 {
+    // a script names the namespace but calls none of it
     public static class Assert
     {
-        public static void IsTrue(bool condition, string message = null)
-        {
-            if (!condition)
-                Debug.LogError("Assertion failed. " + message);
-        }
     }
 }

@@ -22,46 +22,29 @@ namespace UnityEngine
         public float distance { get { return m_Distance; } set { m_Distance = value; } }
         public Collider collider { get { return m_Collider; } }
         public Transform transform { get { return m_Collider != null ? m_Collider.transform : null; } }
-        public Rigidbody rigidbody { get { return m_Collider != null ? m_Collider.attachedRigidbody : null; } }
     }
 
     public struct ContactPoint
     {
-        public ContactPoint(Vector3 point, Vector3 normal, Collider thisCollider, Collider otherCollider)
+        public ContactPoint(Vector3 normal)
         {
-            this.point = point;
             this.normal = normal;
-            this.thisCollider = thisCollider;
-            this.otherCollider = otherCollider;
         }
 
-        public Vector3 point { get; }
         public Vector3 normal { get; }
-        public Collider thisCollider { get; }
-        public Collider otherCollider { get; }
     }
 
     // What the host passes with OnCollisionEnter/Stay/Exit.
     public class Collision
     {
-        public Collision()
+        public Collision(Vector3 relativeVelocity, params ContactPoint[] contacts)
         {
-            contacts = new ContactPoint[0];
-        }
-
-        public Collision(Collider collider, Vector3 relativeVelocity, params ContactPoint[] contacts)
-        {
-            this.collider = collider;
             this.relativeVelocity = relativeVelocity;
             this.contacts = contacts ?? new ContactPoint[0];
         }
 
-        public Collider collider { get; }
         public Vector3 relativeVelocity { get; }
         public ContactPoint[] contacts { get; }
-        public GameObject gameObject { get { return collider != null ? collider.gameObject : null; } }
-        public Transform transform { get { return collider != null ? collider.transform : null; } }
-        public Rigidbody rigidbody { get { return collider != null ? collider.attachedRigidbody : null; } }
     }
 
     public static class Physics
@@ -100,19 +83,9 @@ namespace UnityEngine
             return hits.Count > 0;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Cast(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction).Count > 0;
-        }
-
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return First(Cast(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        }
-
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Cast(ray, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
         }
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

@@ -5,7 +5,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public sealed class Camera : Behaviour
     {
@@ -15,7 +15,6 @@ namespace UnityEngine
         Matrix4x4? _projection;
         Matrix4x4? _worldToCamera;
         Rect _rect = new Rect(0f, 0f, 1f, 1f);
-        List<KeyValuePair<CameraEvent, CommandBuffer>> _buffers = new List<KeyValuePair<CameraEvent, CommandBuffer>>();
 
         public float fieldOfView { get { return _fieldOfView; } set { _fieldOfView = value; } }
         public float nearClipPlane { get { return _near; } set { _near = value; } }
@@ -114,14 +113,6 @@ namespace UnityEngine
             return new Vector3(clip.x / w * 0.5f + 0.5f, clip.y / w * 0.5f + 0.5f, -c.z);
         }
 
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            Vector3 near, far;
-            ViewportLine(position, out near, out far);
-            float t = Mathf.Approximately(far.z, near.z) ? 0f : (-position.z - near.z) / (far.z - near.z);
-            return cameraToWorldMatrix.MultiplyPoint3x4(near + (far - near) * t);
-        }
-
         // the camera-space points of the near and far planes under a viewport point
         void ViewportLine(Vector3 v, out Vector3 near, out Vector3 far)
         {
@@ -134,11 +125,6 @@ namespace UnityEngine
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             return ViewportToScreenPoint(WorldToViewportPoint(position));
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            return ViewportToWorldPoint(ScreenToViewportPoint(position));
         }
 
         public Vector3 ViewportToScreenPoint(Vector3 position)
@@ -167,20 +153,9 @@ namespace UnityEngine
             return ViewportPointToRay(ScreenToViewportPoint(position));
         }
 
-        public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer)
-        {
-            _buffers.Add(new KeyValuePair<CameraEvent, CommandBuffer>(evt, buffer));
-        }
-
-        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer)
-        {
-            _buffers.Remove(new KeyValuePair<CameraEvent, CommandBuffer>(evt, buffer));
-        }
-
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt)
-        {
-            return _buffers.FindAll(p => p.Key == evt).ConvertAll(p => p.Value).ToArray();
-        }
+        // command buffers draw nothing here, so nothing keeps them
+        public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) { }
+        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { }
 
         // the enabled cameras of active objects, by depth
         public static Camera[] allCameras

@@ -57,7 +57,7 @@ namespace UnityEngine
         }
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Confined }
 
     public sealed class Cursor
     {
@@ -84,5 +84,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17 }
+    public enum GraphicsDeviceType { OpenGLCore = 17 }
 }

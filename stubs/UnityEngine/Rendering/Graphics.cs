@@ -1,6 +1,5 @@
 // Stand-in for the engine's drawing entry points (Graphics, GL, Gizmos, CommandBuffer, GraphicsSettings):
-// nothing is drawn; a command buffer keeps the list of commands recorded into it.
-using System.Collections.Generic;
+// nothing is drawn.
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -48,30 +47,22 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum CameraEvent
-    {
-        BeforeDepthTexture, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture, BeforeGBuffer, AfterGBuffer,
-        BeforeLighting, AfterLighting, BeforeFinalPass, AfterFinalPass, BeforeForwardOpaque, AfterForwardOpaque,
-        BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha,
-        BeforeImageEffects, AfterImageEffects, AfterEverything, BeforeReflections, AfterReflections
-    }
+    public enum CameraEvent { AfterLighting = 7, AfterFinalPass = 9, AfterImageEffects = 19 }
 
-    public enum BuiltinShaderType { DeferredShading, DeferredReflections, LegacyDeferredLighting, ScreenSpaceShadows, DepthNormals, MotionVectors, LightHalo, LensFlare }
-    public enum BuiltinShaderMode { Disabled, UseBuiltin, UseCustom }
+    public enum BuiltinShaderType { DeferredShading }
+    public enum BuiltinShaderMode { UseBuiltin = 1, UseCustom = 2 }
 
+    // what is recorded is never drawn
     public class CommandBuffer
     {
-        readonly List<string> _commands = new List<string>();
-
         public string name { get; set; } = "";
-        internal IReadOnlyList<string> commands { get { return _commands; } }
 
-        public void Clear() { _commands.Clear(); }
-        public void SetRenderTarget(RenderTexture rt) { _commands.Add("SetRenderTarget"); }
-        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { _commands.Add("ClearRenderTarget"); }
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1) { _commands.Add("DrawMesh"); }
-        public void SetGlobalVector(string name, Vector4 value) { _commands.Add("SetGlobalVector " + name); }
-        public void SetGlobalColor(string name, Color value) { _commands.Add("SetGlobalColor " + name); }
+        public void Clear() { }
+        public void SetRenderTarget(RenderTexture rt) { }
+        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1) { }
+        public void SetGlobalVector(string name, Vector4 value) { }
+        public void SetGlobalColor(string name, Color value) { }
     }
 
     // the engine's own shaders are not here: choosing them changes nothing

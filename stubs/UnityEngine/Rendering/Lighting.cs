@@ -4,11 +4,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
-    public enum ShadowResolution { Low, Medium, High, VeryHigh }
-    public enum ShadowQuality { Disable, HardOnly, All }
-    public enum ShadowProjection { CloseFit, StableFit }
+    public enum LightType { Directional = 1, Point = 2 }
+    public enum LightShadows { None, Soft = 2 }
+    public enum ShadowResolution { High = 2 }
+    public enum ShadowQuality { All = 2 }
+    public enum ShadowProjection { StableFit = 1 }
 
     public sealed class Light : Behaviour
     {
@@ -90,8 +90,8 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum LightShadowResolution { FromQualitySettings = -1, Low, Medium, High, VeryHigh }
-    public enum ReflectionProbeMode { Baked, Realtime, Custom }
+    public enum LightShadowResolution { FromQualitySettings = -1, High = 2 }
+    public enum ReflectionProbeMode { Baked, Realtime }
     public enum DefaultReflectionMode { Skybox, Custom }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum AmbientMode { Skybox = 0, Flat = 3 }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the engine's Shader (found by name, global values), Material and
-// MaterialPropertyBlock: property dictionaries that keep what is set.
+// Stand-in for the engine's Shader (found by name), Material and MaterialPropertyBlock: property dictionaries
+// that keep what is set.
 using System;
 using System.Collections.Generic;
 
@@ -8,7 +8,6 @@ namespace UnityEngine
     public sealed class Shader : Object
     {
         static readonly Dictionary<string, Shader> s_shaders = new Dictionary<string, Shader>();
-        internal static readonly Dictionary<string, object> s_globals = new Dictionary<string, object>();
 
         Shader()
         {
@@ -23,16 +22,8 @@ namespace UnityEngine
             return s;
         }
 
-        public static void SetGlobalFloat(string name, float value) { s_globals[name] = value; }
-        public static void SetGlobalColor(string name, Color value) { s_globals[name] = (Vector4)value; }
-        public static void SetGlobalVector(string name, Vector4 value) { s_globals[name] = value; }
-        public static void SetGlobalTexture(string name, Texture value) { s_globals[name] = value; }
-        public static Texture GetGlobalTexture(string name) { object v; s_globals.TryGetValue(name, out v); return v as Texture; }
-
-        internal static void Reset()
-        {
-            s_globals.Clear();
-        }
+        // nothing reads shader globals back: nothing is drawn
+        public static void SetGlobalTexture(string name, Texture value) { }
     }
 
     // Named values shared by Material and MaterialPropertyBlock.
@@ -59,9 +50,7 @@ namespace UnityEngine
     public class Material : Object
     {
         PropertySet _props = new PropertySet();
-        HashSet<string> _keywords = new HashSet<string>();
         Shader _shader;
-        int _renderQueue = -1;
 
         Material()
         {
@@ -81,28 +70,22 @@ namespace UnityEngine
         }
 
         public Shader shader { get { return _shader; } set { _shader = value; } }
-        public int renderQueue { get { return _renderQueue < 0 ? 2000 : _renderQueue; } set { _renderQueue = value; } }
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
         public Vector2 mainTextureOffset { get { return GetTextureOffset("_MainTex"); } set { SetTextureOffset("_MainTex", value); } }
         public Vector2 mainTextureScale { get { return GetTextureScale("_MainTex"); } set { SetTextureScale("_MainTex", value); } }
 
-        public void EnableKeyword(string keyword) { _keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { _keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return _keywords.Contains(keyword); }
+        // shader keywords only change what would be drawn
+        public void EnableKeyword(string keyword) { }
+        public void DisableKeyword(string keyword) { }
 
         public bool HasProperty(string name) { return _props.Has(name); }
 
         public void SetFloat(string name, float value) { _props.Set(name, value); }
-        public float GetFloat(string name) { return _props.Get(name, 0f); }
         public void SetInt(string name, int value) { SetFloat(name, value); }
         public void SetColor(string name, Color value) { _props.Set(name, (Vector4)value); }
         public Color GetColor(string name) { return _props.Get(name, name == "_Color" ? (Vector4)Color.white : Vector4.zero); }
         public void SetVector(string name, Vector4 value) { _props.Set(name, value); }
-        public Vector4 GetVector(string name) { return _props.Get(name, Vector4.zero); }
         public void SetMatrix(string name, Matrix4x4 value) { _props.Set(name, value); }
         public void SetTexture(string name, Texture value) { _props.Set(name, value); }
-        public Texture GetTexture(string name) { return _props.Get<Texture>(name, null); }
         public void SetTextureOffset(string name, Vector2 value) { _props.Set(name + "_ST.offset", value); }
         public Vector2 GetTextureOffset(string name) { return _props.Get(name + "_ST.offset", Vector2.zero); }
         public void SetTextureScale(string name, Vector2 value) { _props.Set(name + "_ST.scale", value); }
@@ -111,8 +94,6 @@ namespace UnityEngine
         public void CopyPropertiesFromMaterial(Material mat)
         {
             _props = mat._props.Copy();
-            _keywords = new HashSet<string>(mat._keywords);
-            _renderQueue = mat._renderQueue;
         }
     }
 
@@ -127,8 +108,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) { _props.Set(name, (Vector4)value); }
         public void SetVector(string name, Vector4 value) { _props.Set(name, value); }
         public Vector4 GetVector(string name) { return _props.Get(name, Vector4.zero); }
-        public void SetTexture(string name, Texture value) { _props.Set(name, value); }
-        public Texture GetTexture(string name) { return _props.Get<Texture>(name, null); }
         public void SetFloatArray(string name, float[] values) { _props.Set(name, values); }
         public void SetVectorArray(string name, Vector4[] values) { _props.Set(name, values); }
 

@@ -1,11 +1,11 @@
 // Stand-in for the engine's ParticleSystem: play state (playing for its duration plus particle lifetime unless
-// looping), emitted counts, and the modules' values kept; no particles are simulated or drawn.
+// looping) and the modules' values kept; no particles are simulated or drawn.
 using System;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+    public enum ParticleSystemSimulationSpace { World = 1 }
+    public enum ParticleSystemCurveMode { Curve = 1 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
     public sealed class ParticleSystem : Component
@@ -20,17 +20,15 @@ namespace UnityEngine
             public MinMaxCurve startLifetime = 5f;
             public MinMaxCurve startSpeed = 5f;
             public MinMaxGradient startColor = Color.white;
-            public int maxParticles = 1000;
             public MinMaxCurve rateOverTime = 10f;
             public bool forceEnabled;
-            public MinMaxCurve forceX, forceY, forceZ;
+            public MinMaxCurve forceX, forceZ;
             public ParticleSystemSimulationSpace forceSpace;
         }
 
         internal Data data = new Data();
-        bool _playing, _paused, _emitting;
+        bool _playing, _emitting;
         float _playStart;
-        int _particles;
 
         public MainModule main { get { return new MainModule(this); } }
         public EmissionModule emission { get { return new EmissionModule(this); } }
@@ -46,31 +44,15 @@ namespace UnityEngine
         // A system that does not loop stops emitting after its duration and ends once its last particles die.
         void Settle()
         {
-            if (!_playing || _paused || data.loop)
+            if (!_playing || data.loop)
                 return;
             if (Elapsed >= data.duration)
                 _emitting = false;
             if (Elapsed >= data.duration + data.startLifetime.constantMax)
-            {
                 _playing = false;
-                _particles = 0;
-            }
         }
 
-        public bool isPlaying { get { Settle(); return _playing && !_paused; } }
-        public bool isStopped { get { Settle(); return !_playing && !_paused; } }
-
-        public int particleCount
-        {
-            get
-            {
-                Settle();
-                int n = _particles;
-                if (_emitting && !_paused)
-                    n += (int)(Math.Min(Elapsed, data.startLifetime.constantMax) * data.rateOverTime.constantMax);
-                return Math.Min(n, data.maxParticles);
-            }
-        }
+        public bool isPlaying { get { Settle(); return _playing; } }
 
         ParticleSystem[] Family(bool withChildren)
         {
@@ -83,11 +65,6 @@ namespace UnityEngine
         {
             foreach (ParticleSystem ps in Family(withChildren))
             {
-                if (ps._paused)
-                {
-                    ps._paused = false;
-                    continue;
-                }
                 if (ps._playing && ps._emitting)
                     continue;
                 ps._playing = ps._emitting = true;
@@ -103,33 +80,12 @@ namespace UnityEngine
         {
             foreach (ParticleSystem ps in Family(withChildren))
             {
-                ps._playing = ps._emitting = ps._paused = false;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
-                    ps._particles = 0;
+                ps._playing = ps._emitting = false;
             }
         }
 
-        public void Pause() { Pause(true); }
-
-        public void Pause(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Family(withChildren))
-                if (ps._playing)
-                    ps._paused = true;
-        }
-
-        public void Clear() { Clear(true); }
-
-        public void Clear(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Family(withChildren))
-                ps._particles = 0;
-        }
-
-        public void Emit(int count)
-        {
-            _particles = Math.Min(_particles + count, data.maxParticles);
-        }
+        // there are no particles to clear
+        public void Clear() { }
 
         // play on awake: the system starts whenever its object becomes active, and stops when it goes
         void OnEnable()
@@ -180,11 +136,7 @@ namespace UnityEngine
             readonly ParticleSystem _ps;
             internal MainModule(ParticleSystem ps) { _ps = ps; }
 
-            public float duration { get { return _ps.data.duration; } set { _ps.data.duration = value; } }
-            public bool loop { get { return _ps.data.loop; } set { _ps.data.loop = value; } }
-            public bool playOnAwake { get { return _ps.data.playOnAwake; } set { _ps.data.playOnAwake = value; } }
             public MinMaxCurve startLifetime { get { return _ps.data.startLifetime; } set { _ps.data.startLifetime = value; } }
-            public MinMaxCurve startSpeed { get { return _ps.data.startSpeed; } set { _ps.data.startSpeed = value; } }
             public float startSpeedMultiplier { get { return _ps.data.startSpeed.constantMax; } set { _ps.data.startSpeed.constantMax = value; } }
             public MinMaxGradient startColor { get { return _ps.data.startColor; } set { _ps.data.startColor = value; } }
         }
@@ -205,7 +157,6 @@ namespace UnityEngine
 
             public bool enabled { get { return _ps.data.forceEnabled; } set { _ps.data.forceEnabled = value; } }
             public MinMaxCurve x { get { return _ps.data.forceX; } set { _ps.data.forceX = value; } }
-            public MinMaxCurve y { get { return _ps.data.forceY; } set { _ps.data.forceY = value; } }
             public MinMaxCurve z { get { return _ps.data.forceZ; } set { _ps.data.forceZ = value; } }
             public ParticleSystemSimulationSpace space { get { return _ps.data.forceSpace; } set { _ps.data.forceSpace = value; } }
         }

@@ -51,34 +51,11 @@ namespace UnityEngine
                 n[i] = n[i].normalized;
             normals = n;
         }
-
-        internal Mesh Copy()
-        {
-            return new Mesh { name = name + " Instance", _vertices = _vertices, _triangles = _triangles, _bounds = _bounds, normals = normals };
-        }
     }
 
     public sealed class MeshFilter : Component
     {
-        Mesh _shared;
-        bool _instanced;
-
-        public Mesh sharedMesh { get { return _shared; } set { _shared = value; _instanced = false; } }
-
-        // the first read makes the object's own copy of the shared mesh
-        public Mesh mesh
-        {
-            get
-            {
-                if (!_instanced)
-                {
-                    _shared = _shared != null ? _shared.Copy() : new Mesh();
-                    _instanced = true;
-                }
-                return _shared;
-            }
-            set { _shared = value; _instanced = true; }
-        }
+        public Mesh sharedMesh { get; set; }
     }
 
     public class Renderer : Component

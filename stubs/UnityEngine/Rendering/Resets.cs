@@ -13,7 +13,6 @@ namespace UnityEngine
             StandIn.Host.resetHooks.Add(() =>
             {
                 Screen.Reset();
-                Shader.Reset();
                 RenderSettings.Reset();
                 RenderTexture.active = null;
                 Cursor.visible = true;

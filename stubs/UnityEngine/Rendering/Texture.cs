@@ -6,11 +6,11 @@ using System.IO.Compression;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32, ARGB32 }
-    public enum RenderTextureFormat { ARGB32, Depth, ARGBHalf, Default = 7, DefaultHDR = 9, ARGBFloat = 11, ARGB = ARGB32 }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32, ARGBHalf = 2, Default = 7, ARGBFloat = 11 }
+    public enum ScaleMode { StretchToFill, ScaleToFit = 2 }
 
     public class Texture : Object
     {
@@ -45,13 +45,6 @@ namespace UnityEngine
 
         public override int width { get { return m_Width; } set { } }
         public override int height { get { return m_Height; } set { } }
-
-        public Color GetPixel(int x, int y)
-        {
-            x = Mathf.Clamp(x, 0, m_Width - 1);
-            y = Mathf.Clamp(y, 0, m_Height - 1);
-            return _pixels[y * m_Width + x];
-        }
 
         public void SetPixel(int x, int y, Color color)
         {
@@ -142,7 +135,6 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        bool _created;
 
         RenderTexture() : this(256, 256, 24)
         {
@@ -163,9 +155,8 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
 
-        public bool Create() { _created = true; return true; }
-        public void Release() { _created = false; }
-        public bool IsCreated() { return _created; }
+        public bool Create() { return true; }
+        public void Release() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default)
         {
@@ -201,13 +192,7 @@ namespace UnityEngine
             pivot = new Vector2(32f, 32f);
         }
 
-        public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-        {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot };
-        }
     }
 }

@@ -1,6 +1,5 @@
-// Stand-in for the engine's UnityEngine.EventSystems: the current EventSystem and its selection, event data,
-// the handler interfaces, ExecuteEvents, and a StandaloneInputModule that turns the "Horizontal"/"Vertical"
-// axes and "Submit"/"Cancel" buttons into move, submit and cancel events on the selected object.
+// Stand-in for the engine's UnityEngine.EventSystems: the current EventSystem and its selection (its input
+// module processed every frame), event data, the handler interfaces and ExecuteEvents.
 using System;
 using System.Collections.Generic;
 
@@ -15,9 +14,6 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        public bool used { get; private set; }
-        public void Use() { used = true; }
-
         readonly EventSystem _eventSystem;
         public BaseEventData(EventSystem eventSystem) { _eventSystem = eventSystem; }
         public GameObject selectedObject
@@ -36,12 +32,10 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
+        public enum InputButton { Left }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button { get; set; }
-        public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
     }
 
     public interface IEventSystemHandler { }
@@ -50,7 +44,6 @@ namespace UnityEngine.EventSystems
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
     public interface IMoveHandler : IEventSystemHandler { void OnMove(AxisEventData eventData); }
     public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
 
     public static class ExecuteEvents
     {
@@ -61,7 +54,6 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IDeselectHandler> deselectHandler { get { return (h, d) => h.OnDeselect(d); } }
         public static EventFunction<IMoveHandler> moveHandler { get { return (h, d) => h.OnMove((AxisEventData)d); } }
         public static EventFunction<ISubmitHandler> submitHandler { get { return (h, d) => h.OnSubmit(d); } }
-        public static EventFunction<ICancelHandler> cancelHandler { get { return (h, d) => h.OnCancel(d); } }
 
         // Calls the handlers of type T among the target's enabled components; true when there was one.
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
@@ -85,30 +77,6 @@ namespace UnityEngine.EventSystems
             }
             return any;
         }
-
-        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
-        {
-            for (Transform t = root != null ? root.transform : null; t != null; t = t.parent)
-                if (CanHandleEvent<T>(t.gameObject))
-                    return t.gameObject;
-            return null;
-        }
-
-        public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler
-        {
-            foreach (Component c in go.GetComponents<Component>())
-                if (c is T && (!(c is Behaviour) || ((Behaviour)c).isActiveAndEnabled))
-                    return true;
-            return false;
-        }
-
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
-        {
-            GameObject h = GetEventHandler<T>(root);
-            if (h != null)
-                Execute(h, eventData, callbackFunction);
-            return h;
-        }
     }
 
     public class EventSystem : UIBehaviour
@@ -117,7 +85,6 @@ namespace UnityEngine.EventSystems
         GameObject _selected;
         bool _selecting;
 
-        public GameObject m_FirstSelected;
         public bool m_sendNavigationEvents = true;
 
         public static EventSystem current
@@ -131,11 +98,9 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public GameObject firstSelectedGameObject { get { return m_FirstSelected; } set { m_FirstSelected = value; } }
         public bool sendNavigationEvents { get { return m_sendNavigationEvents; } set { m_sendNavigationEvents = value; } }
         public GameObject currentSelectedGameObject { get { return _selected; } }
         public BaseInputModule currentInputModule { get { return GetComponent<BaseInputModule>(); } }
-        public bool alreadySelecting { get { return _selecting; } }
 
         public void SetSelectedGameObject(GameObject selected)
         {
@@ -196,7 +161,6 @@ namespace UnityEngine.EventSystems
         protected EventSystem eventSystem { get { return GetComponent<EventSystem>(); } }
         public abstract void Process();
         public virtual void UpdateModule() { }
-        public virtual void ActivateModule() { }
         protected BaseEventData GetBaseEventData() { return new BaseEventData(eventSystem); }
 
         protected AxisEventData GetAxisEventData(float x, float y, float moveDeadZone)
@@ -209,67 +173,6 @@ namespace UnityEngine.EventSystems
             else
                 data.moveDir = y > 0f ? MoveDirection.Up : MoveDirection.Down;
             return data;
-        }
-    }
-
-    public class StandaloneInputModule : BaseInputModule
-    {
-        public string m_HorizontalAxis = "Horizontal";
-        public string m_VerticalAxis = "Vertical";
-        public string m_SubmitButton = "Submit";
-        public string m_CancelButton = "Cancel";
-        public float m_InputActionsPerSecond = 10f;
-        public float m_RepeatDelay = 0.5f;
-        bool _activated;
-        Vector2 _lastMove;
-        float _nextMove;
-        int _consecutiveMoves;
-
-        public override void ActivateModule()
-        {
-            EventSystem es = eventSystem;
-            GameObject toSelect = es.currentSelectedGameObject != null ? es.currentSelectedGameObject : es.firstSelectedGameObject;
-            es.SetSelectedGameObject(toSelect, GetBaseEventData());
-        }
-
-        public override void Process()
-        {
-            EventSystem es = eventSystem;
-            if (!_activated)
-            {
-                _activated = true;
-                ActivateModule();
-            }
-            if (!es.sendNavigationEvents)
-                return;
-            GameObject selected = es.currentSelectedGameObject;
-            if (selected == null)
-                return;
-
-            Vector2 move = new Vector2(Input.GetAxisRaw(m_HorizontalAxis), Input.GetAxisRaw(m_VerticalAxis));
-            if (move != Vector2.zero)
-            {
-                bool fresh = _lastMove == Vector2.zero || Vector2.Dot(move, _lastMove) <= 0f;
-                if (fresh || Time.unscaledTime >= _nextMove)
-                {
-                    AxisEventData data = GetAxisEventData(move.x, move.y, 0.6f);
-                    if (data.moveDir != MoveDirection.None)
-                        ExecuteEvents.Execute(selected, data, ExecuteEvents.moveHandler);
-                    _consecutiveMoves = fresh ? 1 : _consecutiveMoves + 1;
-                    _nextMove = Time.unscaledTime + (_consecutiveMoves == 1 ? m_RepeatDelay : 1f / m_InputActionsPerSecond);
-                }
-            }
-            else
-                _consecutiveMoves = 0;
-            _lastMove = move;
-
-            selected = es.currentSelectedGameObject;
-            if (selected == null)
-                return;
-            if (Input.GetButtonDown(m_SubmitButton))
-                ExecuteEvents.Execute(selected, GetBaseEventData(), ExecuteEvents.submitHandler);
-            if (Input.GetButtonDown(m_CancelButton))
-                ExecuteEvents.Execute(selected, GetBaseEventData(), ExecuteEvents.cancelHandler);
         }
     }
 }

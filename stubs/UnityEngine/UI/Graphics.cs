@@ -24,7 +24,6 @@ namespace UnityEngine.UI
         [SerializeField] int m_FontSize = 14;
 
         public virtual string text { get { return m_Text; } set { m_Text = value ?? ""; } }
-        public int fontSize { get { return m_FontSize; } set { m_FontSize = value; } }
 
         // plain metrics: a character is half the font size wide
         public virtual float preferredWidth

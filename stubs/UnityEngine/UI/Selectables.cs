@@ -74,14 +74,6 @@ namespace UnityEngine.UI
             s_List.Remove(this);
         }
 
-        public virtual void Select()
-        {
-            EventSystem es = EventSystem.current;
-            if (es == null || es.alreadySelecting)
-                return;
-            es.SetSelectedGameObject(gameObject);
-        }
-
         public virtual void OnSelect(BaseEventData eventData) { }
         public virtual void OnDeselect(BaseEventData eventData) { }
 
@@ -197,14 +189,11 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
-
         [Serializable]
         public class SliderEvent : UnityEvent<float>
         {
         }
 
-        [SerializeField] Direction m_Direction;
         [SerializeField] float m_MinValue;
         [SerializeField] float m_MaxValue = 1f;
         [SerializeField] bool m_WholeNumbers;
@@ -212,7 +201,6 @@ namespace UnityEngine.UI
         [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
 
         public SliderEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
-        public Direction direction { get { return m_Direction; } set { m_Direction = value; } }
         public float minValue { get { return m_MinValue; } set { if (m_MinValue != value) { m_MinValue = value; Set(m_Value); } } }
         public float maxValue { get { return m_MaxValue; } set { if (m_MaxValue != value) { m_MaxValue = value; Set(m_Value); } } }
         public bool wholeNumbers { get { return m_WholeNumbers; } set { if (m_WholeNumbers != value) { m_WholeNumbers = value; Set(m_Value); } } }
@@ -223,15 +211,7 @@ namespace UnityEngine.UI
             set { Set(value); }
         }
 
-        public float normalizedValue
-        {
-            get { return Mathf.Approximately(m_MinValue, m_MaxValue) ? 0f : Mathf.InverseLerp(m_MinValue, m_MaxValue, value); }
-            set { this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value); }
-        }
-
         float StepSize { get { return m_WholeNumbers ? 1f : (m_MaxValue - m_MinValue) * 0.1f; } }
-        bool Horizontal { get { return m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft; } }
-        bool Reversed { get { return m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom; } }
 
         protected virtual void Set(float input, bool sendCallback = true)
         {
@@ -245,7 +225,7 @@ namespace UnityEngine.UI
                 m_OnValueChanged.Invoke(v);
         }
 
-        // moving along the slider's own axis changes its value by a step
+        // moving along the slider's own axis (left to right) changes its value by a step
         public override void OnMove(AxisEventData eventData)
         {
             if (!IsActive() || !IsInteractable())
@@ -254,7 +234,7 @@ namespace UnityEngine.UI
                 return;
             }
             MoveDirection d = eventData.moveDir;
-            bool along = Horizontal ? d == MoveDirection.Left || d == MoveDirection.Right : d == MoveDirection.Up || d == MoveDirection.Down;
+            bool along = d == MoveDirection.Left || d == MoveDirection.Right;
             Selectable next = d == MoveDirection.Left ? FindSelectableOnLeft() : d == MoveDirection.Right ? FindSelectableOnRight()
                 : d == MoveDirection.Up ? FindSelectableOnUp() : FindSelectableOnDown();
             if (!along || next != null)
@@ -262,13 +242,10 @@ namespace UnityEngine.UI
                 base.OnMove(eventData);
                 return;
             }
-            bool increase = eventData.moveDir == MoveDirection.Right || eventData.moveDir == MoveDirection.Up;
-            Set(increase != Reversed ? value + StepSize : value - StepSize);
+            Set(d == MoveDirection.Right ? value + StepSize : value - StepSize);
         }
 
-        public override Selectable FindSelectableOnLeft() { return navigation.mode == Navigation.Mode.Automatic && Horizontal ? null : base.FindSelectableOnLeft(); }
-        public override Selectable FindSelectableOnRight() { return navigation.mode == Navigation.Mode.Automatic && Horizontal ? null : base.FindSelectableOnRight(); }
-        public override Selectable FindSelectableOnUp() { return navigation.mode == Navigation.Mode.Automatic && !Horizontal ? null : base.FindSelectableOnUp(); }
-        public override Selectable FindSelectableOnDown() { return navigation.mode == Navigation.Mode.Automatic && !Horizontal ? null : base.FindSelectableOnDown(); }
+        public override Selectable FindSelectableOnLeft() { return navigation.mode == Navigation.Mode.Automatic ? null : base.FindSelectableOnLeft(); }
+        public override Selectable FindSelectableOnRight() { return navigation.mode == Navigation.Mode.Automatic ? null : base.FindSelectableOnRight(); }
     }
 }
