@@ -9,8 +9,9 @@ namespace Game.Tests
     // The crowds on the Mesh Animator stand-in: revolutionaries at the wall, capitalists following the player.
     public class CrowdTests
     {
-        // A crowd figure as its prefab holds it: tagged, a trigger capsule, a mesh animator with its clips.
-        static MeshAnimator Body(string name, Vector3 pos, Transform parent, int clips)
+        // A crowd figure as its prefab holds it: tagged, a trigger capsule, a mesh animator with its clips,
+        // a second long: looping, but those given events (clip, time, method) play once.
+        static MeshAnimator Body(string name, Vector3 pos, Transform parent, int clips, params (int clip, float time, string method)[] events)
         {
             GameObject go = new GameObject(name);
             go.tag = "Revolutionary";
@@ -18,7 +19,14 @@ namespace Game.Tests
             go.transform.position = pos;
             go.AddComponent<CapsuleCollider>().isTrigger = true;
             MeshAnimator anim = go.AddComponent<MeshAnimator>();
-            anim.animations = Enumerable.Range(0, clips).Select(i => ScriptableObject.CreateInstance<MeshAnimation>()).ToArray();
+            anim.animations = Enumerable.Range(0, clips).Select(i =>
+            {
+                MeshAnimation clip = ScriptableObject.CreateInstance<MeshAnimation>();
+                clip.length = 1f;
+                clip.events = events.Where(e => e.clip == i).Select(e => new MeshAnimationEvent { time = e.time, methodName = e.method }).ToArray();
+                clip.loop = clip.events.Length == 0;
+                return clip;
+            }).ToArray();
             return anim;
         }
 
@@ -86,16 +94,44 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void WorkersBackOutOfTheSentinelsWay()
+        public void WorkersCoughAndStepOutOfThePlayersAndTheSentinelsWay()
         {
             RevolutionCrowd crowd = Revolution();
-            MeshAnimator body = Body("Worker", new Vector3(1f, 0f, 0f), crowd.transform, 11);
+            GameObject black = new GameObject("Black"); // the player, not woken: only its controller being on is read
+            black.SetActive(false);
+            new GameObject("GameManager").AddComponent<GameManager>().PlayerController = black.AddComponent<BlackController>();
+            crowd.coughSound = AudioClip.Create("Cough", 6615, 1, 44100, false); // 0.15 s
+            // the idle event clip coughs three times, the hit clip ends the push
+            MeshAnimator body = Body("Worker", new Vector3(1f, 0f, 0f), crowd.transform, 11, (7, 0.2f, "OnCoughSound"), (7, 0.45f, "OnCoughSound"),
+                (7, 0.75f, "OnCoughSound"), (7, 1f, "EndIdleEvent"), (4, 1f, "OnAfterBeingHit"));
             Revolutionary worker = body.gameObject.AddComponent<Revolutionary>();
             worker.meshAnimator = body;
+            worker.revType = Revolutionary.REV_TYPE.STA;
+            worker.idleEvent1Prob = 1f;
+            worker.audioSource = body.gameObject.AddComponent<AudioSource>();
             crowd.gameObject.SetActive(true);
             crowd.Stage = RevolutionCrowd.REVOLUTION_STAGE.APROACHING_WALL;
             Host.Step(150);
             Assert.Equal(Revolutionary.STATE.AT_THE_WALL, worker.state);
+
+            Host.Step(107); // past 4 s at the wall its idle event plays, 0.27 s in: it has coughed
+            Assert.Same(body.animations[Revolutionary.idleEvent1AnimIdx], body.currentAnimation);
+            Assert.True(worker.audioSource.isPlaying);
+            Host.Step(14); // the second cough comes within 0.4 s of the first: none
+            Assert.False(worker.audioSource.isPlaying);
+            Host.Step(18); // the third does
+            Assert.True(worker.audioSource.isPlaying);
+            Host.Step(15); // the clip ends: back to staring at the wall
+            Assert.Same(body.animations[Revolutionary.stareAtWallAnimIdx], body.currentAnimation);
+            Assert.Equal(Time.time, worker.lastIdleEventTime, 0.1f);
+
+            Collider player = TestWorld.PlayerTrigger();
+            Host.Send(worker.gameObject, "OnTriggerEnter", player);
+            Assert.Equal(Revolutionary.STATE.OUT_OF_PLAYER_WAY, worker.state);
+            Host.Step(65); // after the hit clip it turns back to the wall
+            Assert.Equal(Revolutionary.STATE.AT_THE_WALL, worker.state);
+            Assert.Same(body.animations[Revolutionary.stareAtWallAnimIdx], body.currentAnimation);
+            Assert.Null(worker.pusher);
 
             Collider sentinel = Trigger("Sentinel", "SentinelTrigger", new Vector3(0f, 0f, -2f));
             Host.Send(worker.gameObject, "OnTriggerEnter", sentinel);
@@ -123,7 +159,8 @@ namespace Game.Tests
 
         static Capitalist Capitalist(string name, Vector3 pos, Transform parent)
         {
-            MeshAnimator body = Body(name, pos, parent, 12);
+            MeshAnimator body = Body(name, pos, parent, 12, (BlackTheFall.Capitalist.pushedAnimIdx, 1f, "OnAfterBeingHit"),
+                (BlackTheFall.Capitalist.fallDuringRunAnimIdx, 1f, "OnAfterFallFromRun"), (BlackTheFall.Capitalist.stopFromRunAnimIdx, 1f, "OnStopFromRun"));
             Capitalist cap = body.gameObject.AddComponent<Capitalist>();
             cap.meshAnimator = body;
             return cap;
@@ -205,7 +242,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AtTheWallTheCrowdRushesNearestFirstAndOneFallsPerRoll()
+        public void AtTheWallTheCrowdRushesNearestFirstFallsAndGetsUpAndStopsAtTheFastFood()
         {
             CapitalistCrowd crowd = Crowd(out Collider player);
             crowd.probToFallDuringRun = 0f;
@@ -226,7 +263,26 @@ namespace Game.Tests
             Host.Step(200);
             crowd.probToFallDuringRun = 1f;
             Host.Step(31); // one roll
-            Assert.Equal(1, new[] { first, near, far }.Count(c => c.meshAnimator.currentAnimation == c.meshAnimator.animations[BlackTheFall.Capitalist.fallDuringRunAnimIdx]));
+            crowd.probToFallDuringRun = 0f;
+            Capitalist[] fallen = new[] { first, near, far }.Where(c => c.meshAnimator.currentAnimation == c.meshAnimator.animations[BlackTheFall.Capitalist.fallDuringRunAnimIdx]).ToArray();
+            Assert.Single(fallen);
+            Vector3 down = fallen[0].transform.position;
+            Host.Step(30);
+            Assert.Equal(down, fallen[0].transform.position);
+            Host.Step(80); // its fall clip (a second) ends: it gets up and runs on
+            Assert.Same(fallen[0].meshAnimator.animations[BlackTheFall.Capitalist.runAnimIdx], fallen[0].meshAnimator.currentAnimation);
+            Assert.True(fallen[0].transform.position.z > down.z + 1f);
+
+            // a runner at the far wall stops, then stands at the fast food; pushed there, it goes back to it
+            Host.Send(first.gameObject, "OnTriggerEnter", wall);
+            Assert.Equal(BlackTheFall.Capitalist.STATE.AT_FAST_FOOD, first.state);
+            Host.Step(65);
+            Assert.Same(first.meshAnimator.animations[BlackTheFall.Capitalist.atFastFoodAnimIdx], first.meshAnimator.currentAnimation);
+            Host.Send(first.gameObject, "OnTriggerEnter", player);
+            Assert.Equal(BlackTheFall.Capitalist.STATE.PUSHED_AT_FAST_FOOD, first.state);
+            Host.Step(65);
+            Assert.Equal(BlackTheFall.Capitalist.STATE.AT_FAST_FOOD, first.state);
+            Assert.Same(first.meshAnimator.animations[BlackTheFall.Capitalist.atFastFoodAnimIdx], first.meshAnimator.currentAnimation);
             Assert.Empty(Host.Exceptions);
         }
     }

@@ -3,12 +3,13 @@ using System.Collections.Generic;
 using BlackTheFall;
 using StandIn;
 using UnityEngine;
+using UnityEngine.AI;
 using Xunit;
 
 namespace Game.Tests
 {
-    // The pet (PetController and its brain, NpcRig.Pet): following, jumping, ledges, folding, enemies,
-    // the NPC that handles it, avoiding the player, and death.
+    // The pet (PetController and its brain, NpcRig.Pet): following, jumping (also across links), ledges,
+    // folding, enemies, the NPC that handles it, avoiding the player, and death.
     public class PetTests
     {
         [Fact]
@@ -114,6 +115,34 @@ namespace Game.Tests
             Assert.False(jump);
             Assert.Same(brain.defaultState, brain.State);
             Assert.True(pet.foldingTrigger.activeInteraction);
+            Assert.Empty(Host.Exceptions);
+        }
+
+        [Fact]
+        public void APetSentPastALinkWalksToItJumpsAcrossAndGoesOn()
+        {
+            NpcRig.World();
+            NpcRig.Box("Shelf", new Vector3(7, 0.5f, 0), new Vector3(4, 1, 4));
+            PetController pet = NpcRig.Pet(Vector3.zero);
+            // A scene's link from the floor up onto the shelf; StaticNavLink brings its OffMeshLink.
+            StaticNavLink link = new GameObject("Link").AddComponent<StaticNavLink>();
+            OffMeshLink offMesh = link.GetComponent<OffMeshLink>();
+            offMesh.startTransform = NpcRig.Child(link.gameObject, "Low").transform;
+            offMesh.startTransform.position = new Vector3(3, 0, 0);
+            offMesh.endTransform = NpcRig.Child(link.gameObject, "High").transform;
+            offMesh.endTransform.position = new Vector3(6, 1, 0);
+            Host.Step(10);
+            var jumps = new List<PetController.JUMP_EVENT>();
+            var xs = new List<float>();
+            pet.JumpEventHandler += (id, anchor) => { jumps.Add(id); xs.Add(pet.transform.position.x); };
+
+            Assert.True(BrainOf(pet).AddMarker(NpcRig.Marker("OnShelf", new Vector3(8, 1, 0))));
+            Host.Step(200);
+            Assert.Equal(new[] { PetController.JUMP_EVENT.BEGIN_JUMP, PetController.JUMP_EVENT.END_JUMP }, jumps);
+            Assert.InRange(xs[0], 2.8f, 3.2f);
+            Assert.InRange(xs[1], 5.7f, 6.3f);
+            Assert.InRange(Vector3.Distance(pet.transform.position, new Vector3(8, 1, 0)), 0f, 0.3f);
+            Assert.Same(BrainOf(pet).defaultState, BrainOf(pet).State);
             Assert.Empty(Host.Exceptions);
         }
 

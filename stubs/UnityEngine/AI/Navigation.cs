@@ -1,5 +1,9 @@
 // Stand-in for the engine's navigation (UnityEngine.AI): all space is walkable, paths are straight
-// lines, and a NavMeshAgent moves straight to its destination at its speed once a frame.
+// lines, and a NavMeshAgent moves straight to its destination at its speed once a frame. An activated
+// OffMeshLink (both ways, the engine's default) whose one end lies by that line, within the agent's
+// radius and height, and whose other end is closer to the destination is taken: the agent stops at it,
+// is on the link (crossing it at its speed, as auto-traverse does, until CompleteOffMeshLink puts it
+// at the far end or disabling the agent drops it), then goes on.
 using System;
 
 namespace UnityEngine.AI
@@ -24,9 +28,9 @@ namespace UnityEngine.AI
         public Vector3[] corners { get { return (Vector3[])m_Corners.Clone(); } }
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
 
-        internal void SetStraight(Vector3 from, Vector3 to)
+        internal void SetStraight(params Vector3[] corners)
         {
-            m_Corners = new[] { from, to };
+            m_Corners = corners;
             status = NavMeshPathStatus.PathComplete;
         }
     }
@@ -91,6 +95,9 @@ namespace UnityEngine.AI
         bool m_Placed;
         bool m_HasPath;
         bool m_Stopped;
+        OffMeshLink m_Link;
+        Vector3 m_LinkEnd;
+        const float k_Radius = 0.5f, k_Height = 2f; // the engine's default agent size (the game sets none)
 
         public NavMeshAgent()
         {
@@ -102,6 +109,11 @@ namespace UnityEngine.AI
         {
             m_Position = transform.position;
             m_Placed = true;
+        }
+
+        void OnDisable()
+        {
+            m_Link = null;
         }
 
         Vector3 Simulated
@@ -156,18 +168,18 @@ namespace UnityEngine.AI
             {
                 NavMeshPath p = new NavMeshPath();
                 if (m_HasPath)
-                    p.SetStraight(Simulated, m_Destination);
+                    p.SetStraight(Corners());
                 return p;
             }
         }
 
         public bool hasPath { get { return m_HasPath; } }
         public bool pathPending { get { return false; } }
-        public bool isOnOffMeshLink { get { return false; } }
-        public OffMeshLinkData currentOffMeshLinkData { get { return new OffMeshLinkData(); } }
+        public bool isOnOffMeshLink { get { return m_Link != null; } }
+        public OffMeshLinkData currentOffMeshLinkData { get { return m_Link != null ? new OffMeshLinkData { m_Link = m_Link, m_End = m_LinkEnd } : new OffMeshLinkData(); } }
         public NavMeshPathStatus pathStatus { get { return m_HasPath ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid; } }
         public Vector3 desiredVelocity { get { return m_Desired; } }
-        public Vector3 steeringTarget { get { return m_HasPath ? m_Destination : Simulated; } }
+        public Vector3 steeringTarget { get { return m_HasPath ? Corners()[1] : Simulated; } }
 
         public void Stop()
         {
@@ -182,6 +194,7 @@ namespace UnityEngine.AI
         public void ResetPath()
         {
             m_HasPath = false;
+            m_Link = null;
             m_Desired = Vector3.zero;
         }
 
@@ -195,33 +208,95 @@ namespace UnityEngine.AI
             return true;
         }
 
+        // the agent leaves its link at the far end
         public void CompleteOffMeshLink()
         {
+            if (m_Link == null)
+                return;
+            m_Link = null;
+            nextPosition = m_LinkEnd;
         }
 
-        // one frame: a straight step towards the destination, stopping at stoppingDistance
-        void Step(float dt)
+        // the nearest link entry on the line to the destination whose other end is closer to it
+        bool NextLink(Vector3 from, out OffMeshLink link, out Vector3 entry, out Vector3 exit)
+        {
+            link = null;
+            entry = exit = Vector3.zero;
+            Vector3 line = m_Destination - from, flat = new Vector3(line.x, 0f, line.z);
+            float len2 = flat.sqrMagnitude, best = float.MaxValue;
+            foreach (Object o in Runtime.FindObjects(typeof(OffMeshLink), false))
+            {
+                OffMeshLink l = (OffMeshLink)o;
+                if (!l.enabled || !l.activated || l.startTransform == null || l.endTransform == null)
+                    continue;
+                for (int back = 0; back < 2; back++)
+                {
+                    Vector3 a = (back == 0 ? l.startTransform : l.endTransform).position;
+                    Vector3 b = (back == 0 ? l.endTransform : l.startTransform).position;
+                    float t = len2 > 0f ? Mathf.Clamp01(Vector3.Dot(a - from, flat) / len2) : 0f;
+                    Vector3 off = a - (from + line * t);
+                    if (t < best && new Vector2(off.x, off.z).magnitude <= k_Radius && Math.Abs(off.y) <= k_Height
+                        && Vector3.Distance(b, m_Destination) < Vector3.Distance(a, m_Destination))
+                    {
+                        best = t;
+                        link = l;
+                        entry = a;
+                        exit = b;
+                    }
+                }
+            }
+            return link != null;
+        }
+
+        Vector3[] Corners()
         {
             Vector3 from = Simulated;
-            Vector3 to = m_Destination - from;
-            float dist = to.magnitude;
-            if (!m_HasPath || m_Stopped || dist <= Math.Max(stoppingDistance, 1e-4f) || dt <= 0f)
+            OffMeshLink l;
+            Vector3 a, b;
+            if (m_Link != null)
+                return new[] { from, m_LinkEnd, m_Destination };
+            return NextLink(from, out l, out a, out b) ? new[] { from, a, b, m_Destination } : new[] { from, m_Destination };
+        }
+
+        // one frame: a straight step towards the destination, stopping at stoppingDistance, or to the
+        // next link's entry (then on it) or along the link to its end (then off it)
+        void Step(float dt)
+        {
+            Vector3 from = Simulated, target = m_Link != null ? m_LinkEnd : m_Destination, entry, exit = Vector3.zero;
+            OffMeshLink next = null;
+            if (m_HasPath && m_Link == null && NextLink(from, out next, out entry, out exit))
+                target = entry;
+            Vector3 to = target - from;
+            float dist = to.magnitude, move = 0f;
+            float stop = m_Link != null || next != null ? 1e-4f : Math.Max(stoppingDistance, 1e-4f);
+            if (!m_HasPath || m_Stopped || dist <= stop || dt <= 0f)
             {
                 m_Desired = Vector3.zero;
                 if (dt > 0f)
                     velocity = Vector3.zero;
-                return;
             }
-            Vector3 dir = to / dist;
-            m_Desired = dir * speed;
-            float move = Math.Min(speed * dt, dist);
-            m_Position = from + dir * move;
-            velocity = dir * (move / dt);
-            if (updatePosition)
-                transform.position = m_Position;
-            Vector3 flat = new Vector3(dir.x, 0f, dir.z);
-            if (updateRotation && flat.sqrMagnitude > 1e-6f)
-                transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(flat), angularSpeed * dt);
+            else
+            {
+                Vector3 dir = to / dist;
+                m_Desired = dir * speed;
+                move = Math.Min(speed * dt, dist);
+                m_Position = from + dir * move;
+                velocity = dir * (move / dt);
+                if (updatePosition)
+                    transform.position = m_Position;
+                Vector3 flat = new Vector3(dir.x, 0f, dir.z);
+                if (updateRotation && flat.sqrMagnitude > 1e-6f)
+                    transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(flat), angularSpeed * dt);
+            }
+            if (dist - move > 1e-4f)
+                return;
+            if (m_Link != null)
+                m_Link = null;
+            else if (next != null)
+            {
+                m_Link = next;
+                m_LinkEnd = exit;
+            }
         }
 
         static void Tick()
