@@ -26,7 +26,7 @@ namespace BlackTheFall
 		protected AudioClip _GetNextClip(List<AudioClip> clipList)
 		{
 			// An empty list gives null instead of an index error.
-			if (clipList == null || clipList.Count == 0) return null;
+			if (clipList.Count == 0) return null;
 
 			if (shuffle)
 				return clipList[Random.Range(0, clipList.Count)];

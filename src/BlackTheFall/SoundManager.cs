@@ -254,14 +254,22 @@ namespace BlackTheFall
 		/// </summary>
 		public void RemoveSurfaceMaterial(SurfaceSoundsSet set)
 		{
+			//takeout from array
 			int index = Array.IndexOf(surfaceSets,set);
 			if(index==-1)
 				return;
+			
+			int count = surfaceSets.Length;
+			for(int i=index; i<count-1;++i)
+			{
+				surfaceSets[i] = surfaceSets[i+1];
+			}
+			System.Array.Resize(ref surfaceSets, count - 1);
 
 			index = Array.IndexOf(surfaceMatNames,set.materialName);
 			if(index != -1)
 			{
-				int count = surfaceMatNames.Length;
+				count = surfaceMatNames.Length;
 				for(int i=index; i<count-1;++i)
 				{
 					surfaceMatNames[i] = surfaceMatNames[i+1];

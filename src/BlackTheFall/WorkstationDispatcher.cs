@@ -43,7 +43,7 @@ namespace BlackTheFall {
         
         private AIMarker _DispatchToWorkstation(AIBrain brain) {
             AIMarker marker = this._GetClosestMarker(brain);
-            // The marker may be null when no station is free; it is stored and retried next frame.
+            // The marker may be null when no station is free; it is then not stored, and the brain asks again next frame.
             if (marker != null) {
                 brain.AddMarker(marker, null);
             }

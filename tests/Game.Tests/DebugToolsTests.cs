@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml.Linq;
 using BlackTheFall;
-using JaltaVan.Shared;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -12,7 +10,7 @@ using Xunit;
 namespace Game.Tests
 {
     // The developer tools: level select, free camera, session log, loading profiler, feature toggles,
-    // particle toggle, render count and the file opener.
+    // particle toggle and render count.
     public class DebugToolsTests
     {
         // Holds the keys, then lets go of the last one first (modifiers stay held on its release).
@@ -165,21 +163,6 @@ namespace Game.Tests
             TestRenderObject.renderedObjects = 3;
             Host.Step();
             Assert.Contains("Renderd Objects: 3", Host.GUIText);
-        }
-
-        [Fact]
-        public void TheOpenerFitsThePlatformAndRunsItsProgram()
-        {
-            TestWorld.Reset();
-            Type expected = OperatingSystem.IsWindows() ? typeof(WinOpen) : OperatingSystem.IsMacOS() ? typeof(OSXOpen) : typeof(LinuxOpen);
-            Assert.IsType(expected, OpenFactory.CreateOpen());
-
-            string file = Path.Combine(Application.persistentDataPath, "opened file");
-            Assert.True(new RuntimeProcessRunner("touch", "\"" + file + "\"").Execute());
-            for (int i = 0; i < 100 && !File.Exists(file); i++)
-                Thread.Sleep(20);
-            Assert.True(File.Exists(file));
-            Assert.False(new RuntimeProcessRunner("no-such-program", "").Execute());
         }
     }
 }

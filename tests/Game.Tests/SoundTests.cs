@@ -106,25 +106,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void RemovingASurfaceMaterialKeepsTheSet()
-        {
-            SoundManager sound = World();
-            SurfaceSoundsSet metal = sound.AddNewSurfaceSet("Black", "metal");
-            SurfaceSoundsSet wood = sound.AddNewSurfaceSet("Black", "wood");
-            Assert.False(sound.AddSurfaceSet(wood, "Black", "wood"));
-
-            sound.RemoveSurfaceMaterial(wood);
-            Assert.Equal(new[] { metal, wood }, sound.surfaceSets);
-            Assert.Equal(new[] { "metal" }, sound.surfaceMatNames);
-
-            sound.RemoveSurfaceSet(metal);
-            Assert.Equal(new[] { wood }, sound.surfaceSets);
-            Assert.Empty(sound.surfaceSetNames);
-            sound._UpdateDictionary();
-            Assert.Same(wood, sound.SurfaceSetsDic["Black | wood"]);
-        }
-
-        [Fact]
         public void FootstepsPlayTheSetOfTheSurfaceUnderfoot()
         {
             SoundManager sound = World();

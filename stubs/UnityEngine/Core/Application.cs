@@ -1,14 +1,9 @@
-// Stand-in for the engine's Application: data folders set by the host, Quit, platform and language.
+// Stand-in for the engine's Application: data folders set by the host, Quit and language.
 using System;
 using System.IO;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform
-    {
-        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13, LinuxEditor = 16
-    }
-
     public enum SystemLanguage
     {
         Chinese, Dutch, English, French, German, Italian, Japanese, Korean, Portuguese, Romanian, Russian, Spanish,
@@ -57,18 +52,6 @@ namespace UnityEngine
         public static bool isPlaying { get { return true; } }
         public static SystemLanguage systemLanguage { get { return language; } }
         public static ThreadPriority backgroundLoadingPriority { get; set; }
-
-        public static RuntimePlatform platform
-        {
-            get
-            {
-                if (OperatingSystem.IsWindows())
-                    return RuntimePlatform.WindowsPlayer;
-                if (OperatingSystem.IsMacOS())
-                    return RuntimePlatform.OSXPlayer;
-                return RuntimePlatform.LinuxPlayer;
-            }
-        }
 
         public static void Quit()
         {
