@@ -117,6 +117,9 @@ public static class PlayerRig
 		AnimationClip runStart = new AnimationClip("JumpRunStart", 0.2f), run = new AnimationClip("JumpRun", 1f);
 		AnimationClip soft = new AnimationClip("SoftLand", 0.3f), hard = new AnimationClip("HardLand", 0.6f), interact = new AnimationClip("InteractStart", 1f);
 		AnimationClip grab = new AnimationClip("Ledge_JumpToGrab", 1f), goUp = new AnimationClip("Ledge_HangingGoUp", 1f);
+		// the turns last what BlackController's constants say
+		var turns = new[] { ("TurnOnSpot", 0.4f), ("TurnInWalk", 0.4f), ("TurnInWalkReverse", 0.4f), ("TurnInRun", 0.533f), ("TurnInRunReverse", 0.533f),
+			("TurnInCrouchIdle", 1.133f), ("TurnInCrouchWalk", 1.333f) };
 		foreach (var e in new[] { ("OnLedgeJumpSound", 0.05f, 0f), ("OnLedgeMatchTarget", 0.15f, 0.7f), ("OnLedgeGrab", 0.75f, 0f), ("OnBecomeInterruptable_LedgesHanging", 0.9f, 0f) })
 			grab.AddEvent(new AnimationEvent { functionName = e.Item1, time = e.Item2, floatParameter = e.Item3 });
 		goUp.AddEvent(new AnimationEvent { functionName = "OnLedgeClimbUpSound", time = 0.1f });
@@ -127,7 +130,10 @@ public static class PlayerRig
 		foreach (var e in new[] { ("OnJumpLeaveGround", 0.1f), ("OnJumpMiddle", 0.45f), ("OnJumpPrepareLand", 0.95f), ("OnBecomeInterruptable_Jump", 0.97f) })
 			foreach (AnimationClip c in new[] { jump, run })
 				c.AddEvent(new AnimationEvent { functionName = e.Item1, time = e.Item2 });
-		RuntimeAnimatorController a = new RuntimeAnimatorController("Black", new[] { jumpStart, jump, runStart, run, soft, hard, interact, grab, goUp }, typeof(CharAnimBehaviour));
+		var clips = new System.Collections.Generic.List<AnimationClip> { jumpStart, jump, runStart, run, soft, hard, interact, grab, goUp };
+		foreach (var t in turns)
+			clips.Add(new AnimationClip(t.Item1, t.Item2));
+		RuntimeAnimatorController a = new RuntimeAnimatorController("Black", clips.ToArray(), typeof(CharAnimBehaviour));
 		foreach (string p in new[] { "Crouch", "Falling", "GotoInteraction", "HardFall", "Interact", "InteractCancel", "InteractTurnExit", "Jump",
 			"Landing", "Sliding", "StartFall", "StartLand", "StartSlide", "Turn", "Denied", "InteractLoop", "InteractStart", "Zapped" })
 			a.Parameter(p, AnimatorControllerParameterType.Bool);
@@ -144,6 +150,24 @@ public static class PlayerRig
 		a.Transition("SoftLand", "Idle", null, 0.1f);
 		a.Transition("HardLand", "Idle", null, 0.1f);
 		a.Transition("Reset", "Idle", m => true);
+		// Turn starts a turn from where the player stands or walks (Movement picks walk or run); TurnDirection, the
+		// new facing, picks the clip: the reverse one to face along the spline, so a turn back during a turn takes
+		// the other; a turn ends when the code ends it or with its clip
+		foreach (string from in new[] { "Idle", "Walk", "StopFromWalk" })
+			foreach (string to in new[] { "TurnOnSpot", "TurnInWalk", "TurnInWalkReverse", "TurnInRun", "TurnInRunReverse" })
+				a.Transition(from, to, m => Turning(m) == to, 0.1f);
+		foreach (string to in new[] { "TurnInWalk", "TurnInRun" })
+		{
+			a.Transition(to, to + "Reverse", m => Turning(m) == to + "Reverse", 0.1f);
+			a.Transition(to + "Reverse", to, m => Turning(m) == to, 0.1f);
+		}
+		a.Transition("CrouchIdle", "TurnInCrouchIdle", m => m.GetBool("Turn"), 0.1f);
+		a.Transition("CrouchWalk", "TurnInCrouchWalk", m => m.GetBool("Turn"), 0.1f);
+		foreach (var t in turns)
+		{
+			string to = t.Item1 == "TurnOnSpot" ? "Idle" : t.Item1.StartsWith("TurnInCrouch") ? t.Item1.Substring(6) : "Walk";
+			a.Transition(t.Item1, to, m => !m.GetBool("Turn") || End(m));
+		}
 		a.Transition("Idle", "Walk", m => m.GetInteger("Movement") > 0, 0.1f);
 		a.Transition("Walk", "Idle", m => m.GetInteger("Movement") == 0, 0.1f);
 		a.Transition("Walk", "StopFromWalk", m => m.GetInteger("Movement") < 0, 0.1f);
@@ -174,6 +198,21 @@ public static class PlayerRig
 		a.RootMotion("CrouchWalk", m => Vector3.forward * (0.8f * m.GetFloat("AbsMovementSpeed")));
 		a.RootMotion("JumpIdle", Leap);
 		a.RootMotion("JumpRun", m => Leap(m) + Vector3.forward * 3f);
+		// standing, walking and running turns swing the body round through facing -z, half a turn a clip, until the
+		// code takes over late in the clip; crouched turns are the code's alone
+		foreach (var t in turns)
+			if (!t.Item1.StartsWith("TurnInCrouch"))
+				a.RootMotion(t.Item1, null, m => -Mathf.Clamp(m.GetFloat("TurnDirection"), -1f, 1f) * 180f / t.Item2);
 		return a;
+	}
+
+	// the turn state that Turn, Movement and TurnDirection call for
+	static string Turning(Animator m)
+	{
+		if (!m.GetBool("Turn"))
+			return null;
+		string reverse = m.GetFloat("TurnDirection") > 0f ? "Reverse" : "";
+		int move = m.GetInteger("Movement");
+		return move == 2 ? "TurnInRun" + reverse : move == 1 ? "TurnInWalk" + reverse : "TurnOnSpot";
 	}
 }

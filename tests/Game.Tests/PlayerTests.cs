@@ -78,6 +78,25 @@ namespace Game.Tests
             Assert.Empty(Host.Exceptions);
         }
 
+        // From the start: he walks right, turns and walks left past where he started, turns back and walks
+        // right again, his body facing the way he goes (the turn states and their root turn).
+        [Fact]
+        public void TurnsAndWalksBothWays()
+        {
+            TestWorld.Reset();
+            Play.ToGame();
+            Transform t = Play.Player.transform;
+            Play.Do("axis Horizontal 1", "frames 60");
+            Assert.True(t.position.x > 3f);
+            Play.Do("axis Horizontal -1", "frames 120");
+            Assert.True(t.position.x < 1.5f);
+            Assert.Equal(-1f, t.forward.x, 2);
+            Play.Do("axis Horizontal 1", "frames 120");
+            Assert.True(t.position.x > 2.5f);
+            Assert.Equal(1f, t.forward.x, 2);
+            Assert.Empty(Host.Exceptions);
+        }
+
         [Fact]
         public void CrouchStaysUnderALowCeilingAndStandsUpWithout()
         {

@@ -70,10 +70,11 @@ namespace UnityEngine
 
         // what the host gives a controller besides: the parameters it declares, the transitions between its
         // states (from null: any state; when null: at the end of the state) and the root motion of states
-        // (a velocity in the object's space)
+        // (a velocity in the object's space and a turn in degrees a second about its up axis)
         internal readonly List<AnimatorControllerParameter> m_Parameters = new List<AnimatorControllerParameter>();
         internal readonly List<Link> m_Transitions = new List<Link>();
         internal readonly Dictionary<int, Func<Animator, Vector3>> m_RootMotion = new Dictionary<int, Func<Animator, Vector3>>();
+        internal readonly Dictionary<int, Func<Animator, float>> m_RootTurn = new Dictionary<int, Func<Animator, float>>();
 
         internal class Link
         {
@@ -95,9 +96,12 @@ namespace UnityEngine
             return this;
         }
 
-        public RuntimeAnimatorController RootMotion(string state, Func<Animator, Vector3> velocity)
+        public RuntimeAnimatorController RootMotion(string state, Func<Animator, Vector3> velocity, Func<Animator, float> turn = null)
         {
-            m_RootMotion[Animator.StringToHash(state)] = velocity;
+            if (velocity != null)
+                m_RootMotion[Animator.StringToHash(state)] = velocity;
+            if (turn != null)
+                m_RootTurn[Animator.StringToHash(state)] = turn;
             return this;
         }
 

@@ -1,8 +1,8 @@
 // Stand-in for the engine's Animator: keeps parameters (its controller's declared ones first), layers and
 // weights and the state that Play, CrossFade and the controller's transitions set; state time advances once
 // a frame at its speed; clip events are sent as their time passes; its StateMachineBehaviours hear state
-// changes; the states' root motion and MatchTarget move the root through deltaPosition/deltaRotation;
-// OnAnimatorMove is sent.
+// changes; the states' root motion (a move and a turn) and MatchTarget move the root through deltaPosition and
+// deltaRotation; OnAnimatorMove is sent.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -402,15 +402,27 @@ namespace UnityEngine
             if (root == null || l.current == null)
                 return;
             Vector3 v = Velocity(root, l.current);
+            float w = Turn(root, l.current);
             if (l.next != null)
-                v = Vector3.Lerp(v, Velocity(root, l.next), l.fade > 0f ? l.faded / l.fade : 1f);
+            {
+                float blend = l.fade > 0f ? l.faded / l.fade : 1f;
+                v = Vector3.Lerp(v, Velocity(root, l.next), blend);
+                w = Mathf.Lerp(w, Turn(root, l.next), blend);
+            }
             m_DeltaPosition = transform.rotation * (v * step);
+            m_DeltaRotation = Quaternion.Euler(0f, w * step, 0f);
         }
 
         Vector3 Velocity(RuntimeAnimatorController root, State s)
         {
             Func<Animator, Vector3> f;
             return root.m_RootMotion.TryGetValue(s.hash, out f) ? f(this) : Vector3.zero;
+        }
+
+        float Turn(RuntimeAnimatorController root, State s)
+        {
+            Func<Animator, float> f;
+            return root.m_RootTurn.TryGetValue(s.hash, out f) ? f(this) : 0f;
         }
 
         static void Call(Action a)
