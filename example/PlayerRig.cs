@@ -184,10 +184,11 @@ public static class PlayerRig
 		a.Transition("Walk", "JumpRunStart", m => m.GetBool("Jump") && m.GetInteger("Movement") == 2);
 		a.Transition("JumpRunStart", "JumpRun", null);
 		a.Transition("JumpRun", "Walk", m => m.GetInteger("JumpState") == 0, 0.1f);
-		a.Transition("Idle", "InteractStart", m => m.GetBool("InteractStart"), 0.1f);
+		a.Transition(null, "InteractStart", m => m.GetBool("InteractStart"), 0.1f);
 		a.Transition("InteractStart", "InteractLoop", m => m.GetBool("Interact") && End(m));
 		a.Transition("InteractStart", "Idle", m => !m.GetBool("Interact") && End(m), 0.1f);
-		a.Transition("InteractLoop", "InteractExit", m => !m.GetBool("Interact"));
+		// a stop or a released key sends the player back from the site (GotoInteraction off: the code's RETURN_TO_START)
+		a.Transition("InteractLoop", "InteractExit", m => !m.GetBool("Interact") || !m.GetBool("GotoInteraction"));
 		a.Transition("InteractExit", "Idle", null, 0.1f);
 		a.Transition(null, "Ledge_JumpToGrab", m => m.GetInteger("LedgeClimb") == 1, 0.1f);
 		a.Transition("Ledge_JumpToGrab", "Ledge_Hanging", null, 0.1f);

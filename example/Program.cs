@@ -10,7 +10,7 @@ using UnityEngine.UI;
 
 public static class Program
 {
-	const string Help = "commands: frames N | key K[+K...] | button NAME | axis NAME VALUE | click PATH | slider PATH VALUE | state | quit";
+	const string Help = "commands: frames N | key K[+K...] | button NAME [1|0] | axis NAME VALUE | click PATH | slider PATH VALUE | state | quit";
 
 	// Optional argument: the folder for the save data and preferences (default: beside the program).
 	public static int Main(string[] args)
@@ -68,6 +68,12 @@ public static class Program
 				Contacts.Step(1);
 				break;
 			case "button":
+				// `button NAME 1` holds an action (Run, Crouch, Interact) until `button NAME 0`
+				if (w.Length > 2)
+				{
+					Host.SetButton(w[1], Number(w[2]) != 0f);
+					break;
+				}
 				Host.SetButton(w[1], true);
 				Contacts.Step(1);
 				Host.SetButton(w[1], false);

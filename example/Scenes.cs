@@ -174,6 +174,7 @@ public static class Scenes
 		spawn.transform.position = new Vector3(2f, 0f, 0f);
 		spawn.spline = spline;
 		spawn.gameObject.AddComponent<MeshRenderer>();
+		Lever(new Vector3(5f, 0f, 0f));
 		return manager;
 	}
 
@@ -190,6 +191,26 @@ public static class Scenes
 		checkpoint.checkpointSequence = sequence;
 		checkpoint.checkpointName = name;
 		return checkpoint;
+	}
+
+	// A lever worked while Interact is held: its site, the spot the player works it from, and its graph's
+	// interaction node.
+	static void Lever(Vector3 position)
+	{
+		GameObject lever = Obj("Lever", null);
+		lever.transform.position = position;
+		GameObject site = Obj("Site", lever.transform);
+		BoxCollider box = site.AddComponent<BoxCollider>();
+		box.isTrigger = true;
+		box.size = new Vector3(1.5f, 2f, 2f);
+		InteractionTrigger trigger = site.AddComponent<InteractionTrigger>();
+		trigger.target = Obj("Target", lever.transform);
+		trigger.target.transform.rotation = Quaternion.LookRotation(Vector3.right);
+		Flux.Graph graph = Obj("LeverGraph", null).AddComponent<Flux.Graph>();
+		Flux.InteractionNode node = Obj("Interaction", graph.transform).AddComponent<Flux.InteractionNode>();
+		node.parentGraph = graph;
+		node.trigger = trigger;
+		node.holdKey = true;
 	}
 
 	// The event system with the game's menu input module, and the scene's UI manager.
@@ -224,7 +245,8 @@ public static class Scenes
 	}
 
 	// As the engine's loading does: serialized arrays, lists, strings and plain serializable classes
-	// that the scene leaves unset are empty rather than null.
+	// (not generic ones such as dictionaries, which it does not serialize) that the scene leaves unset are
+	// empty rather than null.
 	public static void Deserialized(GameObject root)
 	{
 		foreach (Component c in root.GetComponentsInChildren<Component>(true))
@@ -245,7 +267,7 @@ public static class Scenes
 					f.SetValue(o, "");
 				else if (typeof(IList).IsAssignableFrom(ft) && !ft.IsAbstract && !ft.IsInterface)
 					f.SetValue(o, Activator.CreateInstance(ft));
-				else if (ft.IsClass && !typeof(Object).IsAssignableFrom(ft) && !typeof(Delegate).IsAssignableFrom(ft) && (ft.Attributes & TypeAttributes.Serializable) != 0 && ft.GetConstructor(Type.EmptyTypes) != null)
+				else if (ft.IsClass && !ft.IsGenericType && !typeof(Object).IsAssignableFrom(ft) && !typeof(Delegate).IsAssignableFrom(ft) && (ft.Attributes & TypeAttributes.Serializable) != 0 && ft.GetConstructor(Type.EmptyTypes) != null)
 					f.SetValue(o, Fill(Activator.CreateInstance(ft)));
 			}
 		return o;

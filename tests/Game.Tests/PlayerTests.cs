@@ -200,6 +200,27 @@ namespace Game.Tests
             Assert.Empty(Host.Exceptions);
         }
 
+        // From the start: holding Interact at the lever (a hold-key interaction node) takes him to it and keeps
+        // him working it; on release he leaves the loop (GotoInteraction off), the site is free and he walks on.
+        [Fact]
+        public void AHeldInteractionEndsOnRelease()
+        {
+            TestWorld.Reset();
+            Play.ToGame();
+            BlackController b = Play.Player;
+            InteractionTrigger lever = GameObject.Find("Lever/Site").GetComponent<InteractionTrigger>();
+            Play.Do("axis Horizontal 1", "frames 100", "axis Horizontal 0", "button Interact 1", "frames 150");
+            Assert.True(In(b, "InteractLoop"));
+            Assert.Equal(5f, b.transform.position.x, 2);
+            Play.Do("button Interact 0", "frames 120");
+            Assert.True(In(b, "Idle"));
+            Assert.False(b.IsInInteract());
+            Assert.Null(lever.InteractingCharacter);
+            Play.Do("axis Horizontal 1", "frames 60");
+            Assert.True(b.transform.position.x > 5.5f);
+            Assert.Empty(Host.Exceptions);
+        }
+
         // Walking off a floor edge onto a floor `drop` metres lower: under deathFallDistance (5) the player
         // lands, from further it dies a fall death, which the death effect turns into a ragdoll, and the
         // controller's rumble stops.
