@@ -10,16 +10,22 @@ using UnityEngine.UI;
 
 public static class Program
 {
-	const string Help = "commands: frames N | key K[+K...] | button NAME | axis NAME VALUE | click PATH | slider PATH VALUE | state | quit";
+	const string Help = "commands: frames N | key K[+K...] [FRAMES] | button NAME | axis NAME VALUE | click PATH | slider PATH VALUE | state"
+		+ " | gui | guiclick TEXT | guitype LABEL = TEXT | quit";
 
-	// Optional argument: the folder for the save data and preferences (default: beside the program).
+	// Optional arguments: the folder for the save data and preferences (default: beside the program), and
+	// --development for a development build.
 	public static int Main(string[] args)
 	{
 		Host.Reset();
-		if (args.Length > 0)
-			Host.PersistentDataPath = args[0];
+		bool development = false;
+		foreach (string a in args)
+			if (a == "--development")
+				development = true;
+			else
+				Host.PersistentDataPath = a;
 		GameDirector.GameStateChanged += (from, to) => Console.WriteLine("[game] " + from + " -> " + to);
-		Boot();
+		Boot(development);
 		Console.WriteLine(Help);
 		string line;
 		while (!Host.QuitRequested && (line = Console.ReadLine()) != null)
@@ -28,10 +34,10 @@ public static class Program
 		return 0;
 	}
 
-	// The game as shipped (a release build), from its boot scene.
-	public static void Boot()
+	// The game as shipped (a release build) or a development build, from its boot scene.
+	public static void Boot(bool development = false)
 	{
-		Host.IsDebugBuild = false;
+		Host.IsDebugBuild = development;
 		Scenes.Start();
 		Contacts.Step(1);
 	}
@@ -59,13 +65,22 @@ public static class Program
 				Contacts.Step(int.Parse(w[1]));
 				break;
 			case "key":
-				string[] keys = w[1].Split('+');
-				foreach (string k in keys)
-					Host.SetKey(Enum.Parse<KeyCode>(k, true), true);
+				// as a user presses a combo: the modifiers go down first and stay held while the last key goes down,
+				// stays down for a frame (or the frames given) and goes up
+				KeyCode[] keys = Array.ConvertAll(w[1].Split('+'), k => Enum.Parse<KeyCode>(k, true));
+				for (int i = 0; i < keys.Length; i++)
+				{
+					Host.SetKey(keys[i], true);
+					Contacts.Step(i < keys.Length - 1 || w.Length < 3 ? 1 : int.Parse(w[2]));
+				}
+				Host.SetKey(keys[keys.Length - 1], false);
 				Contacts.Step(1);
-				foreach (string k in keys)
-					Host.SetKey(Enum.Parse<KeyCode>(k, true), false);
-				Contacts.Step(1);
+				if (keys.Length > 1)
+				{
+					for (int i = 0; i < keys.Length - 1; i++)
+						Host.SetKey(keys[i], false);
+					Contacts.Step(1);
+				}
 				break;
 			case "button":
 				Host.SetButton(w[1], true);
@@ -100,7 +115,28 @@ public static class Program
 				UIManager ui = UIManager.Instance;
 				Console.WriteLine("[state] scene " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + ", game " + GameDirector.State
 					+ (gm ? ", stage " + gm.GameStage : "") + (ui && ui.currentPanel ? ", panel " + ui.currentPanel.name : "")
-					+ (gm && gm.PlayerController ? ", player at " + gm.PlayerController.transform.position : ""));
+					+ (gm && gm.PlayerController ? ", player at " + gm.PlayerController.transform.position : "")
+					+ (gm && gm.PlayerController && gm.PlayerController.ActiveItemSlot ? " holding " + gm.PlayerController.ActiveItemSlot.CurrentItem.name : "")
+					+ (Camera.main ? ", camera at " + Camera.main.transform.position : ""));
+				break;
+			case "gui":
+				// the texts the game's GUI drew in the last frame (debug menus, profiler, bug reporter)
+				foreach (string t in Host.GUIText)
+					Console.WriteLine("[gui] " + t);
+				break;
+			case "guiclick":
+				Host.ClickGUI(string.Join(" ", w, 1, w.Length - 1));
+				Contacts.Step(1);
+				break;
+			case "guitype":
+				// the field drawn after the label takes the text
+				string[] field = string.Join(" ", w, 1, w.Length - 1).Split(" = ", 2);
+				string label = field[0];
+				foreach (string t in Host.GUIText)
+					if (t.Trim() == label)
+						label = t;
+				Host.TypeGUI(label, field[1]);
+				Contacts.Step(1);
 				break;
 			case "quit":
 				return false;
