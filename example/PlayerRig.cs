@@ -54,24 +54,30 @@ public static class PlayerRig
 		return root;
 	}
 
-	// The body: the tag the camera cubes look for, the bones (bip01 holds the ragdoll's parts), the proximity
-	// trigger ledges are reported to, the animator controller, and the death effect (ragdoll for every death;
-	// back to alive on a spawn). A dead player's body stays for the camera to follow.
+	// The body: the tag the camera cubes look for, the bones (black_Bip01 holds the ragdoll's parts; the eyes
+	// find the head and chest by their path, or through the BipedIK), the proximity trigger ledges are
+	// reported to, the animator controller, and the death effect (ragdoll for every death; back to alive on a
+	// spawn). A dead player's body stays for the camera to follow.
 	static void Body(GameObject black, BlackController c)
 	{
 		black.tag = "Player";
 		c.disableOnDeath = false;
 		Transform t = black.transform;
-		c.bip01 = Bone("bip01", t, new Vector3(0f, 1f, 0f));
-		c.spine = Bone("spine", c.bip01, new Vector3(0f, 0.3f, 0f));
+		c.bip01 = Bone("black_Bip01", t, new Vector3(0f, 1f, 0f));
+		c.spine = Bone("black_Bip01 Spine", Bone("black_Bip01 Pelvis", c.bip01, Vector3.zero), new Vector3(0f, 0.3f, 0f));
 		c.spine.gameObject.AddComponent<Rigidbody>().isKinematic = true;
 		c.spine.gameObject.AddComponent<RagdollSounds>();
-		c.headNub = Bone("headNub", c.spine, new Vector3(0f, 0.5f, 0f));
+		Transform chest = Bone("black_Bip01 Spine1", c.spine, new Vector3(0f, 0.2f, 0f));
+		Transform head = Bone("black_Bip01 Head", Bone("black_Bip01 Neck", chest, new Vector3(0f, 0.15f, 0f)), new Vector3(0f, 0.05f, 0f));
+		c.headNub = Bone("black_Bip01 HeadNub", head, new Vector3(0f, 0.1f, 0f));
+		RootMotion.FinalIK.BipedIK ik = black.AddComponent<RootMotion.FinalIK.BipedIK>();
+		ik.references.head = head;
+		ik.references.spine = new[] { c.spine, chest };
 		c.headTarget = Bone("headTarget", t, new Vector3(0f, 1.8f, 0f));
 		c.leftToe = Bone("leftToe", t, new Vector3(-0.1f, 0f, 0.1f));
 		c.rightToe = Bone("rightToe", t, new Vector3(0.1f, 0f, 0.1f));
-		c.leftHand = Bone("leftHand", c.spine, new Vector3(-0.3f, 0.2f, 0f));
-		c.rightHand = Bone("rightHand", c.spine, new Vector3(0.3f, 0.2f, 0f));
+		c.rightHand = Bone("black_Bip01 R Hand", chest, new Vector3(0.3f, 0f, 0f));
+		c.leftHand = Bone("black_Bip01 L Hand", chest, new Vector3(-0.3f, 0f, 0f));
 		GameObject near = Bone("Proximity", t, Vector3.zero).gameObject;
 		near.layer = LayerMask.NameToLayer("CharColTrigger");
 		BoxCollider nearBox = near.AddComponent<BoxCollider>();
@@ -87,6 +93,31 @@ public static class PlayerRig
 			new DeathTypeEffect { type = CommonCharController.ANIM_DEATH.ALIVE },
 			new DeathTypeEffect { type = CommonCharController.ANIM_DEATH.DEATH_ALL, activateRagdoll = true, hideCharDelay = 100f },
 		};
+		// the item slots, driving the AimIK: the cursor aim slot in the right hand (the designator's, with its
+		// cursors; it wakes first, so aim items go there), the angular one in the left (the torch's), and the
+		// storage where the other items wait
+		black.AddComponent<RootMotion.FinalIK.AimIK>();
+		ItemInventory inventory = black.GetComponent<ItemInventory>();
+		AimSlot[] slots = { c.rightHand.gameObject.AddComponent<CursorAimSlot>(), c.leftHand.gameObject.AddComponent<AngularAimSlot>() };
+		foreach (AimSlot slot in slots)
+		{
+			slot.controller = c;
+			slot.inventory = inventory;
+			slot.aimTarget = Bone("AimTarget", slot.transform, Vector3.forward);
+		}
+		GameObject[] cursors = new GameObject[4];
+		for (int i = 0; i < cursors.Length; i++)
+		{
+			cursors[i] = Bone("Cursor" + i, t, Vector3.zero).gameObject;
+			cursors[i].AddComponent<Animator>();
+			cursors[i].AddComponent<AnimatedCursor>();
+		}
+		CursorAimSlot cursor = (CursorAimSlot)slots[0];
+		cursor.invalidCursor = cursors[0];
+		cursor.validCursor = cursors[1];
+		cursor.selectedCursor = cursors[2];
+		cursor.warningCursor = cursors[3];
+		inventory.storageSlots = new System.Collections.Generic.List<GameObject> { Bone("Storage", c.spine, Vector3.back * 0.2f).gameObject };
 	}
 
 	// a jump's rise and fall: up until 0.45 of the clip, down until 0.9

@@ -29,26 +29,35 @@ public static class Scenes
 		Host.RegisterScene("boot", () => Loaded(Boot));
 		Host.RegisterScene("mainmenu", () => Loaded(MainMenu));
 		Host.RegisterScene("loader", () => Loaded(Loader));
-		Host.RegisterScene("z1s1", () => Loaded(() => Zone(1, 1)));
+		// every room of the game's level select, each with the same plain layout
+		foreach (Vector2 id in SceneLoadOverride.mapIds)
+		{
+			int zone = (int)id.x, scene = (int)id.y;
+			Host.RegisterScene("z" + zone + "s" + scene, () => Loaded(() => Zone(zone, scene)));
+		}
 	}
 
-	// The boot scene: the director (its own code adds the joystick, Steam and asset managers) and the
-	// boot loading screen it waits for in a release build.
+	// The boot scene: the director (its own code adds the joystick, Steam and asset managers), the
+	// boot loading screen it waits for in a release build, and the bug reporter (F7, kept across loads).
 	public static void Boot()
 	{
 		GameDirector director = new GameObject("GameDirector").AddComponent<GameDirector>();
 		director.loadingScreen = new GameObject("LoadingScreen").AddComponent<LoadingScreen>();
+		new GameObject("BugReporter").AddComponent<BugReporter>().categories = new[] { "Art", "Code", "Design", "Sound" };
 	}
 
 	public static void MainMenu()
 	{
 		UIInputModule input;
 		UIManager ui = UIScaffold(out input);
-		// the camera applies the saved screen resolution as it wakes
+		// the camera applies the saved screen resolution as it wakes; the gamma slider acts on its GammaCorrection
 		GameObject cam = Obj("Main Camera", null);
 		cam.tag = "MainCamera";
 		cam.AddComponent<Camera>();
 		cam.AddComponent<BTFCamera>();
+		cam.AddComponent<GammaCorrection>();
+		// the level select (LeftAlt+LeftControl+F10), kept across loads
+		Obj("SceneLoadOverride", null).AddComponent<SceneLoadOverride>().validMaps = new List<Vector2>(SceneLoadOverride.mapIds);
 		GameObject root = Obj("MainMenu", null);
 		MainMenuController menu = root.AddComponent<MainMenuController>();
 		menu.inputModule = input;
@@ -90,9 +99,9 @@ public static class Scenes
 		ui.currentPanel = menu.menuPanel;
 	}
 
-	// The loader: the game manager (with the environment, sound and global graph variables), the input
-	// controller, the player camera, the player (here, not in a zone section: sections are loaded and dropped
-	// around it, and the in-game menu hooks its death as it starts), and the in-game menu.
+	// The loader: the game manager (with the environment, sound and global graph variables), the NPC
+	// manager, the input controller, the player camera, the player (here, not in a zone section: sections
+	// are loaded and dropped around it, and the in-game menu hooks its death as it starts), and the in-game menu.
 	public static void Loader()
 	{
 		GameObject gm = Obj("GameManager", null);
@@ -100,12 +109,21 @@ public static class Scenes
 		gm.AddComponent<EnvManager>();
 		gm.AddComponent<Flux.VariableContainerComponent>();
 		gm.AddComponent<SoundManager>().audioMixer = new AudioMixer();
+		Obj("NPCManager", null).AddComponent<NPCManager>();
 		Obj("InputController", null).AddComponent<InputController>();
+		// the player camera with the image effects the game looks up on it, its debug tools (free camera on
+		// F7, feature toggles on F4) and the light it keeps beside the player
 		GameObject cam = Obj("Main Camera", null);
 		cam.tag = "MainCamera";
 		cam.AddComponent<Camera>();
 		cam.AddComponent<BTFCamera>();
 		cam.AddComponent<PlayerCameraController>().cullDistances = new float[32];
+		foreach (Type effect in new[] { typeof(GammaCorrection), typeof(UnityStandardAssets.ImageEffects.GlobalFog), typeof(AmplifyColorEffect),
+			typeof(AtmosphericScatteringDeferred), typeof(DepthOfFieldScatter), typeof(VolumetricLightRenderer), typeof(BTFBloomAndDirtyLens),
+			typeof(SSAOPro), typeof(ContrastEnhance), typeof(TemporalReprojection), typeof(FrustumJitter), typeof(VelocityBuffer) })
+			cam.AddComponent(effect);
+		cam.AddComponent<FreeCameraController>();
+		cam.AddComponent<PlayerCameraDebug>();
 		cam.AddComponent<CameraLight>().light = Obj("CameraLight", cam.transform).AddComponent<Light>();
 		PlayerRig.Build(Vector3.zero);
 
@@ -142,15 +160,16 @@ public static class Scenes
 		ui.currentPanel = menu.bootPanel;
 	}
 
-	// A zone section "z{zone}s{scene}": its scene manager (first, so the section's members find it), the
-	// player's spline along x with a floor, two checkpoints (the first with the player spawn), and a death
-	// trigger further on.
+	// A zone section "z{zone}s{scene}": its scene manager (first, so the section's members find it; its room
+	// name is the section's), the player's spline along x with a floor, two checkpoints (the first with the
+	// player spawn, the second handing a torch), and a death trigger further on.
 	public static ZoneManager Zone(int zone, int scene)
 	{
 		ZoneManager manager = Obj("SceneManager", null).AddComponent<ZoneManager>();
 		manager.zoneID = zone;
 		manager.sceneID = scene;
 		manager.nextZoneID = -1;
+		manager.sceneName = "z" + zone + "s" + scene;
 
 		Spline spline = Obj("PlayerSpline", null).AddComponent<Spline>();
 		for (int i = 0; i < 2; i++)
@@ -162,8 +181,14 @@ public static class Scenes
 		floor.transform.position = new Vector3(10f, -0.5f, 0f);
 		floor.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 4f);
 
-		Checkpoint(manager, spline, "Checkpoint", 0, new Vector3(2f, 0f, 0f));
-		Checkpoint(manager, spline, "Checkpoint2", 1, new Vector3(8f, 0f, 0f));
+		PlayerCheckpoint first = Checkpoint(manager, spline, "Checkpoint", 0, new Vector3(2f, 0f, 0f));
+		// the second shares the first one's graph resets and hands the player a torch (its prefab: the
+		// template the inventory copies)
+		GameObject torch = Obj("Torch", null);
+		torch.AddComponent<Flashlight>().light = Obj("Light", torch.transform).AddComponent<Light>();
+		PlayerCheckpoint second = Checkpoint(manager, spline, "Checkpoint2", 1, new Vector3(8f, 0f, 0f));
+		second.mainCheckpoint = first;
+		second.playerItems = new List<GameObject> { torch };
 		GameObject hazard = Obj("DeathTrigger", null);
 		hazard.transform.position = new Vector3(14f, 0f, 0f);
 		BoxCollider kill = hazard.AddComponent<BoxCollider>();
@@ -223,8 +248,8 @@ public static class Scenes
 		s_built.Clear();
 	}
 
-	// As the engine's loading does: serialized arrays, lists, strings and plain serializable classes
-	// that the scene leaves unset are empty rather than null.
+	// As the engine's loading does: serialized arrays, lists, strings and plain serializable classes (not
+	// generic ones: dictionaries are not serialized) that the scene leaves unset are empty rather than null.
 	public static void Deserialized(GameObject root)
 	{
 		foreach (Component c in root.GetComponentsInChildren<Component>(true))
@@ -245,7 +270,7 @@ public static class Scenes
 					f.SetValue(o, "");
 				else if (typeof(IList).IsAssignableFrom(ft) && !ft.IsAbstract && !ft.IsInterface)
 					f.SetValue(o, Activator.CreateInstance(ft));
-				else if (ft.IsClass && !typeof(Object).IsAssignableFrom(ft) && !typeof(Delegate).IsAssignableFrom(ft) && (ft.Attributes & TypeAttributes.Serializable) != 0 && ft.GetConstructor(Type.EmptyTypes) != null)
+				else if (ft.IsClass && !ft.IsGenericType && !typeof(Object).IsAssignableFrom(ft) && !typeof(Delegate).IsAssignableFrom(ft) && (ft.Attributes & TypeAttributes.Serializable) != 0 && ft.GetConstructor(Type.EmptyTypes) != null)
 					f.SetValue(o, Fill(Activator.CreateInstance(ft)));
 			}
 		return o;
