@@ -10,17 +10,9 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // The bug reporter (F7) filing its report through Jira to the tracker stand-in on 127.0.0.1.
+    // The start's bug reporter (F7) filing its report through Jira to the tracker stand-in on 127.0.0.1.
     public class BugReporterTests
     {
-        static void Press(KeyCode key)
-        {
-            Host.SetKey(key, true);
-            Host.Step();
-            Host.SetKey(key, false);
-            Host.Step();
-        }
-
         static void Mouse(float x, float y, bool down)
         {
             Host.SetMouse(new Vector3(x, y, 0f));
@@ -40,17 +32,13 @@ namespace Game.Tests
             using (JiraServer tracker = new JiraServer())
             {
                 PlayerPrefs.SetString("BlackTheFall.BugReport.Tracker", tracker.Url);
-                PlayerCheckpoint checkpoint = Play.Checkpoint(2, 3);
-                checkpoint.sceneManager.RoomName = "z2s3"; // the room only names itself here
-                NpcRig.Manager().CurrentCheckpoint = checkpoint;
-                BugReporter reporter = new GameObject("BugReporter").AddComponent<BugReporter>();
-                reporter.categories = new[] { "Art", "Code" };
-                Host.Step();
+                Play.ToGame();
+                BugReporter reporter = BugReporter.Instance;
 
-                Press(KeyCode.F7);
+                Play.Do("key F7");
                 Assert.Equal(0f, Time.timeScale);
 
-                Host.ClickGUI("Draw");
+                Play.Do("guiclick Draw");
                 Mouse(100, 100, true);
                 Mouse(120, 100, true);
                 Mouse(121, 100, true); // under 3 px: not kept
@@ -58,19 +46,12 @@ namespace Game.Tests
                 Mouse(140, 110, false);
                 Assert.Equal((1, 3), (Count(reporter, "_strokes"), Count(reporter, "_points")));
 
-                Host.ClickGUI("Finished");
-                Host.Step(2);
-                Host.TypeGUI("Your email: ", "tester@example.org");
-                Host.TypeGUI("Summary: ", "Falls through the floor");
-                Host.TypeGUI("Description: ", "Walk left.");
-                Host.ClickGUI("Code");
-                Host.ClickGUI("HIGH");
-                Host.ClickGUI("BUG Report");
-                Host.Step();
+                Play.Do("guiclick Finished", "frames 2", "guitype Your email: = tester@example.org", "guitype Summary: = Falls through the floor",
+                    "guitype Description: = Walk left.", "guiclick Code", "guiclick HIGH", "guiclick BUG Report");
 
                 JiraServer.Issue issue = Assert.Single(tracker.Issues);
                 JsonObject f = issue.Fields;
-                Assert.Equal(("BTFDEV", "[z2s3] Falls through the floor"), ((string)f["project"]["key"], (string)f["summary"]));
+                Assert.Equal(("BTFDEV", "[z1s1] Falls through the floor"), ((string)f["project"]["key"], (string)f["summary"]));
                 Assert.Equal(("Bug", "High", "Code"), ((string)f["issuetype"]["name"], (string)f["priority"]["name"], (string)f["components"][0]["name"]));
                 Assert.Contains("tester@example.org", (string)f["description"]);
                 Assert.Contains("Maximum Texture Size: 16384\n", (string)f["description"]);

@@ -9,55 +9,27 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // The developer tools: level select, free camera, session log, loading profiler, feature toggles,
-    // particle toggle and render count.
+    // The developer tools of the start's development build (level select, free camera, loading profiler,
+    // feature toggles), the session log, and the particle toggle and render count.
     public class DebugToolsTests
     {
-        // Holds the keys, then lets go of the last one first (modifiers stay held on its release).
-        static void Press(params KeyCode[] keys)
+        static void Press(string key, int times)
         {
-            foreach (KeyCode k in keys)
-                Host.SetKey(k, true);
-            Host.Step();
-            Host.SetKey(keys[keys.Length - 1], false);
-            Host.Step();
-            foreach (KeyCode k in keys)
-                Host.SetKey(k, false);
-        }
-
-        // The example's scenes: boot to the main menu.
-        static void Boot()
-        {
-            TestWorld.Reset();
-            Scenes.Start();
-            Host.Step(10);
-        }
-
-        // Then the menu's New Game, until the player runs.
-        static void NewGame()
-        {
-            Boot();
-            MainMenuController.Instance.NewGame();
-            Play.Until(() => Play.Running);
+            for (int i = 0; i < times; i++)
+                Play.Do("key " + key);
         }
 
         [Fact]
         public void LevelSelectStartsTheChosenRoom()
         {
-            Boot();
-            Host.RegisterScene("z5s4", () => Scenes.Loaded(() => Scenes.Zone(5, 4)));
-            SceneLoadOverride select = new GameObject("SceneLoadOverride").AddComponent<SceneLoadOverride>();
-            select.validMaps = SceneLoadOverride.mapIds.ToList();
-            Host.Step();
-
-            Press(KeyCode.LeftAlt, KeyCode.LeftControl, KeyCode.F10);
-            for (int i = 0; i < 4; i++)
-                Press(KeyCode.DownArrow);
-            Press(KeyCode.Return);
-            for (int i = 0; i < 3; i++)
-                Press(KeyCode.DownArrow);
+            TestWorld.Reset();
+            Play.ToMenu(development: true);
+            Play.Do("key LeftAlt+LeftControl+F10");
+            Press("DownArrow", 4);
+            Play.Do("key Return");
+            Press("DownArrow", 3);
             Assert.Contains("> Revolution Room 3", Host.GUIText);
-            Press(KeyCode.Return);
+            Play.Do("key Return");
 
             Play.Until(() => Play.Running);
             Assert.Equal((5, 4), (GameManager.Instance.CurrentCheckpoint.sceneManager.zoneID, GameManager.Instance.CurrentCheckpoint.sceneManager.sceneID));
@@ -67,21 +39,19 @@ namespace Game.Tests
         [Fact]
         public void FreeCameraFliesWhileThePlayerIsParked()
         {
-            NewGame();
+            TestWorld.Reset();
+            Play.ToGame(development: true);
             PlayerCameraController follow = GameManager.Instance.PlayerCamera;
-            FreeCameraController free = follow.gameObject.AddComponent<FreeCameraController>();
-            Host.Step();
 
-            Press(KeyCode.F7);
+            // F7 also opens the bug reporter, which Escape closes
+            Play.Do("key F7", "key Escape");
             Assert.False(follow.enabled);
             Assert.Equal(0, GameManager.Instance.PlayerController.InputFlags);
-            Vector3 start = free.transform.position;
-            Host.SetKey(KeyCode.W, true);
-            Host.Step(60);
-            Host.SetKey(KeyCode.W, false);
-            Assert.InRange(Vector3.Distance(start, free.transform.position), 4.5f, 5.5f); // velocity 5 a second
+            Vector3 start = follow.transform.position;
+            Play.Do("key W 60");
+            Assert.InRange(Vector3.Distance(start, follow.transform.position), 4.5f, 5.5f); // velocity 5 a second
 
-            Press(KeyCode.F7);
+            Play.Do("key F7", "key Escape");
             Assert.True(follow.enabled);
             Assert.NotEqual(0, GameManager.Instance.PlayerController.InputFlags);
             Assert.Empty(Host.Exceptions);
@@ -90,31 +60,30 @@ namespace Game.Tests
         [Fact]
         public void SessionLogIsWrittenWhenThePlayerQuits()
         {
-            NewGame();
-            GameObject trigger = GameManager.Instance.PlayerController.playerTrigger.gameObject;
-            PlayerCheckpoint second = Scenes.Checkpoint(GameManager.Instance.CurrentCheckpoint.sceneManager, GameManager.Instance.CurrentCheckpoint.spline, "Second", 1, new Vector3(8f, 0f, 0f));
-            Host.Step();
-            Host.Send(second.gameObject, "OnTriggerEnter", trigger.GetComponent<Collider>());
-            SceneMenuController.Instance.QuitMenu();
-            Host.Step(5);
+            TestWorld.Reset();
+            Play.ToGame();
+            Play.Do("axis Horizontal 1");
+            Play.Until(() => GameManager.Instance.CurrentCheckpoint.checkpointName == "Checkpoint2");
+            Play.Do("axis Horizontal 0", "button Cancel", "click SceneMenu/Pause/Quit", "frames 5");
 
             string log = Assert.Single(Directory.GetFiles(Application.dataPath, "GameSession-*.xml"));
             XElement session = XElement.Load(log);
             Assert.Equal(new[] { "Start", "End" }, session.Element("Events").Elements("Event").Select(e => (string)e.Attribute("name")));
+            // the room is the section's main checkpoint; the second checkpoint is an event in it
             XElement room = session.Element("Rooms").Elements("Room").Last();
-            Assert.Equal("Second", (string)room.Attribute("name"));
-            Assert.Equal("Start", (string)room.Element("Events").Element("Event").Attribute("name"));
+            Assert.Equal("Checkpoint", (string)room.Attribute("name"));
+            Assert.Equal(new[] { "Start", "Checkpoint" }, room.Element("Events").Elements("Event").Select(e => (string)e.Attribute("name")));
             Assert.Empty(Host.Exceptions);
         }
 
         [Fact]
         public void LoadingProfilerShowsTheLoadEvents()
         {
-            Boot();
-            MainMenuController.Instance.NewGame();
-            Host.Step(20);
+            TestWorld.Reset();
+            Play.ToMenu();
+            Play.Do("click MainMenu/Menu/NewGame", "frames 20");
             Assert.DoesNotContain("Load loader", Host.GUIText);
-            Press(KeyCode.LeftControl, KeyCode.LeftAlt, KeyCode.F6);
+            Play.Do("key LeftControl+LeftAlt+F6");
             Assert.Contains("Load loader", Host.GUIText);
             Assert.Empty(Host.Exceptions);
         }
@@ -123,18 +92,14 @@ namespace Game.Tests
         public void FeatureToggleMenuSwitchesAnEffect()
         {
             TestWorld.Reset();
-            GameObject cam = new GameObject("Camera");
-            SSAOPro ssao = cam.AddComponent<SSAOPro>();
-            cam.AddComponent<PlayerCameraDebug>();
-            Host.Step();
+            Play.ToGame();
             Assert.Contains("F4 for Feature Toggle", Host.GUIText);
 
-            Press(KeyCode.F4);
-            Press(KeyCode.DownArrow);
-            Press(KeyCode.DownArrow);
+            Play.Do("key F4");
+            Press("DownArrow", 2);
             Assert.Contains("> SSAO", Host.GUIText);
-            Press(KeyCode.Return);
-            Assert.False(ssao.enabled);
+            Play.Do("key Return");
+            Assert.False(GameManager.Instance.PlayerCamera.GetComponent<SSAOPro>().enabled);
             Assert.Empty(Host.Exceptions);
         }
 
@@ -148,9 +113,9 @@ namespace Game.Tests
             new GameObject("Toggle").AddComponent<ComponentToggle>();
             shown.Play();
 
-            Press(KeyCode.F7);
+            Play.Do("key F7");
             Assert.True(hidden.gameObject.activeSelf);
-            Press(KeyCode.F7);
+            Play.Do("key F7");
             Assert.False(shown.gameObject.activeSelf || hidden.gameObject.activeSelf);
             Assert.False(shown.isPlaying);
         }

@@ -271,15 +271,6 @@ namespace Game.Tests
             Assert.Empty(Host.Exceptions);
         }
 
-        static GameObject Cursor(string name)
-        {
-            GameObject go = Inactive(name);
-            go.AddComponent<Animator>();
-            go.AddComponent<AnimatedCursor>();
-            go.SetActive(true);
-            return go;
-        }
-
         // The mouse moves the cursor onto a point and rests there while the aim settles.
         static void Point(Vector3 world)
         {
@@ -313,21 +304,7 @@ namespace Game.Tests
             // The scene's player camera: only where it stands is read here.
             GameObject rig = Inactive("CameraRig");
             GameManager.Instance.PlayerCamera = rig.AddComponent<PlayerCameraController>();
-            player.gameObject.AddComponent<AimIK>();
-            GameObject hand = Inactive("Hand");
-            hand.transform.SetParent(player.transform, false);
-            hand.transform.localPosition = new Vector3(0, 1.3f, 0);
-            CursorAimSlot slot = hand.AddComponent<CursorAimSlot>();
-            slot.controller = player;
-            slot.inventory = player.ItemInventory;
-            slot.aimTarget = NpcRig.Child(hand, "AimTarget").transform;
-            slot.invalidCursor = Cursor("Invalid");
-            slot.validCursor = Cursor("Valid");
-            slot.selectedCursor = Cursor("Selected");
-            slot.warningCursor = Cursor("Warning");
-            hand.SetActive(true);
-            player.ItemInventory.storageSlots.Add(NpcRig.Child(player.gameObject, "Storage"));
-            Host.Step(1);
+            CursorAimSlot slot = player.GetComponentInChildren<CursorAimSlot>();
             Assert.True(player.ItemInventory.AddItem(DesignatorPrefab()));
             Designator designator = (Designator)slot.CurrentItem;
 

@@ -281,28 +281,29 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void SavedGammaReachesGammaCorrectionAndBrightness()
+        public void TheGammaSliderAppliesToTheMenuCameraAndTheSavedGammaToTheGameCamera()
+        {
+            TestWorld.Reset();
+            Play.ToMenu();
+            Play.Do("click MainMenu/Menu/Settings", "slider MainMenu/Settings/Gamma 0.4", "click MainMenu/Settings/Back");
+            Assert.Equal(0.4f, Camera.main.GetComponent<GammaCorrection>().Gamma, 4);
+
+            Play.Do("click MainMenu/Menu/NewGame");
+            Play.Until(() => Play.Running);
+            GammaCorrection gamma = GameManager.Instance.PlayerCamera.GetComponent<GammaCorrection>();
+            Assert.Equal(0.4f, gamma.Gamma, 4);
+            Assert.True(gamma.enabled);
+            Assert.Empty(Host.Exceptions);
+        }
+
+        [Fact]
+        public void BrightnessTakesTheSavedGamma()
         {
             TestWorld.Reset();
             PlayerPrefs.SetFloat("GammaValue", 0.4f);
-            var cam = new GameObject("MainCamera");
-            cam.AddComponent<Camera>();
-            var gamma = cam.AddComponent<GammaCorrection>();
-            var brightness = cam.AddComponent<BrightnessContrast>();
-            var menu = new GameObject("Menu");
-            menu.SetActive(false);
-            var controller = menu.AddComponent<MainMenuController>();
-            var sliderGo = new GameObject("GammaSlider");
-            var slider = sliderGo.AddComponent<UnityEngine.UI.Slider>();
-            slider.onValueChanged.AddListener(v => controller.ChangeGamma(slider));
-            sliderGo.AddComponent<UISlider>().key = UISlider.Keys.Gamma;
-
-            Host.Step(2);
-
-            Assert.Equal(0.4f, gamma.Gamma, 4);
-            Assert.True(gamma.enabled);
+            var brightness = new GameObject("Camera").AddComponent<BrightnessContrast>();
+            Host.Step();
             Assert.Equal(1.1f, brightness.brightnessAmount, 4);
-            Assert.Empty(Host.Exceptions);
         }
 
         [Fact]

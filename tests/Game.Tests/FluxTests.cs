@@ -455,6 +455,26 @@ namespace Game.Tests
             Assert.Empty(Host.Exceptions);
         }
 
+        // As a zone section of the start holds them (filled as the scene's loading fills its objects): the eye
+        // finds the player's head and chest by their bone path, and the counter, its ports built as it wakes,
+        // publishes its starting value.
+        [Fact]
+        public void AGraphInAZoneSectionFindsThePlayersBonesAndBuildsItsPorts()
+        {
+            TestWorld.Reset();
+            CounterNode counter = null;
+            Play.ToGame(() => Play.Zone(1, 1, zone =>
+            {
+                var g = NewGraph();
+                Add<DetectPlayerNode>(g);
+                counter = Add<CounterNode>(g, n => n.init = 4);
+                Activate(g);
+                Scenes.Deserialized(g.gameObject);
+            }));
+            Assert.Equal(4, ((DataPort<int>)counter.ports["value"]).Value);
+            Assert.Empty(Host.Exceptions);
+        }
+
         [Fact]
         public void DetectPlayerNodeWithoutAPlayerReportsItsOwnError()
         {

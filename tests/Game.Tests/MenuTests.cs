@@ -98,18 +98,15 @@ namespace Game.Tests
             TestWorld.Reset();
             WriteSave(1, 1, 1, 3);
             Play.ToMenu();
-            Play.Zone(1, 3, zone => { });
             int loads = 0;
             Host.RegisterScene("loader", () => { loads++; Scenes.Loaded(Scenes.Loader); });
             Play.Do("click MainMenu/Menu/Chapters");
-            Transform thumbnails = ChaptersScreenController.Instance.content;
-            Assert.Equal(3, thumbnails.childCount);
+            Assert.Equal(3, ChaptersScreenController.Instance.content.childCount);
 
-            // a click on the third thumbnail (selected first), then a repeated choice once the load has begun
-            GameObject third = thumbnails.GetChild(2).gameObject;
-            EventSystem.current.SetSelectedGameObject(third);
-            Play.Do("frames 1");
-            ExecuteEvents.Execute(third, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            // two steps right to the third thumbnail, chosen, then chosen again (a second press) once the load has begun
+            for (int i = 0; i < 2; i++)
+                Play.Do("axis Horizontal 1", "frames 1", "axis Horizontal 0", "frames 1");
+            Play.Do("button Select");
             ChaptersScreenController.Instance.OnChapterSelected();
             Play.Until(() => Play.Running);
             Assert.Equal(1, loads);

@@ -211,7 +211,7 @@ namespace Game.Tests
             TestWorld.Reset();
             Play.ToGame();
             ZoneManager zone = GameManager.Instance.GetScene(1, 1);
-            PlayerCheckpoint checkpoint = GameManager.Instance.CurrentCheckpoint;
+            PlayerCheckpoint checkpoint = zone.Checkpoints[1];
             var box = new GameObject("Box").AddComponent<ResetObject>();
             box.checkpoint = checkpoint;
             var worker = new GameObject("Worker").AddComponent<ResetCharacter>();
@@ -227,13 +227,17 @@ namespace Game.Tests
             foreach (Component c in new Component[] { box, worker, crowd })
                 c.transform.position = new Vector3(30f, 3f, 0f);
 
-            Play.Enter(UnityEngine.Object.FindObjectOfType<PlayerDeathTrigger>(), Play.PlayerTrigger);
-            Assert.True(Play.Player.IsDead());
+            // the player walks past the second checkpoint (which hands a torch) into the death trigger
+            Play.Do("axis Horizontal 1");
+            Play.Until(() => Play.Player.IsDead());
+            Assert.Same(checkpoint, GameManager.Instance.CurrentCheckpoint);
+            Play.Do("axis Horizontal 0");
             Play.Until(() => UIManager.Instance.currentPanel == SceneMenuController.Instance.respawnMenu);
             Play.Do("click SceneMenu/Respawn/Respawn", "frames 20");
 
             Assert.False(Play.Player.IsDead());
             Assert.Equal(checkpoint.transform.position.x, Play.Player.transform.position.x, 2);
+            Assert.Equal("Torch", Play.Player.ActiveItemSlot.CurrentItem.name);
             foreach (Component c in new Component[] { box, worker, crowd })
                 Assert.Equal(Vector3.zero, c.transform.position);
             Assert.Equal(1, probe.hits);

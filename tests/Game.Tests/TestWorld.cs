@@ -61,18 +61,18 @@ namespace Game.Tests
         public static string Active { get { return EngineScenes.GetActiveScene().name; } }
         public static BlackController Player { get { return GameManager.Instance.PlayerController; } }
 
-        // Boots (release build) until the main menu shows.
-        public static void ToMenu()
+        // Boots (a release build, or a development build) until the main menu shows.
+        public static void ToMenu(bool development = false)
         {
-            Program.Boot();
+            Program.Boot(development);
             Until(() => MainMenuController.Instance && MainMenuController.Instance.menuPanel.IsOpen);
         }
 
         // From the menu's New Game until the player is spawned, then past the start panel; scenes (re)registered
         // by the setup replace the start's.
-        public static void ToGame(Action setup = null)
+        public static void ToGame(Action setup = null, bool development = false)
         {
-            ToMenu();
+            ToMenu(development);
             setup?.Invoke();
             Do("click MainMenu/Menu/NewGame");
             Until(() => Running);
