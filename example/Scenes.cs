@@ -111,12 +111,15 @@ public static class Scenes
 		gm.AddComponent<SoundManager>().audioMixer = new AudioMixer();
 		Obj("NPCManager", null).AddComponent<NPCManager>();
 		Obj("InputController", null).AddComponent<InputController>();
-		// the player camera with the image effects the game looks up on it, its debug tools (free camera on
-		// F7, feature toggles on F4) and the light it keeps beside the player
+		// the player camera (its body moved by the follow code, its fader for fade cubes) with the image effects
+		// the game looks up on it, its debug tools (free camera on F7, feature toggles on F4) and the light it
+		// keeps beside the player
 		GameObject cam = Obj("Main Camera", null);
 		cam.tag = "MainCamera";
 		cam.AddComponent<Camera>();
 		cam.AddComponent<BTFCamera>();
+		cam.AddComponent<Rigidbody>().isKinematic = true;
+		cam.AddComponent<ScreenFader>().enabled = false;
 		cam.AddComponent<PlayerCameraController>().cullDistances = new float[32];
 		foreach (Type effect in new[] { typeof(GammaCorrection), typeof(UnityStandardAssets.ImageEffects.GlobalFog), typeof(AmplifyColorEffect),
 			typeof(AtmosphericScatteringDeferred), typeof(DepthOfFieldScatter), typeof(VolumetricLightRenderer), typeof(BTFBloomAndDirtyLens),
@@ -161,8 +164,9 @@ public static class Scenes
 	}
 
 	// A zone section "z{zone}s{scene}": its scene manager (first, so the section's members find it; its room
-	// name is the section's), the player's spline along x with a floor, two checkpoints (the first with the
-	// player spawn, the second handing a torch), and a death trigger further on.
+	// name is the section's), the player's spline along x from x -10 with a floor and a wall at x -1, two
+	// checkpoints (the first with the player spawn, the second handing a torch), a death trigger further on,
+	// a lever, and the camera trigger cubes.
 	public static ZoneManager Zone(int zone, int scene)
 	{
 		ZoneManager manager = Obj("SceneManager", null).AddComponent<ZoneManager>();
@@ -173,13 +177,17 @@ public static class Scenes
 
 		Spline spline = Obj("PlayerSpline", null).AddComponent<Spline>();
 		for (int i = 0; i < 2; i++)
-			Obj("Node" + i, spline.transform).AddComponent<SplineNode>().transform.position = new Vector3(i * 20f, 0f, 0f);
+			Obj("Node" + i, spline.transform).AddComponent<SplineNode>().transform.position = new Vector3(i * 30f - 10f, 0f, 0f);
 		spline.gameObject.AddComponent<PreprocessSpline>().sceneManager = manager;
 
 		GameObject floor = Obj("Floor", null);
 		floor.layer = LayerMask.NameToLayer("Floor");
 		floor.transform.position = new Vector3(10f, -0.5f, 0f);
 		floor.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 4f);
+		GameObject wall = Obj("Wall", null);
+		wall.layer = LayerMask.NameToLayer("Floor");
+		wall.transform.position = new Vector3(-1f, 2f, 0f);
+		wall.AddComponent<BoxCollider>().size = new Vector3(1f, 4f, 4f);
 
 		PlayerCheckpoint first = Checkpoint(manager, spline, "Checkpoint", 0, new Vector3(2f, 0f, 0f));
 		// the second shares the first one's graph resets and hands the player a torch (its prefab: the
@@ -200,7 +208,35 @@ public static class Scenes
 		spawn.spline = spline;
 		spawn.gameObject.AddComponent<MeshRenderer>();
 		Lever(new Vector3(5f, 0f, 0f));
+		// the camera trigger cubes, 2 m high over x -4..-0.5 and 4..6 and 4 m high over x 9..13 and 16..18 (the
+		// camera blends between them; the wall keeps the player out of the first, where the camera code has no
+		// cube behind him), and the faces that the editor bakes on the spline (its Awake not yet run)
+		foreach (var c in new[] { (-4f, -0.5f, 2f), (4f, 6f, 2f), (9f, 13f, 4f), (16f, 18f, 4f) })
+			CameraCube("CameraCube" + c.Item1, spline, c.Item1, c.Item2, c.Item3);
+		PreprocessSpline preprocess = spline.GetComponent<PreprocessSpline>();
+		typeof(PreprocessSpline).GetField("currentSpline", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(preprocess, spline);
+		preprocess.DetectCameraTriggerCubes();
 		return manager;
+	}
+
+	// A camera trigger cube over x0..x1 (its box is its mesh's bounds), with a face at each end.
+	static void CameraCube(string name, Spline spline, float x0, float x1, float height)
+	{
+		GameObject go = Obj(name, null);
+		go.tag = "CameraTrigger";
+		go.transform.position = new Vector3((x0 + x1) / 2f, 0f, 0f);
+		go.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(x1 - x0, 4f, 4f)) };
+		go.AddComponent<MeshRenderer>();
+		foreach (float x in new[] { x0, x1 })
+		{
+			GameObject face = Obj(name + "Face" + x, go.transform);
+			face.transform.position = new Vector3(x, 0f, 0f);
+			face.AddComponent<MeshRenderer>();
+			face.AddComponent<CameraTriggerFace>();
+		}
+		CameraTriggerCube cube = go.AddComponent<CameraTriggerCube>();
+		cube.Spline = spline;
+		cube.followingCam_height = new[] { height, height };
 	}
 
 	public static PlayerCheckpoint Checkpoint(ZoneManager manager, Spline spline, string name, int sequence, Vector3 position)

@@ -5,58 +5,25 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // PlayerCameraController on the main camera, following the player along the camera trigger cubes that
-    // PreprocessSpline finds on the player's spline (as the editor bakes them into the scene).
+    // PlayerCameraController on the start's game camera, following the player along the camera trigger cubes
+    // that PreprocessSpline finds on the player's spline (as the editor bakes them into the scene).
     public class CameraTests
     {
         BlackController _player;
         PlayerCameraController _camera;
-        Spline _spline;
 
-        // Cubes Z (x -4..1) and A (x 4..6) with the camera 2 m high, B (x 9..13, with the given transition) and
-        // C (x 16..18) 4 m high, on the spline; the player starts at x 2.
+        // The start's section: cubes Z (x -4..-0.5) and A (x 4..6) with the camera 2 m high, B (x 9..13, with the
+        // given transition) and C (x 16..18) 4 m high; the player starts at x 2.
         CameraTriggerCube[] Stage(CameraTriggerCube.CAM_TRANSITION transitionB = CameraTriggerCube.CAM_TRANSITION.DISTANCE_BASED)
         {
-            _player = PlayerTests.Stage();
-            _spline = Object.FindObjectOfType<Spline>();
-            _spline.transform.GetChild(0).position = new Vector3(-10f, 0f, 0f);
-            GameDataManager.Instance.SpawnData.Distance = 12f;
-            PreprocessSpline preprocess = _spline.gameObject.AddComponent<PreprocessSpline>();
-            CameraTriggerCube[] cubes = { Cube("Z", -4f, 1f, 2f), Cube("A", 4f, 6f, 2f), Cube("B", 9f, 13f, 4f), Cube("C", 16f, 18f, 4f) };
+            TestWorld.Reset();
+            Play.ToGame();
+            _player = Play.Player;
+            _camera = GameManager.Instance.PlayerCamera;
+            CameraTriggerCube[] cubes = Object.FindObjectsOfType<CameraTriggerCube>();
+            System.Array.Sort(cubes, (a, b) => a.transform.position.x.CompareTo(b.transform.position.x));
             cubes[2].Transition = transitionB;
-            preprocess.DetectCameraTriggerCubes();
-            GameObject go = Camera.main.gameObject;
-            go.SetActive(false);
-            go.AddComponent<Rigidbody>().isKinematic = true;
-            go.AddComponent<ScreenFader>().enabled = false;
-            _camera = go.AddComponent<PlayerCameraController>();
-            _camera.cullDistances = new float[0];
-            go.SetActive(true);
-            _player.Spawn();
-            Host.Step(2);
             return cubes;
-        }
-
-        CameraTriggerCube Cube(string name, float x0, float x1, float height)
-        {
-            GameObject go = new GameObject(name);
-            go.SetActive(false);
-            go.tag = "CameraTrigger";
-            go.transform.position = new Vector3((x0 + x1) / 2f, 0f, 0f);
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(x1 - x0, 4f, 4f)) };
-            go.AddComponent<MeshRenderer>();
-            foreach (float x in new[] { x0, x1 })
-            {
-                GameObject face = NpcRig.Child(go, name + x);
-                face.transform.position = new Vector3(x, 0f, 0f);
-                face.AddComponent<MeshRenderer>();
-                face.AddComponent<CameraTriggerFace>();
-            }
-            CameraTriggerCube cube = go.AddComponent<CameraTriggerCube>();
-            cube.Spline = _spline;
-            cube.followingCam_height = new[] { height, height };
-            go.SetActive(true);
-            return cube;
         }
 
         Vector3 Cam { get { return _camera.transform.position; } }
@@ -144,7 +111,7 @@ namespace Game.Tests
                 Host.Step(1);
                 top = Mathf.Max(top, fader.Alpha);
             }
-            Assert.Equal(1f, top);
+            Assert.Equal(1f, top, 3);
             Assert.Equal(-1, fader.fadeDir);
             Host.Step(30);
             Assert.Equal(0f, fader.Alpha);

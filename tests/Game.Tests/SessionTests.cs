@@ -156,7 +156,7 @@ namespace Game.Tests
             Play.Do("axis Horizontal 1");
             Play.Until(() => GameManager.Instance.CurrentCheckpoint == second);
             SpawnInfoData spawn = GameDataManager.Instance.SpawnData;
-            Assert.Equal(8f, spawn.Distance, 1);
+            Assert.Equal(18f, spawn.Distance, 1); // x 8 on a spline from x -10
             Assert.Equal(second.spline, spawn.Spline);
             Assert.Equal((1, 1), (spawn.ZoneID, spawn.SceneID));
             Assert.Empty(Host.Exceptions);
