@@ -87,7 +87,7 @@ namespace BlackTheFall
             brain.SetMarker(null, "Waypoint");
             _selectionMaster = master;
 
-            if (brain.controller.SelectionMaster != null)
+            if (brain.controller.SelectionMaster != null || master != null)
             {
                 _masterChanged = true;
                 // Skips one distance update so the facing target is not set from a stale master
@@ -291,6 +291,7 @@ namespace BlackTheFall
         {
             (brain.controller as PetController).FacingTarget = null;
             brain.SetVariable<bool>("DynamicSpeed", false);
+            brain.SetVariable<float>("Distance", 0f);
             brain.EndAction(moveAction);
             // StopAllCoroutines does not null the handles, so they are cleared below to let the
             // next OnEnter start them again.

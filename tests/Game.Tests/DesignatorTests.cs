@@ -128,11 +128,12 @@ namespace Game.Tests
             Assert.Same(guard.controller, pet.SelectionMaster);
             Assert.Same(pet, guard.controller.SelectionChild);
 
-            Aim(guard, new Vector3(3, 0, 2));
+            // a point within the 3 that an NPC master lets its pet stray (further, it comes back to him)
+            Aim(guard, new Vector3(2, 0, 2));
             Host.Step(2);
             slot.Use(true);
             Host.Step(200);
-            Assert.InRange(Vector3.Distance(pet.transform.position, new Vector3(3, 0, 2)), 0f, 0.4f);
+            Assert.InRange(Vector3.Distance(pet.transform.position, new Vector3(2, 0, 2)), 0f, 0.4f);
             Assert.Same(guard.controller, pet.SelectionMaster);
             Assert.Empty(Host.Exceptions);
         }

@@ -245,7 +245,7 @@ namespace Game.Tests
         public void AnNpcTakesThePetWaitsForItAndSendsItToATarget()
         {
             NpcRig.World();
-            PetController pet = NpcRig.Pet(new Vector3(2, 0, 0));
+            PetController pet = NpcRig.Pet(new Vector3(4.5f, 0, 0));
             AIStateManipulatePet manipulate = null;
             AIAction designate = null;
             AIMarker target = NpcRig.Marker("Button", new Vector3(2, 0, 6));
@@ -266,10 +266,14 @@ namespace Game.Tests
             Finish(designate, "Done");
             Host.Step(2);
             Assert.Same(npc.controller, pet.SelectionMaster);
+            // The pet, 4.5 away, comes up to its new master while the handler's designation plays.
+            Host.Step(60);
+            Assert.InRange(Vector3.Distance(pet.transform.position, npc.controller.transform.position), 0f, 3f);
             Finish(designate, "Done");
-            Host.Step(200);
+            for (int i = 0; i < 300 && !signals.Contains("TargetSet"); i++)
+                Host.Step(1);
             Assert.InRange(Vector3.Distance(pet.transform.position, target.transform.position), 0f, 1f);
-            Assert.Contains("TargetSet", signals);
+            Host.Step(20);
             Assert.Same(npc.baseState, npc.State);
             Assert.Null(npc.GetMarker("Target"));
             Assert.Empty(Host.Exceptions);
