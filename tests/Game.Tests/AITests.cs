@@ -281,9 +281,10 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AWorkerSpotterWandersUntilItSeesAWorkerThenClosesInOnIt()
+        public void AWorkerSpotterWandersOnItsFloorUntilItSeesAWorkerThenClosesInOnIt()
         {
-            NpcRig.World();
+            // a walkway: the floor ends 2 either side of the spotter
+            NpcRig.World().GetComponent<BoxCollider>().size = new Vector3(4, 1, 40);
             // A fixed draw, whose wander point is far enough for the guard to be walking when the worker shows.
             UnityEngine.Random.InitState(1);
             AISensor sensor = null;
@@ -310,6 +311,17 @@ namespace Game.Tests
 
             Assert.Equal(new[] { guard }, reached);
             Assert.True(wander == null);
+
+            // It wanders on, to points on the walkway only.
+            var spots = new HashSet<AIMarker>();
+            for (int i = 0; i < 1200; i++)
+            {
+                Host.Step(1);
+                if (guard.GetMarker("Waypoint"))
+                    spots.Add(guard.GetMarker("Waypoint"));
+                Assert.InRange(guard.controller.transform.position.x, -2.01f, 2.01f);
+            }
+            Assert.True(spots.Count >= 3);
             Assert.Empty(Host.Exceptions);
         }
 

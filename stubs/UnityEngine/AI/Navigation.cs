@@ -1,5 +1,6 @@
-// Stand-in for the engine's navigation (UnityEngine.AI): all space is walkable, paths are straight
-// lines, and a NavMeshAgent moves straight to its destination at its speed once a frame. An activated
+// Stand-in for the engine's navigation (UnityEngine.AI): positions are sampled on the tops of the scene's
+// static solid colliders (enabled, not triggers, no rigidbody), paths are straight lines, and a
+// NavMeshAgent moves straight to its destination at its speed once a frame. An activated
 // OffMeshLink (both ways, the engine's default) whose one end lies by that line, within the agent's
 // radius and height, and whose other end is closer to the destination is taken: the agent stops at it,
 // is on the link (crossing it at its speed, as auto-traverse does, until CompleteOffMeshLink puts it
@@ -39,10 +40,22 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
 
+        // the nearest point within maxDistance on the top of a walkable collider
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, hit = true };
-            return true;
+            hit = new NavMeshHit { distance = float.PositiveInfinity };
+            foreach (Object o in Runtime.FindObjects(typeof(Collider), false))
+            {
+                Collider c = (Collider)o;
+                if (!c.enabled || c.isTrigger || c.attachedRigidbody != null)
+                    continue;
+                Bounds b = c.bounds;
+                Vector3 top = new Vector3(Mathf.Clamp(sourcePosition.x, b.min.x, b.max.x), b.max.y, Mathf.Clamp(sourcePosition.z, b.min.z, b.max.z));
+                float d = Vector3.Distance(sourcePosition, top);
+                if (d <= maxDistance && d < hit.distance)
+                    hit = new NavMeshHit { position = top, normal = Vector3.up, distance = d, hit = true };
+            }
+            return hit.hit;
         }
 
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
