@@ -53,52 +53,69 @@ namespace Game.Tests
             Assert.Empty(Host.Exceptions);
         }
 
-        // A turret graph node shooting at the player: its bullets and casings come from the pool and go back
-        // when their time is up, so a burst reuses a few instances; a bullet reaching the player kills it.
+        // A zone's turret graph: the player walking into its switch trigger sets it shooting at him. Its bullets
+        // and casings come from the pool and go back when their time is up, so a burst reuses a few instances;
+        // a bullet flies into the player and the start's contact pass delivers the hit that kills him.
         [Fact]
-        public void TurretShootsPooledBulletsThatKillThePlayer()
+        public void ATurretGraphShootsPooledBulletsThatKillThePlayerItSees()
         {
-            BlackController player = PlayerTests.Stage();
-            GameObject bullet = Prefab("Bullet", typeof(Rigidbody), typeof(Projectile));
-            GameObject casing = Prefab("Casing");
-            NpcRig.Child(casing, "Shell").AddComponent<Rigidbody>().gameObject.AddComponent<BulletCasing>();
-            Graph g = FluxGraphBuilder.NewGraph();
-            TurretNode turret = FluxGraphBuilder.Add<TurretNode>(g, t =>
+            TurretNode turret = null;
+            Probe fired = null;
+            TestWorld.Reset();
+            Play.ToGame(() => Play.Zone(1, 1, zone =>
             {
-                t.animate = false;
-                t.turretGun = NpcRig.Child(t.gameObject, "Gun");
-                t.turretGun.transform.position = new Vector3(10f, 1f, 0f);
-                t.turretMuzzle = NpcRig.Child(t.turretGun, "Muzzle");
-                t.gunBarrel = NpcRig.Child(t.turretGun, "Barrel");
-                t.gunBarrel.AddComponent<MeshRenderer>();
-                t.recoilDistance = 0.1f;
-                t.bulletEject = NpcRig.Child(t.turretGun, "Eject");
-                t.muzzleFlash = t.gameObject.AddComponent<Light>();
-                t.projectile = bullet;
-                t.bulletCasing = casing;
-                t.impactFx = Fx("Impact");
-                t.turretMuzzleFx = Fx("MuzzleFx");
-                t.heatUpFx = Fx("Heat");
-            });
-            Probe fired = FluxGraphBuilder.Add<Probe>(g);
-            FluxGraphBuilder.Link(turret, "fire", fired, "input");
-            FluxGraphBuilder.Activate(g);
-            Host.Step(1);
-            ((GameObjectPort)turret.ports["target"]).Value = player.gameObject;
-            FluxGraphBuilder.Fire(turret, "shoot");
-            Host.Step(120);
-            Projectile[] live = Object.FindObjectsOfType<Projectile>();
-            Assert.True(fired.hits >= 12);
+                GameObject bullet = Prefab("Bullet", typeof(Rigidbody), typeof(Projectile));
+                bullet.layer = LayerMask.NameToLayer("Ignore Raycast");
+                // the bullet's collider runs along its flight
+                bullet.AddComponent<BoxCollider>().size = new Vector3(0.05f, 0.05f, 0.8f);
+                GameObject casing = Prefab("Casing");
+                NpcRig.Child(casing, "Shell").AddComponent<Rigidbody>().gameObject.AddComponent<BulletCasing>();
+                GameObject sight = new GameObject("TurretSight");
+                sight.transform.position = new Vector3(4f, 0f, 0f);
+                BoxCollider field = sight.AddComponent<BoxCollider>();
+                field.isTrigger = true;
+                field.size = new Vector3(1f, 4f, 4f);
+                Graph g = FluxGraphBuilder.NewGraph();
+                PlayerTriggerNode seen = FluxGraphBuilder.Add<PlayerTriggerNode>(g, n => n.trigger = sight.AddComponent<PlayerSwitchTrigger>());
+                GetPlayerNode player = FluxGraphBuilder.Add<GetPlayerNode>(g);
+                turret = FluxGraphBuilder.Add<TurretNode>(g, t =>
+                {
+                    t.animate = false;
+                    t.turretGun = NpcRig.Child(t.gameObject, "Gun");
+                    t.turretGun.transform.position = new Vector3(11f, 1f, 0f);
+                    t.turretMuzzle = NpcRig.Child(t.turretGun, "Muzzle");
+                    t.gunBarrel = NpcRig.Child(t.turretGun, "Barrel");
+                    t.gunBarrel.AddComponent<MeshRenderer>();
+                    t.recoilDistance = 0.1f;
+                    t.bulletEject = NpcRig.Child(t.turretGun, "Eject");
+                    t.muzzleFlash = t.gameObject.AddComponent<Light>();
+                    t.projectile = bullet;
+                    t.bulletCasing = casing;
+                    t.impactFx = Fx("Impact");
+                    t.turretMuzzleFx = Fx("MuzzleFx");
+                    t.heatUpFx = Fx("Heat");
+                });
+                fired = FluxGraphBuilder.Add<Probe>(g);
+                FluxGraphBuilder.Link(seen, "enter", turret, "shoot");
+                FluxGraphBuilder.Link(player, "playerObject", turret, "target");
+                FluxGraphBuilder.Link(turret, "fire", fired, "input");
+                FluxGraphBuilder.Activate(g);
+            }));
+            Play.Do("axis Horizontal 1");
+            Play.Until(() => Play.Player.IsDead(), 300);
+            Play.Do("axis Horizontal 0");
+
+            Assert.Equal((int)CommonCharController.ANIM_DEATH.DEATH_SHOT, Play.Player.animator.GetInteger("Death"));
+            Assert.InRange(Play.Player.transform.position.x, 3.4f, 8f);
+            Assert.True(fired.hits >= 1);
+            Play.Do("frames 60");
             Assert.InRange(Resources.FindObjectsOfTypeAll<Projectile>().Length - 1, 1, fired.hits / 2);
             Assert.InRange(Resources.FindObjectsOfTypeAll<BulletCasing>().Length - 1, 1, fired.hits / 2);
-            Assert.True(Vector3.Angle(turret.turretGun.transform.forward, player.transform.position - turret.turretGun.transform.position) < 10f);
-            Assert.NotEmpty(live);
-            Host.Send(live[0].gameObject, "OnTriggerEnter", player.playerTrigger.GetComponent<Collider>());
-            Assert.Equal((int)CommonCharController.ANIM_DEATH.DEATH_SHOT, player.animator.GetInteger("Death"));
-            Assert.False(live[0].gameObject.activeSelf);
+            Assert.True(Vector3.Angle(turret.turretGun.transform.forward, Play.Player.transform.position - turret.turretGun.transform.position) < 10f);
+            Play.Until(() => UIManager.Instance.currentPanel == SceneMenuController.Instance.respawnMenu);
             FluxGraphBuilder.Fire(turret, "stop");
             int hits = fired.hits;
-            Host.Step(30);
+            Play.Do("frames 30");
             Assert.Equal(hits, fired.hits);
             Assert.Empty(Host.Exceptions);
         }

@@ -191,6 +191,19 @@ namespace UnityEngine
             }
         }
 
+        // the physics step: each active non-kinematic rigidbody moves by its velocity (no gravity, no collision
+        // response); one under another body is a jointed part (a ragdoll's bone) and stays, joints being unsimulated
+        static void MoveBodies()
+        {
+            foreach (Component c in s_components.ToArray())
+            {
+                Rigidbody body = c as Rigidbody;
+                if (body != null && !body.destroyed && !body.isKinematic && body.gameObject.activeInHierarchy && body.gameObject.scene.isLoaded
+                    && (body.transform.parent == null || body.transform.parent.GetComponentInParent<Rigidbody>() == null))
+                    body.position += body.velocity * Time.fixedDeltaTime;
+            }
+        }
+
         // One frame of the player loop.
         internal static void Step()
         {
@@ -202,6 +215,7 @@ namespace UnityEngine
             {
                 Time.BeginFixed();
                 CallAll("FixedUpdate");
+                MoveBodies();
                 Coroutines.Tick(Coroutine.Wait.Fixed);
                 Time.EndFixed();
             }

@@ -1,5 +1,6 @@
 // Stand-in for the engine's 3D physics components: colliders (world bounds from their shape) and
-// Rigidbody (keeps what is set; nothing is simulated). Contact messages are the host's to send.
+// Rigidbody (keeps what is set; the fixed step moves a non-kinematic one by its velocity, nothing else is
+// simulated). Contact messages are the host's to send.
 using System;
 using System.Collections.Generic;
 
