@@ -325,8 +325,10 @@ namespace Game.Tests
             Assert.Empty(Host.Exceptions);
         }
 
+        // The game's spline NPC, as a spawner's prefab holds it: spawned on the spline and registered, its brain
+        // announces its states and walks it along the spline to the marker it is given; a reset spawns it again.
         [Fact]
-        public void ASpawnerPlacesItsNpcOnTheSplineAndTheManagerRegistersIt()
+        public void ASpawnerPlacesItsNpcOnTheSplineAndItsBrainWalksItToAMarker()
         {
             NpcRig.World();
             new GameObject("NPCManager").AddComponent<NPCManager>();
@@ -334,8 +336,11 @@ namespace Game.Tests
             NpcRig.Child(spline.gameObject, "Start").AddComponent<SplineNode>();
             NpcRig.Child(spline.gameObject, "End").AddComponent<SplineNode>().transform.position = new Vector3(20, 0, 0);
             spline.UpdateSpline();
-            NpcRig.SplineNpc template = NpcRig.Character<NpcRig.SplineNpc>("Guard", new Vector3(0, 0, -30));
+            RuntimeAnimatorController walking = NpcRig.Graph("GuardGraph").RootMotion("Walk", a => Vector3.forward * (1.5f * a.GetFloat("AbsMovementSpeed")));
+            SplineNPCController template = NpcRig.Character<SplineNPCController>("Guard", new Vector3(0, 0, -30), "NPC", walking);
             template.gameObject.AddComponent<NPCBrain>();
+            template.gameObject.AddComponent<ResetCharacter>().controller = template;
+            template.disableOnDeath = false;
             NpcRig.Wake(template);
             NPCSpawn spawner = new GameObject("Gate").AddComponent<NPCSpawn>();
             spawner.gameObject.AddComponent<MeshRenderer>();
@@ -346,14 +351,48 @@ namespace Game.Tests
             Host.Step(2);
 
             GameObject npcObj = spawner.Spawn("Patrol");
+            SplineNPCController npc = npcObj.transform.Find("NPC").GetComponent<SplineNPCController>();
+            NPCBrain brain = npc.GetComponent<NPCBrain>();
+            var states = new List<string>();
+            brain.OnSetStateHandler += x => states.Add(x);
             Host.Step(2);
-            NpcRig.SplineNpc npc = npcObj.transform.Find("NPC").GetComponent<NpcRig.SplineNpc>();
             Assert.Equal("GuardRoot(Clone)Gate", npcObj.name);
             Assert.Equal(new CommonCharController[] { npc }, NPCManager.Instance.NPCList);
             Assert.Equal(3, npc.SelectID);
             Assert.Equal(5f, npc.GetCharPos().x, 2);
             Assert.Equal(0f, npc.GetCharPos().z, 2);
-            Assert.Equal("Patrol", npc.GetComponent<NPCBrain>().State);
+            Assert.Equal(new[] { "Patrol" }, states);
+
+            // The scene's graph sends it to a post along the spline.
+            NPCGotoMarker post = new GameObject("Post").AddComponent<NPCGotoMarker>();
+            post.transform.position = new Vector3(12, 0, 1);
+            Flux.Graph g = FluxGraphBuilder.NewGraph();
+            Flux.SetObjectNode who = FluxGraphBuilder.Add<Flux.SetObjectNode>(g, n => n.obj = npc.gameObject);
+            Flux.GotoMarkerNode go = FluxGraphBuilder.Add<Flux.GotoMarkerNode>(g);
+            Probe arrived = FluxGraphBuilder.Add<Probe>(g);
+            FluxGraphBuilder.Link(who, "output", go, "npcObject");
+            FluxGraphBuilder.Link(go, "end", arrived, "input");
+            FluxGraphBuilder.Activate(g);
+            Host.Step(1);
+            brain.SetMarker(post, "Walk");
+            FluxGraphBuilder.Fire(who, "set");
+            FluxGraphBuilder.Fire(go, "go");
+            Host.Step(360);
+            Assert.Equal(1, arrived.hits);
+            Assert.Equal(12f, npc.GetCharPos().x, 0);
+            Assert.Equal(0f, npc.GetCharPos().z, 2);
+            Assert.Equal(new[] { "Patrol", "Walk", "Idle" }, states);
+
+            // Shot there, a checkpoint reset spawns it again, alive where it was spawned.
+            npc.Die(CommonCharController.ANIM_DEATH.DEATH_SHOT);
+            Host.Step(2);
+            Assert.True(npc.IsDead());
+            npc.GetComponent<ResetCharacter>().Run();
+            Host.Step(2);
+            Assert.False(npc.IsDead());
+            Assert.Equal(5f, npc.GetCharPos().x, 2);
+            Assert.Equal(0f, npc.GetCharPos().z, 2);
+            Assert.Equal(5f, npc.transform.position.x, 2);
             Assert.Empty(Host.Exceptions);
         }
 

@@ -258,7 +258,7 @@ namespace Game.Tests
         {
             World();
             AIBrain guard = Guard(Vector3.zero);
-            NpcRig.SplineNpc npc = NpcRig.Character<NpcRig.SplineNpc>("Soldier", new Vector3(0, 0, 4));
+            SplineNPCController npc = NpcRig.Character<SplineNPCController>("Soldier", new Vector3(0, 0, 4));
             npc.selectVolume = NpcRig.SelectVolume(npc).gameObject;
             NpcRig.Wake(npc);
             Host.Step(2);

@@ -238,21 +238,6 @@ namespace Game.Tests
             return m;
         }
 
-        // The spline NPC a scene's spawners instantiate; its per-type setup is the worker's.
-        public class SplineNpc : BaseSplineNPCController
-        {
-            protected override void SetupPerCharTypeConsts()
-            {
-                _nonSyncedLayers = new int[] { 0 };
-                c_runAnimatorSpeedIncrease = 0;
-                c_horizSpeedSmoothBasedOnAnimatorSpeed = 25;
-            }
-
-            public override void Spawn()
-            {
-            }
-        }
-
         // A character's select volume: the designator target the beams find it by.
         public static DesignatorTarget SelectVolume(CommonCharController c)
         {
