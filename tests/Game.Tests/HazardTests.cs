@@ -53,9 +53,9 @@ namespace Game.Tests
             Assert.Empty(Host.Exceptions);
         }
 
-        // A zone's turret graph: the player walking into its switch trigger sets it shooting at him. Its bullets
-        // and casings come from the pool and go back when their time is up, so a burst reuses a few instances;
-        // a bullet flies into the player and the start's contact pass delivers the hit that kills him.
+        // A zone's turret graph: the player walking into its sight trigger sets it shooting at him, leaving it
+        // stops it. Its bullets and casings come from the pool and go back when their time is up, so a burst
+        // reuses a few instances; a bullet flies into the player and the start's contact pass delivers the hit.
         [Fact]
         public void ATurretGraphShootsPooledBulletsThatKillThePlayerItSees()
         {
@@ -71,6 +71,7 @@ namespace Game.Tests
                 GameObject casing = Prefab("Casing");
                 NpcRig.Child(casing, "Shell").AddComponent<Rigidbody>().gameObject.AddComponent<BulletCasing>();
                 GameObject sight = new GameObject("TurretSight");
+                sight.layer = LayerMask.NameToLayer("Triggers");
                 sight.transform.position = new Vector3(4f, 0f, 0f);
                 BoxCollider field = sight.AddComponent<BoxCollider>();
                 field.isTrigger = true;
@@ -97,6 +98,7 @@ namespace Game.Tests
                 });
                 fired = FluxGraphBuilder.Add<Probe>(g);
                 FluxGraphBuilder.Link(seen, "enter", turret, "shoot");
+                FluxGraphBuilder.Link(seen, "exit", turret, "stop");
                 FluxGraphBuilder.Link(player, "playerObject", turret, "target");
                 FluxGraphBuilder.Link(turret, "fire", fired, "input");
                 FluxGraphBuilder.Activate(g);
@@ -112,8 +114,10 @@ namespace Game.Tests
             Assert.InRange(Resources.FindObjectsOfTypeAll<Projectile>().Length - 1, 1, fired.hits / 2);
             Assert.InRange(Resources.FindObjectsOfTypeAll<BulletCasing>().Length - 1, 1, fired.hits / 2);
             Assert.True(Vector3.Angle(turret.turretGun.transform.forward, Play.Player.transform.position - turret.turretGun.transform.position) < 10f);
+            // Respawned at the checkpoint, out of its sight, the player is left alone.
             Play.Until(() => UIManager.Instance.currentPanel == SceneMenuController.Instance.respawnMenu);
-            FluxGraphBuilder.Fire(turret, "stop");
+            Play.Do("click SceneMenu/Respawn/Respawn", "frames 20");
+            Assert.False(Play.Player.IsDead());
             int hits = fired.hits;
             Play.Do("frames 30");
             Assert.Equal(hits, fired.hits);
