@@ -261,6 +261,7 @@ public static class Scenes
 		GameObject lever = Obj("Lever", null);
 		lever.transform.position = position;
 		GameObject site = Obj("Site", lever.transform);
+		site.layer = LayerMask.NameToLayer("Triggers");
 		BoxCollider box = site.AddComponent<BoxCollider>();
 		box.isTrigger = true;
 		box.size = new Vector3(1.5f, 2f, 2f);
