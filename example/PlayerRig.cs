@@ -120,6 +120,41 @@ public static class PlayerRig
 		inventory.storageSlots = new System.Collections.Generic.List<GameObject> { Bone("Storage", c.spine, Vector3.back * 0.2f).gameObject };
 	}
 
+	// The designator as the items list holds it, with its beam and effects.
+	public static GameObject Designator()
+	{
+		GameObject go = new GameObject("Designator");
+		go.SetActive(false);
+		Designator d = go.AddComponent<Designator>();
+		d.beam = Beam(NpcRig.Child(go, "Beam"));
+		d.length = 15;
+		GameObject target = new GameObject("TargetFx");
+		target.AddComponent<Light>();
+		target.AddComponent<LensFlare>();
+		d.targetPrefab = target;
+		d.targetFX = Fx<ParticleSystem>("HitFx").gameObject;
+		d.selectFX = Fx<ParticleSystem>("SelectFx").gameObject;
+		d.invalidFX = Fx<ParticleSystem>("InvalidFx").gameObject;
+		d.bouncePrefab = Fx<Light>("Bounce").gameObject;
+		d.beamObject = new GameObject("BounceBeam");
+		d.beamObject.SetActive(false);
+		Beam(d.beamObject);
+		d.beamObject.SetActive(true);
+		NpcRig.Wake(d);
+		return go;
+	}
+
+	static T Fx<T>(string name) where T : Component { return new GameObject(name).AddComponent<T>(); }
+
+	static LineRenderer Beam(GameObject go)
+	{
+		LineRenderer line = go.AddComponent<LineRenderer>();
+		line.sharedMaterial = new Material(Shader.Find("Beam"));
+		go.AddComponent<Animator>();
+		go.AddComponent<LaserBeam>();
+		return line;
+	}
+
 	// a jump's rise and fall: up until 0.45 of the clip, down until 0.9
 	static Vector3 Leap(Animator m)
 	{

@@ -17,9 +17,9 @@ namespace Game.Tests
         [Fact]
         public void BrainWalksTheNpcToAWaypointThenFallsBackToItsBaseState()
         {
-            NpcRig.World();
-            AIBrain brain = NpcRig.Worker(Vector3.zero);
-            AIMarker wp = NpcRig.Marker("Waypoint", new Vector3(5, 0, 0));
+            TestRig.World();
+            AIBrain brain = TestRig.Worker(Vector3.zero);
+            AIMarker wp = TestRig.Marker("Waypoint", new Vector3(5, 0, 0));
             var reached = new List<AIBrain>();
             wp.OnMarkerReached += b => reached.Add(b);
 
@@ -38,12 +38,12 @@ namespace Game.Tests
         [Fact]
         public void PatrolWalksItsWaypointsRoundInALoop()
         {
-            NpcRig.World();
-            AIMarker a = NpcRig.Marker("A", new Vector3(3, 0, 0)), b = NpcRig.Marker("B", new Vector3(3, 0, 3));
+            TestRig.World();
+            AIMarker a = TestRig.Marker("A", new Vector3(3, 0, 0)), b = TestRig.Marker("B", new Vector3(3, 0, 3));
             var order = new List<string>();
             a.OnMarkerReached += x => order.Add("A");
             b.OnMarkerReached += x => order.Add("B");
-            AIBrain brain = NpcRig.Worker(Vector3.zero, br =>
+            AIBrain brain = TestRig.Worker(Vector3.zero, br =>
             {
                 AIStatePatrol patrol = NpcRig.Add<AIStatePatrol>(br);
                 patrol.moveAction = Get<AIActionMove>(br);
@@ -59,16 +59,16 @@ namespace Game.Tests
         [Fact]
         public void SignalsArriveAFrameLateCurrentStateFirstAndAStateChangeLocksTheBrain()
         {
-            NpcRig.World();
+            TestRig.World();
             AIState background = null, other = null;
-            AIBrain brain = NpcRig.Worker(Vector3.zero, br =>
+            AIBrain brain = TestRig.Worker(Vector3.zero, br =>
             {
                 background = NpcRig.Add<AIState>(br);
                 background.background = true;
                 other = NpcRig.Add<AIState>(br);
             });
             AIStateMove move = Get<AIStateMove>(brain);
-            brain.AddMarker(NpcRig.Marker("Far", new Vector3(15, 0, 0)));
+            brain.AddMarker(TestRig.Marker("Far", new Vector3(15, 0, 0)));
             var log = new List<string>();
             move.OnSignalEvent += s => { log.Add("move " + s); brain.State = other; };
             background.OnSignalEvent += s => log.Add("background " + s);
@@ -88,9 +88,9 @@ namespace Game.Tests
         [Fact]
         public void AMarkerDroppedWithoutASensorLeavesEverySlotAndTheTable()
         {
-            NpcRig.World();
-            AIBrain brain = NpcRig.Worker(Vector3.zero);
-            AIMarker m = NpcRig.Marker("Target", new Vector3(2, 0, 0));
+            TestRig.World();
+            AIBrain brain = TestRig.Worker(Vector3.zero);
+            AIMarker m = TestRig.Marker("Target", new Vector3(2, 0, 0));
             brain.SetMarker(m, "Target");
             brain.SetMarker(m, "Watch");
             Assert.Equal(new[] { m }, brain.GetMarkers(null));
@@ -105,9 +105,9 @@ namespace Game.Tests
         [Fact]
         public void ATimedMarkerDiesAfterItsDurationUnlessASlotHoldsItAndARepeatingOneComesBack()
         {
-            NpcRig.World();
-            AIBrain brain = NpcRig.Worker(Vector3.zero);
-            AIMarker loose = NpcRig.Marker("Loose", Vector3.one, false), held = NpcRig.Marker("Held", Vector3.one, false), beacon = NpcRig.Marker("Beacon", Vector3.one, false);
+            TestRig.World();
+            AIBrain brain = TestRig.Worker(Vector3.zero);
+            AIMarker loose = TestRig.Marker("Loose", Vector3.one, false), held = TestRig.Marker("Held", Vector3.one, false), beacon = TestRig.Marker("Beacon", Vector3.one, false);
             beacon.deactivate = beacon.repeat = true;
             foreach (AIMarker m in new[] { loose, held, beacon })
             {
@@ -132,24 +132,24 @@ namespace Game.Tests
         [Fact]
         public void ADistanceVariableStopsTheWalkShortOnlyWhenItIsAFloat()
         {
-            NpcRig.World();
-            AIBrain brain = NpcRig.Worker(Vector3.zero);
+            TestRig.World();
+            AIBrain brain = TestRig.Worker(Vector3.zero);
             brain.SetVariable("Distance", 3);
-            brain.AddMarker(NpcRig.Marker("Int", new Vector3(6, 0, 0)));
+            brain.AddMarker(TestRig.Marker("Int", new Vector3(6, 0, 0)));
             Host.Step(150);
             Assert.InRange(brain.controller.transform.position.x, 5.7f, 6.01f);
 
             brain.SetVariable("Distance", 3f);
-            brain.AddMarker(NpcRig.Marker("Float", new Vector3(12, 0, 0)));
+            brain.AddMarker(TestRig.Marker("Float", new Vector3(12, 0, 0)));
             Host.Step(150);
             Assert.InRange(brain.controller.transform.position.x, 8.9f, 9.1f);
         }
 
-        static AISensor Eyes(AIBrain brain) { return NpcRig.Eyes(brain, 90); }
+        static AISensor Eyes(AIBrain brain) { return TestRig.Eyes(brain, 90); }
 
         static AIMarker Seen(AISensor sensor, string name, float degrees, float distance)
         {
-            AIMarker m = NpcRig.Marker(name, sensor.transform.position + Quaternion.AngleAxis(degrees, Vector3.up) * Vector3.forward * distance);
+            AIMarker m = TestRig.Marker(name, sensor.transform.position + Quaternion.AngleAxis(degrees, Vector3.up) * Vector3.forward * distance);
             Host.Send(sensor.gameObject, "OnTriggerEnter", m.SphereCollider);
             return m;
         }
@@ -157,9 +157,9 @@ namespace Game.Tests
         [Fact]
         public void ASensorReportsMarkersInsideItsConeAndInSightOnly()
         {
-            NpcRig.World();
+            TestRig.World();
             AISensor sensor = null;
-            AIBrain brain = NpcRig.Worker(Vector3.zero, br => sensor = Eyes(br));
+            AIBrain brain = TestRig.Worker(Vector3.zero, br => sensor = Eyes(br));
             GameObject wall = new GameObject("Wall");
             wall.layer = LayerMask.NameToLayer("Occluders");
             wall.transform.position = new Vector3(-3, 1.5f, 3);
@@ -183,11 +183,11 @@ namespace Game.Tests
         [Fact]
         public void AReactionStateIsSurprisedByASeenMarkerLooksAtItThenShrugsAndReturns()
         {
-            NpcRig.World();
+            TestRig.World();
             AISensor sensor = null;
             AIStateMarkerReaction react = null;
             var graph = NpcRig.Graph("Reacting", (int)CommonCharController.ANIM_EVENTS.SURPRISE, (int)CommonCharController.ANIM_EVENTS.SHRUG);
-            AIBrain brain = NpcRig.Worker(Vector3.zero, br =>
+            AIBrain brain = TestRig.Worker(Vector3.zero, br =>
             {
                 sensor = Eyes(br);
                 react = NpcRig.Add<AIStateMarkerReaction>(br);
@@ -215,7 +215,7 @@ namespace Game.Tests
             site.transform.position = pos;
             site.AddComponent<InteractionTrigger>();
             Scenes.Deserialized(site);
-            AIMarker m = NpcRig.Marker(name + "Marker", pos);
+            AIMarker m = TestRig.Marker(name + "Marker", pos);
             m.owner = site;
             return m;
         }
@@ -223,10 +223,10 @@ namespace Game.Tests
         [Fact]
         public void ArrivingAtAnInteractionSiteHandsItsMarkerToTheInteractState()
         {
-            NpcRig.World();
+            TestRig.World();
             AIStateInteract interact = null;
             AIAction use = null;
-            AIBrain brain = NpcRig.Worker(Vector3.zero, br =>
+            AIBrain brain = TestRig.Worker(Vector3.zero, br =>
             {
                 use = NpcRig.Add<AIAction>(br);
                 interact = NpcRig.Add<AIStateInteract>(br);
@@ -253,8 +253,8 @@ namespace Game.Tests
         [Fact]
         public void TheDispatcherSendsEachWorkerToTheNearestFreeWorkstation()
         {
-            NpcRig.World();
-            AIBrain a = NpcRig.Worker(Vector3.zero), b = NpcRig.Worker(new Vector3(10, 0, 0));
+            TestRig.World();
+            AIBrain a = TestRig.Worker(Vector3.zero), b = TestRig.Worker(new Vector3(10, 0, 0));
             AIMarker near = Site("Near", new Vector3(2, 0, 0)), far = Site("Far", new Vector3(8, 0, 0));
             WorkstationDispatcher hub = new GameObject("Hub").AddComponent<WorkstationDispatcher>();
             hub.workstationMarkers = new[] { near, far };
@@ -284,12 +284,12 @@ namespace Game.Tests
         public void AWorkerSpotterWandersOnItsFloorUntilItSeesAWorkerThenClosesInOnIt()
         {
             // a walkway: the floor ends 2 either side of the spotter
-            NpcRig.World().GetComponent<BoxCollider>().size = new Vector3(4, 1, 40);
+            TestRig.World().GetComponent<BoxCollider>().size = new Vector3(4, 1, 40);
             // A fixed draw, whose wander point is far enough for the guard to be walking when the worker shows.
             UnityEngine.Random.InitState(1);
             AISensor sensor = null;
             AIState_DetectWorker detect = null;
-            AIBrain guard = NpcRig.Worker(Vector3.zero, br =>
+            AIBrain guard = TestRig.Worker(Vector3.zero, br =>
             {
                 sensor = Eyes(br);
                 sensor.horizontalSpread = 360;
@@ -303,7 +303,7 @@ namespace Game.Tests
             Assert.True(detect.moveAction.IsRunning);
             Assert.InRange(Vector3.Distance(wander.transform.position, Vector3.zero), 0f, 10.01f);
 
-            AIBrain worker = NpcRig.Worker(guard.controller.transform.position + new Vector3(0, 0, 9));
+            AIBrain worker = TestRig.Worker(guard.controller.transform.position + new Vector3(0, 0, 9));
             var reached = new List<AIBrain>();
             worker.controller.marker.OnMarkerReached += r => reached.Add(r);
             Host.Send(sensor.gameObject, "OnTriggerEnter", worker.controller.marker.SphereCollider);
@@ -330,7 +330,7 @@ namespace Game.Tests
         [Fact]
         public void ASpawnerPlacesItsNpcOnTheSplineAndItsBrainWalksItToAMarker()
         {
-            NpcRig.World();
+            TestRig.World();
             new GameObject("NPCManager").AddComponent<NPCManager>();
             Spline spline = new GameObject("Path").AddComponent<Spline>();
             NpcRig.Child(spline.gameObject, "Start").AddComponent<SplineNode>();
@@ -375,8 +375,8 @@ namespace Game.Tests
             FluxGraphBuilder.Activate(g);
             Host.Step(1);
             brain.SetMarker(post, "Walk");
-            FluxGraphBuilder.Fire(who, "set");
-            FluxGraphBuilder.Fire(go, "go");
+            Probe.Fire(who, "set");
+            Probe.Fire(go, "go");
             Host.Step(360);
             Assert.Equal(1, arrived.hits);
             Assert.Equal(12f, npc.GetCharPos().x, 0);
@@ -404,7 +404,7 @@ namespace Game.Tests
             player.marker = NpcRig.Child(player.gameObject, "Marker").AddComponent<AIMarker>();
             player.marker.transform.localPosition = Vector3.up;
             AIStateBetrayPlayer betray = null;
-            AIBrain npc = NpcRig.Worker(new Vector3(9, 0, 0), br =>
+            AIBrain npc = TestRig.Worker(new Vector3(9, 0, 0), br =>
             {
                 betray = NpcRig.Add<AIStateBetrayPlayer>(br);
                 betray.moveAction = Get<AIActionMove>(br);
@@ -424,7 +424,7 @@ namespace Game.Tests
             Assert.Equal(0f, distance);
 
             // Behind a wall the same walk ends unseen.
-            NpcRig.Box("Wall", npc.controller.transform.position + new Vector3(-0.5f, 1, 0), new Vector3(0.1f, 3, 3)).layer = LayerMask.NameToLayer("Occluders");
+            TestRig.Box("Wall", npc.controller.transform.position + new Vector3(-0.5f, 1, 0), new Vector3(0.1f, 3, 3)).layer = LayerMask.NameToLayer("Occluders");
             log.Clear();
             npc.State = betray;
             Host.Step(30);

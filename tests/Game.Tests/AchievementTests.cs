@@ -36,8 +36,8 @@ namespace Game.Tests
             FluxGraphBuilder.Link(query, "unlocked", unlocked, "input");
             FluxGraphBuilder.Link(query, "locked", locked, "input");
             FluxGraphBuilder.Activate(g);
-            FluxGraphBuilder.Fire(send, "input");
-            FluxGraphBuilder.Fire(query, "input");
+            Probe.Fire(send, "input");
+            Probe.Fire(query, "input");
             return unlocked.hits == 1 && locked.hits == 0 ? "unlocked" : locked.hits == 1 && unlocked.hits == 0 ? "locked" : "none";
         }
 

@@ -14,7 +14,7 @@ namespace Game.Tests
     {
         static void World()
         {
-            NpcRig.World();
+            TestRig.World();
             GameObject cam = new GameObject("Camera");
             cam.tag = "MainCamera";
             cam.AddComponent<Camera>();
@@ -24,39 +24,6 @@ namespace Game.Tests
         {
             GameObject go = new GameObject(name);
             go.SetActive(false);
-            return go;
-        }
-
-        static T Fx<T>(string name) where T : Component { return new GameObject(name).AddComponent<T>(); }
-
-        static LineRenderer Beam(GameObject go)
-        {
-            LineRenderer line = go.AddComponent<LineRenderer>();
-            line.sharedMaterial = new Material(Shader.Find("Beam"));
-            go.AddComponent<Animator>();
-            go.AddComponent<LaserBeam>();
-            return line;
-        }
-
-        // The designator prefab with its beam and effects, as the items list holds it.
-        static GameObject DesignatorPrefab()
-        {
-            GameObject go = Inactive("Designator");
-            Designator d = go.AddComponent<Designator>();
-            d.beam = Beam(NpcRig.Child(go, "Beam"));
-            d.length = 15;
-            GameObject target = new GameObject("TargetFx");
-            target.AddComponent<Light>();
-            target.AddComponent<LensFlare>();
-            d.targetPrefab = target;
-            d.targetFX = Fx<ParticleSystem>("HitFx").gameObject;
-            d.selectFX = Fx<ParticleSystem>("SelectFx").gameObject;
-            d.invalidFX = Fx<ParticleSystem>("InvalidFx").gameObject;
-            d.bouncePrefab = Fx<Light>("Bounce").gameObject;
-            d.beamObject = Inactive("BounceBeam");
-            Beam(d.beamObject);
-            d.beamObject.SetActive(true);
-            NpcRig.Wake(d);
             return go;
         }
 
@@ -74,7 +41,7 @@ namespace Game.Tests
         // slot in the left (the flashlight's), and the storage where stowed items wait.
         static AIBrain Guard(Vector3 pos, params GameObject[] items)
         {
-            return NpcRig.Worker(pos, br =>
+            return TestRig.Worker(pos, br =>
             {
                 CommonCharController guard = br.controller;
                 guard.gameObject.AddComponent<AimIK>();
@@ -112,7 +79,7 @@ namespace Game.Tests
         {
             World();
             PetController pet = NpcRig.Pet(new Vector3(0, 0, 5));
-            AIBrain guard = Guard(Vector3.zero, DesignatorPrefab());
+            AIBrain guard = Guard(Vector3.zero, PlayerRig.Designator());
             Designator designator = Held(guard);
             AimSlot slot = (AimSlot)designator.currentSlot;
             var focused = new List<DesignatorTarget>();
@@ -151,7 +118,7 @@ namespace Game.Tests
         public void TheInventoryEquipsOneItemAtATimeStowsTheRestAndDropsItemsWithTheirBeams()
         {
             World();
-            AIBrain guard = Guard(Vector3.zero, DesignatorPrefab(), FlashlightPrefab());
+            AIBrain guard = Guard(Vector3.zero, PlayerRig.Designator(), FlashlightPrefab());
             ItemInventory inventory = guard.GetComponent<ItemInventory>();
             Transform storage = guard.transform.Find("Storage"), right = guard.transform.Find("RightHand"), left = guard.transform.Find("LeftHand");
             Designator designator = (Designator)inventory.GetItem("Designator");
@@ -193,7 +160,7 @@ namespace Game.Tests
         public void AnAngularSlotAimsItsItemAtTheTargetAndRestrictedRangeStopsTheBeamThere()
         {
             World();
-            AIBrain guard = Guard(Vector3.zero, DesignatorPrefab(), FlashlightPrefab());
+            AIBrain guard = Guard(Vector3.zero, PlayerRig.Designator(), FlashlightPrefab());
             ItemInventory inventory = guard.GetComponent<ItemInventory>();
             inventory.UseItem("Flashlight");
             AngularAimSlot slot = (AngularAimSlot)guard.controller.ActiveItemSlot;
@@ -224,7 +191,7 @@ namespace Game.Tests
         public void EnemyAndMachineTargetsWakeAsTargetsDo()
         {
             World();
-            AIMarker enemyMarker = NpcRig.Marker("EnemyMarker", Vector3.zero);
+            AIMarker enemyMarker = TestRig.Marker("EnemyMarker", Vector3.zero);
             enemyMarker.waypoint = enemyMarker.transform;
             GameObject enemyGo = Inactive("Enemy");
             DesignatorTargetEnemy enemy = enemyGo.AddComponent<DesignatorTargetEnemy>();
@@ -237,7 +204,7 @@ namespace Game.Tests
             enemyMarker.SetWaypointMarker(new GameObject("WaypointFx"));
             Assert.Equal(new[] { Color.red }, selected);
 
-            AIBrain guard = Guard(new Vector3(0, 0, -3), DesignatorPrefab());
+            AIBrain guard = Guard(new Vector3(0, 0, -3), PlayerRig.Designator());
             GameObject machineGo = Inactive("Machine");
             machineGo.transform.position = new Vector3(0, 1, 3);
             DesignatorTargetMachine machine = machineGo.AddComponent<DesignatorTargetMachine>();
@@ -306,7 +273,7 @@ namespace Game.Tests
             GameObject rig = Inactive("CameraRig");
             GameManager.Instance.PlayerCamera = rig.AddComponent<PlayerCameraController>();
             CursorAimSlot slot = player.GetComponentInChildren<CursorAimSlot>();
-            Assert.True(player.ItemInventory.AddItem(DesignatorPrefab()));
+            Assert.True(player.ItemInventory.AddItem(PlayerRig.Designator()));
             Designator designator = (Designator)slot.CurrentItem;
 
             Host.SetButton("Activate", true);

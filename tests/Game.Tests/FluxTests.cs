@@ -4,7 +4,8 @@ using Flux;
 using StandIn;
 using UnityEngine;
 using Xunit;
-using static Game.Tests.FluxGraphBuilder;
+using static FluxGraphBuilder;
+using static Game.Tests.Probe;
 
 namespace Game.Tests
 {
@@ -414,7 +415,7 @@ namespace Game.Tests
         public void InteractionNodeFollowsTheCharactersInteractStates()
         {
             TestWorld.Reset();
-            NpcRig.Manager();
+            TestRig.Manager();
             var body = new GameObject("Black");
             body.SetActive(false);
             var anim = body.AddComponent<Animator>();

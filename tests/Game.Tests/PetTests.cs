@@ -15,7 +15,7 @@ namespace Game.Tests
         [Fact]
         public void APetDiesInADeathTriggerAndLeavesItsMaster()
         {
-            NpcRig.World();
+            TestRig.World();
             PetController pet = NpcRig.Pet(Vector3.zero);
             WorkerController master = NpcRig.Character<WorkerController>("Master", new Vector3(2, 0, 0));
             NpcRig.Wake(master);
@@ -46,7 +46,7 @@ namespace Game.Tests
         [Fact]
         public void APetDrownsOnlyInWaterDeeperThanItsDrownDepth()
         {
-            NpcRig.World();
+            TestRig.World();
             PetController pet = NpcRig.Pet(Vector3.zero);
             Host.Step(10);
             PlayerDeathTrigger water = new GameObject("Water").AddComponent<PlayerDeathTrigger>();
@@ -80,13 +80,13 @@ namespace Game.Tests
         [Fact]
         public void APetFollowsItsMasterAsTheMasterWalksAway()
         {
-            NpcRig.World();
+            TestRig.World();
             PetController pet = NpcRig.Pet(Vector3.zero);
-            AIBrain master = NpcRig.Worker(new Vector3(2, 0, 0));
+            AIBrain master = TestRig.Worker(new Vector3(2, 0, 0));
             pet.SelectionMaster = master.controller;
             Assert.Same(BrainOf(pet).GetComponent<AIStateFollowMaster>(), BrainOf(pet).State);
 
-            master.AddMarker(NpcRig.Marker("Away", new Vector3(14, 0, 0)));
+            master.AddMarker(TestRig.Marker("Away", new Vector3(14, 0, 0)));
             Host.Step(400);
             Assert.InRange(master.controller.transform.position.x, 13.5f, 14.1f);
             Assert.InRange(Vector3.Distance(pet.transform.position, master.controller.transform.position), 0f, 4f);
@@ -97,8 +97,8 @@ namespace Game.Tests
         [Fact]
         public void APetToldToJumpLeapsOntoItsWaypointAndLands()
         {
-            NpcRig.World();
-            NpcRig.Box("FloorBox", new Vector3(4, 0.5f, 0), Vector3.one);
+            TestRig.World();
+            TestRig.Box("FloorBox", new Vector3(4, 0.5f, 0), Vector3.one);
             PetController pet = NpcRig.Pet(Vector3.zero);
             Host.Step(10);
             AIBrain brain = BrainOf(pet);
@@ -106,7 +106,7 @@ namespace Game.Tests
             pet.JumpEventHandler += (id, anchor) => jumps.Add(id);
 
             brain.SetVariable("Jump", true);
-            Assert.True(brain.AddMarker(NpcRig.Marker("Top", new Vector3(4, 1, 0))));
+            Assert.True(brain.AddMarker(TestRig.Marker("Top", new Vector3(4, 1, 0))));
             Host.Step(120);
             Assert.Equal(new[] { PetController.JUMP_EVENT.BEGIN_JUMP, PetController.JUMP_EVENT.END_JUMP }, jumps);
             Assert.InRange(Vector3.Distance(pet.transform.position, new Vector3(4, 1, 0)), 0f, 0.3f);
@@ -121,8 +121,8 @@ namespace Game.Tests
         [Fact]
         public void APetSentPastALinkWalksToItJumpsAcrossAndGoesOn()
         {
-            NpcRig.World();
-            NpcRig.Box("Shelf", new Vector3(7, 0.5f, 0), new Vector3(4, 1, 4));
+            TestRig.World();
+            TestRig.Box("Shelf", new Vector3(7, 0.5f, 0), new Vector3(4, 1, 4));
             PetController pet = NpcRig.Pet(Vector3.zero);
             // A scene's link from the floor up onto the shelf; StaticNavLink brings its OffMeshLink.
             StaticNavLink link = new GameObject("Link").AddComponent<StaticNavLink>();
@@ -136,7 +136,7 @@ namespace Game.Tests
             var xs = new List<float>();
             pet.JumpEventHandler += (id, anchor) => { jumps.Add(id); xs.Add(pet.transform.position.x); };
 
-            Assert.True(BrainOf(pet).AddMarker(NpcRig.Marker("OnShelf", new Vector3(8, 1, 0))));
+            Assert.True(BrainOf(pet).AddMarker(TestRig.Marker("OnShelf", new Vector3(8, 1, 0))));
             Host.Step(200);
             Assert.Equal(new[] { PetController.JUMP_EVENT.BEGIN_JUMP, PetController.JUMP_EVENT.END_JUMP }, jumps);
             Assert.InRange(xs[0], 2.8f, 3.2f);
@@ -149,7 +149,7 @@ namespace Game.Tests
         [Fact]
         public void APetSentToALedgeWalksToItsAnchorGrabsItHangsAndDropsOff()
         {
-            NpcRig.World();
+            TestRig.World();
             PetController pet = NpcRig.Pet(Vector3.zero);
             Host.Step(10);
             GameObject edge = new GameObject("Edge");
@@ -159,7 +159,7 @@ namespace Game.Tests
             Transform anchor = NpcRig.Child(edge, "Anchor").transform;
             anchor.position = new Vector3(4, 0, 0);
             ledge.anchors = new[] { anchor };
-            AIMarker target = NpcRig.Marker("EdgeMarker", edge.transform.position);
+            AIMarker target = TestRig.Marker("EdgeMarker", edge.transform.position);
             target.owner = edge;
             Host.Step(1);
             var events = new List<CommonCharController.LEDGE_EVENT>();
@@ -191,13 +191,13 @@ namespace Game.Tests
         [Fact]
         public void APetGetsAnnoyedAtAnEnemyItKeepsSeeingAndCalmsDownWhenItDies()
         {
-            NpcRig.World();
+            TestRig.World();
             AISensor eyes = null;
             AIState annoyed = null;
             AIStateDetectEnemy detect = null;
             PetController pet = NpcRig.Pet(Vector3.zero, br =>
             {
-                eyes = NpcRig.Eyes(br, 360);
+                eyes = TestRig.Eyes(br, 360);
                 annoyed = NpcRig.Add<AIState>(br);
                 annoyed.priority = STATE_PRIORITY.HIGH;
                 detect = NpcRig.Add<AIStateDetectEnemy>(br);
@@ -206,7 +206,7 @@ namespace Game.Tests
                 detect.annoyedState = annoyed;
                 detect.detectTimer = 1;
             });
-            AIBrain enemy = NpcRig.Worker(new Vector3(0, 0, 5));
+            AIBrain enemy = TestRig.Worker(new Vector3(0, 0, 5));
             AIBrain brain = BrainOf(pet);
             // What the annoyed state's graph does: the pet barks while annoyed.
             annoyed.OnEnterStateEvent += () => pet.Bark(true);
@@ -244,12 +244,12 @@ namespace Game.Tests
         [Fact]
         public void AnNpcTakesThePetWaitsForItAndSendsItToATarget()
         {
-            NpcRig.World();
+            TestRig.World();
             PetController pet = NpcRig.Pet(new Vector3(4.5f, 0, 0));
             AIStateManipulatePet manipulate = null;
             AIAction designate = null;
-            AIMarker target = NpcRig.Marker("Button", new Vector3(2, 0, 6));
-            AIBrain npc = NpcRig.Worker(Vector3.zero, br =>
+            AIMarker target = TestRig.Marker("Button", new Vector3(2, 0, 6));
+            AIBrain npc = TestRig.Worker(Vector3.zero, br =>
             {
                 designate = NpcRig.Add<AIAction>(br);
                 manipulate = NpcRig.Add<AIStateManipulatePet>(br);
@@ -320,7 +320,7 @@ namespace Game.Tests
             Assert.False(pet.navigationAgent.enabled);
 
             AIBrain brain = BrainOf(pet);
-            brain.AddMarker(NpcRig.Marker("There", new Vector3(10, 0, 0)));
+            brain.AddMarker(TestRig.Marker("There", new Vector3(10, 0, 0)));
             Host.Step(60);
             Assert.Equal(6f, pet.transform.position.x, 1);
             Assert.Same(brain.defaultState, brain.State);

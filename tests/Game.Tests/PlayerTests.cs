@@ -17,7 +17,7 @@ namespace Game.Tests
         public static BlackController Stage(float distance = 2f)
         {
             TestWorld.Reset();
-            NpcRig.Manager();
+            TestRig.Manager();
             new GameObject("InputController").AddComponent<InputController>();
             new GameObject("Joystick").AddComponent<JoystickUtility>();
             GameObject cam = new GameObject("Main Camera");
@@ -26,7 +26,7 @@ namespace Game.Tests
             Spline spline = new GameObject("PlayerSpline").AddComponent<Spline>();
             for (int i = 0; i < 2; i++)
                 NpcRig.Child(spline.gameObject, "Node" + i).AddComponent<SplineNode>().transform.position = new Vector3(i * 20f, 0f, 0f);
-            NpcRig.Box("Floor", new Vector3(10f, -0.5f, 0f), new Vector3(40f, 1f, 4f));
+            TestRig.Box("Floor", new Vector3(10f, -0.5f, 0f), new Vector3(40f, 1f, 4f));
             GameDataManager.Instance.SpawnData.Spline = spline;
             GameDataManager.Instance.SpawnData.Distance = distance;
             GameDataManager.Instance.PlayerSettings.VibrationValue = 1f;
@@ -106,7 +106,7 @@ namespace Game.Tests
             Host.Step(30);
             Assert.True(In(b, "CrouchIdle"));
             Assert.Equal(b.crouchColliderHeight, capsule.height);
-            GameObject ceiling = NpcRig.Box("Ceiling", new Vector3(2f, 1.6f, 0f), new Vector3(2f, 0.2f, 4f));
+            GameObject ceiling = TestRig.Box("Ceiling", new Vector3(2f, 1.6f, 0f), new Vector3(2f, 0.2f, 4f));
             Host.SetButton("Crouch", false);
             Host.Step(30);
             Assert.True(b.animator.GetBool("Crouch"));
@@ -152,7 +152,7 @@ namespace Game.Tests
         public void GrabsALedgeAndClimbsOnIt()
         {
             BlackController b = Stage(4.3f);
-            GameObject block = NpcRig.Box("Block", new Vector3(7f, 1f, 0f), new Vector3(4f, 2f, 4f));
+            GameObject block = TestRig.Box("Block", new Vector3(7f, 1f, 0f), new Vector3(4f, 2f, 4f));
             GameObject ledge = NpcRig.Child(block, "Ledge");
             ledge.tag = "LedgeGrab";
             ledge.transform.position = new Vector3(5f, 2f, 0f);
@@ -231,7 +231,7 @@ namespace Game.Tests
         {
             BlackController b = Stage();
             GameObject.Find("Floor").transform.position = new Vector3(-15f, -0.5f, 0f);
-            NpcRig.Box("Low", new Vector3(20f, -drop - 0.5f, 0f), new Vector3(30f, 1f, 4f));
+            TestRig.Box("Low", new Vector3(20f, -drop - 0.5f, 0f), new Vector3(30f, 1f, 4f));
             JoystickUtility.Instance.TimedVibration(1f, 10f);
             Host.SetAxis("Horizontal", 1f);
             Host.SetButton("Run", true);
@@ -281,10 +281,10 @@ namespace Game.Tests
         public void CrusherKillsAPinnedPlayer()
         {
             BlackController b = Stage(3.2f);
-            GameObject crusher = NpcRig.Box("Crusher", new Vector3(5f, 1.5f, 0f), new Vector3(1f, 3f, 4f));
+            GameObject crusher = TestRig.Box("Crusher", new Vector3(5f, 1.5f, 0f), new Vector3(1f, 3f, 4f));
             crusher.layer = 0;
             crusher.AddComponent<SurfaceProperties>().crusher = true;
-            NpcRig.Box("Back", new Vector3(2f, 1.5f, 0f), new Vector3(1f, 3f, 4f)).layer = 0;
+            TestRig.Box("Back", new Vector3(2f, 1.5f, 0f), new Vector3(1f, 3f, 4f)).layer = 0;
             Host.SetAxis("Horizontal", 1f);
             Host.Step(60);
             Assert.Equal(1, b.animator.GetInteger("StopWall"));
