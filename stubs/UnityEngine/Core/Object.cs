@@ -340,9 +340,11 @@ namespace UnityEngine
                     nl.Add(CopyValue(e, remap, depth + 1));
                 return nl;
             }
-            if (t.IsDefined(typeof(SerializableAttribute), false) && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null && !(v is IEnumerable))
+            if (t.IsDefined(typeof(SerializableAttribute), false) && !(v is IEnumerable))
             {
-                object n = Activator.CreateInstance(t, true);
+                // as the engine's serializer, a class without a parameterless constructor (a graph's node link) is made without one
+                object n = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                    ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
                 remap[v] = n;
                 if (v is ISerializationCallbackReceiver)
                     ((ISerializationCallbackReceiver)v).OnBeforeSerialize();
