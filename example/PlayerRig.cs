@@ -120,7 +120,7 @@ public static class PlayerRig
 		inventory.storageSlots = new System.Collections.Generic.List<GameObject> { Bone("Storage", c.spine, Vector3.back * 0.2f).gameObject };
 	}
 
-	// The designator as the items list holds it, with its beam and effects.
+	// The designator as the items list holds it, with its beam, effects and sounds.
 	public static GameObject Designator()
 	{
 		GameObject go = new GameObject("Designator");
@@ -128,6 +128,8 @@ public static class PlayerRig
 		Designator d = go.AddComponent<Designator>();
 		d.beam = Beam(NpcRig.Child(go, "Beam"));
 		d.length = 15;
+		go.AddComponent<AudioSource>();
+		d.audioController = go.AddComponent<DesignatorAudioController>();
 		GameObject target = new GameObject("TargetFx");
 		target.AddComponent<Light>();
 		target.AddComponent<LensFlare>();
@@ -183,6 +185,10 @@ public static class PlayerRig
 		AnimationClip runStart = new AnimationClip("JumpRunStart", 0.2f), run = new AnimationClip("JumpRun", 1f);
 		AnimationClip soft = new AnimationClip("SoftLand", 0.3f), hard = new AnimationClip("HardLand", 0.6f), interact = new AnimationClip("InteractStart", 1f);
 		AnimationClip grab = new AnimationClip("Ledge_JumpToGrab", 1f), goUp = new AnimationClip("Ledge_HangingGoUp", 1f);
+		// a walk's two footsteps (a pet follows the steps of its master)
+		AnimationClip walk = new AnimationClip("Walk", 1f);
+		walk.AddEvent(new AnimationEvent { functionName = "OnFoot1Audio", time = 0.25f });
+		walk.AddEvent(new AnimationEvent { functionName = "OnFoot2Audio", time = 0.75f });
 		// the turns last what BlackController's constants say
 		var turns = new[] { ("TurnOnSpot", 0.4f), ("TurnInWalk", 0.4f), ("TurnInWalkReverse", 0.4f), ("TurnInRun", 0.533f), ("TurnInRunReverse", 0.533f),
 			("TurnInCrouchIdle", 1.133f), ("TurnInCrouchWalk", 1.333f) };
@@ -196,7 +202,7 @@ public static class PlayerRig
 		foreach (var e in new[] { ("OnJumpLeaveGround", 0.1f), ("OnJumpMiddle", 0.45f), ("OnJumpPrepareLand", 0.95f), ("OnBecomeInterruptable_Jump", 0.97f) })
 			foreach (AnimationClip c in new[] { jump, run })
 				c.AddEvent(new AnimationEvent { functionName = e.Item1, time = e.Item2 });
-		var clips = new System.Collections.Generic.List<AnimationClip> { jumpStart, jump, runStart, run, soft, hard, interact, grab, goUp };
+		var clips = new System.Collections.Generic.List<AnimationClip> { jumpStart, jump, runStart, run, soft, hard, interact, grab, goUp, walk };
 		foreach (var t in turns)
 			clips.Add(new AnimationClip(t.Item1, t.Item2));
 		RuntimeAnimatorController a = new RuntimeAnimatorController("Black", clips.ToArray(), typeof(CharAnimBehaviour));

@@ -95,7 +95,8 @@ public static class Program
 				Contacts.Step(1);
 				break;
 			case "axis":
-				Host.SetAxis(w[1], Number(w[2]));
+				// the game's action names may hold spaces (`axis Cursor Horizontal 40`)
+				Host.SetAxis(string.Join(" ", w, 1, w.Length - 2), Number(w[w.Length - 1]));
 				break;
 			case "click":
 				Button button = Find<Button>(w[1]);
@@ -124,6 +125,16 @@ public static class Program
 					+ (gm && gm.PlayerController ? ", player at " + gm.PlayerController.transform.position : "")
 					+ (gm && gm.PlayerController && gm.PlayerController.ActiveItemSlot ? " holding " + gm.PlayerController.ActiveItemSlot.CurrentItem.name : "")
 					+ (Camera.main ? ", camera at " + Camera.main.transform.position : ""));
+				// the designator's aim, the pet and its master, the NPCs
+				AimSlot aim = gm && gm.PlayerController ? gm.PlayerController.ActiveItemSlot as AimSlot : null;
+				if (aim && aim.IsActive)
+					Console.WriteLine("[state] aiming at " + aim.aimTarget.position);
+				if (gm && gm.PetController)
+					Console.WriteLine("[state] pet at " + gm.PetController.transform.position + (gm.PetController.SelectionMaster ? " following " + gm.PetController.SelectionMaster.name : ""));
+				if (NPCManager.Instance)
+					foreach (CommonCharController npc in NPCManager.Instance.NPCList)
+						if (npc)
+							Console.WriteLine("[state] NPC " + npc.transform.root.name + " at " + npc.transform.position);
 				break;
 			case "gui":
 				// the texts the game's GUI drew in the last frame (debug menus, profiler, bug reporter)

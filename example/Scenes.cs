@@ -216,7 +216,139 @@ public static class Scenes
 		PreprocessSpline preprocess = spline.GetComponent<PreprocessSpline>();
 		typeof(PreprocessSpline).GetField("currentSpline", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(preprocess, spline);
 		preprocess.DetectCameraTriggerCubes();
+		if (zone == 1 && scene == 2)
+			AIRoom(first, second);
 		return manager;
+	}
+
+	// The room z1s2 also holds the game's AI at work: its first checkpoint spawns the player's pet at x 0.5 (the pet
+	// follows its master) and both hand him a designator to send it with; passing x 3 spawns a guard at x 4 on its own
+	// spline along a walkway behind (z 6), whose brain walks it to its post at x 12; and a turret at x 12.5 shoots the
+	// player who walks into its sight at x 10.5. The prefabs wait under an inactive holder.
+	static void AIRoom(PlayerCheckpoint first, PlayerCheckpoint second)
+	{
+		Transform prefabs = Obj("Prefabs", null).transform;
+		prefabs.gameObject.SetActive(false);
+		GameObject designator = PlayerRig.Designator();
+		first.playerItems = new List<GameObject> { designator };
+		second.playerItems.Add(designator);
+		// both checkpoints give the pet its master on a spawn (the first spawns it)
+		first.petPrefab = second.petPrefab = NpcRig.Pet(Vector3.zero, null, prefabs).transform.parent.gameObject;
+		first.petSpawn = Obj("PetSpawn", null).transform;
+		first.petSpawn.position = new Vector3(0.5f, 0f, 0f);
+		Guard(prefabs);
+		Turret(prefabs);
+	}
+
+	// The guard's spline and walkway, its spawner, which the player's passing x 3 sets off once, and its prefab, whose
+	// own graph waits for the brain's "Patrol", then gives the brain its post and walks it there.
+	static void Guard(Transform prefabs)
+	{
+		Spline path = Obj("GuardSpline", null).AddComponent<Spline>();
+		for (int i = 0; i < 2; i++)
+			Obj("Node" + i, path.transform).AddComponent<SplineNode>().transform.position = new Vector3(i * 30f - 10f, 0f, 6f);
+		GameObject walkway = Obj("Walkway", null);
+		walkway.layer = LayerMask.NameToLayer("Floor");
+		walkway.transform.position = new Vector3(10f, -0.5f, 6f);
+		walkway.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 2f);
+
+		RuntimeAnimatorController walking = NpcRig.Graph("GuardGraph").RootMotion("Walk", a => Vector3.forward * (1.5f * a.GetFloat("AbsMovementSpeed")));
+		SplineNPCController guard = NpcRig.Character<SplineNPCController>("Guard", Vector3.zero, "NPC", walking, prefabs);
+		guard.gameObject.AddComponent<NPCBrain>();
+		ResetCharacter reset = guard.gameObject.AddComponent<ResetCharacter>();
+		reset.controller = guard;
+		reset.hierarchyRoot = guard.transform.parent.gameObject;
+		guard.disableOnDeath = false;
+		NPCGotoMarker post = NpcRig.Child(reset.hierarchyRoot, "Post").AddComponent<NPCGotoMarker>();
+		post.transform.position = new Vector3(12f, 0f, 6f);
+		Flux.Graph brain = FluxGraphBuilder.NewGraph(false, "GuardBrain");
+		brain.transform.SetParent(reset.hierarchyRoot.transform, false);
+		Flux.GraphStartNode start = FluxGraphBuilder.Add<Flux.GraphStartNode>(brain);
+		Flux.SetObjectNode self = FluxGraphBuilder.Add<Flux.SetObjectNode>(brain, n => n.obj = guard.gameObject);
+		Flux.SetObjectNode postObj = FluxGraphBuilder.Add<Flux.SetObjectNode>(brain, n => n.obj = post.gameObject);
+		Flux.CheckBrainStateNode patrol = FluxGraphBuilder.Add<Flux.CheckBrainStateNode>(brain, n => n.state = "Patrol");
+		Flux.SetMarkerNode give = FluxGraphBuilder.Add<Flux.SetMarkerNode>(brain);
+		Flux.GotoMarkerNode go = FluxGraphBuilder.Add<Flux.GotoMarkerNode>(brain);
+		FluxGraphBuilder.Link(start, "output", self, "set");
+		FluxGraphBuilder.Link(start, "output", postObj, "set");
+		foreach (Flux.Node n in new Flux.Node[] { patrol, give, go })
+			FluxGraphBuilder.Link(self, "output", n, "npcObject");
+		FluxGraphBuilder.Link(postObj, "output", give, "markerObject");
+		FluxGraphBuilder.Link(patrol, "active", give, "set");
+		FluxGraphBuilder.Link(give, "end", go, "go");
+		NpcRig.Wake(guard);
+		FluxGraphBuilder.Activate(brain);
+
+		NPCSpawn spawner = Obj("NPCSpawn", null).AddComponent<NPCSpawn>();
+		spawner.gameObject.AddComponent<MeshRenderer>();
+		spawner.transform.position = new Vector3(4f, 0f, 6f);
+		spawner.spline = path;
+		spawner.npcPrefab = reset.hierarchyRoot;
+		Flux.Graph g = FluxGraphBuilder.NewGraph(false, "GuardGate");
+		Flux.PlayerTriggerNode passed = FluxGraphBuilder.Add<Flux.PlayerTriggerNode>(g, n => n.trigger = Sight("GuardTrigger", 3f));
+		Flux.SwitchNode once = FluxGraphBuilder.Add<Flux.SwitchNode>(g, n => n.init = true);
+		Flux.NPCSpawnerNode spawn = FluxGraphBuilder.Add<Flux.NPCSpawnerNode>(g, n => { n.spawner = spawner; n.state = "Patrol"; });
+		FluxGraphBuilder.Link(passed, "enter", once, "input");
+		FluxGraphBuilder.Link(once, "output", spawn, "spawn");
+		FluxGraphBuilder.Link(once, "output", once, "off");
+		FluxGraphBuilder.Activate(g);
+	}
+
+	// A player trigger across the way at x, on the Triggers layer as the game's triggers are (out of bullets' rays).
+	static PlayerSwitchTrigger Sight(string name, float x)
+	{
+		GameObject go = Obj(name, null);
+		go.layer = LayerMask.NameToLayer("Triggers");
+		go.transform.position = new Vector3(x, 0f, 0f);
+		BoxCollider box = go.AddComponent<BoxCollider>();
+		box.isTrigger = true;
+		box.size = new Vector3(1f, 4f, 4f);
+		return go.AddComponent<PlayerSwitchTrigger>();
+	}
+
+	// The turret graph: the player walking into its sight sets it shooting at him, leaving it stops it. Its bullets
+	// and casings come from the pool; a bullet flies into the player and the start's contacts deliver the hit.
+	static void Turret(Transform prefabs)
+	{
+		GameObject bullet = Prefab(prefabs, "Bullet", typeof(Rigidbody), typeof(Projectile));
+		bullet.layer = LayerMask.NameToLayer("Ignore Raycast");
+		// the bullet's collider runs along its flight
+		bullet.AddComponent<BoxCollider>().size = new Vector3(0.05f, 0.05f, 0.8f);
+		GameObject casing = Prefab(prefabs, "Casing");
+		NpcRig.Child(casing, "Shell").AddComponent<Rigidbody>().gameObject.AddComponent<BulletCasing>();
+		Flux.Graph g = FluxGraphBuilder.NewGraph(false, "TurretGraph");
+		Flux.PlayerTriggerNode seen = FluxGraphBuilder.Add<Flux.PlayerTriggerNode>(g, n => n.trigger = Sight("TurretSight", 10.5f));
+		Flux.GetPlayerNode player = FluxGraphBuilder.Add<Flux.GetPlayerNode>(g);
+		Flux.TurretNode turret = FluxGraphBuilder.Add<Flux.TurretNode>(g, t =>
+		{
+			t.animate = false;
+			t.turretGun = NpcRig.Child(t.gameObject, "Gun");
+			t.turretGun.transform.position = new Vector3(12.5f, 1f, 0f);
+			t.turretMuzzle = NpcRig.Child(t.turretGun, "Muzzle");
+			t.gunBarrel = NpcRig.Child(t.turretGun, "Barrel");
+			t.gunBarrel.AddComponent<MeshRenderer>();
+			t.recoilDistance = 0.1f;
+			t.bulletEject = NpcRig.Child(t.turretGun, "Eject");
+			t.muzzleFlash = t.gameObject.AddComponent<Light>();
+			t.projectile = bullet;
+			t.bulletCasing = casing;
+			t.impactFx = Prefab(prefabs, "Impact", typeof(ParticleSystem));
+			t.turretMuzzleFx = Prefab(prefabs, "MuzzleFx", typeof(ParticleSystem));
+			t.heatUpFx = Prefab(prefabs, "Heat", typeof(ParticleSystem));
+		});
+		FluxGraphBuilder.Link(seen, "enter", turret, "shoot");
+		FluxGraphBuilder.Link(seen, "exit", turret, "stop");
+		FluxGraphBuilder.Link(player, "playerObject", turret, "target");
+		FluxGraphBuilder.Activate(g);
+	}
+
+	// a prefab: an object active in itself kept under the inactive holder, so only its copies run
+	public static GameObject Prefab(Transform prefabs, string name, params Type[] components)
+	{
+		GameObject go = NpcRig.Child(prefabs.gameObject, name);
+		foreach (Type t in components)
+			go.AddComponent(t);
+		return go;
 	}
 
 	// A camera trigger cube over x0..x1 (its box is its mesh's bounds), with a face at each end.
