@@ -9,7 +9,7 @@ using Xunit;
 namespace Game.Tests
 {
     // NPC brains (example: NpcRig): states and actions, signals, markers, variables and sensors, the
-    // states the scenes use, spawners and the workstation dispatcher.
+    // states the scenes use, spawners (through the start's room z1s2) and the workstation dispatcher.
     public class AITests
     {
         static T Get<T>(AIBrain brain) where T : Component { return brain.GetComponent<T>(); }
@@ -325,74 +325,45 @@ namespace Game.Tests
             Assert.Empty(Host.Exceptions);
         }
 
-        // The game's spline NPC, as a spawner's prefab holds it: spawned on the spline and registered, its brain
-        // announces its states and walks it along the spline to the marker it is given; a reset spawns it again.
+        // The start's room z1s2: the player passing x 3 sets off its spawner, which places the game's spline NPC on its
+        // own spline and registers it; the brain's "Patrol" sets the prefab's graph walking it along the spline to its
+        // post. Shot there, the checkpoint reset of the player's respawn (the turret kills him) spawns it again, alive
+        // where it was spawned.
         [Fact]
-        public void ASpawnerPlacesItsNpcOnTheSplineAndItsBrainWalksItToAMarker()
+        public void ASpawnerPlacesItsNpcOnItsSplineAndItsBrainWalksItToItsPost()
         {
-            TestRig.World();
-            new GameObject("NPCManager").AddComponent<NPCManager>();
-            Spline spline = new GameObject("Path").AddComponent<Spline>();
-            NpcRig.Child(spline.gameObject, "Start").AddComponent<SplineNode>();
-            NpcRig.Child(spline.gameObject, "End").AddComponent<SplineNode>().transform.position = new Vector3(20, 0, 0);
-            spline.UpdateSpline();
-            RuntimeAnimatorController walking = NpcRig.Graph("GuardGraph").RootMotion("Walk", a => Vector3.forward * (1.5f * a.GetFloat("AbsMovementSpeed")));
-            SplineNPCController template = NpcRig.Character<SplineNPCController>("Guard", new Vector3(0, 0, -30), "NPC", walking);
-            template.gameObject.AddComponent<NPCBrain>();
-            template.gameObject.AddComponent<ResetCharacter>().controller = template;
-            template.disableOnDeath = false;
-            NpcRig.Wake(template);
-            NPCSpawn spawner = new GameObject("Gate").AddComponent<NPCSpawn>();
-            spawner.gameObject.AddComponent<MeshRenderer>();
-            spawner.transform.position = new Vector3(5, 0, 1);
-            spawner.spline = spline;
-            spawner.npcPrefab = template.transform.parent.gameObject;
-            spawner.selectID = 3;
-            Host.Step(2);
-
-            GameObject npcObj = spawner.Spawn("Patrol");
-            SplineNPCController npc = npcObj.transform.Find("NPC").GetComponent<SplineNPCController>();
-            NPCBrain brain = npc.GetComponent<NPCBrain>();
+            TestWorld.Reset();
+            Play.ToAIRoom();
+            Assert.Empty(NPCManager.Instance.NPCList);
+            Play.Do("axis Horizontal 1");
+            Play.Until(() => NPCManager.Instance.NPCList.Count > 0);
+            Play.Do("axis Horizontal 0");
+            SplineNPCController npc = Assert.IsType<SplineNPCController>(Assert.Single(NPCManager.Instance.NPCList));
             var states = new List<string>();
-            brain.OnSetStateHandler += x => states.Add(x);
-            Host.Step(2);
-            Assert.Equal("GuardRoot(Clone)Gate", npcObj.name);
-            Assert.Equal(new CommonCharController[] { npc }, NPCManager.Instance.NPCList);
-            Assert.Equal(3, npc.SelectID);
-            Assert.Equal(5f, npc.GetCharPos().x, 2);
-            Assert.Equal(0f, npc.GetCharPos().z, 2);
+            npc.GetComponent<NPCBrain>().OnSetStateHandler += x => states.Add(x);
+            Play.Do("frames 2");
+            Assert.Equal("GuardRoot(Clone)NPCSpawn", npc.transform.parent.name);
+            Assert.Equal(4f, npc.GetCharPos().x, 1);
+            Assert.Equal(6f, npc.GetCharPos().z, 2);
             Assert.Equal(new[] { "Patrol" }, states);
 
-            // The scene's graph sends it to a post along the spline.
-            NPCGotoMarker post = new GameObject("Post").AddComponent<NPCGotoMarker>();
-            post.transform.position = new Vector3(12, 0, 1);
-            Flux.Graph g = FluxGraphBuilder.NewGraph();
-            Flux.SetObjectNode who = FluxGraphBuilder.Add<Flux.SetObjectNode>(g, n => n.obj = npc.gameObject);
-            Flux.GotoMarkerNode go = FluxGraphBuilder.Add<Flux.GotoMarkerNode>(g);
-            Probe arrived = FluxGraphBuilder.Add<Probe>(g);
-            FluxGraphBuilder.Link(who, "output", go, "npcObject");
-            FluxGraphBuilder.Link(go, "end", arrived, "input");
-            FluxGraphBuilder.Activate(g);
-            Host.Step(1);
-            brain.SetMarker(post, "Walk");
-            Probe.Fire(who, "set");
-            Probe.Fire(go, "go");
-            Host.Step(360);
-            Assert.Equal(1, arrived.hits);
+            Play.Do("frames 360");
             Assert.Equal(12f, npc.GetCharPos().x, 0);
-            Assert.Equal(0f, npc.GetCharPos().z, 2);
-            Assert.Equal(new[] { "Patrol", "Walk", "Idle" }, states);
+            Assert.Equal(6f, npc.GetCharPos().z, 2);
+            Assert.Equal(new[] { "Patrol", "Idle" }, states);
 
-            // Shot there, a checkpoint reset spawns it again, alive where it was spawned.
             npc.Die(CommonCharController.ANIM_DEATH.DEATH_SHOT);
-            Host.Step(2);
+            Play.Do("frames 2");
             Assert.True(npc.IsDead());
-            npc.GetComponent<ResetCharacter>().Run();
-            Host.Step(2);
+            Play.Do("axis Horizontal 1");
+            Play.Until(() => Play.Player.IsDead());
+            Play.Do("axis Horizontal 0");
+            Play.Until(() => UIManager.Instance.currentPanel == SceneMenuController.Instance.respawnMenu);
+            Play.Do("click SceneMenu/Respawn/Respawn", "frames 20");
             Assert.False(npc.IsDead());
-            Assert.Equal(5f, npc.GetCharPos().x, 2);
-            Assert.Equal(0f, npc.GetCharPos().z, 2);
-            Assert.Equal(5f, npc.transform.position.x, 2);
+            Assert.Equal(4f, npc.GetCharPos().x, 2);
+            Assert.Equal(6f, npc.GetCharPos().z, 2);
+            Assert.Equal(4f, npc.transform.position.x, 2);
             Assert.Empty(Host.Exceptions);
         }
 

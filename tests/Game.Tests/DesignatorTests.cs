@@ -9,7 +9,7 @@ using Xunit;
 namespace Game.Tests
 {
     // Items: the designator's beam, focus and selection, the inventory's slots, the flashlight, and the
-    // aim slots (a guard's hand, an angular slot, the player's cursor).
+    // aim slots (a guard's hand, an angular slot; the player's cursor in PetTests, through the start's room).
     public class DesignatorTests
     {
         static void World()
@@ -236,67 +236,6 @@ namespace Game.Tests
             Assert.Equal(LayerMask.NameToLayer("DesignatorIgnore"), npc.selectVolume.layer);
             npc.SelectionMaster = null;
             Assert.Equal(targets, npc.selectVolume.layer);
-            Assert.Empty(Host.Exceptions);
-        }
-
-        // The mouse moves the cursor onto a point and rests there while the aim settles.
-        static void Point(Vector3 world)
-        {
-            Vector3 screen;
-            BTFCamera.WorldToScreenPoint(world, out screen);
-            Vector3 delta = screen - InputController.Instance.CursorPos;
-            Host.SetAxis("Cursor Horizontal", delta.x);
-            Host.SetAxis("Cursor Vertical", delta.y);
-            Host.Step(1);
-            Host.SetAxis("Cursor Horizontal", 0);
-            Host.SetAxis("Cursor Vertical", 0);
-            Host.Step(400);
-        }
-
-        static void Click()
-        {
-            Host.SetButton("Select", true);
-            Host.Step(1);
-            Host.SetButton("Select", false);
-            Host.Step(2);
-        }
-
-        [Fact]
-        public void ThePlayersCursorSlotAimsTheDesignatorWhereTheCursorPointsToSelectAndSendThePet()
-        {
-            BlackController player = PlayerTests.Stage();
-            PetController pet = NpcRig.Pet(new Vector3(6, 0, 0));
-            Camera cam = Camera.main;
-            cam.transform.position = new Vector3(2, 1.5f, -10);
-            cam.gameObject.AddComponent<BTFCamera>();
-            // The scene's player camera: only where it stands is read here.
-            GameObject rig = Inactive("CameraRig");
-            GameManager.Instance.PlayerCamera = rig.AddComponent<PlayerCameraController>();
-            CursorAimSlot slot = player.GetComponentInChildren<CursorAimSlot>();
-            Assert.True(player.ItemInventory.AddItem(PlayerRig.Designator()));
-            Designator designator = (Designator)slot.CurrentItem;
-
-            Host.SetButton("Activate", true);
-            Host.Step(1);
-            Host.SetButton("Activate", false);
-            Host.Step(30);
-            Assert.True(slot.IsActive);
-            Assert.True(designator._isActive);
-
-            // Pointed at the pet, the aim follows the cursor onto it; a click selects it.
-            Point(pet.designatorTarget.transform.position);
-            Assert.InRange(Vector3.Distance(slot.aimTarget.position, pet.designatorTarget.transform.position), 0f, 0.3f);
-            Assert.InRange(Vector3.Angle(designator.transform.forward, slot.aimTarget.position - designator.transform.position), 0f, 1f);
-            Click();
-            Assert.Same(player, pet.SelectionMaster);
-
-            // Then a click on the floor sends it there.
-            Point(new Vector3(4, 0, 0));
-            Vector3 hit;
-            Assert.True(designator.GetHitTarget(out hit));
-            Click();
-            Host.Step(200);
-            Assert.InRange(Vector3.Distance(pet.transform.position, new Vector3(4, 0, 0)), 0f, 0.4f);
             Assert.Empty(Host.Exceptions);
         }
     }

@@ -14,10 +14,7 @@ namespace Game.Tests
         {
             GameObject holder = new GameObject("Prefabs");
             holder.SetActive(false);
-            GameObject go = NpcRig.Child(holder, name);
-            foreach (System.Type t in components)
-                go.AddComponent(t);
-            return go;
+            return Scenes.Prefab(holder.transform, name, components);
         }
 
         static GameObject Fx(string name)
@@ -53,68 +50,30 @@ namespace Game.Tests
             Assert.Empty(Host.Exceptions);
         }
 
-        // A zone's turret graph: the player walking into its sight trigger sets it shooting at him, leaving it
-        // stops it. Its bullets and casings come from the pool and go back when their time is up, so a burst
-        // reuses a few instances; a bullet flies into the player and the start's contact pass delivers the hit.
+        // The start's room z1s2: the player walking into the turret graph's sight sets it shooting at him. Its bullets
+        // and casings come from the pool and go back when their time is up, so a burst reuses a few instances; a bullet
+        // flies into the player and the start's contact pass delivers the hit.
         [Fact]
         public void ATurretGraphShootsPooledBulletsThatKillThePlayerItSees()
         {
-            TurretNode turret = null;
-            Probe fired = null;
             TestWorld.Reset();
-            Play.ToGame(() => Play.Zone(1, 1, zone =>
-            {
-                GameObject bullet = Prefab("Bullet", typeof(Rigidbody), typeof(Projectile));
-                bullet.layer = LayerMask.NameToLayer("Ignore Raycast");
-                // the bullet's collider runs along its flight
-                bullet.AddComponent<BoxCollider>().size = new Vector3(0.05f, 0.05f, 0.8f);
-                GameObject casing = Prefab("Casing");
-                NpcRig.Child(casing, "Shell").AddComponent<Rigidbody>().gameObject.AddComponent<BulletCasing>();
-                GameObject sight = new GameObject("TurretSight");
-                sight.layer = LayerMask.NameToLayer("Triggers");
-                sight.transform.position = new Vector3(4f, 0f, 0f);
-                BoxCollider field = sight.AddComponent<BoxCollider>();
-                field.isTrigger = true;
-                field.size = new Vector3(1f, 4f, 4f);
-                Graph g = FluxGraphBuilder.NewGraph();
-                PlayerTriggerNode seen = FluxGraphBuilder.Add<PlayerTriggerNode>(g, n => n.trigger = sight.AddComponent<PlayerSwitchTrigger>());
-                GetPlayerNode player = FluxGraphBuilder.Add<GetPlayerNode>(g);
-                turret = FluxGraphBuilder.Add<TurretNode>(g, t =>
-                {
-                    t.animate = false;
-                    t.turretGun = NpcRig.Child(t.gameObject, "Gun");
-                    t.turretGun.transform.position = new Vector3(11f, 1f, 0f);
-                    t.turretMuzzle = NpcRig.Child(t.turretGun, "Muzzle");
-                    t.gunBarrel = NpcRig.Child(t.turretGun, "Barrel");
-                    t.gunBarrel.AddComponent<MeshRenderer>();
-                    t.recoilDistance = 0.1f;
-                    t.bulletEject = NpcRig.Child(t.turretGun, "Eject");
-                    t.muzzleFlash = t.gameObject.AddComponent<Light>();
-                    t.projectile = bullet;
-                    t.bulletCasing = casing;
-                    t.impactFx = Fx("Impact");
-                    t.turretMuzzleFx = Fx("MuzzleFx");
-                    t.heatUpFx = Fx("Heat");
-                });
-                fired = FluxGraphBuilder.Add<Probe>(g);
-                FluxGraphBuilder.Link(seen, "enter", turret, "shoot");
-                FluxGraphBuilder.Link(seen, "exit", turret, "stop");
-                FluxGraphBuilder.Link(player, "playerObject", turret, "target");
-                FluxGraphBuilder.Link(turret, "fire", fired, "input");
-                FluxGraphBuilder.Activate(g);
-            }));
+            Play.ToAIRoom();
+            TurretNode turret = Object.FindObjectOfType<TurretNode>();
+            // the test listens to the turret's Fire
+            Probe fired = new GameObject("Probe").AddComponent<Probe>();
+            turret.ports["fire"].Connect(fired.ports["input"]);
             Play.Do("axis Horizontal 1");
-            Play.Until(() => Play.Player.IsDead(), 300);
+            Play.Until(() => Play.Player.IsDead(), 600);
             Play.Do("axis Horizontal 0");
 
             Assert.Equal((int)CommonCharController.ANIM_DEATH.DEATH_SHOT, Play.Player.animator.GetInteger("Death"));
-            Assert.InRange(Play.Player.transform.position.x, 3.4f, 8f);
+            Assert.InRange(Play.Player.transform.position.x, 9.9f, 11f);
             Assert.True(fired.hits >= 1);
             Play.Do("frames 60");
             Assert.InRange(Resources.FindObjectsOfTypeAll<Projectile>().Length - 1, 1, fired.hits / 2);
             Assert.InRange(Resources.FindObjectsOfTypeAll<BulletCasing>().Length - 1, 1, fired.hits / 2);
             Assert.True(Vector3.Angle(turret.turretGun.transform.forward, Play.Player.transform.position - turret.turretGun.transform.position) < 10f);
-            // Respawned at the checkpoint, out of its sight, the player is left alone.
+            // Respawned at the checkpoint at x 8, out of its sight, the player is left alone.
             Play.Until(() => UIManager.Instance.currentPanel == SceneMenuController.Instance.respawnMenu);
             Play.Do("click SceneMenu/Respawn/Respawn", "frames 20");
             Assert.False(Play.Player.IsDead());

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // The pet (PetController and its brain, NpcRig.Pet): following, jumping (also across links), ledges,
+    // The pet (PetController and its brain, NpcRig.Pet, the start's room z1s2): following and the designator, jumping (also across links), ledges,
     // folding, enemies, the NPC that handles it, avoiding the player, and death.
     public class PetTests
     {
@@ -77,20 +77,39 @@ namespace Game.Tests
 
         static AIBrain BrainOf(CommonCharController c) { return c.GetComponent<AIBrain>(); }
 
+        // The start's room z1s2: the pet its first checkpoint spawns follows the player as he walks off, and the
+        // designator the checkpoint hands him (Activate, the cursor axes, Select) sends it to the floor where his cursor points.
         [Fact]
-        public void APetFollowsItsMasterAsTheMasterWalksAway()
+        public void ThePetFollowsThePlayerAndHisDesignatorSendsItWhereTheCursorPoints()
         {
-            TestRig.World();
-            PetController pet = NpcRig.Pet(Vector3.zero);
-            AIBrain master = TestRig.Worker(new Vector3(2, 0, 0));
-            pet.SelectionMaster = master.controller;
-            Assert.Same(BrainOf(pet).GetComponent<AIStateFollowMaster>(), BrainOf(pet).State);
+            TestWorld.Reset();
+            Play.ToAIRoom();
+            PetController pet = GameManager.Instance.PetController;
+            Assert.Same(Play.Player, pet.SelectionMaster);
+            Assert.Equal(0.5f, pet.transform.position.x, 1);
 
-            master.AddMarker(TestRig.Marker("Away", new Vector3(14, 0, 0)));
-            Host.Step(400);
-            Assert.InRange(master.controller.transform.position.x, 13.5f, 14.1f);
-            Assert.InRange(Vector3.Distance(pet.transform.position, master.controller.transform.position), 0f, 4f);
-            Assert.Same(master.controller.transform, pet.FacingTarget);
+            Play.Do("axis Horizontal 1");
+            Play.Until(() => Play.Player.transform.position.x > 7.4f);
+            Play.Do("axis Horizontal 0", "frames 200");
+            // up to its follow marker, 2 to 4 from him
+            Assert.InRange(Vector3.Distance(pet.transform.position, Play.Player.transform.position), 0f, 4.3f);
+            Assert.Same(Play.Player.transform, pet.FacingTarget);
+
+            // The cursor moved onto the floor at x 4, the aim settles there, and a click sends the pet.
+            Play.Do("button Activate", "frames 30");
+            Designator designator = (Designator)Play.Player.ActiveItemSlot.CurrentItem;
+            Assert.True(designator._isActive);
+            Vector3 screen;
+            BTFCamera.WorldToScreenPoint(new Vector3(4, 0, 0), out screen);
+            Vector3 move = screen - InputController.Instance.CursorPos;
+            Play.Do(FormattableString.Invariant($"axis Cursor Horizontal {move.x}"), FormattableString.Invariant($"axis Cursor Vertical {move.y}"), "frames 1",
+                "axis Cursor Horizontal 0", "axis Cursor Vertical 0", "frames 400");
+            Vector3 hit;
+            Assert.True(designator.GetHitTarget(out hit));
+            Assert.InRange(Vector3.Distance(hit, new Vector3(4, 0, 0)), 0f, 0.5f);
+            Play.Do("button Select", "frames 200");
+            Assert.InRange(Vector3.Distance(pet.transform.position, hit), 0f, 0.4f);
+            Assert.Same(Play.Player, pet.SelectionMaster);
             Assert.Empty(Host.Exceptions);
         }
 

@@ -79,6 +79,16 @@ namespace Game.Tests
             Do("click SceneMenu/Start/Play");
         }
 
+        // Through the development build's level select into the start's room "z1s2" (its pet, guard and turret), past
+        // the start panel.
+        public static void ToAIRoom()
+        {
+            ToMenu(development: true);
+            Do("key LeftAlt+LeftControl+F10", "key Return", "key DownArrow", "key Return");
+            Until(() => Running);
+            Do("click SceneMenu/Start/Play");
+        }
+
         // A zone section as the start's "z1s1" is, with more the test adds.
         public static void Zone(int zone, int scene, Action<ZoneManager> more)
         {
