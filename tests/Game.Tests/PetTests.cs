@@ -91,8 +91,8 @@ namespace Game.Tests
             Play.Do("axis Horizontal 1");
             Play.Until(() => Play.Player.transform.position.x > 7.4f);
             Play.Do("axis Horizontal 0", "frames 200");
-            // up to its follow marker, 2 to 4 from him
-            Assert.InRange(Vector3.Distance(pet.transform.position, Play.Player.transform.position), 0f, 4.3f);
+            // up to its follow marker, put 2 to 4 from him at one of his last steps
+            Assert.InRange(Vector3.Distance(pet.transform.position, Play.Player.transform.position), 0f, 5f);
             Assert.Same(Play.Player.transform, pet.FacingTarget);
 
             // The cursor moved onto the floor at x 4, the aim settles there, and a click sends the pet.
