@@ -8,8 +8,8 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // The pet (PetController and its brain, NpcRig.Pet, the start's room z1s2): following and the designator, jumping (also across links), ledges,
-    // folding, enemies, the NPC that handles it, avoiding the player, and death.
+    // The pet (PetController and its brain, NpcRig.Pet; the start's room z1s2): following, the designator, jumping
+    // (also across links), ledges, folding, enemies, the NPC that handles it, avoiding the player, and death.
     public class PetTests
     {
         [Fact]
