@@ -140,10 +140,10 @@ public class BTFCamera : MonoBehaviour
 	{
         Debug.LogError("RES: Setting resolution " + res.width + " | " + res.height  + " ... current: "  + CurrentResolution().width  + " | " + CurrentResolution().height);
 
-        // The screen is only changed when both width and height differ; a change to one of them
-        // alone is not applied.
-        if(CurrentResolution().width != res.width)
-            if(CurrentResolution().height != res.height)
+        // The screen is only changed when the width or the height differs from the current
+        // resolution.
+        if(CurrentResolution().width != res.width
+            || CurrentResolution().height != res.height)
 			    Screen.SetResolution(res.width, res.height, true);
 	}
 
