@@ -41,8 +41,8 @@ namespace BlackTheFall
 		public override void OnEnd(bool reset)
 		{
 			base.OnEnd(false);
-			brain.controller.Move(0f, 0f, false);
-            _agent.Stop();
+			if (brain.controller != null) brain.controller.Move(0f, 0f, false);
+            if (_agent != null) _agent.Stop();
 		}
 
 		public bool ValidateWaypoint(AIMarker marker)
