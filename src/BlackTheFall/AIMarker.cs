@@ -226,7 +226,7 @@ namespace BlackTheFall
             }
 
             _alive = false;
-            if(!deactivate)
+            if(!deactivate && duration != 0)
                 if(OnMarkerDestroyed != null)
                    OnMarkerDestroyed(this);
         }
@@ -242,6 +242,8 @@ namespace BlackTheFall
             go.transform.position = position;
             AIMarker marker = go.AddComponent<AIMarker>();
             marker.duration = duration;
+            if(duration != 0)
+                marker.Invoke("KillMarker", duration);
             return marker;
         }
 
@@ -354,6 +356,8 @@ namespace BlackTheFall
                     newMarker = go.AddComponent<AIMarker>();
                     newMarker.transform.position = position;
                     newMarker.duration = duration;
+                    if(duration != 0)
+                        newMarker.Invoke("KillMarker", duration);
                 }
                 
                 if(nav_surface){

@@ -117,9 +117,10 @@ namespace Game.Tests
             int beaconGone = 0;
             beacon.OnMarkerDestroyed += x => beaconGone++;
             brain.SetMarker(held, "Keep");
+            AIMarker waypoint = AIMarker.CreateWaypoint(Vector3.one, 0.5f);
             Host.Step(100);
 
-            Assert.True(loose == null);
+            Assert.True(loose == null && waypoint == null);
             Assert.True(held != null);
             Assert.InRange(beaconGone, 2, 4);
             Assert.True(beacon != null && beacon.gameObject.activeSelf);
