@@ -221,6 +221,8 @@ public class AIStateAvoidPlayer : AIState
 	{
 		brain.EndAction(moveAction);		
 		brain.SetMarker(null, "Waypoint");		
+		(brain.controller as PetController).FacingTarget = null;
+		(brain.controller as PetController).NavigationAgent.angularSpeed = _defaultAgentAngularSpeed;
 		_blocked = false;
 	}
 }
