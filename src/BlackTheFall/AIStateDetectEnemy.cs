@@ -34,7 +34,7 @@ namespace BlackTheFall
                 CommonCharController controller = marker.owner.GetComponent<CommonCharController>();
 
                 // The current selection master is never treated as an enemy.
-                if (controller != null && controller != _controller.SelectionMaster)
+                if (controller != null && controller != _controller.SelectionMaster && !controller.IsDead())
                 {
                     SetEnemy(marker);
                     return true;
@@ -163,7 +163,7 @@ namespace BlackTheFall
                     {
                         CommonCharController charController = marker.owner.GetComponent<CommonCharController>();
 
-                        // Dead characters are skipped here, unlike in OnAddMarker.
+                        // Dead characters are skipped here, as in OnAddMarker.
                         if (charController != null && charController != _controller.SelectionMaster && !charController.IsDead())
                         {
                             SetEnemy(marker);
