@@ -203,11 +203,15 @@ namespace BlackTheFall
                 renderer.enabled = false;
             }
 
+            _center = Vector3.zero;
             foreach (ObjectFragment fragmentPart in _fragments)
             {
+                _center += fragmentPart.transform.position;
                 if(fragmentPart.renderer != null)
                     fragmentPart.renderer.enabled = true;
             }
+            if(_fragments.Count > 0)
+                _center /= _fragments.Count;
 
             foreach(GameObject debrisPart in debris)
             {            
