@@ -63,8 +63,7 @@ namespace BlackTheFall
 		void Start()
 		{
 			// Moving to START gathers every active child figure as WAIT_FOR_BLACK_WAKEUP. Figures
-			// spawned earlier are cleared from the list and re-added, and each re-add randomizes
-			// scale again.
+			// already in the list, such as prewarm spawns, keep their state and scale.
 			Stage = CAPITALISM_STAGE.START;
             
             _playerPlane = new Plane();
@@ -75,7 +74,7 @@ namespace BlackTheFall
 			if (_capitalists == null)
 				return;
 			
-			_capitalists.Clear();
+			_capitalists.RemoveAll(c => c == null);
 
 			if (!crowd)
 				return;
@@ -85,7 +84,7 @@ namespace BlackTheFall
 			foreach (Transform tm in transforms)
 			{
 				Capitalist cap = tm.GetComponent<Capitalist>();
-				if (cap)
+				if (cap && !_capitalists.Contains(cap))
 					AddCapitalist(cap, Capitalist.STATE.WAIT_FOR_BLACK_WAKEUP);
 			}
 		}
