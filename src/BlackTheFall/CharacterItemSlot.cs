@@ -23,13 +23,14 @@ namespace BlackTheFall {
 			set {
 				//unassigning item
 				if (_currentItem != value) {
-					if (value == null) {
+					if (_currentItem != null) {
 						_currentItem.DisconnectSockets();
 						_currentItem.Hide();
 						_currentItem.enabled = false;
 						_currentItem.currentSlot = null;
+					}
 					//reassigning item
-					} else {
+					if (value != null) {
 						value.enabled = true; //enable object too
 						value.Show();
 						value.currentSlot = this;
