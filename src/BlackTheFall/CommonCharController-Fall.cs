@@ -965,6 +965,8 @@ public abstract partial class CommonCharController : MonoBehaviour
 			// until both have finished.
 			if (IsPlayingOneTimeEvent() || _restoreAnimatorController)
 			{
+				if (_waitingInteraction!=null)
+					StopCoroutine(_waitingInteraction);
 				_waitingInteraction = StartCoroutine(WaitForInteraction(trigger));
 			} else
 			{
