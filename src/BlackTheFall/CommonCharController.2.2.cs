@@ -381,6 +381,7 @@ namespace BlackTheFall
 												_ResetLastFallFromLedgeGrab();
 												
 												ledgeGrabDetected = true;
+												break;
 											}
 										}
 									}
