@@ -114,6 +114,10 @@ namespace BlackTheFall
 			/////////////////////////////////////////////////////
 			if(stateInfo.shortNameHash == c_state_bumped_id)
 			{
+				if(_event.value == (uint) CommonCharController.ANIM_EVENTS.BUMPED)
+				{
+					AnimStateManager.ChangeState( animator, ref _event, (uint) CommonCharController.ANIM_EVENTS.NONE );
+				}
 				if(_eventLowPrio.value == (uint) CommonCharController.ANIM_EVENTS.BUMPED)
 				{
 					AnimStateManager.ChangeState( animator, ref _eventLowPrio, (uint) CommonCharController.ANIM_EVENTS.NONE );
@@ -156,6 +160,10 @@ namespace BlackTheFall
 			/////////////////////////////////////////////////////
 			if(stateInfo.shortNameHash == c_state_shmahut_id)
 			{
+				if(_event.value == (uint) CommonCharController.ANIM_EVENTS.SHMAHUT)
+				{
+					AnimStateManager.ChangeState( animator, ref _event, (uint) CommonCharController.ANIM_EVENTS.NONE );
+				}
 				if(_eventLowPrio.value == (uint) CommonCharController.ANIM_EVENTS.SHMAHUT)
 				{
 					AnimStateManager.ChangeState( animator, ref _eventLowPrio, (uint) CommonCharController.ANIM_EVENTS.NONE );
