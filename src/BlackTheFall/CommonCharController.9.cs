@@ -765,7 +765,7 @@ namespace BlackTheFall
 							// otherwise.
 							_currPlatformRigidbody.AddForceAtPosition(-_currPlatformWeightNormal * landForce, colPoint, ForceMode.Impulse);
 						}
-						else
+						else if (_currPlatform)
 						{ // Add force to child Rigidbody's (there might be more than 1)
 							_currPlatformRigidbodies.Clear();
 							_currPlatform.GetComponentsInChildren<Rigidbody>(false, _currPlatformRigidbodies);
@@ -779,11 +779,10 @@ namespace BlackTheFall
 									{
 										if (properties.fallLandWeightFactor != 0f)
 										{
-											// The factor multiplies into landForce cumulatively,
-											// so every later child Rigidbody receives the product
-											// of all earlier factors too.
-											landForce *= properties.fallLandWeightFactor;
-											rigid.AddForceAtPosition(-_currPlatformWeightNormal * landForce, colPoint, ForceMode.Impulse);
+											// Each child's own factor scales landForce for that
+											// child Rigidbody only.
+											float childLandForce = landForce * properties.fallLandWeightFactor;
+											rigid.AddForceAtPosition(-_currPlatformWeightNormal * childLandForce, colPoint, ForceMode.Impulse);
 										}
 									}
 									else
@@ -986,10 +985,10 @@ namespace BlackTheFall
 							{
 								if (properties.weightForceFactor != 0f)
 								{
-									// As with landing, weightForceApplied is multiplied in place
-									// and compounds across successive child bodies.
-									weightForceApplied *= properties.weightForceFactor;
-									rigid.AddForceAtPosition(-_currPlatformWeightNormal * weightForceApplied, _charPos, ForceMode.Impulse);
+									// As with landing, each child's own factor scales
+									// weightForceApplied for that child body only.
+									float childWeightForce = weightForceApplied * properties.weightForceFactor;
+									rigid.AddForceAtPosition(-_currPlatformWeightNormal * childWeightForce, _charPos, ForceMode.Impulse);
 								}
 							}
 							else
