@@ -759,7 +759,8 @@ public class Designator : CharacterItem
 				foreach (Animator beamAnimator in _beamAnimators)
 					beamAnimator.SetTrigger("Select");
 				if (animatorOnly) break;
-				StartCoroutine(_InvalidPfx());
+				if (_invalidFx != null)
+					StartCoroutine(_InvalidPfx());
 				if (_impulseFxCoroutine != null)
 					StopCoroutine(_impulseFxCoroutine);
 				_reverseBeamImpulse = false;
