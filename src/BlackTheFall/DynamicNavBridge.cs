@@ -31,7 +31,8 @@ void Update () {
     if (disableOnStretch) {
         // With disableOnStretch the bridge also closes when either link is stretched beyond its
         // limit.
-        _navMeshLink.activated = leftLink.active && rightLink.active;
+        _navMeshLink.activated = leftLink.HasUsableAnchors && rightLink.HasUsableAnchors
+            && leftLink.active && rightLink.active;
     } else {
         _navMeshLink.activated = leftLink.HasUsableAnchors && rightLink.HasUsableAnchors;
     }
