@@ -87,7 +87,7 @@ namespace BlackTheFall
                     // We can detect this situation as we have a zone that has not yet finished going OUT while a new zone ready to be switched to (goint IN).
                     // we need to always give higher prority to going IN. So these stuffy zones that have not finished going OUT need to be either removed
                     // or directly go to their full value.
-                    if (_envChangeTimes[id] == float.MinValue) // going OUT
+                    if (_envChangeTimes[id] == float.MinValue || _envTransitionTimes[id] < 0) // going OUT
                     {
                         // Shifts the later slots down one place to close the gap. The last slot
                         // keeps its old contents, and only the local count shrinks.
@@ -279,13 +279,15 @@ namespace BlackTheFall
             
             for (uint i = 0; i < _envSettings.Length; ++i)
             {
-                // Every slot points at the same default object, not a copy. Anything that writes
-                // into a slot's members also changes the defaults.
+                // Slots 1 to 6 point at the same default object, not a copy. Slot 0 is given its
+                // own copy below, as its members are written into.
                 _envSettings[i] = _defaultEnvSettings;
                 // MinValue marks every slot as OUT, so only slot 0 takes effect until a zone
                 // enters.
                 _envChangeTimes[i] = float.MinValue;
             }
+            _envSettings[0] = new EnvSettings();
+            _defaultEnvSettings.CopyMembers(ref _envSettings[0]);
         }
 
         protected void _ResetEnvs(bool fromScene)
@@ -483,10 +485,12 @@ namespace BlackTheFall
                             if (inRange != 0)
                             {
                                 newSettings.shadowType = tOD2.shadowType;
+                                newSettings.ambientMode = tOD2.ambientMode;
                             }
                             else
                             {
                                 newSettings.shadowType = tOD1.shadowType;
+                                newSettings.ambientMode = tOD1.ambientMode;
                             }
                             newSettings.shadowStrength = (1.0f - inRange) * tOD1.shadowStrength + inRange * tOD2.shadowStrength;
                             newSettings.shadowBias = (1.0f - inRange) * tOD1.shadowBias + inRange * tOD2.shadowBias;

@@ -110,6 +110,20 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ADeathPutsBackTheSceneDefaultsAndNotTheMainZone()
+        {
+            EnvManager env = World();
+            Host.Send(Zone(0.2f, 40f, 0f).gameObject, "OnTriggerEnter", TestWorld.PlayerTrigger());
+            Host.Step(2);
+            Assert.Equal(0.2f, RenderSettings.fogDensity, 3);
+
+            env.OnPlayerDied();
+            env.OnAfterRespawnPlayer();
+            Host.Step(3);
+            Assert.Equal(0.1f, RenderSettings.fogDensity, 3);
+        }
+
+        [Fact]
         public void TimeOfDayRunsFromTheCheckpointToTheSceneEnd()
         {
             World();
