@@ -456,16 +456,10 @@ namespace BlackTheFall
         public void Interpolate(float f, WeatherSettings s)
         {
             this.windChangeProbability = (1 - f) * this.windChangeProbability + f * s.windChangeProbability;
-            // windDirStart and windDirEnd are direction bounds, but here they go through Euler
-            // rotation, and eulerAngles returns values in 0..360.
-            Quaternion q0 = Quaternion.Euler(this.windDirStart);
-            Quaternion q1 = Quaternion.Euler(s.windDirStart);
-            Quaternion q = Quaternion.Slerp(q0, q1, f);
-            this.windDirStart = q.eulerAngles;
-            q0 = Quaternion.Euler(this.windDirEnd);
-            q1 = Quaternion.Euler(s.windDirEnd);
-            q = Quaternion.Slerp(q0, q1, f);
-            this.windDirEnd = q.eulerAngles;
+            // windDirStart and windDirEnd are direction bounds, so they are blended component by
+            // component and keep their signs.
+            this.windDirStart = Vector3.Lerp(this.windDirStart, s.windDirStart, f);
+            this.windDirEnd = Vector3.Lerp(this.windDirEnd, s.windDirEnd, f);
             this.windStrengthMin = (1 - f) * this.windStrengthMin + f * s.windStrengthMin;
             this.windStrengthMax = (1 - f) * this.windStrengthMax + f * s.windStrengthMax;
             this.windShakeSpeedMin = (1 - f) * this.windShakeSpeedMin + f * s.windShakeSpeedMin;
