@@ -478,9 +478,9 @@ namespace BlackTheFall
                         }
                     }
 
-                    // Needs InteractStartTransform set; when the far and past targets are missing
-                    // it holds an earlier value from the controller.
-                    if (Vector3.Dot (controller.InteractStartTransform.forward, interactForward) >= 0) {
+                    // Uses the chosen start transform; when the far and past targets are missing
+                    // the plain target is used, as below.
+                    if (Vector3.Dot ((multiTargetSet ? controller.InteractStartTransform : target.transform).forward, interactForward) >= 0) {
                         controller.ForwardFacingLoopInteract = true;
                     } else {
                         controller.ForwardFacingLoopInteract = false;
