@@ -936,9 +936,9 @@ namespace BlackTheFall
 
             RaycastHit hit;
             bool isOnNavGround = false;
-            // found starts true, and in highest-ground mode nothing sets it false, so that branch
-            // always goes on to stick to ground even when no probe hit.
-            bool found = true;
+            // found starts false; in highest-ground mode only a probe hit sets it true, so that
+            // branch only sticks to ground when some probe hit.
+            bool found = false;
             // In highest-ground mode the front, centre (only when followGround is set) and back
             // probes are compared, and the highest hit wins. The back hit replaces the stored
             // touch without updating maxGround, which is fine because it is the last probe.
@@ -1843,9 +1843,9 @@ namespace BlackTheFall
                     Vector3 dist = _moveToTarget.transform.position - _charPos;
                     dist.y = 0;
                     dist.Normalize();
-                    // The rate is eased toward the agent's angularSpeed, which requires an
-                    // assigned agent even though it is disabled in this branch.
-                    _IncreaseNavRotNearTargetDynamic(_moveToTarget.transform.position, NavigationAgent.angularSpeed, ref _currMoveToRotation);
+                    // The rate is eased toward the agent's angularSpeed when an agent is assigned,
+                    // otherwise toward moveToTargetRotCorrection.
+                    _IncreaseNavRotNearTargetDynamic(_moveToTarget.transform.position, navigationAgent ? navigationAgent.angularSpeed : moveToTargetRotCorrection, ref _currMoveToRotation);
                     _RotateCharacterHeading(Quaternion.RotateTowards(GetCharHeading(), _lastFollowGroundOrientation * Quaternion.LookRotation(dist), _currMoveToRotation * Time.fixedDeltaTime));
                 }
                 else if (_shuffleTurnSpeed == 0 || _currPendingLookAtTarget == null)
