@@ -34,7 +34,9 @@ namespace BlackTheFall
 
         private void CullingStateChanged(CullingGroupEvent evt)
         {
-            if (evt.isVisible)
+            _frustumVisible = evt.isVisible;
+            _distanceVisible = evt.currentDistance == 0;
+            if (_frustumVisible && _distanceVisible)
             {
                 for (int i = 0; i < particleSystems.Length; ++i)
                 {

@@ -27,8 +27,10 @@ namespace UnityEngine
     public struct CullingGroupEvent
     {
         internal bool m_Visible;
+        internal int m_Band;
 
         public bool isVisible { get { return m_Visible; } }
+        public int currentDistance { get { return m_Band; } }
     }
 
     public class CullingGroup : IDisposable
@@ -103,7 +105,7 @@ namespace UnityEngine
                 }
                 if (visible == m_Visible[i] && band == m_Band[i])
                     continue;
-                CullingGroupEvent e = new CullingGroupEvent { m_Visible = visible };
+                CullingGroupEvent e = new CullingGroupEvent { m_Visible = visible, m_Band = band };
                 m_Visible[i] = visible;
                 m_Band[i] = band;
                 if (onStateChanged != null)
