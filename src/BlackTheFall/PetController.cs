@@ -2867,8 +2867,8 @@ namespace BlackTheFall
         {
             if (stateInfo.shortNameHash == c_state_reselect_id)
             {
-                // The Reselect parameter is set back to 1 on leaving that state, not cleared.
-                AnimStateManager.ChangeState(animator, ref _reselect, 1);
+                // The Reselect parameter is cleared on leaving that state.
+                AnimStateManager.ChangeState(animator, ref _reselect, 0);
                 return true;
             }
             else if (stateInfo.shortNameHash == c_state_bark_id)
