@@ -1078,7 +1078,8 @@ namespace BlackTheFall
                         {
                             Debug.Log("Out of camera spline " + playerSpline + " cube: " + _cameraTriggerFaceBehindPlayer.transform.parent.parent.name);
                         }
-                        _splineTracePrevCube = _cameraTriggerFaceBehindPlayer.NeightborCubeFace.GetCube();
+                        _splineTracePrevCube = _cameraTriggerFaceBehindPlayer.NeightborCubeFace ?
+                            _cameraTriggerFaceBehindPlayer.NeightborCubeFace.GetCube() : _cameraTriggerFaceBehindPlayer.GetCube();
                     }
                     else
                     {
