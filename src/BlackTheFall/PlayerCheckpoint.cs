@@ -63,8 +63,8 @@ namespace BlackTheFall {
 
     public bool IsActive {
       get { return active; }
-      // Setting true re-enables the collider so trigger entry can fire again; setting false never
-      // clears active.
+      // Setting true re-enables the collider so trigger entry can fire again; setting false clears
+      // active unless this is the current checkpoint.
       set {
         if (value) {
           active = value;
@@ -73,6 +73,9 @@ namespace BlackTheFall {
         }
         else if (GameManager.Instance.CurrentCheckpoint == this) {
           return;
+        }
+        else {
+          active = value;
         }
       }
     }
