@@ -203,6 +203,9 @@ namespace BlackTheFall
                         {
                             triggerFace.Spline = null;
                             triggerFace.SplineDistance = 0.0f;
+                            triggerFace.Direction = -1;
+                            triggerFace.MirrorFace = null;
+                            triggerFace.NeightborCubeFace = null;
                         }
                     }
                 }
