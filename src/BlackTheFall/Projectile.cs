@@ -84,7 +84,8 @@ namespace BlackTheFall {
 					if (BulletHitEventHandler != null)
 	                    BulletHitEventHandler(this, other, character, null, _hitPoint, hitDirection, _hitNormal);
 					
-					// The handler is not cleared on this path, unlike in ReleaseBullet.
+					// The handler is cleared on this path too, as in ReleaseBullet.
+					BulletHitEventHandler = null;
 					if(!PrefabPoolManager.Release(gameObject)) {
 						GameObject.Destroy (gameObject);
 					}
@@ -156,8 +157,8 @@ namespace BlackTheFall {
 				// Offset off the surface so the next raycast does not hit the same point at
 				// distance zero.
 				_transform.position = _hit.point + _hit.normal*0.001f;
-				// _hitRegistered stays true, so the next FixedUpdate processes the same stored hit
-				// again.
+				// _hitRegistered is cleared, so the next FixedUpdate raycasts along the new direction.
+				_hitRegistered = false;
 				_rigidbody.velocity = _transform.forward * _speed;
 				_rigidbody.angularVelocity = Vector3.zero;
 			} else {
