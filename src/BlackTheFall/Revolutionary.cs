@@ -325,9 +325,9 @@ namespace BlackTheFall
                                     {
                                         rev.pusher = transform;
                                         rev.PlayState(STATE.OUT_OF_REV_WAY, -1);
-                                        // This checks our own resumePosX, not the other worker's,
-                                        // before saving the other worker's return spot.
-                                        if (resumePosX == float.MaxValue)
+                                        // This checks the other worker's resumePosX before
+                                        // saving the other worker's return spot.
+                                        if (rev.resumePosX == float.MaxValue)
                                         {
                                             rev.resumePosX = rev.transform.position.x;
                                             rev.resumePosZ = rev.transform.position.z;
