@@ -235,6 +235,7 @@ namespace BlackTheFall
         public void ChangeCurrentSpline(Spline spline, float worldDistOnSpline)
         {
             _currentSpline = spline;
+            ResetSplinePosCache();
 
             // A negative distance means "unknown": it is found from the character position on the
             // new spline.
