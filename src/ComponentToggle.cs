@@ -5,7 +5,9 @@ using UnityEngine;
 /// </summary>
 public class ComponentToggle : MonoBehaviour {
 
-	private bool _active=false;
+	private bool _active=true;
+
+	private System.Collections.Generic.List<GameObject> _hidden = new System.Collections.Generic.List<GameObject>();
 
 	// Update is called once per frame
 	void Update () 
@@ -27,11 +29,12 @@ public class ComponentToggle : MonoBehaviour {
 							((ParticleSystem)ps).Stop();
 							((ParticleSystem)ps).Clear();
 							((ParticleSystem)ps).gameObject.SetActive(false);
+							_hidden.Add(((ParticleSystem)ps).gameObject);
 						}
 					}
 					else
 					{
-						if(((ParticleSystem)ps).gameObject.activeInHierarchy == false)
+						if(_hidden.Remove(((ParticleSystem)ps).gameObject) && ((ParticleSystem)ps).gameObject.activeInHierarchy == false)
 							((ParticleSystem)ps).gameObject.SetActive(true);
 					}
 				}

@@ -104,7 +104,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ComponentToggleShowsThenHidesTheParticles()
+        public void ComponentToggleHidesThenShowsTheParticles()
         {
             TestWorld.Reset();
             ParticleSystem shown = new GameObject("Shown").AddComponent<ParticleSystem>();
@@ -114,10 +114,11 @@ namespace Game.Tests
             shown.Play();
 
             Play.Do("key F7");
-            Assert.True(hidden.gameObject.activeSelf);
-            Play.Do("key F7");
             Assert.False(shown.gameObject.activeSelf || hidden.gameObject.activeSelf);
             Assert.False(shown.isPlaying);
+            Play.Do("key F7");
+            Assert.True(shown.gameObject.activeSelf);
+            Assert.False(hidden.gameObject.activeSelf);
         }
 
         [Fact]
