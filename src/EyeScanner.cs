@@ -21,6 +21,20 @@ public class EyeScanner : MonoBehaviour
 		Init();
 	}
 	
+	void OnDisable ()
+	{
+		ReleaseTempTex();
+	}
+	
+	private void ReleaseTempTex()
+	{
+		if(_tempTex == null)
+			return;
+		_tempTex.Release();
+		DestroyImmediate(_tempTex);
+		_tempTex = null;
+	}
+	
 	// Update is called once per frame
 	void Update () 
 	{
@@ -70,6 +84,7 @@ public class EyeScanner : MonoBehaviour
 		else
 			_mat.DisableKeyword("SCAN_Y");
 		// The render texture matches the cookie size, with no depth buffer.
+		ReleaseTempTex();
 		if(targetCookie != null)
 			_tempTex = new RenderTexture(targetCookie.width, targetCookie.height, 0);
 	}
