@@ -49,6 +49,8 @@ namespace Flux {
         private void OnParam () {
             if(marker.Value != null) { 
                 _marker = marker.Value.GetComponent<BlackTheFall.AIMarker>();
+            } else {
+                _marker = null;
             }
         }
     }
