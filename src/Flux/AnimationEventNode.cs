@@ -18,6 +18,8 @@ namespace Flux
         [InputCommandPort("Disable", "OnDisableEvents")] private CommandPort disable;
         [InputDataPort("Object", "OnObject")] private GameObjectPort obj;
         [OutputCommandPort("Event")] private CommandPort run;
+
+		private AnimationEventReceiver subscribedReceiver;
 		
 		private void _EnableEvents()
 		{
@@ -32,6 +34,7 @@ namespace Flux
 				// Enable and a new Object arrive.
 				receiver.ExternalAnimationEventHandler -= OnAnimationEvent;
 				receiver.ExternalAnimationEventHandler += OnAnimationEvent;
+				subscribedReceiver = receiver;
 			}
 		}
 
@@ -63,6 +66,11 @@ namespace Flux
 
 		private void OnObject()
 		{
+			if (subscribedReceiver)
+			{
+				subscribedReceiver.ExternalAnimationEventHandler -= OnAnimationEvent;
+				subscribedReceiver = null;
+			}
 			_EnableEvents();
 		}
 	}
