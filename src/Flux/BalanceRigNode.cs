@@ -14,7 +14,7 @@ namespace Flux
         private CommandPort playerExit;
         [InputCommandPort("Obj in", "OnObjectEnter")]
         private CommandPort objectEnter;
-		[InputCommandPort("Obj in", "OnObjectExit")]
+		[InputCommandPort("Obj out", "OnObjectExit")]
 		private CommandPort objectExit;
 		[InputDataPort("Object")]
 		private GameObjectPort activeObject;
@@ -108,9 +108,9 @@ namespace Flux
 			if (_balancing) {
 
 				var delta = (Time.time-_startTime);
-				// A time of zero gives infinity or NaN here; Clamp and the delta >= time check
-				// still end the move on the first frame.
-				var norm = delta/time;
+				// A time of zero or less jumps straight to the end; the delta >= time check
+				// still ends the move on the first frame.
+				var norm = time > 0 ? delta/time : 1.0f;
 				var t = Mathf.Clamp(norm, 0.0f, 1.0f);
 
 				platformA.transform.position = Vector3.Lerp(_srcA, _destA, t);
