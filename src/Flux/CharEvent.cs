@@ -49,6 +49,10 @@ namespace Flux
 		{
 			if(character.Value)
 			{
+				if(_controller)
+				{
+					_controller.CharEventCallbackHandler -= _CharEventCallback;
+				}
 				_SetCharacter(character.Value.GetComponent<CommonCharController>());
 			}
 		}
