@@ -32,12 +32,15 @@ namespace Flux {
 		
 		private void OnNPC() {
 			if (npcObject.Value) {
+				if (_brain != null) {
+					_brain.OnSetStateHandler -= OnSetState;
+				}
 				_brain	= npcObject.Value.GetComponent<BlackTheFall.NPCBrain>();
 				if (_brain == null) {
 					throw new Exception("CheckBrain node cannot get the NPCBrain component from the provided game object");
 				}
-				// Each new NPC value adds another subscription and none is ever removed, so the
-				// handler can fire more than once per change.
+				// The previous brain's subscription is removed above, so the handler fires
+				// once per change.
 				_brain.OnSetStateHandler += OnSetState;
 			}
 		}
