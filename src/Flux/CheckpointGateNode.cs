@@ -8,7 +8,7 @@ namespace Flux
     public class CheckpointGateNode : Node
     {
         /// <summary>
-        /// CLOSED is zero and is also set in Init; BLOCKED is only entered from CLOSING when a pet
+        /// CLOSED is zero and is also set in Init; BLOCKED is only entered on closing when a pet
         /// is under the door.
         /// </summary>
         protected enum E_DOOR_STATES{
@@ -121,7 +121,7 @@ namespace Flux
         void OnClose() {
             // Close is ignored while already closing, closed or blocked.
             if (_state == E_DOOR_STATES.OPENED || _state == E_DOOR_STATES.OPENING) {
-                _state = E_DOOR_STATES.CLOSING;
+                _state = _petObstacle != null ? E_DOOR_STATES.BLOCKED : E_DOOR_STATES.CLOSING;
                 closing.Activate();
             }
         }
