@@ -10,7 +10,7 @@ namespace Flux
     {
         [InputCommandPort("Enable", "OnEnableDetect")]
         private CommandPort		enable;
-        [InputCommandPort("Enable", "OnDisableDetect")]
+        [InputCommandPort("Disable", "OnDisableDetect")]
         private CommandPort		disable;
 
         [OutputCommandPort("Detected")]
@@ -94,13 +94,16 @@ namespace Flux
 		}
 
 		/// <summary>
-		/// Each enable adds handlers without removing old ones first, so two enables in a row
-		/// subscribe twice.
+		/// Each enable removes old handlers before adding them, so two enables in a row
+		/// subscribe once.
 		/// </summary>
 		private void OnEnableDetect()
 		{
 			if(trigger != null)
 			{
+				trigger.OnObjectEnterHandler -= OnObjectEnter;
+				trigger.OnObjectStayHandler -= OnObjectStay;
+				trigger.OnObjectExitHandler -= OnObjectExit;
 				trigger.OnObjectEnterHandler += OnObjectEnter;
 				trigger.OnObjectStayHandler += OnObjectStay;
 				trigger.OnObjectExitHandler += OnObjectExit;
