@@ -114,6 +114,7 @@ namespace Flux
 				
 				if(t >= _currentDuration) 
 				{
+                    _currentPos = _direction;
                     time.Value = _direction;
                     _running = false;
 					end.Activate();
@@ -133,6 +134,7 @@ namespace Flux
 				
 				if(t >= _currentDuration) 
                 {
+                    _currentPos = _direction;
                     time.Value = _direction;
                     _running = false;
 					end.Activate();
