@@ -48,7 +48,8 @@ namespace Flux
             if (_exposureTool == null)
             {
                 // Fallback in case Start arrives before LateInit found the component.
-                _exposureTool = GameManager.Instance.PlayerCamera.GetComponent<ExposureTool>();
+                if (GameManager.Instance != null && GameManager.Instance.PlayerCamera != null)
+                    _exposureTool = GameManager.Instance.PlayerCamera.GetComponent<ExposureTool>();
                 if (_exposureTool == null)
                 {
                     Debug.LogError("Exposure Tool Node : Player Camera has no Exposure Tool component attached! Skipping Node...");
