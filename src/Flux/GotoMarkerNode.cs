@@ -23,6 +23,9 @@ namespace Flux {
 		protected override void _Reset() {
 			_moving = false;
 			_interruptTurn = false;
+			if (_npcController != null) {
+				_npcController.OnEndTurnHandler -= OnNPCTurn;
+			}
 			_npcController = null;
 			_brain = null;
 		}
