@@ -36,7 +36,7 @@ public class Graph : Node {
       return _resetContext;
     }
     set {
-      if (_resetContext != null)
+      if (_resetContext != null || value == null)
         return;
       _resetContext = value;
       _resetContext.graphs.Add (this);
