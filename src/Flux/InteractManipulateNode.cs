@@ -128,10 +128,14 @@ public class InteractManipulateNode : BaseInteractNode
 		{
 			return;
 		}
-		// A dead character stops the interaction, then the state is forced to IDLE, which
-		// overrides the END set by _StopInteraction, so InteractionEnd does not run.
+		// A dead character's handlers are removed here and the interaction stopped, then the
+		// state is forced to IDLE, which overrides the END set by _StopInteraction, so
+		// InteractionEnd does not run.
 		if(_playerController.IsDead())
 		{
+			_playerController.ExternalAnimationEventHandler -= new CommonCharController.ExternalAnimationEvent(OnClipEvent);
+			_playerController.animator.GetBehaviour<CharAnimBehaviour>().AnimEnterEventHandler -= new CharAnimBehaviour.AnimEnterEvent(ManipulateStateStart);
+			_playerController.animator.GetBehaviour<CharAnimBehaviour>().AnimExitEventHandler -= new CharAnimBehaviour.AnimExitEvent(ManipulateStateEnd);
 			_StopInteraction();
 			_playerController = null;
 			_playerAnimatorController = null;
@@ -232,9 +236,9 @@ public class InteractManipulateNode : BaseInteractNode
 			}
 			_loopCounter++;
 			// animationLoopCount of 0 loops forever; with 1 the first completed loop ends the
-			// interaction. The count keeps rising after that, so End can fire again on later
-			// loops.
-			if(animationLoopCount!=0 && _loopCounter>=animationLoopCount )
+			// interaction. The count keeps rising after that, but End fires only once per
+			// interaction.
+			if(animationLoopCount!=0 && _loopCounter>=animationLoopCount && !_completed)
 			{
 				_completed = true;
 				_playerController.GotoInteraction = false;
