@@ -141,7 +141,7 @@ public class InteractRigidbodyNode : BaseInteractNode
 		// second hold give 1 × (1 + 3) = 4.
 		float _imp =impulse * (1f + time*multiplier);
 		Debug.Log("Applying impulse:"+_imp);
-		_rb.AddForce(_playerController.transform.forward * _imp);
+		_rb.AddForce(_playerController.transform.forward * _imp, ForceMode.Impulse);
 	}
 }
 }
