@@ -99,8 +99,8 @@ namespace Flux
 			
 			while(Time.time-start < blinkTime) {
 				float timeFactor = 1f-(Time.time-start)/blinkTime;
-				_spotLight.intensity = Utils.EvaluateWave(Utils.E_WAVE_TYPES.NOISE, 0f, startIntensity
-					+timeFactor*endIntensity, 0f, 5f, 0f);
+				_spotLight.intensity = Utils.EvaluateWave(Utils.E_WAVE_TYPES.NOISE, 0f, endIntensity
+					+timeFactor*(startIntensity-endIntensity), 0f, 5f, 0f);
 				yield return null;
 			}
 			
@@ -124,6 +124,7 @@ namespace Flux
 		private void OnIdle()
 		{
 			CancelInvoke ();
+			bool blinks = !_isIdle && blinkTime != 0f;
 			
 			if(!_isIdle) {
 				_isIdle = true;
@@ -135,7 +136,7 @@ namespace Flux
 			
 			// Without a blink, intensity snaps straight to idle; with one, the coroutine owns
 			// intensity and only angle and range reset here.
-			Default(blinkTime == 0f);
+			Default(!blinks);
 		}
 		
 		private void OnFocus()
