@@ -40,7 +40,10 @@ namespace Flux
 		protected override void _Init()
 		{
 			// Holds exactly two ends: index 0 maps to 0 and index 1 maps to 1.
-			_objTransforms = new Transform[2];
+			if (_objTransforms == null)
+			{
+				_objTransforms = new Transform[2];
+			}
 		}
 
 		private void OnStart()
