@@ -133,7 +133,7 @@ namespace Flux
 		[OutputCommandPort("End")]
 		CommandPort	end;
 
-		[OutputCommandPort("Object")]
+		[OutputDataPort("Object", "")]
 		GameObjectPort obj;
 
 		[InputDataPort("Track", "OnTrack")]
