@@ -68,7 +68,7 @@ namespace Flux {
         }
 
         private void OnTime() {
-            if (useTime) {        
+            if (useTime && animator) {        
                 if (crossfadeTime > 0.0f) {
                     // The time value is a normalized time, so 0 is the start and 1 the end of the
                     // state.
