@@ -31,11 +31,11 @@ namespace Flux
 		
 		/// <summary>
 		/// Seeds the edge flags from the current reading so the matching event does not fire
-		/// immediately. This compares against the raw threshold, unlike FixedUpdate.
+		/// immediately. This compares against the scaled threshold, the same as FixedUpdate.
 		/// </summary>
 		protected override void _Reset() 
 		{
-            if (velocity.Value > velocityThreshold)
+            if (velocity.Value > (velocityThreshold * velocityMultiply))
             {
                 _velocityBigger = true;
                 _velocityLess = false;
