@@ -166,6 +166,7 @@ namespace Flux
 				// The fade is stopped by name, which works only because it was started with
 				// StartCoroutine by its string name.
 				StopCoroutine("FadeOut");
+				_fadeOut = false;
 			}
 			
 			if (audioSource.isPlaying)
@@ -199,6 +200,7 @@ namespace Flux
 			if (_fadeIn)
 			{
 				StopCoroutine("FadeIn");
+				_fadeIn = false;
 			}
 			
 			StartCoroutine("FadeOut");
@@ -213,6 +215,8 @@ namespace Flux
 		{
 			StopCoroutine("FadeIn");
 			StopCoroutine("FadeOut");
+			_fadeIn = false;
+			_fadeOut = false;
 			if (audioSource && audioSource.isPlaying) 
 				audioSource.Stop();
 			
