@@ -151,7 +151,7 @@ namespace Flux
 			if (spline.Value) {
 				_spline = spline.Value.GetComponent<Spline>();
             }
-			if (_spline == null) {
+			if (_spline == null || obj.Value == null || target.Value == null) {
 				return;
 			}
 
