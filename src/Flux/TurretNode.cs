@@ -522,6 +522,9 @@ namespace Flux
 		
 		private void _SetBarrelHeat(float factor)
 		{
+			if(_materialProps == null) {
+				return;
+			}
 			Color emissionColor = Color.Lerp(Color.black, Color.white, factor);
 			// A property block changes emission per renderer without creating a material instance.
 			_materialProps.SetColor(_cBarrelColorName, emissionColor);
