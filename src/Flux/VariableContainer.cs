@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 
 using UnityEngine;
 
@@ -66,15 +67,22 @@ namespace Flux
             if (_t == typeof(Vector3))
             {
                 // Parses the "(x, y, z)" ToString form by dropping the first and last characters.
-                // For example, "(1.0, 2.0, 3.0)" gives three floats. float.Parse follows the
-                // current culture.
+                // For example, "(1.0, 2.0, 3.0)" gives three floats. float.Parse uses the
+                // invariant culture.
                 string[] cmps = defaultValue.Substring(1, defaultValue.Length - 2).Split(',');
-                _value = new Vector3(float.Parse(cmps[0]), float.Parse(cmps[1]), float.Parse(cmps[2]));
+                _value = new Vector3(float.Parse(cmps[0], CultureInfo.InvariantCulture), float.Parse(cmps[1], CultureInfo.InvariantCulture), float.Parse(cmps[2], CultureInfo.InvariantCulture));
             }
             else if (_t == typeof(Quaternion))
             {
                 string[] cmps = defaultValue.Substring(1, defaultValue.Length - 2).Split(',');
-                _value = new Quaternion(float.Parse(cmps[0]), float.Parse(cmps[1]), float.Parse(cmps[2]), float.Parse(cmps[3]));
+                _value = new Quaternion(float.Parse(cmps[0], CultureInfo.InvariantCulture), float.Parse(cmps[1], CultureInfo.InvariantCulture), float.Parse(cmps[2], CultureInfo.InvariantCulture), float.Parse(cmps[3], CultureInfo.InvariantCulture));
+            }
+            else if (_t == typeof(Color))
+            {
+                // Parses the "RGBA(r, g, b, a)" ToString form.
+                int start = defaultValue.IndexOf('(') + 1;
+                string[] cmps = defaultValue.Substring(start, defaultValue.Length - start - 1).Split(',');
+                _value = new Color(float.Parse(cmps[0], CultureInfo.InvariantCulture), float.Parse(cmps[1], CultureInfo.InvariantCulture), float.Parse(cmps[2], CultureInfo.InvariantCulture), float.Parse(cmps[3], CultureInfo.InvariantCulture));
             }
             else if(_t == typeof(GameObject))
             {
@@ -725,8 +733,8 @@ namespace Flux
         #region Container Access Methods
 
         /// <summary>
-        /// Returns null when the name already exists. For a type with no matching branch, a null
-        /// entry is still stored under the name.
+        /// Returns null when the name already exists. For a type with no matching branch, nothing
+        /// is stored and null is returned.
         /// </summary>
         public VariableData AddVariable(string name, System.Type t)
         {
@@ -769,7 +777,8 @@ namespace Flux
                 data = new QuaternionVariableData(name);
             }
 
-			_variables.Add(name, data);
+			if (data != null)
+				_variables.Add(name, data);
 
             return data;
         }
