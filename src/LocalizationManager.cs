@@ -257,6 +257,8 @@ public class LocalizationManager : MonoBehaviour
             _localizedStrings = new Dictionary<int, string>();
             LoadLocalizedStrings(lang);
         }
+
+        _localizedStrings = null;
     }
 
     static void Print(string error)

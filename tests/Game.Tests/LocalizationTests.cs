@@ -42,6 +42,19 @@ namespace Game.Tests
             Forget();
         }
 
+        [Fact]
+        public void TheF5CheckOfEveryLanguageLeavesTheChosenOne()
+        {
+            TestWorld.Reset();
+            LocalizationManager.OverrideSystemLanguage(LocalizationManager.Language.german);
+            string word = LocalizationManager.LocalizedStrings[1];
+            new GameObject("Localization").AddComponent<LocalizationManager>();
+
+            Play.Do("key F5");
+            Assert.Equal(word, LocalizationManager.LocalizedStrings[1]);
+            Forget();
+        }
+
         [Theory]
         [InlineData(SystemLanguage.ChineseSimplified, null, LocalizationManager.Language.chinese)]
         [InlineData(SystemLanguage.Dutch, null, LocalizationManager.Language.english)]
