@@ -81,6 +81,20 @@ public class VolumetricFogRenderer : MonoBehaviour
         _camera.RemoveCommandBuffer(CameraEvent.AfterFinalPass, _cmdBuffer);
     }
 
+    void OnDestroy()
+    {
+        if (_volumeTexture != null)
+        {
+            _volumeTexture.Release();
+            Destroy(_volumeTexture);
+        }
+        if (_halfVolumeTexture != null)
+        {
+            _halfVolumeTexture.Release();
+            Destroy(_halfVolumeTexture);
+        }
+    }
+
     void OnPreRender()
     {
         // Clearing drops last frame's draws. The target must be set before volumes add their
