@@ -41,12 +41,12 @@ public class VolumetricSphereRenderer : MonoBehaviour
 
     private void OnEnable()
     {
-        _camera.AddCommandBuffer(CameraEvent.AfterImageEffects, _cmdBuffer);
+        _camera.AddCommandBuffer(CameraEvent.BeforeImageEffects, _cmdBuffer);
     }
 
     private void OnDisable()
     {
-        _camera.RemoveCommandBuffer(CameraEvent.AfterImageEffects, _cmdBuffer);
+        _camera.RemoveCommandBuffer(CameraEvent.BeforeImageEffects, _cmdBuffer);
     }
 
     private void OnDestroy()

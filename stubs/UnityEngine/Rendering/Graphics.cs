@@ -47,7 +47,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum CameraEvent { AfterLighting = 7, AfterFinalPass = 9, AfterImageEffects = 19 }
+    public enum CameraEvent { AfterLighting = 7, AfterFinalPass = 9, BeforeImageEffects = 18 }
 
     public enum BuiltinShaderType { DeferredShading }
     public enum BuiltinShaderMode { UseBuiltin = 1, UseCustom = 2 }
