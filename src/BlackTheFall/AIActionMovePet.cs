@@ -155,6 +155,8 @@ namespace BlackTheFall
 		public override void OnEnd( bool reset )
 		{
 			base.OnEnd( false );
+			if( brain.controller == null || _agent == null )
+				return;
 
 			if( _crossingDynamicBridge || _agent.isOnOffMeshLink )
 			{
