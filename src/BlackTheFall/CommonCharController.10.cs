@@ -41,11 +41,9 @@ public abstract partial class CommonCharController : MonoBehaviour {
 							SurfaceProperties surfProps = SurfaceProperties.GetComponent(body.gameObject);
 							if (surfProps) {
 								if (surfProps.ledgeGrabWeightFactor != 0) {
-		    						// The factor compounds across the loop. Each later body gets
-		    						// the product of all earlier factors, so with weight 10 and
-		    						// factors 0.5 then 2 the first body gets 5 and the second 10.
-		    						force *= surfProps.ledgeGrabWeightFactor;
-		    						body.AddForceAtPosition(-_currPlatformWeightNormal * force, _charPos, ForceMode.Impulse);
+		    						// Each body's own factor scales force for that body only.
+		    						float bodyForce = force * surfProps.ledgeGrabWeightFactor;
+		    						body.AddForceAtPosition(-_currPlatformWeightNormal * bodyForce, _charPos, ForceMode.Impulse);
 								}
 							} else if (_currPlatformProperties) {
 								// A body without its own SurfaceProperties is pushed only when the
