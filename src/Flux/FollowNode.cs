@@ -29,6 +29,10 @@ namespace Flux
 
 		private void OnStart()
 		{
+			if (obj.Value == null || target.Value == null)
+			{
+				return;
+			}
 			_following = true;
 			if (useOffset)
 			{
