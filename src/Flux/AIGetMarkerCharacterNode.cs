@@ -70,6 +70,10 @@ namespace Flux
 			{
 				_marker = marker.Value.GetComponent<AIMarker>();
 			}
+			else
+			{
+				_marker = null;
+			}
 		}
 	}
 }
