@@ -27,6 +27,8 @@ namespace Flux
 
         protected override void _Reset()
         {
+            if (_charController != null)
+                _charController.OnEndTurnHandler -= new CommonCharController.OnEndTurn(OnCharTurn);
             _charController = null;
         }
 
