@@ -250,6 +250,7 @@ namespace Flux
 			}
 			if(_playerController.IsDead())
 			{
+				_UnhookHandlers();
 				_StopInteraction(true);
 				_playerController = null;
 				_playerAnimatorController = null;
