@@ -57,14 +57,14 @@ namespace Flux
 
 	    /// <summary>
 	    /// Unlike the Update path, t is not clamped and can briefly exceed 1. A zero duration gives
-	    /// division by zero.
+	    /// 1.
 	    /// </summary>
 	    void FixedUpdate()
 		{
 			if(fixedUpdate && _running)
 			{
                 float t = Time.time - _startTime;
-				time.Value = t / duration;
+				time.Value = duration > 0 ? t / duration : 1.0f;
 				
 				if(t >= duration) 
 				{
