@@ -102,7 +102,7 @@ namespace Flux
 				{
 					float deltaTime = Time.time - _startTime;
 					// With time at 2 and 0.5 seconds elapsed, lerpTime is 0.25.
-					float lerpTime = Mathf.Clamp(deltaTime / time, 0.0f, 1.0f);
+					float lerpTime = time > 0 ? Mathf.Clamp(deltaTime / time, 0.0f, 1.0f) : 1.0f;
 
 					Quaternion newRotation = Quaternion.Slerp(_initialRotation, _finalRotation, lerpTime);
 					obj.Value.transform.rotation = newRotation;
