@@ -2,7 +2,7 @@ using System;
 
 namespace BlackTheFall {
 	// Enums and constants the character controllers name (values of the animator parameters they
-	// drive, array indexes and _updateBlock bits), kept beside the enums of CommonCharController.11.
+	// drive, array indexes and _updateBlock bits), kept beside the enums of CommonCharController.Types.
 	public abstract partial class CommonCharController {
 
 		// _updateBlock bits, one per UPDATE_BLOCK flag.
