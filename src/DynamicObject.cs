@@ -116,9 +116,9 @@ public class DynamicObject : MonoBehaviour
                 {
                     //Force onto a spline at all times
                     float paramPos = _spline.GetClosestPointParam(transform.position, 5, 0.0f, 1.0f, 0.01f);
-                    Vector3 oatp = _spline.GetPositionOnSpline(paramPos);
-                    oatp.y = transform.position.y;
-                    transform.position = oatp;
+                    Vector3 splinePos = _spline.GetPositionOnSpline(paramPos);
+                    splinePos.y = transform.position.y;
+                    transform.position = splinePos;
                 }
             }
             // Zero turns off freezing at rest. _lastSpeed holds the peak speed, and the object is

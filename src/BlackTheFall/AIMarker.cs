@@ -328,13 +328,13 @@ namespace BlackTheFall
             }
             // only use default nav samples if its not in an nav mesh designator
             else if(NavMesh.SamplePosition(position, out hit, 1f, NavMesh.AllAreas)){
-                Vector3 ofl_position = hit.position;
-                ofl_position.y = position.y;
+                Vector3 navMeshPosition = hit.position;
+                navMeshPosition.y = position.y;
                 // A nav mesh sample more than 0.5 horizontally away, e.g. an edge 0.8 off, rejects
                 // the point.
-                if(Vector3.Distance(ofl_position, position) < 0.5f){
+                if(Vector3.Distance(navMeshPosition, position) < 0.5f){
                     isOnFloor = true;
-                    position = ofl_position;
+                    position = navMeshPosition;
                 }
             }
 

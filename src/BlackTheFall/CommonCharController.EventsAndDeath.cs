@@ -256,8 +256,8 @@ namespace BlackTheFall
                 _OnLand();
                 // The side is read back from the animator's "Event" parameter. Only LAND_LEFT maps
                 // to the left hero landing, and every other value falls through to the right one.
-                int xy = animator.GetInteger("Event");
-                if (xy == (int)ANIM_EVENTS.LAND_LEFT)
+                int landEvent = animator.GetInteger("Event");
+                if (landEvent == (int)ANIM_EVENTS.LAND_LEFT)
                 {
                     global::Utils.AnimStateManager.ChangeState(animator, ref _event, (int)ANIM_EVENTS.LAND_LEFT_HERO);
                 }

@@ -155,7 +155,7 @@ namespace BlackTheFall
 			_impersonatedPlayer = t;
 		}
 
-        #region Api for VariableRestont and OnEvent
+        #region Api for the state reset
         /// <summary>
         /// The order here matters. Teleport and inertia are cleared last, so the factors saved by a
         /// teleport are restored and then reset to 0.99.

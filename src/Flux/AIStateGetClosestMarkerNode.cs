@@ -47,21 +47,21 @@ namespace Flux {
             // skipped without lowering the minimum.
             if(closest) {
                 float min = float.MaxValue;
-                foreach(var mente in _markers) {
-                    float dist = Vector3.Distance(mente.transform.position, _brain.transform.position);
+                foreach(var candidate in _markers) {
+                    float dist = Vector3.Distance(candidate.transform.position, _brain.transform.position);
                     if(dist < min) {
-                        if(markerTag == string.Empty || mente.CompareTag(markerTag)) {            
+                        if(markerTag == string.Empty || candidate.CompareTag(markerTag)) {            
                             min = dist;
-                            chosenMarker = mente;
+                            chosenMarker = candidate;
                         }
                     }
                 }
             } else {
                 // Without closest, every match overwrites the choice, so the last tagged marker in
                 // list order wins.
-                foreach(var mente in _markers) {
-                    if(markerTag == string.Empty || mente.CompareTag(markerTag)) {            
-                        chosenMarker = mente;
+                foreach(var candidate in _markers) {
+                    if(markerTag == string.Empty || candidate.CompareTag(markerTag)) {            
+                        chosenMarker = candidate;
                     }
                 }
             }

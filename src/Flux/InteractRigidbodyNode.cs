@@ -139,9 +139,9 @@ public class InteractRigidbodyNode : BaseInteractNode
 		}
 		// The push scales linearly with hold time, for example impulse 1, multiplier 1 and a 3
 		// second hold give 1 × (1 + 3) = 4.
-		float _imp =impulse * (1f + time*multiplier);
-		Debug.Log("Applying impulse:"+_imp);
-		_rb.AddForce(_playerController.transform.forward * _imp, ForceMode.Impulse);
+		float appliedImpulse =impulse * (1f + time*multiplier);
+		Debug.Log("Applying impulse:"+appliedImpulse);
+		_rb.AddForce(_playerController.transform.forward * appliedImpulse, ForceMode.Impulse);
 	}
 }
 }
