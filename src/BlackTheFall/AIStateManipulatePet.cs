@@ -161,7 +161,7 @@ namespace BlackTheFall
                     // Send a free event so the first person animator can stop
                     if(sendClip != null)
                     {
-                        brain.controller.SetLookAtTarget(null, maxDistance: 2.0f, maxAngle: 180.0f, argHeadPriority: 100, slowRotation: false, raise: true);
+                        brain.controller.SetLookAtTarget(null, maxDistance: 2.0f, maxAngle: 180.0f, argHeadPriority: (uint)CommonCharController.LOOKAT_PRIORITY.Highest, slowRotation: false, raise: true);
                     }
 
                     NextStage = STAGE.DONE;
@@ -199,7 +199,7 @@ namespace BlackTheFall
             }
 
             // Send a free event so the first person animator can stop
-            brain.controller.ApplyOneTimeEvent(sendClip, 100, false);
+            brain.controller.ApplyOneTimeEvent(sendClip, (uint)CommonCharController.EVENT_PRIORITY.Highest, false);
             
             brain.Signal("KickToTarget");
             // The marker is given 0.65 seconds after the kick signal, presumably to line up with
@@ -255,7 +255,7 @@ namespace BlackTheFall
                     else if(sendClip != null)
                     {
                         // Align to pet first we break loose from the pet without further notice
-                        brain.controller.SetLookAtTarget(GameManager.Instance.PetController.gameObject, 2.0f, 180.0f, 90, false, true, 0.0f, true, false);
+                        brain.controller.SetLookAtTarget(GameManager.Instance.PetController.gameObject, 2.0f, 180.0f, (uint)CommonCharController.LOOKAT_PRIORITY.High, false, true, 0.0f, true, false);
                         StartCoroutine(AlignToTarget(GameManager.Instance.PetController.gameObject));
                     }
                     else

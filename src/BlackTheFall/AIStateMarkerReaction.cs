@@ -143,7 +143,7 @@ namespace BlackTheFall {
                 // When an animation drives the look, weight speed is zero so the look-at blend
                 // does not fight it.
                 float weightSpeed = (lookAtAnimation ? 0 : lookWeightSpeed);
-                brain.controller.SetLookAtTarget(marker.WaypointTransform.gameObject, weightSpeed, targetChangeSpeed, 100, 
+                brain.controller.SetLookAtTarget(marker.WaypointTransform.gameObject, weightSpeed, targetChangeSpeed, (uint)CommonCharController.LOOKAT_PRIORITY.Highest, 
                         lookAtAnimation, true, lookSpeed, false, true);
             }
             if (triggerShrug) {
@@ -157,7 +157,7 @@ namespace BlackTheFall {
             // Skipped when no look was started so an unrelated look target is not cleared.
             if (_lookAtInProgress) {
                 _lookTargetMarker = null;
-                brain.controller.SetLookAtTarget(null, lookWeightSpeed, targetChangeSpeed, 100, lookAtAnimation, true, 0, false, true);
+                brain.controller.SetLookAtTarget(null, lookWeightSpeed, targetChangeSpeed, (uint)CommonCharController.LOOKAT_PRIORITY.Highest, lookAtAnimation, true, 0, false, true);
             }
         }
         

@@ -657,7 +657,7 @@ public abstract partial class CommonCharController : MonoBehaviour
 	{
 		// This covers the four slots filled in _InitState_IK. Clearing the foot weights here also
 		// enables the grounder again.
-		for (int i=0; i<4; i++)
+		for (int i=0; i<ik_targets_no; i++)
 		{
 			SetIKTarget((ANIM_IK_TARGET)i, null);
 			SetIKWeight((ANIM_IK_TARGET)i, 0f, true);

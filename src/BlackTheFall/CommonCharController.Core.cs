@@ -42,9 +42,9 @@ namespace BlackTheFall
         public float decreaseVeryTiredTransitionSpeed = 0.3f;
 
         // Emotional States (CHAR_STATE_EMOTIONAL)
-        protected bool[] _emotionalStates = new bool[8];
-        protected int[] _emotionalStateLayerIdx = new int[8];
-        protected float[] _emotionalStateLayerWeight = new float[8];
+        protected bool[] _emotionalStates = new bool[_player_emotional_states_no];
+        protected int[] _emotionalStateLayerIdx = new int[_player_emotional_states_no];
+        protected float[] _emotionalStateLayerWeight = new float[_player_emotional_states_no];
         protected float[] _emotionalStateLayerWeightChangeSpeed = new
             float[] { 2.0f, 2.0f, 2.0f, 2.0f, 2.0f, 2.0f, 2.0f, 2.0f };
 
@@ -96,9 +96,9 @@ namespace BlackTheFall
         private float _slideAnimStartTime = float.MaxValue;
 
         // LookAt (CHAR_STATE_AWARENESS)
-        protected IKSolverLimb[] _ikSolvers = new IKSolverLimb[4];
-        protected Transform[] _ikTargets = new Transform[4];
-        protected float[] _ikWeights = new float[4];
+        protected IKSolverLimb[] _ikSolvers = new IKSolverLimb[ik_targets_no];
+        protected Transform[] _ikTargets = new Transform[ik_targets_no];
+        protected float[] _ikWeights = new float[ik_targets_no];
 
         // Interaction (CHAR_STATE_INTERACT)
 

@@ -305,7 +305,7 @@ namespace BlackTheFall
                 // state changes without a target.
                 if (_customEventActor)
                 {
-                    SetLookAtTarget(_customEventActor.gameObject, 5f, 180, 90, false, true, 500f);
+                    SetLookAtTarget(_customEventActor.gameObject, 5f, 180, (uint)LOOKAT_PRIORITY.High, false, true, 500f);
                 }
                 return true;
 

@@ -389,7 +389,7 @@ namespace BlackTheFall
 				{
 					AnimStateManager.ChangeState( animator, ref _eventLowPrio, (uint) CommonCharController.ANIM_EVENTS.NONE );
 				}
-				SetLookAtTarget(null, 5.0f, 180, 100);
+				SetLookAtTarget(null, 5.0f, 180, (uint)LOOKAT_PRIORITY.Highest);
 
 				return true;
 			}

@@ -518,7 +518,7 @@ namespace BlackTheFall
 					
 			// Layer 2 is Unity's built-in Ignore Raycast layer. Characters are also excluded so
 			// that they never block standing up.
-			int layerMask = ~(1 << 2); // All layers but Ignore Raycast
+			int layerMask = Physics.DefaultRaycastLayers; // All layers but Ignore Raycast
 			layerMask &= ~Utils.GetCharNonCollidableLayersMask();
 			layerMask &= ~(1 << LayerMask.NameToLayer("Player") | 1 << LayerMask.NameToLayer("NPC") | 1 << LayerMask.NameToLayer("Pet"));
 	

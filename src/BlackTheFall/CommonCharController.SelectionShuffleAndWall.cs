@@ -226,15 +226,15 @@ public abstract partial class CommonCharController : MonoBehaviour {
 					// Looks at the master's head only when it is at least the threshold away on x
 					// or z. Otherwise the look target is cleared.
 					if (goalHeadRef && (Mathf.Abs(goalHeadRef.transform.position.x - this._charPos.x) >= this.lookAtMasterDistanceThreshold || Mathf.Abs(goalHeadRef.transform.position.z - this._charPos.z) >= this.lookAtMasterDistanceThreshold)) {
-						this.SetLookAtTarget(goalHeadRef, 5, 180, 90, false, true, 0, true, false);
+						this.SetLookAtTarget(goalHeadRef, 5, 180, (uint)LOOKAT_PRIORITY.High, false, true, 0, true, false);
 					} else {
-						this.SetLookAtTarget(null, 5, 180, 90, false, true, 0, true, false);
+						this.SetLookAtTarget(null, 5, 180, (uint)LOOKAT_PRIORITY.High, false, true, 0, true, false);
 					}
 				} else {
-					this.SetLookAtTarget(null, 5, 180, 90, false, true, 0, true, false);
+					this.SetLookAtTarget(null, 5, 180, (uint)LOOKAT_PRIORITY.High, false, true, 0, true, false);
 				}
 			} else {
-				this.SetLookAtTarget(null, 5, 180, 90, false, true, 0, true, false);
+				this.SetLookAtTarget(null, 5, 180, (uint)LOOKAT_PRIORITY.High, false, true, 0, true, false);
 			}
 		}
 	}

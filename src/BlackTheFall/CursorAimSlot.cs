@@ -537,7 +537,7 @@ namespace BlackTheFall
                     // a target set by other code is left alone.
                     if (controller.GetLookAtTarget() == aimTarget.gameObject)
                     {
-                        controller.SetLookAtTarget(null, 5f, 180f, 90, false, true, 0f, false, false);
+                        controller.SetLookAtTarget(null, 5f, 180f, (uint)CommonCharController.LOOKAT_PRIORITY.High, false, true, 0f, false, false);
                     }
                 }
 
@@ -744,7 +744,7 @@ namespace BlackTheFall
 
             // The look-at is pointed at the aim target before the blend begins, so the head and
             // arms blend in together.
-            controller.SetLookAtTarget(aimTarget.gameObject, 5f, 180f, 90, false, true, 0f, true, false);
+            controller.SetLookAtTarget(aimTarget.gameObject, 5f, 180f, (uint)CommonCharController.LOOKAT_PRIORITY.High, false, true, 0f, true, false);
 
             //wait for turn before activating, check active before
             bool activated = false;

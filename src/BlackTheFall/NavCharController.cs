@@ -600,7 +600,7 @@ namespace BlackTheFall
                     
                     if (actor)
                     {
-                        SetLookAtTarget(actor.gameObject, 5, 180, 100, false, true, 500, false, false);
+                        SetLookAtTarget(actor.gameObject, 5, 180, (uint)LOOKAT_PRIORITY.Highest, false, true, 500, false, false);
                     }
                     base.CustomEvent(eventId, actor);
                     break;

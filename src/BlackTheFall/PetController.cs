@@ -2798,11 +2798,11 @@ namespace BlackTheFall
             enemy = e;
             if (e)
             {
-                SetLookAtTarget(e.gameObject, 5.0f, 180.0f, 100, false, true, 0, true, false);
+                SetLookAtTarget(e.gameObject, 5.0f, 180.0f, (uint)LOOKAT_PRIORITY.Highest, false, true, 0, true, false);
             }
             else
             {
-                SetLookAtTarget(null, 5.0f, 180.0f, 100, false, true, 0, false, false);
+                SetLookAtTarget(null, 5.0f, 180.0f, (uint)LOOKAT_PRIORITY.Highest, false, true, 0, false, false);
             }
         }
 
@@ -2910,7 +2910,7 @@ namespace BlackTheFall
                 // base update is skipped.
                 if(animator.GetCurrentAnimatorStateInfo(0).shortNameHash == c_state_denied_id || IsInLedgeGrab() || IsFolded())
                 {
-                    SetLookAtTarget(null, 5, 180, 90, false, true, 0, true, false);
+                    SetLookAtTarget(null, 5, 180, (uint)LOOKAT_PRIORITY.High, false, true, 0, true, false);
                     return;
                 }
                 else
@@ -2929,7 +2929,7 @@ namespace BlackTheFall
                                     // check for the distance to the interes tpoint
                                     if (Vector3.Distance(_interestTarget.position, _charPos) < lookAtInterestTargetMaxDist)
                                     {
-                                        SetLookAtTarget(_interestTarget.gameObject, 5.0f, 180.0f, 90, false, true, 0, true, false);
+                                        SetLookAtTarget(_interestTarget.gameObject, 5.0f, 180.0f, (uint)LOOKAT_PRIORITY.High, false, true, 0, true, false);
                                         return;
                                     }
                                 }

@@ -563,7 +563,7 @@ namespace Flux
             {
                 // NOTE: calculate the x and y scale of the detection light based on the light spot angle
                 _detectionFieldXScale = _detectionFieldYScale =
-                    10.0f * Mathf.Tan(theEyeLight.spotAngle * 0.5f * 0.017453292f) / 2.2f;
+                    10.0f * Mathf.Tan(theEyeLight.spotAngle * 0.5f * Mathf.Deg2Rad) / 2.2f;
 
 
                 // NOTE: now that the detection field is being treated as a trigger, it needs a rigidbody to be set as trigger
@@ -912,7 +912,7 @@ namespace Flux
                 float detectionAngle = syncDetectAngle ? theEyeLight.spotAngle : _lightCone;
 
                 _detectionFieldXScale = _detectionFieldYScale =
-                    10.0f * Mathf.Tan(detectionAngle * 0.5f * 0.017453292f) / 2.2f;
+                    10.0f * Mathf.Tan(detectionAngle * 0.5f * Mathf.Deg2Rad) / 2.2f;
 
                 Vector3 scale = detectionField.transform.localScale;
 
