@@ -283,7 +283,7 @@ public class BTFCamera : MonoBehaviour
 
     public void SetCamera()
     {
-        float targetAspect = (float)preferredAspectRatio.x / (float)preferredAspectRatio.y;
+        float targetAspect = preferredAspectRatio.x / preferredAspectRatio.y;
 
         screenRes.width = Screen.width;
         screenRes.height = Screen.height;

@@ -259,18 +259,18 @@ namespace BlackTheFall
                 {
                     // Throws if the cube has no MeshRenderer, because the result is dereferenced
                     // without a check.
-                    MeshRenderer r = (MeshRenderer)GetComponent<MeshRenderer>();        // no mesh renderer to avoid rendering
+                    MeshRenderer r = GetComponent<MeshRenderer>();        // no mesh renderer to avoid rendering
                     r.enabled = false;
                 }
 
                 if (splineEntryBiasGizmo)
                 {
-                    MeshRenderer r = (MeshRenderer)splineEntryBiasGizmo.GetComponent<MeshRenderer>();        // no mesh renderer to avoid rendering
+                    MeshRenderer r = splineEntryBiasGizmo.GetComponent<MeshRenderer>();        // no mesh renderer to avoid rendering
                     r.enabled = false;
                 }
                 if (splineExitBiasGizmo)
                 {
-                    MeshRenderer r = (MeshRenderer)splineExitBiasGizmo.GetComponent<MeshRenderer>();        // no mesh renderer to avoid rendering
+                    MeshRenderer r = splineExitBiasGizmo.GetComponent<MeshRenderer>();        // no mesh renderer to avoid rendering
                     r.enabled = false;
                 }
             }
@@ -903,7 +903,7 @@ namespace BlackTheFall
         {
             if (Application.isPlaying)
             {
-                MeshRenderer r = (MeshRenderer)GetComponent<MeshRenderer>();        // no mesh renderer to avoid rendering
+                MeshRenderer r = GetComponent<MeshRenderer>();        // no mesh renderer to avoid rendering
                 r.enabled = false;
             }
         }

@@ -17,7 +17,7 @@ namespace BlackTheFall {
         }
         
         private void Update() {
-            if ((!light || !((Behaviour)(light)).enabled)) {
+            if ((!light || !light.enabled)) {
                 return;
             }
             BlackController ctrl = GameManager.Instance.PlayerController;

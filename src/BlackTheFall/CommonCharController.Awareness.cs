@@ -362,7 +362,7 @@ public abstract partial class CommonCharController : MonoBehaviour {
 						if (this.defaultInterestPoint == null) return;
 
 						DetectedInterestPoint interestPoint = new  DetectedInterestPoint ();
-						interestPoint.interestPoint = Instantiate(this.defaultInterestPoint) as InterestPoint;
+						interestPoint.interestPoint = Instantiate(this.defaultInterestPoint);
 						
 						{
 							// Set the proper GameObject in the Interest Point object. The only
@@ -552,9 +552,9 @@ public abstract partial class CommonCharController : MonoBehaviour {
 			// Raycast layer mask
 			int rayCastLayerMask = Physics.DefaultRaycastLayers;
 			rayCastLayerMask &=  ~Utils.GetCharNonCollidableLayersMask();
-			rayCastLayerMask &=  ~(1 << (int)Utils.c_layer_Player);
-			rayCastLayerMask &=  ~(1 << (int)Utils.c_layer_NPC);
-			rayCastLayerMask &=  ~(1 << (int)Utils.c_layer_Pet);
+			rayCastLayerMask &=  ~(1 << Utils.c_layer_Player);
+			rayCastLayerMask &=  ~(1 << Utils.c_layer_NPC);
+			rayCastLayerMask &=  ~(1 << Utils.c_layer_Pet);
 			
 			// Another list, in case of emergency
 			List<InterestPoint> emergencyInterestPointList = new List<InterestPoint>();

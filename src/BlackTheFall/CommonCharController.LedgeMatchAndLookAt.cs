@@ -401,7 +401,7 @@ public abstract partial class CommonCharController : MonoBehaviour {
 				{				
 					if(triggerType == TRIGGER_TYPE.ENTER)
 					{
-						Rigidbody otherRigBody = other.GetComponent<Rigidbody>() as Rigidbody;
+						Rigidbody otherRigBody = other.GetComponent<Rigidbody>();
 						// Only solid hits count: a non-kinematic rigidbody, a non-trigger
 						// collider, or the tagged platform root itself.
 						if ((otherRigBody && !otherRigBody.isKinematic) || (!other.isTrigger || other.transform == parentTagTransform))

@@ -892,7 +892,7 @@ namespace BlackTheFall
 					{ // Apply movement given relative direction of platform's surface move direction
 						// Conveyor-style surfaces add a constant speed along their direction
 						// transform's forward axis, scaled by the fixed step.
-						delta += (_currPlatformProperties.surfaceMoveSpeed * Time.fixedDeltaTime) * (Vector3)(_currPlatformProperties.surfaceMoveDirection.rotation * Vector3.forward);
+						delta += (_currPlatformProperties.surfaceMoveSpeed * Time.fixedDeltaTime) * (_currPlatformProperties.surfaceMoveDirection.rotation * Vector3.forward);
 					}
 						
 					_BiasWallMatchTarget(delta);

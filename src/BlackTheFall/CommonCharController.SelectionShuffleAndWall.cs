@@ -153,7 +153,7 @@ public abstract partial class CommonCharController : MonoBehaviour {
 		set {
 			// This is a reference compare, so assigning the current master again does nothing and
 			// fires no events.
-			if ((CommonCharController)value == _master) {
+			if (value == _master) {
 				return;
 			}
 

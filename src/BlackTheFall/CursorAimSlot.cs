@@ -558,7 +558,7 @@ namespace BlackTheFall
 
                     // Stick activation counts only when the last used controller was a joystick,
                     // and it switches off mouse aiming.
-                    if (activateOnAxis && InputController.Instance.JoyAxis != Vector2.zero && (ControllerType)ReInput.controllers.GetLastActiveControllerType() == ControllerType.Joystick)
+                    if (activateOnAxis && InputController.Instance.JoyAxis != Vector2.zero && ReInput.controllers.GetLastActiveControllerType() == ControllerType.Joystick)
                     {
                         activate = true;
                         _useMouse = false;

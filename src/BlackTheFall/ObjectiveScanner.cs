@@ -168,7 +168,7 @@ public class ObjectiveScanner : MonoBehaviour
             if (_objectiveQueue.Count != 0)
             {
 				float time = scanTime;
-				ObjectiveMarker marker = (ObjectiveMarker)_objectiveQueue.Peek();
+				ObjectiveMarker marker = _objectiveQueue.Peek();
 				if(marker.scanTime != 0)
 				{
 					time = marker.scanTime;
@@ -177,7 +177,7 @@ public class ObjectiveScanner : MonoBehaviour
                 // queue.
                 if (Time.time - _scanStart > time)
                 {
-                    ObjectiveMarker next = (ObjectiveMarker)_objectiveQueue.Dequeue();
+                    ObjectiveMarker next = _objectiveQueue.Dequeue();
 					ProcessMarker(next);                       
                 }
             }

@@ -70,9 +70,9 @@ namespace BlackTheFall {
 			System.Double vibrationValue = (System.Double)_vibrationValue;
             bsonObject[vibrationValueName] = vibrationValue;
 
-            bsonObject[resolutionWidthName] = (int)_resolutionValue.width;
-            bsonObject[resolutionHeightName] = (int)_resolutionValue.height;
-            bsonObject[resolutionRefreshRateName] = (int)_resolutionValue.refreshRate;
+            bsonObject[resolutionWidthName] = _resolutionValue.width;
+            bsonObject[resolutionHeightName] = _resolutionValue.height;
+            bsonObject[resolutionRefreshRateName] = _resolutionValue.refreshRate;
 
             Debug.LogError("SETTINGS SAVING : " + _soundVolume + " | " + _gammaValue + " | " + _vibrationValue);
             

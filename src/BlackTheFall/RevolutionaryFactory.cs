@@ -114,7 +114,7 @@ namespace BlackTheFall
 
 						if (rev)
 						{
-							GameObject go = (GameObject)rev;
+							GameObject go = rev;
 
                             Revolutionary revScript = go.GetComponent<Revolutionary>();
 

@@ -4580,7 +4580,7 @@ namespace BlackTheFall
                 || animator.GetCurrentAnimatorStateInfo(0).shortNameHash == c_state_stop_from_walk_id)
                 {
                     // Starting to move from idle swaps the forward foot.
-                    if ((int)movementId <= (uint)ANIM_MOVEMENT.IDLE && _movement.value > (uint)ANIM_MOVEMENT.IDLE)
+                    if (movementId <= (uint)ANIM_MOVEMENT.IDLE && _movement.value > (uint)ANIM_MOVEMENT.IDLE)
                     {
                         if (_forwardFoot.value == 1.0f)
                         {

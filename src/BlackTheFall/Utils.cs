@@ -97,7 +97,7 @@ namespace BlackTheFall {
 		/// tag is found; distance is -1 on a miss. maxDist applies to each cast again, so the total
 		/// reach can exceed it.
 		/// </summary>
-		public static RaycastHit GetIntersectionPointRayWithObjectTag(Ray _ray, string _objectTag, float maxDist = (float)Mathf.Infinity,
+		public static RaycastHit GetIntersectionPointRayWithObjectTag(Ray _ray, string _objectTag, float maxDist = Mathf.Infinity,
 				int layerMask = Physics.DefaultRaycastLayers, bool drawRay = false, int color = 0xFF0000) {
 			
 			_hitInfo.distance = -1;
@@ -128,7 +128,7 @@ namespace BlackTheFall {
 	
 			// The mask already holds just this layer, so the layer comparison below only repeats
 			// that filter.
-			if(Physics.Raycast(_ray.origin, _ray.direction, out _hitInfo, (float)Mathf.Infinity, 1 << layer)) {
+			if(Physics.Raycast(_ray.origin, _ray.direction, out _hitInfo, Mathf.Infinity, 1 << layer)) {
 				if(_hitInfo.collider.gameObject.layer == layer) {
 					return _hitInfo;
 				}
@@ -138,7 +138,7 @@ namespace BlackTheFall {
 			return _hitInfo;
 		}
 		
-		public static RaycastHit GetIntersectionPointRay(Ray _ray, int layersMask = Physics.DefaultRaycastLayers, bool ignoreTriggers = false, float maxDist = (float)Mathf.Infinity, bool drawRay = false, int color = 0xFF0000) {
+		public static RaycastHit GetIntersectionPointRay(Ray _ray, int layersMask = Physics.DefaultRaycastLayers, bool ignoreTriggers = false, float maxDist = Mathf.Infinity, bool drawRay = false, int color = 0xFF0000) {
 			if(drawRay) {
 				Debug.DrawRay(_ray.origin, _ray.direction * 10, new Color(((color>>16)&0xFF)/255f, ((color>>8)&0xFF)/255f, (color&0xFF)/255f), .5f);
 			}
@@ -166,7 +166,7 @@ namespace BlackTheFall {
 		/// shrinks.
 		/// </summary>
 		public static RaycastHit GetIntersectionPointRayColliders(Ray _ray, List<MovingCollider> colliders, bool onlyMoving,
-				float maxDist = (float)Mathf.Infinity, bool drawRay = false, int color = 0xFF0000) {
+				float maxDist = Mathf.Infinity, bool drawRay = false, int color = 0xFF0000) {
 			if(drawRay) {
 				Debug.DrawRay(_ray.origin, _ray.direction * 10, new Color(((color>>16)&0xFF)/255f, ((color>>8)&0xFF)/255f, (color&0xFF)/255f), .5f);
 			}
@@ -199,7 +199,7 @@ namespace BlackTheFall {
 		/// Like the tag search above but skips colliders carrying ignoreTag; an empty ignoreTag
 		/// accepts the first hit.
 		/// </summary>
-		public static RaycastHit GetIntersectionPointRayIgnoreTag(Ray _ray, string ignoreTag, int layersMask = Physics.DefaultRaycastLayers, bool ignoreTriggers = false, float maxDist = (float)Mathf.Infinity) {
+		public static RaycastHit GetIntersectionPointRayIgnoreTag(Ray _ray, string ignoreTag, int layersMask = Physics.DefaultRaycastLayers, bool ignoreTriggers = false, float maxDist = Mathf.Infinity) {
 			float totalDist = 0;
 			QueryTriggerInteraction triggerInteraction = ignoreTriggers ? QueryTriggerInteraction.Ignore : QueryTriggerInteraction.Collide;
 			while(Physics.Raycast(_ray, out _hitInfo, maxDist, layersMask, triggerInteraction)) {
@@ -220,7 +220,7 @@ namespace BlackTheFall {
 		/// Passes through triggers until one has a PlayerDeathTrigger that kills this kind of
 		/// character; the first solid collider stops the search with distance -1.
 		/// </summary>
-		public static RaycastHit GetIntersectionPointRayWithDeathTriggers(Ray _ray, bool isPlayer, int layersMask = Physics.DefaultRaycastLayers, float maxDist = (float)Mathf.Infinity, bool drawRay = false, int color = 0xFF0000) {
+		public static RaycastHit GetIntersectionPointRayWithDeathTriggers(Ray _ray, bool isPlayer, int layersMask = Physics.DefaultRaycastLayers, float maxDist = Mathf.Infinity, bool drawRay = false, int color = 0xFF0000) {
 			
 			_hitInfo.distance = -1;
 			if(drawRay)
