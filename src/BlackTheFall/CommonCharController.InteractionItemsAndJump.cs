@@ -6,7 +6,7 @@ namespace BlackTheFall {
 public abstract partial class CommonCharController : MonoBehaviour {
 
 
-#region FORCE HELPERS
+#region INTERACTION HELPERS
 
 		virtual protected void _ComputeGotoInteractionData() {
 			if( _gotoInteraction.value ) {
