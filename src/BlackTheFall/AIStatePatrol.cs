@@ -41,7 +41,7 @@ namespace BlackTheFall {
         
         private IEnumerator Cooldown() {
             yield return new WaitForSeconds(cooldownTime);
-            if (((moveAction != null) && !moveAction.IsRunning)) {
+            if (moveAction != null && !moveAction.IsRunning) {
                 brain.StartAction(moveAction);
             }
         }
