@@ -45,11 +45,9 @@ namespace Flux
 
 		private void OnRun()
 		{
-			// Input is always turned off here, but it is turned back on only when blockPlayerInput
-			// is set.
-			BlackTheFall.InputController.EnableInput(false);
 			if(blockPlayerInput)
 			{
+				BlackTheFall.InputController.EnableInput(false);
 				BlackController player = GameObject.FindObjectOfType<BlackController>();
 				if(player)
 				{

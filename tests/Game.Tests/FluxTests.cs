@@ -105,6 +105,32 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ACutsceneBlocksThePlayersInputOnlyWhenItSaysSo()
+        {
+            TestWorld.Reset();
+            TestRig.Manager();
+            var g = NewGraph();
+            var sequence = new GameObject("Sequence").AddComponent<USSequencer>();
+            var cutscene = Add<CutsceneNode>(g, n => { n.sequence = sequence; n.pausePlayerCamera = false; n.blockPlayerInput = false; });
+            var ended = Add<Probe>(g);
+            Link(cutscene, "end", ended, "input");
+            Activate(g);
+            Fire(cutscene, "run");
+            Assert.True(InputController.IsInputEnabled());
+            Host.Step(660);
+            Assert.Equal(1, ended.hits);
+            Assert.True(InputController.IsInputEnabled());
+
+            cutscene.blockPlayerInput = true;
+            Fire(cutscene, "run");
+            Assert.False(InputController.IsInputEnabled());
+            Host.Step(660);
+            Assert.Equal(2, ended.hits);
+            Assert.True(InputController.IsInputEnabled());
+            Assert.Empty(Host.Exceptions);
+        }
+
+        [Fact]
         public void EventsPassBetweenGraphs()
         {
             TestWorld.Reset();
