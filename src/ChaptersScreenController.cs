@@ -160,7 +160,10 @@ public class ChaptersScreenController : MonoBehaviour
                 sprites[i] = resource.asset as Sprite;
             }
 
-            if (sprites[i] != null)
+            if (sprites[i] == null)
+                Print("Couldn't load sprite <" + (FindGlobalIndexOfMap(mapId) + 1) + ">");
+
+            // A missing sprite still gets its thumbnail, so thumbnails stay in validMaps order.
             {
                 Image img;
                 if (i < content.childCount)
@@ -178,8 +181,6 @@ public class ChaptersScreenController : MonoBehaviour
 
                 img.sprite = sprites[i];
             }
-            else
-                Print("Couldn't load sprite <" + (FindGlobalIndexOfMap(mapId) + 1) + ">");
         }
 
         // Prune elements that aren't available

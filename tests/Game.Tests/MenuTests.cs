@@ -100,8 +100,19 @@ namespace Game.Tests
             Play.ToMenu();
             int loads = 0;
             Host.RegisterScene("loader", () => { loads++; Scenes.Loaded(Scenes.Loader); });
-            Play.Do("click MainMenu/Menu/Chapters");
+            // the second section's thumbnail is missing: a blank one keeps its place
+            string thumbs = Path.Combine(AppContext.BaseDirectory, "Resources", "Chapters");
+            File.Move(Path.Combine(thumbs, "chaper_2.png"), Path.Combine(thumbs, "away.png"));
+            try
+            {
+                Play.Do("click MainMenu/Menu/Chapters");
+            }
+            finally
+            {
+                File.Move(Path.Combine(thumbs, "away.png"), Path.Combine(thumbs, "chaper_2.png"));
+            }
             Assert.Equal(3, ChaptersScreenController.Instance.content.childCount);
+            Assert.Null(ChaptersScreenController.Instance.content.GetChild(1).GetComponent<Image>().sprite);
 
             // two steps right to the third thumbnail, chosen, then chosen again (a second press) once the load has begun
             for (int i = 0; i < 2; i++)
