@@ -469,11 +469,11 @@ namespace BlackTheFall {
 						// 4.
 						if (_lastUnderCollider != _lastUnderGroundFXCollider) {
 							_lastUnderGroundFXCollider = _lastUnderCollider;
-							if (_lastUnderSoundSet.groundFxName.Length != 0 && _playSurfaceFX) {
+							if (audioProps.groundFxName.Length != 0 && _playSurfaceFX) {
 								for(uint i = 0; i < 4; i++) {
 									_lastUnderGroundFX[i] = null;
 									if (_footFX[i]) {
-										GameObject fxTrans = Utils.GetChildWithName(_footFX[i], _lastUnderSoundSet.groundFxName);
+										GameObject fxTrans = Utils.GetChildWithName(_footFX[i], audioProps.groundFxName);
 										if (fxTrans) {
 											_lastUnderGroundFX[i] = fxTrans.GetComponent<ParticleSystem>();
 										}
@@ -598,6 +598,9 @@ namespace BlackTheFall {
 			}
 			// The grab reuses the footstep rotation, so it also changes which footstep plays next.
 			_currAudioStep = ChooseFootstep();
+			if (_currAudioStep >= surfaceProp.crouchStepSounds.Length) {
+				return;
+			}
 			AudioClip snd = surfaceProp.crouchStepSounds[_currAudioStep];
 			footstepsAudioSource.pitch = 1.0f;
 			footstepsAudioSource.volume = 1.0f;
@@ -629,7 +632,7 @@ namespace BlackTheFall {
 					} else if (lookatDeltaAngle >= maxAngle) {
 						currFramePitch = maxLookatPitch;
 					} else {
-						currFramePitch = (lookatDeltaAngle - minAngle) / (maxAngle - minAngle);
+						currFramePitch = Mathf.Lerp(minLookatPitch, maxLookatPitch, (lookatDeltaAngle - minAngle) / (maxAngle - minAngle));
 					}
 				}
 				// Store new lookat status
@@ -649,7 +652,9 @@ namespace BlackTheFall {
 						}
 					}
 					if (lookatAudioSource.volume != 0) {
-						lookatAudioSource.Play();
+						if (!lookatAudioSource.isPlaying) {
+							lookatAudioSource.Play();
+						}
 						lookatAudioSource.pitch = currFramePitch;
 					} else {
 						lookatAudioSource.Pause();
@@ -678,7 +683,7 @@ namespace BlackTheFall {
 			
 			if (audioProps != null) {
 				_currAudioStep = ChooseFootstep();
-				if (audioProps.ragdollSounds [_currAudioStep]) {
+				if (_currAudioStep < audioProps.ragdollSounds.Length && audioProps.ragdollSounds [_currAudioStep]) {
 					float referenceMomentum = ragdollAverageMass * ragdollAverageVelocity;
 					float impactForce = 0;
 					float weightFactor = ragdollAverageMass; // Default weight;
@@ -1067,7 +1072,7 @@ namespace BlackTheFall {
 					}
 				}
 				// If sound is over the threshold and the intro sound is still playing then stop it
-				if (currVolumeFactor > 0.8f && breathingChangeSource.clip == breathNormalToSlow && breathingChangeSource.isPlaying) {
+				if (currVolumeFactor > 0.8f && breathingChangeSource && breathingChangeSource.clip == breathNormalToSlow && breathingChangeSource.isPlaying) {
 					breathingChangeSource.Stop();
 				}
 				break;
@@ -1090,7 +1095,7 @@ namespace BlackTheFall {
 					}
 				}
 				// If sound is over the threshold and the intro sound is still playing then stop it
-				if (prevVolumeFactor > 0.8f && breathingChangeSource.clip == breathFastToNormal && breathingChangeSource.isPlaying) {
+				if (prevVolumeFactor > 0.8f && breathingChangeSource && breathingChangeSource.clip == breathFastToNormal && breathingChangeSource.isPlaying) {
 					breathingChangeSource.Stop();
 				}
 				break;

@@ -521,6 +521,8 @@ namespace BlackTheFall
 			// by zero.
 			if(_fadeDuration == 0.0f)
 			{
+				if(!_currEnvAudioFadeInSource.isPlaying)
+					_currEnvAudioFadeInSource.Play();
 				_currEnvAudioFadeInSource.volume = _envAudioOriginalVolume;
 				_currEnvAudioFadeInSource = null;
 				return;

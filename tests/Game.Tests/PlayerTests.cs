@@ -75,6 +75,13 @@ namespace Game.Tests
             Host.Step(60);
             Assert.InRange(b.transform.position.x - x, 0f, 0.8f);
             Assert.True(b.animator.GetInteger("Movement") <= 0);
+
+            // Running on tires him, and his breathing follows its curve, with no source for the change sound.
+            b.CharSounds.slowNormalCurve = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f));
+            b.CharSounds.breathingChangeSource = null;
+            Host.SetAxis("Horizontal", 1f);
+            Host.Step(150);
+            Assert.Equal(CommonCharController.TIRED_STATE.TIRED_VERY_TIRED, b.TiredState);
             Assert.Empty(Host.Exceptions);
         }
 

@@ -74,6 +74,16 @@ namespace Game.Tests
             Assert.Same(wind, _ambience1.clip);
             Assert.Equal(0.8f, _ambience1.volume);
             Assert.Null(_ambience2.clip);
+
+            // A zone without a fade-in starts its ambience at full volume at once.
+            AudioClip hum = Clip("hum");
+            GameObject hall = SoundZone("Cave", hum);
+            hall.GetComponent<SoundZoneTrigger>().envAudioFadeIn = 0f;
+            Host.Send(hall, "OnTriggerEnter", agent);
+            Host.Step();
+            Assert.Same(hum, _ambience2.clip);
+            Assert.True(_ambience2.isPlaying);
+            Assert.Equal(0.8f, _ambience2.volume);
             Assert.Empty(Host.Exceptions);
         }
 
@@ -147,6 +157,23 @@ namespace Game.Tests
             grassFloor.enabled = true;
             body.SendMessage("OnFoot2Audio");
             Assert.False(sounds.footstepsAudioSource.isPlaying);
+
+            // A ledge grab picks from the eight steps, whatever the length of the set's crouch sounds.
+            metal.crouchStepSounds = new[] { Clip("grab", 0.3f) };
+            var ledge = new GameObject("Ledge-metal").transform;
+            sounds.PlayLedgeGrabSound(ledge);
+            sounds.PlayLedgeGrabSound(ledge);
+
+            // Without a sound manager the character's own surface set plays its ground effect.
+            Object.DestroyImmediate(sound);
+            SurfaceSoundsSet own = rig.AddComponent<SurfaceSounds>().surfaceSounds = new SurfaceSoundsSet();
+            own.groundFxName = "dust";
+            sounds._footFX[0] = new GameObject("Foot1FX").transform;
+            var dust = new GameObject("dust").AddComponent<ParticleSystem>();
+            dust.transform.SetParent(sounds._footFX[0]);
+            Host.Step(60);
+            body.SendMessage("OnFoot1Audio");
+            Assert.True(dust.isPlaying);
             Assert.Empty(Host.Exceptions);
         }
 
